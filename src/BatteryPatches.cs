@@ -14,7 +14,7 @@ namespace UtilityDrone
             // Only items with a DroneMarker change their save value. A drone with no inserted
             // battery saves as full charge.
             if (__instance.GetComponent<DroneMarker>())
-                __result = ShotgunRules.Save(__instance.insertedBattery?.charge ?? 1f);
+                __result = ShotgunRules.Save(__instance.insertedBattery?.charge ?? 1f, 0);
         }
     }
 

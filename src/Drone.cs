@@ -330,7 +330,7 @@ namespace UtilityDrone
                 }
                 else
                 {
-                    var w = glob.Size.x * height, h = glob.Size.y * height;
+                    float w = glob.Size.x * height, h = glob.Size.y * height;
                     GUI.DrawTexture(new Rect(glob.Position.x * width - w * .5f,
                         glob.Position.y * height - h * .5f, w, h), salivaTexture);
                 }

@@ -10,6 +10,7 @@ namespace UtilityDrone;
 /// </summary>
 internal sealed class DroneBomb
 {
+    internal const int Mode = 10;
     internal static readonly Color Red = new(1f, 0.12f, 0.08f);
     private readonly DroneMarker marker;
     private GameObject model;

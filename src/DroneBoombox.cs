@@ -10,6 +10,7 @@ namespace UtilityDrone;
 /// </summary>
 internal sealed class DroneBoombox
 {
+    internal const int Mode = ModuleRules.BoomboxMode;
     internal static readonly Color Lime = new(0.75f, 1f, 0.2f);
     private const float PlaylistSeconds = 2f;
     private static AudioClip[] songs;

@@ -8,6 +8,7 @@ namespace UtilityDrone;
 /// reload and launch sounds.
 /// </summary>
 internal sealed class DroneGrenadeLauncher {
+    internal const int Mode = ModuleRules.GrenadeMode;
     internal static readonly Color Olive = new(0.55f, 0.62f, 0.3f);
     private readonly DroneMarker marker;
     private GameObject model, loaded;

@@ -7,6 +7,7 @@ namespace UtilityDrone;
 /// and a sound when a hack finishes.
 /// </summary>
 internal sealed class DroneHacker {
+    internal const int Mode = ModuleRules.HackMode;
     internal static readonly Color Magenta = new(1f, 0.35f, 0.8f);
     private readonly DroneMarker marker;
     private GameObject model;

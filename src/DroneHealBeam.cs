@@ -8,6 +8,7 @@ namespace UtilityDrone
     // Module 6: the pylon (base, fins, lens) and the healing beam to whoever the drone has locked.
     internal sealed class DroneHealBeam
     {
+        internal const int Mode = ModuleRules.HealMode;
         private const int Points = 16;
         private readonly DroneMarker marker;
         private GameObject model;

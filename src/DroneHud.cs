@@ -449,7 +449,7 @@ internal static class DroneHud
             DroneHealBeam.Mode => DroneHealBeam.Green,
             DroneWeedKiller.Mode => new Color(1.00f, 0.48f, 0.06f),
             DroneGrapple.Mode => DroneGrapple.Orange,   // matches DrawGrappleAim
-            DroneNeedleInjector.Mode => NeedleBuff.Blue,
+            DroneNeedleGun.Mode => NeedleBuff.Blue,
             0 => new Color(1.00f, 0.86f, 0.08f),
             _ => new Color(0.30f, 0.90f, 1.00f),
         };
@@ -727,7 +727,7 @@ internal static class DroneHud
         // The listening box sits ListenGap to the right of the 308-wide battery box.
         DrawListening(antennaTop + 308 + ListenGap, hearingBody, listenKey, sinceListenSwap);
         // The RESERVE box, left of the battery box, while a spare battery is ready.
-        if (UpgradeRules.ReserveReady(UpgradeRules.Level(DroneUpgrades.ReserveBattery), state.ReserveUsed))
+        if (UpgradeRules.ReserveReady(UpgradeRules.Level(UpgradeRules.EmergencyReserve), state.ReserveUsed))
         { DrawReserve(antennaTop - ListenGap - ReserveWidth); }
         bool singleTarget = mode == 0, supportTarget = mode == 1;
         Color modeColor = ModuleColor(mode);
@@ -757,9 +757,9 @@ internal static class DroneHud
         if (mode >= 0) { DrawModuleIcon(iconBox, mode, modeColor); }
         // Negative modes read NO MODULE, and any non-negative mode not named falls to LOCKPICKER.
         // The summary below follows the same order.
-        string name = mode switch { DroneBomb.Mode => "SELF DESTRUCT", DroneBoombox.Mode => "BOOMBOX", DroneHacker.Mode => "TRAP HACKER", DroneShotgun.Mode => "SHOTGUN", DroneMagnet.Mode => "MAGNET", DroneHealBeam.Mode => "HEALING BEAM", DroneWeedKiller.Mode => "WEED KILLER", _ when singleTarget => "ZAP GUN", _ when supportTarget => "DEFIBRILLATOR", DroneSprayPaint.Mode => "SPRAY PAINT", DroneNeedleInjector.Mode => "STIM INJECTOR", DroneStunLauncher.Mode => "STUN LAUNCHER", DroneCrewPing.Mode => "PINGER", DroneGrapple.Mode => "GRAPPLE WINCH", _ when mode >= 0 => "LOCKPICKER", _ => "NO MODULE",
+        string name = mode switch { DroneBomb.Mode => "SELF DESTRUCT", DroneBoombox.Mode => "BOOMBOX", DroneHacker.Mode => "TRAP HACKER", DroneShotgun.Mode => "SHOTGUN", DroneMagnet.Mode => "MAGNET", DroneHealBeam.Mode => "HEALING BEAM", DroneWeedKiller.Mode => "WEED KILLER", _ when singleTarget => "ZAP GUN", _ when supportTarget => "DEFIBRILLATOR", DroneSprayPaint.Mode => "SPRAY PAINT", DroneNeedleGun.Mode => "STIM INJECTOR", DroneGrenadeLauncher.Mode => "STUN LAUNCHER", DronePinger.Mode => "PINGER", DroneGrapple.Mode => "GRAPPLE WINCH", _ when mode >= 0 => "LOCKPICKER", _ => "NO MODULE",
         };
-        string summary = mode switch { DroneBomb.Mode => "HIGH-YIELD DEMOLITION CHARGE", DroneBoombox.Mode => "PORTABLE MUSIC SYSTEM", DroneHacker.Mode => "FACILITY SECURITY OVERRIDE TERMINAL", DroneShotgun.Mode => "SINGLE-BARREL SHOTGUN", DroneMagnet.Mode => "EMPLOYEE AND VEHICLE RECOVERY MAGNET", DroneHealBeam.Mode => "EMPLOYEE FIELD TREATMENT EMITTER", DroneWeedKiller.Mode => "UNLIMITED WEED KILLER DISPENSER", _ when singleTarget => "ELECTRICAL INCAPACITATION DEVICE DG-2", _ when supportTarget => "EMPLOYEE RESUSCITATION DEVICE DB4", DroneSprayPaint.Mode => "SPRAYPAINT DISPENSER", DroneNeedleInjector.Mode => "FIELD STIMULANT INJECTOR", DroneStunLauncher.Mode => "STUN GRENADE LAUNCHER", DroneCrewPing.Mode => "CREW WAYPOINT MARKER", DroneGrapple.Mode => "CABLE RECOVERY WINCH", _ when mode >= 0 => "AUTOMATIC LOCKPICKER", _ => "EMPTY LOADOUT",
+        string summary = mode switch { DroneBomb.Mode => "HIGH-YIELD DEMOLITION CHARGE", DroneBoombox.Mode => "PORTABLE MUSIC SYSTEM", DroneHacker.Mode => "FACILITY SECURITY OVERRIDE TERMINAL", DroneShotgun.Mode => "SINGLE-BARREL SHOTGUN", DroneMagnet.Mode => "EMPLOYEE AND VEHICLE RECOVERY MAGNET", DroneHealBeam.Mode => "EMPLOYEE FIELD TREATMENT EMITTER", DroneWeedKiller.Mode => "UNLIMITED WEED KILLER DISPENSER", _ when singleTarget => "ELECTRICAL INCAPACITATION DEVICE DG-2", _ when supportTarget => "EMPLOYEE RESUSCITATION DEVICE DB4", DroneSprayPaint.Mode => "SPRAYPAINT DISPENSER", DroneNeedleGun.Mode => "FIELD STIMULANT INJECTOR", DroneGrenadeLauncher.Mode => "STUN GRENADE LAUNCHER", DronePinger.Mode => "CREW WAYPOINT MARKER", DroneGrapple.Mode => "CABLE RECOVERY WINCH", _ when mode >= 0 => "AUTOMATIC LOCKPICKER", _ => "EMPTY LOADOUT",
         };
         if (moduleNameStyle == null)
         {
@@ -865,9 +865,9 @@ internal static class DroneHud
     }
 
     /// <summary>
-    /// Every style has rich text on, so label text is read as rich-text markup.
+    /// Every style wraps its text; like every HudTheme style, it reads no rich-text markup.
     /// </summary>
-    static GUIStyle Style(int size, FontStyle weight, TextAnchor alignment = TextAnchor.UpperLeft) => HudTheme.Style(size, alignment, rich: true, weight);
+    static GUIStyle Style(int size, FontStyle weight, TextAnchor alignment = TextAnchor.UpperLeft) => HudTheme.Style(size, alignment, wrap: true, weight);
 
     // Every HUD label goes through here, with the shared drop shadow.
     static void Text(Rect rect, string text, GUIStyle style, Color color, bool shadow = true)
@@ -980,7 +980,7 @@ internal static class DroneHud
     internal static Color ModuleColor(int mode) => mode switch
     {
         DroneGrapple.Mode => DroneGrapple.Orange,
-        DroneCrewPing.Mode => new Color(0.35f, 0.90f, 1.00f),
+        DronePinger.Mode => new Color(0.35f, 0.90f, 1.00f),
         19 => RodColor,
         18 => LootColor,
         13 => ThermalColor,
@@ -990,8 +990,8 @@ internal static class DroneHud
         1 => new Color(0.30f, 0.83f, 1.00f),
         0 => new Color(1.00f, 0.79f, 0.22f),
         15 => BeaconColor,
-        DroneStunLauncher.Mode => DroneGrenadeLauncher.Olive,
-        DroneNeedleInjector.Mode => NeedleBuff.Blue,
+        DroneGrenadeLauncher.Mode => DroneGrenadeLauncher.Olive,
+        DroneNeedleGun.Mode => NeedleBuff.Blue,
         DroneBomb.Mode => DroneBomb.Red,
         DroneBoombox.Mode => DroneBoombox.Lime,
         DroneHacker.Mode => DroneHacker.Magenta,
@@ -1004,7 +1004,7 @@ internal static class DroneHud
     internal static void DrawModuleBadge(Rect r, int mode)
     {
         // The stim injector is drawn live (its plate carries text); every other mode uses its baked texture.
-        if (mode != DroneNeedleInjector.Mode && BadgeTexture(mode) is Texture2D badge)
+        if (mode != DroneNeedleGun.Mode && BadgeTexture(mode) is Texture2D badge)
         {
             GUI.DrawTexture(r, badge, ScaleMode.StretchToFill);
             return;
@@ -1209,7 +1209,7 @@ internal static class DroneHud
                 Rect(new Rect(r.x + 24f, r.y + 23f, 3f, 3f), White);
                 break;
             }
-            case DroneCrewPing.Mode:
+            case DronePinger.Mode:
                 // Uses ListenGap (10) as a length, so changing that constant also reshapes this
                 // icon.
                 Rect(new Rect(r.x + 20f, r.y + ListenGap, 24f, 22f), color);
@@ -1225,7 +1225,7 @@ internal static class DroneHud
                 Rect(new Rect(r.x + 13f, r.y + 12f, 3f, 3f), White);
                 Rect(new Rect(r.x + 9f, r.y + 7f, 3f, 3f), White);
                 break;
-            case DroneStunLauncher.Mode:
+            case DroneGrenadeLauncher.Mode:
                 {
                     Color casing = new(0.02f, 0.04f, 0.05f);
                     Rect(new Rect(r.x + 21f, r.y + 21f, 22f, 36f), color);
@@ -1249,7 +1249,7 @@ internal static class DroneHud
                     Rect(new Rect(r.x + 17f, r.y + ListenGap, 2f, ListenGap), White);
                     break;
                 }
-            case DroneNeedleInjector.Mode:
+            case DroneNeedleGun.Mode:
                 // STIM INJECTOR: a syringe - plunger, barrel, nozzle and needle - with a labelled plate.
                 Rect(new Rect(r.x + 18f, r.y + 24f, 30f, 14f), color);
                 // ListenGap (10) sets the nozzle's length.

@@ -10,6 +10,7 @@ namespace UtilityDrone
     /// </summary>
     internal sealed class DroneMagnet
     {
+        internal const int Mode = ModuleRules.MagnetMode;
         /// <summary>
         /// Shared local-space point at the mount's x and z, near the height of the pole faces.
         /// </summary>

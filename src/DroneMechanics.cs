@@ -282,7 +282,7 @@ internal sealed class DroneTargetIndicators
         {
             // While carrying, the magnet shows drop progress and skips targeting, even with no
             // charge left.
-            if (state.CarryKind != Carry.None)
+            if (state.CarryKind != CarryKind.None)
             {
                 DroneHud.DrawMagnetAim(true, state.DropProgress);
                 return;

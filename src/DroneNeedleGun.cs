@@ -9,6 +9,7 @@ namespace UtilityDrone;
 // vial shows while its round is loaded, and its cap sinks once the round is spent.
 sealed class DroneNeedleGun
 {
+    internal const int Mode = 11;
     // Cap height for a vial that still holds a round, and sunk into the casing
     // once the round leaves.
     const float CapFull  = 0.238f;

@@ -6,6 +6,7 @@ namespace UtilityDrone;
 // end, and a thin mast with a glowing tip standing on top.
 sealed class DronePinger
 {
+    internal const int Mode = ModuleRules.PingMode;
     readonly DroneMarker marker;
     GameObject model;
     float nextBuild;

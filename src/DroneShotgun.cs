@@ -13,6 +13,7 @@ namespace UtilityDrone;
 /// </summary>
 internal sealed class DroneShotgun
 {
+    internal const int Mode = 4;
     internal static readonly Vector3 LocalMuzzle = new(0.0125f, 0.45f, 0.335f);
     private readonly DroneMarker marker;
     private GameObject model;

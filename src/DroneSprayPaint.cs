@@ -12,6 +12,7 @@ namespace UtilityDrone;
 /// </summary>
 internal sealed class DroneSprayPaint : IDisposable
 {
+    internal const int Mode = ModuleRules.PaintMode;
     /// <summary>
     /// These reflected members can be null if the game's members differ. Initialize refuses to run
     /// unless all of them resolve.

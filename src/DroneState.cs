@@ -40,3 +40,15 @@ internal sealed class DroneState
     /// </summary>
     internal bool Busy => LockDoor != ulong.MaxValue || Hacking != ulong.MaxValue;
 }
+
+/// <summary>What the magnet carries, as stored in DroneState.CarryKind.</summary>
+internal static class CarryKind
+{
+    internal const int None = 0, Player = 1, Vehicle = 2, Body = 3;
+}
+
+/// <summary>What the grapple reels, as stored in DroneState.GrappleKind: 1 an item, 2 a player.</summary>
+internal static class GrappleKind
+{
+    internal const int None = 0, Body = 2;
+}

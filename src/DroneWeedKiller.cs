@@ -9,6 +9,7 @@ namespace UtilityDrone;
 // the server growth treatment for the already-instantiated terrain plant.
 internal sealed class DroneWeedKiller
 {
+    internal const int Mode = ModuleRules.WeedMode;
     private readonly DroneMarker marker;
     private GameObject effects;
     private ParticleSystem particles;

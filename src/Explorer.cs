@@ -364,6 +364,10 @@ namespace UtilityDrone
             }
         }
 
+        // The route is stepped here on the host and reaches every client through the synced
+        // state, so the returning drone is drawn at the pose that state gives.
+        internal VisualPose ReturnProgress(VisualPose pose) => pose;
+
         internal void StepReturn(DroneState state, float dt)
         {
             if (!Available) return;

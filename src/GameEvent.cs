@@ -21,4 +21,13 @@ namespace UtilityDrone
         /// </summary>
         public string Text = "";
     }
+
+    // Event kinds sent as plain ints; each is the number ApplyEvent handles.
+    internal static class PacketKind
+    {
+        internal const int HatchEmptied = 13, PlayerHealed = 19, PlayerHealthSet = 20, TrapExploded = 22,
+            GrenadeFired = 26, HatchItemDropped = 29, DroneWrecked = 34, RodStruck = 51;
+    }
+
+    internal enum GameEventKind { MagnetSound = 21, LootBugGrab = 39, LootBugRelease = 40 }
 }

@@ -39,6 +39,7 @@ namespace UtilityDrone
 
     internal sealed class DroneGrapple
     {
+        internal const int Mode = ModuleRules.GrappleMode;
         internal static readonly Color Orange = new Color(1f, 0.55f, 0.15f);
 
         // Where the hook rests while the cable is rolled in.

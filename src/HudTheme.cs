@@ -9,6 +9,8 @@ using UnityEngine.UI;
 
 namespace UtilityDrone
 {
+    internal enum HudStyle { Stylized, Simplistic }
+
     /// <summary>The HUD's fonts, colours and drawing helpers, in the game's look or the plain one; see <see cref="Classic"/>.</summary>
     internal static class HudTheme
     {

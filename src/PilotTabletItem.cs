@@ -64,13 +64,13 @@ static void Give(PlayerControllerB player,PilotTabletItem tablet){try{if(Grabbin
  /// <summary>
  /// Taking the lowest Id makes the choice of drone the same however Fleet is ordered.
  /// </summary>
- internal static string? Request(Plugin plugin,PlayerControllerB? player){if(Refusal(plugin,player) is {} refusal)return refusal;var drone=plugin.Fleet.Values.OrderBy(s=>s.Id).First();plugin.Submit(new Command{Op=CommandOp.SpawnStationTablet,Drone=drone.Id});return null;}
+ internal static string? Request(Plugin plugin,PlayerControllerB? player){if(Refusal(plugin,player) is {} refusal)return refusal;var drone=plugin.Fleet.Values.OrderBy(s=>s.Id).First();plugin.Submit(new Command{Op=(int)Op.IssueTablet,Drone=drone.Id});return null;}
  /// <summary>
  /// Does nothing unless the caller owns the player carrying the tablet. A tablet in the active hand
  /// is despawned directly. A pocketed or item-only-slot tablet has its slot and HUD icon cleared,
  /// and the return goes through a station command instead.
  /// </summary>
- internal static string? Return(PlayerControllerB? player){var held=Carried;if(!held||held!.playerHeldBy!=player||!player!.IsOwner)return null;if(player.isGrabbingObjectAnimation||player.activatingItem)return"Finish what your hands are doing first.";if(player.currentlyHeldObjectServer==held&&!held.isPocketed)player.DespawnHeldObject();else{var hud=HUDManager.Instance;if(player.ItemOnlySlot==held){player.ItemOnlySlot=null;if(hud&&hud.itemOnlySlotIcon)hud.itemOnlySlotIcon.enabled=false;}var slot=Array.IndexOf(player.ItemSlots,held);if(slot>=0){player.ItemSlots[slot]=null;if(hud&&slot<hud.itemSlotIcons.Length)hud.itemSlotIcons[slot].enabled=false;}Plugin.Instance!.Submit(new Command{Op=CommandOp.ReturnStationTablet});}Returned();return null;}
+ internal static string? Return(PlayerControllerB? player){var held=Carried;if(!held||held!.playerHeldBy!=player||!player!.IsOwner)return null;if(player.isGrabbingObjectAnimation||player.activatingItem)return"Finish what your hands are doing first.";if(player.currentlyHeldObjectServer==held&&!held.isPocketed)player.DespawnHeldObject();else{var hud=HUDManager.Instance;if(player.ItemOnlySlot==held){player.ItemOnlySlot=null;if(hud&&hud.itemOnlySlotIcon)hud.itemOnlySlotIcon.enabled=false;}var slot=Array.IndexOf(player.ItemSlots,held);if(slot>=0){player.ItemSlots[slot]=null;if(hud&&slot<hud.itemSlotIcons.Length)hud.itemSlotIcons[slot].enabled=false;}Plugin.Instance!.Submit(new Command{Op=(int)Op.ReturnTablet});}Returned();return null;}
  internal static void Register(){var lethalLib=Chainloader.PluginInfos["evaisa.lethallib"].Instance.GetType().Assembly;var create=lethalLib.GetType("LethalLib.Modules.NetworkPrefabs").GetMethod("CreateNetworkPrefab",new[]{typeof(string)});var prefab=Prefab=(GameObject)create!.Invoke(null,new object?[]{PrefabName});
 					// FNV-1a over PrefabName gives every peer the same GlobalObjectIdHash without
 					// a shared table, so the network prefab matches on all clients. Renaming

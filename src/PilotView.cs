@@ -393,7 +393,7 @@ internal sealed class PilotView {
         }
         if (Press("Unstuck")) {
             // The server decides whether enough time has passed; the key is just a request.
-            plugin.Submit(new Command { Op = (int)Op.Unstick, Drone = mine.Id });
+            plugin.Submit(new Command { Op = (int)Op.Unstuck, Drone = mine.Id });
         }
         // Hold Recall for a second to send the drone home.
         if (Down("Recall") && Rules.CanHoldRecall(mine.Busy)) {
@@ -401,7 +401,7 @@ internal sealed class PilotView {
                 recallHeld += Time.unscaledDeltaTime;
                 if (recallHeld >= 1f) {
                     recallSent = true;
-                    plugin.Submit(new Command { Op = (int)Op.Recall, Drone = mine.Id });
+                    plugin.Submit(new Command { Op = (int)Op.Return, Drone = mine.Id });
                 }
             }
         } else {
@@ -413,7 +413,7 @@ internal sealed class PilotView {
             kamikazeHeld += Time.unscaledDeltaTime;
             if (!kamikazeSent && kamikazeHeld >= 2f) {
                 kamikazeSent = true;
-                plugin.Submit(new Command { Op = (int)Op.Bomb, Drone = mine.Id });
+                plugin.Submit(new Command { Op = (int)Op.Kamikaze, Drone = mine.Id });
             }
         } else {
             kamikazeHeld = 0f;
@@ -452,7 +452,7 @@ internal sealed class PilotView {
                     // sends no Use.
                     BeginTyping(mine);
                 } else {
-                    op = Op.Use;
+                    op = Op.Rotate;
                 }
                 // A click with no shells left and no reload running shows the empty-gun cue.
                 if (mode == 4 && mine.Shells <= 0 && plugin.ShotgunReloadRemaining(mine) <= 0f) {
@@ -1243,7 +1243,7 @@ internal sealed class PilotView {
             return refusal + "\n\n";
         }
         // The view does not open here. Tick opens it once the host names this player as Pilot.
-        plugin.Submit(new Command { Op = (int)Op.Take, Drone = fleet[0].Id });
+        plugin.Submit(new Command { Op = (int)Op.Connect, Drone = fleet[0].Id });
         return "Connecting to drone...\n\n";
     }
 
@@ -1295,7 +1295,7 @@ internal sealed class PilotView {
         stationRequested = Time.unscaledTime;
         // Hold the player while the host hands over the drone.
         HoldPlayer(local);
-        plugin.Submit(new Command { Op = (int)Op.Take, Drone = drone.Id, Fire = true });
+        plugin.Submit(new Command { Op = (int)Op.Connect, Drone = drone.Id, Fire = true });
         return null;
     }
 
@@ -1500,7 +1500,7 @@ internal sealed class PilotView {
             hint = "Hold LMB on an injured employee to heal them 5HP/s. Costs " + CostRules.Text(4) + " " + CostRules.Unit(4) + "/s.";
         }
         if (mode == 7 && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
-            hint = state.CarryKind != ObjectKind.None
+            hint = state.CarryKind != CarryKind.None
                 ? string.Format("Holding: {0:0}% speed, {1} battery points per second\nHold LMB for 0.5s to drop.",
                     MagnetRules.SpeedFactor(state.CarryKind) * 100f,
                     CostRules.Text(MagnetRules.BatteryPerSecond(state.CarryKind) * 100f))
@@ -1552,7 +1552,7 @@ internal sealed class PilotView {
             hint = plugin.GrappleTooHeavy(state)
                 ? string.Format("Too heavy to reel in: the winch only pulls scrap up to {0:0} lb.\nClick LMB to let go.",
                     GrappleRules.MaxItemPounds)
-                : state.GrappleKind != ObjectKind.None
+                : state.GrappleKind != GrappleKind.None
                 ? "Reeling in at 20% flight speed. Click LMB to let go early.\nCosts " +
                     CostRules.Text(12) + " " + CostRules.Unit(12) + " per second while reeling."
                 : "CLICK LMB ON AN ITEM OR EMPLOYEE TO PULL THEM IN. CAN ALSO YANK OPEN CABINETS AND PULL SNARE FLEAS. COSTS "

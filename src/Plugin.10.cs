@@ -13,12 +13,6 @@ namespace UtilityDrone;
 
 public sealed partial class Plugin : BaseUnityPlugin
 {
-  internal readonly struct TurretBefore
-  {
-    public int Mode { get; init; }
-    public float Beat { get; init; }
-    public bool Entering { get; init; }
-  }
 
   internal void SapsuckerWatching(GiantKiwiAI bird)
   {

@@ -326,7 +326,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // Every drone drops its cargo before the game saves; each drop is an
         // event that every client applies through its usual path.
         foreach (DroneState s in Fleet.Values) { UnloadAll(s); Marker(s.Id); }
-        EmptyHatch();
+        EmptyHatch(null, ulong.MaxValue);
     }
 
     private void UnlockWorkshop(PlayerControllerB? player, ulong sender)

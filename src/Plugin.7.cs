@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
-using HarmonyLib.Public.Patching;
 using Unity.Netcode;
 using System;
 using System.Collections;
@@ -361,7 +360,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // The hatch belongs to the station; the first drone only fills the command's field, and
         // with an empty fleet the default id is sent.
         ulong drone = Fleet.Keys.FirstOrDefault();
-        Submit(new Command{Op = CommandKind.EmptyHatch, Drone = drone});
+        Submit(new Command{Op = (int)Op.EmptyHatch, Drone = drone});
     }
 
     private void EmptyHatch(PlayerControllerB player, ulong sender)
@@ -514,7 +513,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (HealRules.Full(target.health, cap))
         {
             // Tell the host the beam is done and which health to settle on.
-            Submit(new Command{Op = CommandKind.FinishHeal, Drone = e.Item, Item = (ulong)target.health});
+            Submit(new Command{Op = (int)Op.HealFull, Drone = e.Item, Item = (ulong)target.health});
         }
     }
 

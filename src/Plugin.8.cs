@@ -367,7 +367,7 @@ namespace UtilityDrone
             if (!CarryValid(state)) { DropCarried(state); return; }
             // Charge drain depends on what is carried.
             state.Charge = Spend(state.Charge, MagnetRules.Drain(state.Charge, state.CarryKind, dt));
-            var spaceHeld = held && state.Mode == (byte)ArmMode.Magnet;
+            var spaceHeld = held && state.Mode == (byte)ModuleRules.MagnetMode;
             runtime.MagnetHold = MagnetRules.DropHold(runtime.MagnetHold, spaceHeld, runtime.MagnetArmed, dt);
             // Releasing Space is what re-arms: still holding it after a grab must
             // not drop the thing again.
@@ -545,7 +545,7 @@ namespace UtilityDrone
             if (MagnetRules.DropProgress(magnetEscape) < 1f || Time.unscaledTime < nextEscape) return;
             // The release request is sent at most once per second while the hold stays full.
             nextEscape = Time.unscaledTime + 1f;
-            Submit(new Command { Op = (byte)CommandKind.ReleasePlayer, Drone = carried.Id });
+            Submit(new Command { Op = (int)Op.MagnetDrop, Drone = carried.Id });
         }
 
         void DrawMagnetEscape()

@@ -7,7 +7,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using TMPro;
 using Unity.Netcode;
-using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.UI;
@@ -670,7 +669,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     wanted.Add(player);
                     // The goal sits 1.3 m under the hook, matching the 1.3 m that PlayerPoint adds
                     // above the feet.
-                    HoldGrappled(player, Toward(player.transform.position, hook - Vector3.up * 1.3f, 0.98f), step);
+                    HoldGrappled(player, KeepWithin(player.transform.position, hook - Vector3.up * 1.3f, 0.98f), step);
                 }
             }
             else
@@ -683,13 +682,13 @@ public sealed partial class Plugin : BaseUnityPlugin
                     {
                         bodies.Add(s.Id);
                         // Bodies are pinned by drone id, one per drone.
-                        grappledBodies.Pin(s.Id, body, at => Toward(at, hook, 0.48f), step);
+                        grappledBodies.Pin(s.Id, body, at => KeepWithin(at, hook, 0.48f), step);
                     }
                 }
                 else if (!item.isHeld && !item.isHeldByEnemy && !GrappleTooHeavy(s))
                 {
                     var at = Vector3.MoveTowards(item.transform.position,
-                        Toward(item.transform.position, hook, 0.48f), step);
+                        KeepWithin(item.transform.position, hook, 0.48f), step);
                     item.transform.position = at;
                     var local = item.transform.parent ? item.transform.parent.InverseTransformPoint(at) : at;
                     // The point is stored in the parent's space because these fall fields are

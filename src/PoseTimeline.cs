@@ -56,4 +56,33 @@ namespace UtilityDrone
                 first.Yaw + span * alpha, first.Pitch + (second.Pitch - first.Pitch) * alpha, target, second.Epoch);
         }
     }
+
+    // The drawn pose of the flying drone, eased toward the pose its timeline reads.
+    internal static class FlightVisual
+    {
+        internal static readonly PoseFollower Body = new PoseFollower();
+    }
+
+    internal sealed class PoseFollower
+    {
+        private VisualPose shown;
+        private bool started;
+
+        // Eases toward pose at rate per second of clock. The first pose, a new epoch or a gap
+        // wider than snap units is taken as it is, so a teleport is not smoothed across.
+        internal VisualPose Follow(VisualPose pose, double clock, float snap, float rate)
+        {
+            float dx = pose.X - shown.X, dy = pose.Y - shown.Y, dz = pose.Z - shown.Z;
+            if (!started || pose.Epoch != shown.Epoch || dx * dx + dy * dy + dz * dz > snap * snap)
+            {
+                started = true;
+                return shown = new VisualPose(pose.X, pose.Y, pose.Z, pose.Yaw, pose.Pitch, clock, pose.Epoch);
+            }
+            if (!(clock > shown.Time)) return shown;
+            float alpha = 1f - (float)System.Math.Exp(-rate * (clock - shown.Time));
+            float span = ((pose.Yaw - shown.Yaw) % 360f + 540f) % 360f - 180f;
+            return shown = new VisualPose(shown.X + dx * alpha, shown.Y + dy * alpha, shown.Z + dz * alpha,
+                shown.Yaw + span * alpha, shown.Pitch + (pose.Pitch - shown.Pitch) * alpha, clock, pose.Epoch);
+        }
+    }
 }

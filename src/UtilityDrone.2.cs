@@ -161,7 +161,7 @@ internal sealed class StorageView
 		}
 		bool cargoStorage = Active;
 		GrabbableObject grabbableObject2 = (flag ? value : null);
-		if (!Rules.BlockImmediateGrab((bool)grabbableObject2, reachable: false, cargoStorage, allowNativeGrab))
+		if (!Rules.BlockImmediateGrab((bool)grabbableObject2, aimedDrone: false, cargoStorage, allowNativeGrab))
 		{
 			return false;
 		}

@@ -15,7 +15,6 @@ using Unity.Netcode;
 using Dissonance;
 namespace UtilityDrone
 {
-	internal enum Op { Connect, Input, Deploy, Pack, Interact, Use, Release, StoreCargo, RemoveCargo, CargoView, Return, Paint, Configure }
 	internal static class World {
 		internal const float Radius = .34f; static readonly Dictionary<ulong, float> releasedCargo = new(); static DoorLock[] doors = Array.Empty<DoorLock>(); static float nextDoorScan; static EntranceTeleport[] entries = Array.Empty<EntranceTeleport>(); static float nextEntranceScan;
 		/// <summary>

@@ -251,6 +251,10 @@ namespace UtilityDrone
         }
     }
 
+    // The command ops. The numbers are the wire values that the senders and Execute agree on.
+    internal enum Op { Connect, Input, Deploy, Pack, Interact, Rotate, Release, StoreCargo, RemoveCargo, CargoView, Return, Paint, Configure,
+        IssueTablet, ReturnTablet, EmptyHatch, Recharge, Ping, ReloadShotgun, UnlockWorkshop, HealFull, ShovelHit, MagnetDrop, Kamikaze, Maintain, BuyUpgrade, Unstuck, Respec }
+
     // One drone command as it is sent over the network.
     [Serializable]
     sealed class Command
