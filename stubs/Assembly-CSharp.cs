@@ -222,11 +222,28 @@ namespace GameNetcodeStuff {
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Interact_performed(InputAction.CallbackContext context) {
-            if (hoveringOverTrigger && hoveringOverTrigger.interactable) hoveringOverTrigger.Interact(transform);
+            if (hoveringOverTrigger && hoveringOverTrigger.holdInteraction) ClickHoldInteraction();
+            else if (hoveringOverTrigger && hoveringOverTrigger.interactable) hoveringOverTrigger.Interact(transform);
             else BeginGrabObject();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ClickHoldInteraction() { isHoldingInteract = true; }
+
+        // Each frame the local player looks along the camera for an interact trigger, as the game's
+        // cursor does; holding the interact key on a hold trigger fills it and then interacts.
+        private float holdFill;
+        private void Update() {
+            if (!gameplayCamera || isPlayerDead) return;
+            var cam = gameplayCamera.transform;
+            hoveringOverTrigger = Physics.Raycast(cam.position, cam.forward, out var look, grabDistance, interactableObjectsMask, QueryTriggerInteraction.Collide)
+                ? look.collider.GetComponentInParent<InteractTrigger>() : null;
+            if (cursorTip) cursorTip.text = hoveringOverTrigger ? hoveringOverTrigger.hoverTip : "";
+            var trigger = hoveringOverTrigger;
+            if (!trigger || !trigger.holdInteraction || !isHoldingInteract) { holdFill = 0f; return; }
+            holdFill += Time.deltaTime * trigger.timeToHoldSpeedMultiplier;
+            trigger.holdingInteractEvent.Invoke(holdFill / trigger.timeToHold);
+            if (holdFill >= trigger.timeToHold) { holdFill = 0f; isHoldingInteract = false; trigger.Interact(transform); }
+        }
 
         public bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) {
             DamagePlayer(force * 20, true, true, CauseOfDeath.Bludgeoning, 0, false, hitDirection);

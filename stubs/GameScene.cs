@@ -3,6 +3,7 @@
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 public static class GameScene {
     // Starts a host session the way the game does once its ship scene has loaded; returns the local player.
@@ -18,7 +19,8 @@ public static class GameScene {
         round.shipBounds = round.shipInnerRoomBounds = bounds;
         Spawned<RoundManager>("RoundManager");
         Spawned<HUDManager>("HUDManager");
-        Spawned<Terminal>("Terminal");
+        var terminal = Spawned<Terminal>("Terminal");
+        terminal.screenText = new GameObject("TerminalInput").AddComponent<TMPro.TMP_InputField>();
         var player = Spawned<PlayerControllerB>(playerName);
         player.playerUsername = playerName;
         player.transform.SetParent(ship.transform, false);
@@ -27,6 +29,16 @@ public static class GameScene {
         player.gameplayCamera.transform.localPosition = Vector3.up * 1.6f;
         player.isPlayerControlled = player.isInHangarShipRoom = player.isInElevator = true;
         player.quickMenuManager = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
+        // The game's input: interact (E) and use (left button) reach the local player's handlers.
+        var settings = new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
+        var actions = ScriptableObject.CreateInstance<InputActionAsset>();
+        var movement = actions.AddActionMap("Movement");
+        movement.AddAction("Interact", InputActionType.Button, "<Keyboard>/e").performed += player.Interact_performed;
+        var use = movement.AddAction("ActivateItem", InputActionType.Button, "<Mouse>/leftButton");
+        use.performed += _ => { if (player.currentlyHeldObjectServer) player.currentlyHeldObjectServer.UseItemOnClient(true); };
+        use.canceled += _ => { if (player.currentlyHeldObjectServer) player.currentlyHeldObjectServer.UseItemOnClient(false); };
+        settings.playerInput = settings.gameObject.AddComponent<PlayerInput>();
+        settings.playerInput.actions = actions;
         round.allPlayerScripts = new[] { player };
         round.allPlayerObjects = new[] { player.gameObject };
         round.localPlayerController = GameNetworkManager.Instance.localPlayerController = player;

@@ -3,6 +3,8 @@ using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
+using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -25,4 +27,37 @@ static class Host
     });
 
     internal static PlayerControllerB Player => started.Value;
+
+    // The station, bought once at the terminal; the drone appears at its dock a few seconds later.
+    static readonly Lazy<DroneStationMarker> station = new(() =>
+    {
+        var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+        terminal.groupCredits = 900;
+        terminal.screenText.text = "buy utility drone station"; terminal.textAdded = terminal.screenText.text.Length;
+        terminal.OnSubmit();
+        Engine.Frames(400);
+        CreditsAfterStation = terminal.groupCredits;
+        return DroneStation.Find();
+    });
+
+    internal static DroneStationMarker Station => Player ? station.Value : null;
+    internal static int CreditsAfterStation;
+
+    // The local player steps up to a thing and looks at the middle of its collider.
+    internal static void LookAt(Component thing)
+    {
+        var point = thing.GetComponent<Collider>() is Collider c && c ? c.bounds.center : thing.transform.position;
+        Player.transform.position = point - Vector3.forward * 1.2f - Vector3.up * 1.6f;
+        Player.gameplayCamera.transform.LookAt(point);
+        Engine.Frames(1);
+    }
+
+    // Holds a key down for the given frames, then lets it go for one.
+    internal static void Press(Key key, int frames = 1)
+    {
+        Keyboard.current.Press(key);
+        Engine.Frames(frames);
+        Keyboard.current.Release(key);
+        Engine.Frames(1);
+    }
 }

@@ -1,0 +1,20 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace UtilityDrone.Tests;
+
+public class PilotTests
+{
+    [Fact]
+    public void TakingTheTabletAtTheStationPutsItInHand()
+    {
+        Host.LookAt(Host.Station.TabletTrigger);
+        Host.Press(Key.E);
+        Engine.Frames(30);
+        Assert.True(PilotTabletItem.HeldBy(Host.Player));
+        Assert.Empty(Engine.Exceptions);
+    }
+}

@@ -1,0 +1,19 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace UtilityDrone.Tests;
+
+public class StationTests
+{
+    [Fact]
+    public void BuyingTheStationAtTheTerminalSpawnsItAndTheDroneAtItsDock()
+    {
+        Assert.True(Host.Station);
+        Assert.Equal(900 - 500, Host.CreditsAfterStation);
+        var drone = Plugin.Instance.Fleet.Values.Single();
+        Assert.True(drone.Docked);
+        Assert.Empty(Engine.Exceptions);
+    }
+}
