@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
@@ -37,11 +38,13 @@ static class Host
         terminal.OnSubmit();
         Engine.Frames(400);
         CreditsAfterStation = terminal.groupCredits;
+        DockedAfterStation = Plugin.Instance.Fleet.Values.Select(d => d.Docked).ToArray();
         return DroneStation.Find();
     });
 
     internal static DroneStationMarker Station => Player ? station.Value : null;
     internal static int CreditsAfterStation;
+    internal static bool[] DockedAfterStation;
 
     // The local player steps up to a thing and looks at the middle of its collider.
     internal static void LookAt(Component thing)
@@ -49,6 +52,23 @@ static class Host
         var point = thing.GetComponent<Collider>() is Collider c && c ? c.bounds.center : thing.transform.position;
         Player.transform.position = point - Vector3.forward * 1.2f - Vector3.up * 1.6f;
         Player.gameplayCamera.transform.LookAt(point);
+        Engine.Frames(1);
+    }
+
+    // Takes the tablet at the station if it is not in hand, and flies the drone with it.
+    internal static void Fly()
+    {
+        if (Plugin.Instance.View.Active) return;
+        if (!PilotTabletItem.HeldBy(Player)) { LookAt(Station.TabletTrigger); Press(Key.E); Engine.Frames(30); }
+        Click(Mouse.current.leftButton);
+        Engine.Frames(60);
+    }
+
+    internal static void Click(UnityEngine.InputSystem.Controls.ButtonControl button)
+    {
+        button.Press();
+        Engine.Frames(1);
+        button.Release();
         Engine.Frames(1);
     }
 

@@ -17,4 +17,14 @@ public class PilotTests
         Assert.True(PilotTabletItem.HeldBy(Host.Player));
         Assert.Empty(Engine.Exceptions);
     }
+
+    [Fact]
+    public void UsingTheTabletConnectsLaunchesAndOpensThePilotView()
+    {
+        Host.Fly();
+        var drone = Plugin.Instance.Fleet.Values.Single();
+        Assert.Equal((Host.Player.playerClientId, true, false), (drone.Pilot, drone.Deployed, drone.Docked));
+        Assert.True(Plugin.Instance.View.Active);
+        Assert.Empty(Engine.Exceptions);
+    }
 }

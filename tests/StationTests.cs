@@ -12,8 +12,7 @@ public class StationTests
     {
         Assert.True(Host.Station);
         Assert.Equal(900 - 500, Host.CreditsAfterStation);
-        var drone = Plugin.Instance.Fleet.Values.Single();
-        Assert.True(drone.Docked);
+        Assert.Equal(new[] { true }, Host.DockedAfterStation);
         Assert.Empty(Engine.Exceptions);
     }
 }
