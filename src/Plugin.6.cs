@@ -210,6 +210,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
    }
    return;
   }
+  if (e.Kind == 13) { OpenHatch(e); return; }
   if (e.Kind == 29) { DropFromHatch(e); return; }
   if (e.Kind == CarLayer || e.Kind == 31) {
    try {

@@ -17,6 +17,8 @@ public partial class EnemyAI : NetworkBehaviour, INoiseListener {
     public EnemyType enemyType;
     public bool isEnemyDead, isOutside, movingTowardsTargetPlayer, moveTowardsDestination = true, inSpecialAnimation, daytimeEnemyLeaving;
     public int enemyHP = 3, currentBehaviourStateIndex, previousBehaviourStateIndex;
+    // Zap gun shocks under way: the stun holds until each one stops.
+    public int stunnedIndefinitely;
     public float stunNormalizedTimer, postStunInvincibilityTimer, AIIntervalTime = 0.2f, updateDestinationInterval, timeSinceSpawn;
     public NavMeshAgent agent;
     public PlayerControllerB targetPlayer, stunnedByPlayer;
@@ -42,7 +44,7 @@ public partial class EnemyAI : NetworkBehaviour, INoiseListener {
         timeSinceSpawn += Time.deltaTime;
         if (stunNormalizedTimer > 0f) {
             float mult = enemyType ? enemyType.stunTimeMultiplier : 1f;
-            stunNormalizedTimer -= Time.deltaTime / Mathf.Max(0.01f, mult);
+            if (stunnedIndefinitely <= 0) stunNormalizedTimer -= Time.deltaTime / Mathf.Max(0.01f, mult);
             if (stunNormalizedTimer <= 0f) { stunNormalizedTimer = 0f; postStunInvincibilityTimer = 0.5f; }
         }
         else if (postStunInvincibilityTimer > 0f) postStunInvincibilityTimer -= Time.deltaTime;
@@ -162,8 +164,8 @@ public partial class EnemyAICollisionDetect : MonoBehaviour, IHittable, IShockab
     public bool CanBeShocked() => mainScript && !mainScript.isEnemyDead && (!mainScript.enemyType || mainScript.enemyType.canBeStunned);
     public NetworkObject GetNetworkObject() => mainScript ? mainScript.NetworkObject : null;
     public Vector3 GetShockablePosition() => mainScript && mainScript.eye ? mainScript.eye.position : transform.position;
-    public void ShockWithGun(PlayerControllerB shockedByPlayer) { if (mainScript) mainScript.SetEnemyStunned(true, 0.25f, shockedByPlayer); }
-    public void StopShockingWithGun() { }
+    public void ShockWithGun(PlayerControllerB shockedByPlayer) { if (mainScript) { mainScript.SetEnemyStunned(true, 0.25f, shockedByPlayer); mainScript.stunnedIndefinitely++; } }
+    public void StopShockingWithGun() { if (mainScript) mainScript.stunnedIndefinitely = Math.Max(0, mainScript.stunnedIndefinitely - 1); }
 }
 
 public partial class ButlerEnemyAI : EnemyAI {
@@ -357,8 +359,14 @@ public partial class NutcrackerEnemyAI : EnemyAI {
     public void SwitchTargetClientRpc(int playerId) => SwitchTargetToPlayer(playerId);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AimGunServerRpc(Vector3 enemyPos) => AimGunClientRpc(enemyPos);
+    // Raises the gun, holds the aim a moment, and the owner then fires.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AimGunClientRpc(Vector3 enemyPos) { aimingGun = true; }
+    public void AimGunClientRpc(Vector3 enemyPos) { aimingGun = true; StartCoroutine(AimGun()); }
+    private System.Collections.IEnumerator AimGun() {
+        yield return new WaitForSeconds(1.3f);
+        if (aimingGun && IsOwner && !isEnemyDead) FireGunServerRpc();
+        aimingGun = false;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FireGunServerRpc() => FireGunClientRpc();
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -381,19 +389,30 @@ public partial class GiantKiwiAI : EnemyAI {
     public List<KiwiBabyItem> eggs = new List<KiwiBabyItem>();
     public bool screeching;
 
+    private float peckCycle;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void DoAIInterval() {
         base.DoAIInterval();
-        behaviourTimer += AIIntervalTime;
     }
+    // behaviourTimer is a pause (a screech holds the bird still) counting down; while attacking,
+    // the attack animation's peck frame calls AnimationEventB once every 0.8 s.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Update() {
         base.Update();
+        if (behaviourTimer > 0f) behaviourTimer -= Time.deltaTime;
         if (attacking && stunNormalizedTimer > 0f) attacking = false;
+        if (!attacking) peckCycle = 0f;
+        else if ((peckCycle += Time.deltaTime) >= 0.8f) { peckCycle = 0f; AnimationEventB(); }
     }
+    // The peck lands: the local player within reach of the beak is hurt.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AnimationEventB() { attacking = false; }
-    public void Screech(bool enraged, bool sync = false) { screeching = true; if (enraged) SwitchToBehaviourStateOnLocalClient(2); }
+    public void AnimationEventB() {
+        var local = GameNetworkManager.Instance ? GameNetworkManager.Instance.localPlayerController : null;
+        if (local && PlayerIsTargetable(local, false, true) && Vector3.Distance(local.transform.position, transform.position + transform.forward) < 2f)
+            local.DamagePlayer(10, true, true, CauseOfDeath.Stabbing);
+    }
+    public void Screech(bool enraged, bool sync = false) { screeching = true; behaviourTimer = 0.5f; if (enraged) SwitchToBehaviourStateOnLocalClient(2); }
 }
 
 public partial class FlowerSnakeEnemy : EnemyAI {
@@ -456,7 +475,8 @@ public partial class CentipedeAI : EnemyAI {
 public partial class SpringManAI : EnemyAI {
     public bool stoppingMovement, hasStopped;
 
-    // Stops while any player looks at it; the stun read below is the look check the plug-in's transpiler extends.
+    // Stops while any player looks at it; the stun read below is the look check the plug-in's transpiler extends
+    // (its result is ORed into the flag it stores, so whatever the flag holds before that read stands).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Update() {
         base.Update();
@@ -465,7 +485,7 @@ public partial class SpringManAI : EnemyAI {
         if (StartOfRound.Instance)
             foreach (var p in StartOfRound.Instance.allPlayerScripts)
                 if (PlayerIsTargetable(p) && p.HasLineOfSightToPosition(transform.position + Vector3.up * 1.6f, 68f)) stopped = true;
-        if (stunNormalizedTimer > 0f) stopped = true;
+        stopped = stunNormalizedTimer > 0f | stopped;
         stoppingMovement = stopped;
         hasStopped = stopped;
         if (agent) agent.speed = stopped ? 0f : 14.5f;

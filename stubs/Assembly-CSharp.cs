@@ -101,6 +101,7 @@ namespace GameNetcodeStuff {
             DropAllHeldItems();
             isPlayerDead = true;
             isPlayerControlled = false;
+            if (thisController) thisController.enabled = false;
             health = 0;
             this.causeOfDeath = causeOfDeath;
             if (spawnBody && gameObject) {
@@ -222,6 +223,8 @@ namespace GameNetcodeStuff {
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Interact_performed(InputAction.CallbackContext context) {
+            // The game ignores the interact key while the player is in a terminal.
+            if (inTerminalMenu) return;
             if (hoveringOverTrigger && hoveringOverTrigger.holdInteraction) ClickHoldInteraction();
             else if (hoveringOverTrigger && hoveringOverTrigger.interactable) hoveringOverTrigger.Interact(transform);
             else BeginGrabObject();
@@ -238,6 +241,9 @@ namespace GameNetcodeStuff {
             hoveringOverTrigger = Physics.Raycast(cam.position, cam.forward, out var look, grabDistance, interactableObjectsMask, QueryTriggerInteraction.Collide)
                 ? look.collider.GetComponentInParent<InteractTrigger>() : null;
             if (cursorTip) cursorTip.text = hoveringOverTrigger ? hoveringOverTrigger.hoverTip : "";
+            // Letting go of the interact key before the hold fills cancels it.
+            var interact = IngamePlayerSettings.Instance ? IngamePlayerSettings.Instance.playerInput.actions.FindAction("Interact") : null;
+            if (isHoldingInteract && interact != null && !interact.IsPressed()) StopHoldInteractionOnTrigger();
             var trigger = hoveringOverTrigger;
             if (!trigger || !trigger.holdInteraction || !isHoldingInteract) { holdFill = 0f; return; }
             holdFill += Time.deltaTime * trigger.timeToHoldSpeedMultiplier;
@@ -319,8 +325,11 @@ public partial class StartOfRound : NetworkBehaviour {
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() { }
+    // The game keeps the facility's room culler at the local player's camera.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateOcclusionCuller() { }
+    public void UpdateOcclusionCuller() {
+        if (occlusionCuller && localPlayerController && localPlayerController.gameplayCamera) SetOcclusionCullerToPosition(localPlayerController.gameplayCamera.transform.position);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadShipGrabbableItems() {
         string file = GameNetworkManager.Instance ? GameNetworkManager.Instance.currentSaveFileName : "LCSaveFile1";
@@ -862,7 +871,19 @@ public partial class Terminal : NetworkBehaviour {
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PressESC(InputAction.CallbackContext context) { QuitTerminal(); }
-    public void QuitTerminal(bool syncTerminalInUse = true) { terminalInUse = false; }
+    // Entering the terminal (its trigger's E) puts the local player in its menu and shows its screen; quitting undoes it.
+    public void BeginUsingTerminal() {
+        terminalInUse = true;
+        var local = GameNetworkManager.Instance ? GameNetworkManager.Instance.localPlayerController : null;
+        if (local) local.inTerminalMenu = true;
+        if (terminalUIScreen) terminalUIScreen.enabled = true;
+    }
+    public void QuitTerminal(bool syncTerminalInUse = true) {
+        terminalInUse = false;
+        var local = GameNetworkManager.Instance ? GameNetworkManager.Instance.localPlayerController : null;
+        if (local) local.inTerminalMenu = false;
+        if (terminalUIScreen) terminalUIScreen.enabled = false;
+    }
 
     // Reads the words typed since the last node and finds the keyword they name; a store item name makes a purchase node.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -989,20 +1010,26 @@ public partial class Turret : NetworkBehaviour, IHittable {
     public PlayerControllerB targetPlayerWithRotation;
     public AudioSource mainAudio;
 
-    // Watches its arc for the local player; a player in sight is fired at twice a second.
+    // Sweeps its arc for players four times a second; charges 1.5 s on one in sight, then fires
+    // at it every 0.21 s while hasLineOfSight holds (kept up to date only for a targeted player).
+    // Each beat is taken once the interval has reached it; otherwise the interval grows.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() {
         if (!turretActive) { turretMode = TurretMode.Detection; return; }
-        turretInterval += Time.deltaTime;
-        var seen = CheckForPlayersInSight(3f);
-        hasLineOfSight = seen;
-        if (turretMode == TurretMode.Detection && seen) { turretMode = TurretMode.Charging; turretInterval = 0f; }
-        else if (turretMode == TurretMode.Charging && turretInterval >= 1.5f) { turretMode = seen ? TurretMode.Firing : TurretMode.Detection; turretInterval = 0f; }
-        else if (turretMode == TurretMode.Firing && turretInterval >= 0.21f) {
+        if (targetPlayerWithRotation) hasLineOfSight = CheckForPlayersInSight(3f) == targetPlayerWithRotation;
+        float beat = turretMode == TurretMode.Detection ? 0.25f : turretMode == TurretMode.Charging ? 1.5f : 0.21f;
+        if (turretMode != TurretMode.Berserk && turretInterval < beat) { turretInterval += Time.deltaTime; return; }
+        if (turretMode == TurretMode.Detection) {
             turretInterval = 0f;
-            if (!seen) { turretMode = TurretMode.Detection; return; }
+            targetPlayerWithRotation = CheckForPlayersInSight(3f);
+            if (targetPlayerWithRotation) { hasLineOfSight = true; turretMode = TurretMode.Charging; }
+        }
+        else if (turretMode == TurretMode.Charging) { turretMode = hasLineOfSight ? TurretMode.Firing : TurretMode.Detection; turretInterval = 0f; }
+        else if (turretMode == TurretMode.Firing) {
+            turretInterval = 0f;
+            if (!hasLineOfSight) { turretMode = TurretMode.Detection; targetPlayerWithRotation = null; return; }
             var local = GameNetworkManager.Instance ? GameNetworkManager.Instance.localPlayerController : null;
-            if (seen == local) local.DamagePlayer(50, true, true, CauseOfDeath.Gunshots, 0, false, (aimPoint ? aimPoint.forward : transform.forward) * 40f);
+            if (local && targetPlayerWithRotation == local) local.DamagePlayer(50, true, true, CauseOfDeath.Gunshots, 0, false, (aimPoint ? aimPoint.forward : transform.forward) * 40f);
         }
         else if (turretMode == TurretMode.Berserk) { berserkTimer -= Time.deltaTime; if (berserkTimer <= 0f) { turretMode = TurretMode.Detection; enteringBerserkMode = false; } }
     }
@@ -1141,7 +1168,13 @@ public partial class ManualCameraRenderer : NetworkBehaviour {
     public float fps = 60f;
     public Camera headMountedCam;
     public Material onScreenMat;
-    public void SwitchRadarTargetForward(bool callRPC) { if (radarTargets.Count > 0) targetTransformIndex = (targetTransformIndex + 1) % radarTargets.Count; }
+    // The next target is shown, and its name on the ship's monitor label.
+    public void SwitchRadarTargetForward(bool callRPC) {
+        if (radarTargets.Count == 0) return;
+        targetTransformIndex = (targetTransformIndex + 1) % radarTargets.Count;
+        var label = StartOfRound.Instance ? StartOfRound.Instance.mapScreenPlayerName : null;
+        if (label) label.text = "MONITORING: " + radarTargets[targetTransformIndex].name;
+    }
     private bool isScreenOn = true;
 }
 

@@ -57,6 +57,11 @@ namespace BepInEx {
         public string ProcessName { get; protected set; }
     }
 
+    // Stand-in marker: a stand-in for another mod the plug-in links to (CustomBoomboxMusic, DeviousTraps …). Loading the
+    // stand-in assembly passes it over, so it is installed only when a test loads it (Chainloader.LoadPlugin(Type)).
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public sealed partial class StandInOnRequestAttribute : Attribute { }
+
     public partial class PluginInfo {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInProcess> Processes { get; internal set; } = Array.Empty<BepInProcess>();
@@ -142,11 +147,24 @@ namespace BepInEx.Bootstrap {
 
         public static IList<PluginInfo> LoadPlugin(Assembly assembly) => LoadPlugins(new[] { assembly });
 
+        // Stand-in helper: installs one plug-in class, as the loader does when its dll is in the plugins folder;
+        // the way to load the stand-ins of other mods marked [StandInOnRequest].
+        public static IList<PluginInfo> LoadPlugin(Type pluginType) => Load(new List<(Type, string)> { (pluginType, pluginType.Assembly.Location) });
+
+        // Stand-in helper: uninstalls a plug-in again (its entry goes and its component is destroyed).
+        public static bool StandInUnloadPlugin(string guid) {
+            if (!PluginInfos.TryGetValue(guid, out var info)) return false;
+            PluginInfos.Remove(guid);
+            if (info.Instance) UnityEngine.Object.Destroy(info.Instance);
+            return true;
+        }
+
         static IEnumerable<Type> FindPluginTypes(Assembly assembly) {
             Type[] types;
             try { types = assembly.GetTypes(); }
             catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-            return types.Where(t => t.IsClass && !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && MetadataHelper.GetMetadata(t) != null);
+            return types.Where(t => t.IsClass && !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && MetadataHelper.GetMetadata(t) != null
+                && !t.IsDefined(typeof(StandInOnRequestAttribute), false));
         }
 
         // Orders candidates so each comes after the plug-ins it depends on, drops those whose hard dependencies

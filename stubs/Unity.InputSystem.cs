@@ -185,7 +185,7 @@ namespace UnityEngine.InputSystem {
         }
         internal override void ResetState() { base.ResetState(); typed.Clear(); }
         internal void FlushText() {
-            while (typed.Count > 0) onTextInput?.Invoke(typed.Dequeue());
+            while (typed.Count > 0) { char c = typed.Dequeue(); onTextInput?.Invoke(c); }
         }
     }
 
@@ -800,4 +800,46 @@ namespace UnityEngine.InputSystem.Controls {
     }
 
     public partial class StickControl : Vector2Control { }
+}
+
+namespace UnityEngine.InputSystem.UI {
+    using UnityEngine.EventSystems;
+
+    // The UI input module: each frame the mouse's left button becomes pointer events on the topmost
+    // UI graphic under the pointer (down and up on the pressed object, click when released over it).
+    public partial class InputSystemUIInputModule : BaseInputModule {
+        private PointerEventData pointer;
+        private readonly List<RaycastResult> hits = new List<RaycastResult>();
+
+        public override void Process() {
+            var mouse = Mouse.current;
+            if (mouse == null) return;
+            pointer ??= new PointerEventData(eventSystem) { button = PointerEventData.InputButton.Left };
+            Vector2 at = mouse.position.ReadValue();
+            pointer.delta = at - pointer.position;
+            pointer.position = at;
+            if (mouse.leftButton.wasPressedThisFrame) {
+                GameObject target = Hit();
+                pointer.pressPosition = at;
+                pointer.rawPointerPress = target;
+                pointer.pointerPress = ExecuteEvents.ExecuteHierarchy(target, pointer, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
+                pointer.pointerClick = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
+                pointer.eligibleForClick = true;
+            }
+            if (mouse.leftButton.wasReleasedThisFrame && pointer.eligibleForClick) {
+                ExecuteEvents.Execute(pointer.pointerPress, pointer, ExecuteEvents.pointerUpHandler);
+                GameObject click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(Hit());
+                if (click != null && click == pointer.pointerClick) ExecuteEvents.Execute(click, pointer, ExecuteEvents.pointerClickHandler);
+                pointer.eligibleForClick = false;
+                pointer.pointerPress = pointer.rawPointerPress = pointer.pointerClick = null;
+            }
+        }
+
+        private GameObject Hit() {
+            var system = eventSystem;
+            if (system == null) return null;
+            system.RaycastAll(pointer, hits);
+            return hits.Count > 0 ? hits[0].gameObject : null;
+        }
+    }
 }

@@ -53,6 +53,8 @@ namespace UnityEngine {
         float startedAt, offset;
         AnimationCurve rolloffCurve, blendCurve, reverbCurve, spreadCurve;
         internal readonly List<(AudioClip clip, float volume)> oneShots = new List<(AudioClip, float)>();
+        // What PlayOneShot has played on this source, oldest first, so a test can hear it.
+        public IReadOnlyList<(AudioClip clip, float volume)> OneShots => oneShots;
 
         public AudioClip clip { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
@@ -85,6 +87,19 @@ namespace UnityEngine {
         public void Stop() { playing = false; offset = 0f; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip) oneShots.Add((clip, volumeScale)); }
+
+        // Stand-in helper: one audio-thread block of this source, as the mixer asks for it. A playing source's block
+        // starts silent (no clip mixing here) and passes through each enabled script's OnAudioFilterRead on its
+        // object, in component order; a stopped source gives silence.
+        public float[] StandInReadBlock(int frames, int channels = 2) {
+            var data = new float[frames * channels];
+            if (!isPlaying) return data;
+            foreach (var script in GetComponents<MonoBehaviour>()) {
+                var filter = script.GetType().GetMethod("OnAudioFilterRead", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(float[]), typeof(int) }, null);
+                if (filter != null && script.enabled) filter.Invoke(script, new object[] { data, channels });
+            }
+            return data;
+        }
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) {
             switch (type) {

@@ -34,13 +34,15 @@ namespace UnityEngine {
 
     public sealed partial class Event {
         // The pointer is kept in screen (GUI, top-left origin) pixels; mousePosition reads it
-        // through the current GUI.matrix and groups, as Unity's does inside a scaled GUI.
-        internal Vector2 screenPosition;
+        // through the current GUI.matrix and groups, as Unity's does inside a scaled GUI. An event
+        // without its own position (Repaint) follows the live pointer (Mouse.current).
+        private Vector2? fixedScreen;
+        internal Vector2 screenPosition { get => fixedScreen ?? GUI.Pointer; set => fixedScreen = value; }
         private EventType _type;
         public Event() { }
         public Event(int displayIndex) { }
         public Event(Event other) {
-            _type = other._type; rawType = other.rawType; screenPosition = other.screenPosition; delta = other.delta; button = other.button;
+            _type = other._type; rawType = other.rawType; fixedScreen = other.fixedScreen; delta = other.delta; button = other.button;
             clickCount = other.clickCount; keyCode = other.keyCode; character = other.character; modifiers = other.modifiers; pressure = other.pressure; commandName = other.commandName;
         }
         public EventType type { get => _type; set { _type = value; if (value != EventType.Used) rawType = value; } }
@@ -384,7 +386,7 @@ namespace UnityEngine {
             return null;
         }
         public static void KeyDown(KeyCode key, char character = '\0', EventModifiers modifiers = EventModifiers.None) {
-            var e = new Event { type = EventType.KeyDown, keyCode = key, character = character, modifiers = modifiers, screenPosition = Pointer };
+            var e = new Event { type = EventType.KeyDown, keyCode = key, character = character, modifiers = modifiers };
             Pending.Add(e);
         }
         public static void TypeText(string text) { foreach (char c in text ?? "") KeyDown(KeyCodeFor(c), c); }
@@ -820,7 +822,9 @@ namespace UnityEngine.StandIn {
     // it holds what the Repaint pass drew. Input devices step at the start of every frame.
     public static partial class ImGui {
         private static bool inRepaint;
+#pragma warning disable CA2255
         [System.Runtime.CompilerServices.ModuleInitializer]
+#pragma warning restore CA2255
         internal static void Hook() {
             Engine.BeforeFrame += UnityEngine.InputSystem.InputSystem.Update;
             Engine.BeforeOnGUI += BeforeEngineOnGUI;
@@ -831,7 +835,7 @@ namespace UnityEngine.StandIn {
                 BeginPass(e);
                 try { Engine.RunOnGUI(); } finally { EndPass(); }
             }
-            BeginPass(new Event { type = EventType.Repaint, screenPosition = GUI.Pointer });
+            BeginPass(new Event { type = EventType.Repaint });
             inRepaint = true;
         }
         private static void AfterEngineOnGUI() { if (inRepaint) { inRepaint = false; EndPass(); } }
@@ -845,7 +849,7 @@ namespace UnityEngine.StandIn {
         public static void RunFrame(IEnumerable<Action> onGuiCalls) {
             var calls = new List<Action>(onGuiCalls ?? Array.Empty<Action>());
             var events = TakePending();
-            events.Add(new Event { type = EventType.Repaint, screenPosition = GUI.Pointer });
+            events.Add(new Event { type = EventType.Repaint });
             foreach (var e in events) {
                 BeginPass(e);
                 try {
@@ -862,14 +866,14 @@ namespace UnityEngine.StandIn {
         public static void EndPass() {
             if (Event.current != null && Event.current.rawType == EventType.MouseUp) GUIUtility.hotControl = 0;
             GUI.ResetState();
-            Event.current = new Event { type = EventType.Repaint, screenPosition = GUI.Pointer };
+            Event.current = new Event { type = EventType.Repaint };
         }
         // Drops queued GUI events, drawn items, focus and the GUI state (between tests).
         public static void Reset() {
             GUI.Pending.Clear(); GUI.Drawn.Clear();
             GUIUtility.hotControl = GUIUtility.keyboardControl = 0;
             GUI.ResetState();
-            Event.current = new Event { type = EventType.Repaint, screenPosition = GUI.Pointer };
+            Event.current = new Event { type = EventType.Repaint };
         }
     }
 }

@@ -77,8 +77,9 @@ namespace UnityEngine {
         // Sweeps a sphere of radius R (0 for a ray) from o along unit d. overlap = it touches at the start.
         public bool Sweep(Vector3 o, Vector3 d, float R, float max, out float t, out Vector3 point, out Vector3 normal, out bool overlap) {
             t = 0f; point = Vector3.zero; normal = -d; overlap = false;
+            // A point inside a turned box comes back a hair outside through rounding, hence the 1e-5.
             float start = Distance(o);
-            if (start <= R && (R > 0f || start <= 0f)) { overlap = true; return true; }
+            if (start <= MathF.Max(R, 1e-5f)) { overlap = true; return true; }
             if (sphere) {
                 Vector3 m = o - c; float rr = r + R, b = Dot(m, d), cc = Dot(m, m) - rr * rr;
                 float disc = b * b - cc;

@@ -297,11 +297,35 @@ namespace UnityEngine.EventSystems {
         public bool IsPointerOverGameObject() => false;
         public bool IsPointerOverGameObject(int pointerId) => false;
         public void UpdateModules() { }
+        // Each frame the active input module on this object turns the pointer into UI events.
+        protected virtual void Update() {
+            if (_current != this) return;
+            foreach (var module in GetComponents<BaseInputModule>()) if (module.isActiveAndEnabled) { module.Process(); break; }
+        }
+        // Every active raycaster's hits at the pointer, topmost first.
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) {
+            raycastResults.Clear();
+            foreach (var raycaster in Object.FindObjectsOfType<BaseRaycaster>()) if (raycaster.isActiveAndEnabled) raycaster.Raycast(eventData, raycastResults);
+            raycastResults.Sort((a, b) => a.sortingOrder != b.sortingOrder ? b.sortingOrder.CompareTo(a.sortingOrder) : b.depth.CompareTo(a.depth));
+        }
     }
 
-    public abstract partial class BaseInputModule : UIBehaviour { }
+    public partial struct RaycastResult {
+        public GameObject gameObject { get; set; }
+        public BaseRaycaster module;
+        public int depth, sortingOrder, index;
+        public Vector2 screenPosition;
+        public bool isValid => module != null && gameObject != null;
+    }
+
+    public abstract partial class BaseInputModule : UIBehaviour {
+        protected EventSystem eventSystem => GetComponent<EventSystem>();
+        public virtual void Process() { }
+    }
     public partial class StandaloneInputModule : BaseInputModule { }
-    public abstract partial class BaseRaycaster : UIBehaviour { }
+    public abstract partial class BaseRaycaster : UIBehaviour {
+        public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
+    }
 
     // Runs handlers on a GameObject's components, as a pointer or submit would.
     public static partial class ExecuteEvents {
@@ -572,6 +596,17 @@ namespace UnityEngine.UI {
         public virtual void CalculateLayoutInputVertical() { }
         public virtual void SetLayoutHorizontal() { }
         public virtual void SetLayoutVertical() { }
+        // The children a layout places: active RectTransforms not marked ignoreLayout.
+        protected List<RectTransform> rectChildren {
+            get {
+                var list = new List<RectTransform>();
+                foreach (Transform child in transform)
+                    if (child is RectTransform rt && child.gameObject.activeInHierarchy && !(child.GetComponent<LayoutElement>() is LayoutElement e && e.ignoreLayout)) list.Add(rt);
+                return list;
+            }
+        }
+        // Layout is rebuilt once a frame before drawing.
+        protected virtual void LateUpdate() { CalculateLayoutInputHorizontal(); SetLayoutHorizontal(); CalculateLayoutInputVertical(); SetLayoutVertical(); }
     }
 
     public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup {
@@ -597,6 +632,31 @@ namespace UnityEngine.UI {
         public Vector2 spacing { get; set; }
         public Constraint constraint { get; set; }
         public int constraintCount { get; set; } = 2;
+        // Rows filled left to right from the upper left corner; the block of cells is placed in
+        // the rectangle by childAlignment, and each cell is anchored at the top left.
+        public override void SetLayoutHorizontal() => Place();
+        public override void SetLayoutVertical() => Place();
+        private void Place() {
+            var children = rectChildren;
+            if (children.Count == 0 || !(transform is RectTransform self)) return;
+            Rect r = self.rect;
+            int columns = constraint == Constraint.FixedColumnCount ? Math.Max(1, constraintCount)
+                : constraint == Constraint.FixedRowCount ? Mathf.CeilToInt(children.Count / (float)Math.Max(1, constraintCount))
+                : Math.Max(1, Mathf.FloorToInt((r.width - padding.left - padding.right + spacing.x + 0.001f) / (cellSize.x + spacing.x)));
+            int shownColumns = Math.Min(columns, children.Count), rows = Mathf.CeilToInt(children.Count / (float)columns);
+            float width = shownColumns * cellSize.x + (shownColumns - 1) * spacing.x, height = rows * cellSize.y + (rows - 1) * spacing.y;
+            int a = (int)childAlignment;
+            float fx = a % 3 * 0.5f, fy = a / 3 * 0.5f;
+            float left = padding.left + (r.width - padding.left - padding.right - width) * fx;
+            float top = padding.top + (r.height - padding.top - padding.bottom - height) * fy;
+            for (int i = 0; i < children.Count; i++) {
+                var child = children[i];
+                child.anchorMin = child.anchorMax = new Vector2(0f, 1f);
+                child.sizeDelta = cellSize;
+                float x = left + i % columns * (cellSize.x + spacing.x), y = top + i / columns * (cellSize.y + spacing.y);
+                child.anchoredPosition = new Vector2(x + cellSize.x * child.pivot.x, -y - cellSize.y * (1f - child.pivot.y));
+            }
+        }
     }
 
     public partial class ContentSizeFitter : UIBehaviour {
@@ -625,6 +685,27 @@ namespace UnityEngine.UI {
         public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
         public bool ignoreReversedGraphics { get; set; } = true;
         public BlockingObjects blockingObjects { get; set; }
+        // The canvas's graphics under the point that take raycasts and sit under no CanvasGroup
+        // blocking them; depth is drawing order (later in the hierarchy draws on top).
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) {
+            var canvas = GetComponent<Canvas>();
+            if (canvas == null || !canvas.isActiveAndEnabled) return;
+            var graphics = GetComponentsInChildren<Graphic>();
+            for (int i = 0; i < graphics.Length; i++) {
+                var g = graphics[i];
+                if (g.canvas != canvas || !g.Raycast(eventData.position, null) || Blocked(g.transform)) continue;
+                resultAppendList.Add(new RaycastResult { gameObject = g.gameObject, module = this, depth = i, sortingOrder = canvas.sortingOrder, screenPosition = eventData.position });
+            }
+        }
+        private static bool Blocked(Transform t) {
+            for (; t != null; t = t.parent) {
+                foreach (var group in t.gameObject.GetComponents<CanvasGroup>()) {
+                    if (group.enabled && !group.blocksRaycasts) return true;
+                    if (group.enabled && group.ignoreParentGroups) return false;
+                }
+            }
+            return false;
+        }
     }
 
     public partial class Mask : UIBehaviour {
