@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -9,10 +10,25 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("UtilityDrone.Tests.ByName", "UtilityDrone.Tests")]
+[assembly: TestCaseOrderer("UtilityDrone.Tests.ByName", "UtilityDrone.Tests")]
 
 namespace UtilityDrone.Tests;
+
+// All tests share one host session, so they run one at a time in one fixed order: the classes by
+// name, each class's tests in xunit's own order.
+public sealed class ByName : ITestCollectionOrderer, ITestCaseOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
+        => collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+
+    public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> cases) where T : ITestCase
+        => cases.OrderBy(c => c.UniqueID, StringComparer.Ordinal);
+}
 
 // The plug-in started as the loader and the game start it, once per test run: the loader loads the
 // LethalLib stand-in and UtilityDrone.dll, the game starts a host session, the engine runs frames.
@@ -29,10 +45,12 @@ static class Host
         Engine.Frames(3);
         var player = GameScene.StartHost();
         Engine.Frames(10);
+        StartExceptions = Engine.Exceptions.Count;
         return player;
     });
 
     internal static PlayerControllerB Player => started.Value;
+    internal static int StartExceptions;
 
     // The station, bought once at the terminal; the drone appears at its dock a few seconds later.
     static readonly Lazy<DroneStationMarker> station = new(() =>
@@ -44,6 +62,7 @@ static class Host
         Engine.Frames(400);
         CreditsAfterStation = terminal.groupCredits;
         DockedAfterStation = Plugin.Instance.Fleet.Values.Select(d => d.Docked).ToArray();
+        StationExceptions = Engine.Exceptions.Count - StartExceptions;
         return DroneStation.Find();
     });
 
@@ -51,6 +70,7 @@ static class Host
     internal static DroneStationMarker Station => Player ? (station.Value ? station.Value : DroneStation.Find()) : null;
     internal static int CreditsAfterStation;
     internal static bool[] DockedAfterStation;
+    internal static int StationExceptions;
 
     // The local player steps up to a thing and looks at the middle of its collider.
     internal static void LookAt(Component thing)

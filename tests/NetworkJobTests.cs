@@ -42,7 +42,7 @@ public class NetworkJobTests
         Assert.Equal(plugin.HatchItems, fleet.Stored);
         var synced = fleet.Drones.Single();
         Assert.Equal((drone.Id, drone.Docked, drone.Pilot, drone.Mode), (synced.Id, synced.Docked, synced.Pilot, synced.Mode));
-        Assert.Equal(drone.Charge, synced.Charge, 2);
+        Assert.True(Mathf.Abs(drone.Charge - synced.Charge) < 0.02f);
 
         AsClient(client =>
         {

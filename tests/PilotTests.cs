@@ -241,7 +241,7 @@ public class PilotTests
     }
 
     // Holds two keys (and the mouse as set) for a while; gives the battery spent.
-    static float Drain(DroneState drone, Key a, Key b, int frames = 40)
+    static float Drain(DroneState drone, Key a, Key b, int frames = 120)
     {
         float charge = drone.Charge;
         Keyboard.current.Press(a); Keyboard.current.Press(b);

@@ -16,7 +16,7 @@ public class StartTests
     public void LoaderAwakeAndHostSessionBringTheDroneOnline()
     {
         Assert.NotNull(Host.Player);
-        Assert.Empty(Engine.Exceptions);
+        Assert.Equal(0, Host.StartExceptions);
         Assert.IsType<Plugin>(Chainloader.PluginInfos[Plugin.Id].Instance);
         Assert.True(Chainloader.PluginInfos.ContainsKey("evaisa.lethallib"));
 

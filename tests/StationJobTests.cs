@@ -212,7 +212,7 @@ public class StationJobTests
     {
         Leave();
         var drone = Plugin.Fleet.Values.Single();
-        if (!drone.Docked) Plugin.Docking.Dock(drone);
+        if (!drone.Docked) { Plugin.Docking.Dock(drone); Engine.Frames(2); }
         return drone;
     }
 

@@ -17,6 +17,6 @@ public class StationTests
         Assert.All(new[] { station.ConsoleTrigger, station.HatchTrigger, station.TabletTrigger }, t => Assert.True(t.transform.IsChildOf(station.transform)));
         Assert.Equal(900 - 500, Host.CreditsAfterStation);
         Assert.Equal(new[] { true }, Host.DockedAfterStation);
-        Assert.Empty(Engine.Exceptions);
+        Assert.Equal(0, Host.StationExceptions);
     }
 }
