@@ -13,6 +13,7 @@ namespace LethalLib {
         public const string ModName = "LethalLib";
         public const string ModVersion = "1.2.0";
         public static Plugin Instance { get; private set; }
+        internal static void Log(string line) { if (Instance) Instance.Logger.LogInfo(line); }
 
         void Awake() {
             Instance = this;
@@ -45,6 +46,7 @@ namespace LethalLib.Modules {
             var prefab = new GameObject(name);
             prefab.transform.SetParent(container.transform, false);
             prefab.AddComponent<NetworkObject>();
+            Plugin.Log($"Network prefab {name} created.");
             RegisterNetworkPrefab(prefab);
             return prefab;
         }
@@ -88,6 +90,7 @@ namespace LethalLib.Modules {
         public static void RegisterItem(Item plainItem) {
             if (plainItem == null || plainItems.Any(p => p.item == plainItem)) return;
             plainItems.Add(new PlainItem(plainItem));
+            Plugin.Log($"Item {plainItem.itemName} registered.");
         }
 
         public static void RegisterShopItem(Item shopItem, int price) {
@@ -96,6 +99,7 @@ namespace LethalLib.Modules {
             var known = shopItems.FirstOrDefault(s => s.item == shopItem);
             if (known != null) known.price = shopItem.creditsWorth;
             else shopItems.Add(new ShopItem(shopItem, shopItem.creditsWorth));
+            Plugin.Log($"Shop item {shopItem.itemName} registered at {shopItem.creditsWorth} credits.");
         }
 
         // The store shows Item.creditsWorth, so changing it changes the price in any terminal at once.
@@ -125,6 +129,7 @@ namespace LethalLib.Modules {
             var known = registeredUnlockables.FirstOrDefault(r => r.unlockable == unlockable);
             if (known != null) { known.price = price; known.StoreType = storeType; }
             else registeredUnlockables.Add(new RegisteredUnlockable(unlockable, price, storeType));
+            Plugin.Log($"Unlockable {unlockable.unlockableName} registered as {storeType} at {price} credits.");
         }
 
         // Updates the record and every terminal node that sells this unlockable (found by its index in StartOfRound's list).
