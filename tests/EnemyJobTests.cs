@@ -46,12 +46,12 @@ public class EnemyJobTests
         var setting = Setting("EyelessDogsAttackDrone");
         try
         {
-            setting.Value = false; Click(); Engine.Frames(180);
+            setting.Value = false; Host.Use(); Engine.Frames(180);
             Assert.True(drone.Boombox && !P.HeldByDog(drone.Id));
             setting.Value = true;
-            Wait(() => P.HeldByDog(drone.Id), 600);
+            Host.Wait(() => P.HeldByDog(drone.Id), 600);
             Assert.Equal((true, 3), (P.HeldByDog(drone.Id), dog.currentBehaviourStateIndex));
-            Click();
+            Host.Use();
             float health = drone.Health;
             Engine.Frames((int)(EyelessDogRules.ShakeSeconds * 60) + 10);
             Assert.Equal((false, 2), (P.HeldByDog(drone.Id), dog.currentBehaviourStateIndex));
@@ -74,7 +74,7 @@ public class EnemyJobTests
             setting.Value = false; Engine.Frames(60);
             Assert.False(P.HeldByLootBug(drone.Id));
             setting.Value = true;
-            Wait(() => P.HeldByLootBug(drone.Id), 120);
+            Host.Wait(() => P.HeldByLootBug(drone.Id), 120);
             Engine.Frames(60);
             Assert.Equal((true, 1), (P.HeldByLootBug(drone.Id), bug.currentBehaviourStateIndex));
             Assert.True(bug.creatureAnimator.GetLayerWeight(1) > 0.8f);
@@ -97,7 +97,7 @@ public class EnemyJobTests
         {
             Host.Press(Key.W, 15);
             Assert.Equal((2, drone.Id), (nut.currentBehaviourStateIndex, P.NutcrackerHunts[nut.NetworkObjectId]));
-            Wait(() => drone.Health < health, 240);
+            Host.Wait(() => drone.Health < health, 240);
             Assert.Equal(health - HealthRules.Scaled(40f), drone.Health, 3);
             Assert.Equal(1, gun.shellsLoaded);
         }
@@ -113,7 +113,7 @@ public class EnemyJobTests
         var bug = Enemy<HoarderBugAI>(drone, new Vector3(0.5f, -1.3f, 0f));
         var nut = Armed(Enemy<NutcrackerEnemyAI>(drone, new Vector3(-3f, -2.9f, -3f)), out _);
         var bird = Enemy<GiantKiwiAI>(drone, new Vector3(2f, -2.9f, -2f));
-        bird.eggs.Add(Spawned<KiwiBabyItem>(bird.transform.position));
+        bird.eggs.Add(Host.Spawned<KiwiBabyItem>(bird.transform.position));
         var stand = Host.Player.transform.position;
         Host.Player.transform.position = drone.Position + new Vector3(0f, -3f, 13f);
         try
@@ -145,9 +145,9 @@ public class EnemyJobTests
         float health = drone.Health;
         try
         {
-            Wait(() => P.TurretAims.ContainsKey(turret.NetworkObjectId), 60);
+            Host.Wait(() => P.TurretAims.ContainsKey(turret.NetworkObjectId), 60);
             Assert.Equal((TurretMode.Charging, drone.Id), (turret.turretMode, P.TurretAims[turret.NetworkObjectId]));
-            Wait(() => drone.Health < health, 180);
+            Host.Wait(() => drone.Health < health, 180);
             Assert.Equal((TurretMode.Firing, health - HealthRules.Scaled(TrapRules.TurretDamage)), (turret.turretMode, drone.Health));
         }
         finally { Gone(turret); Mend(drone); }
@@ -159,7 +159,7 @@ public class EnemyJobTests
         var drone = Flying();
         Host.Press(Key.Escape);
         var floor = Floor(drone.Position + Vector3.down * 1.6f);
-        var egg = Spawned<KiwiBabyItem>(drone.Position + Vector3.right * 2f);
+        var egg = Host.Spawned<KiwiBabyItem>(drone.Position + Vector3.right * 2f);
         egg.itemProperties = ScriptableObject.CreateInstance<Item>(); egg.itemProperties.weight = 1.05f;
         egg.gameObject.layer = 6; egg.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.3f; egg.grabbable = true;
         Engine.Frames(30);
@@ -177,9 +177,9 @@ public class EnemyJobTests
             bird = Enemy<GiantKiwiAI>(drone, new Vector3(0f, -1.5f, -1.8f));
             bird.eggs.Add(egg);
             float health = drone.Health;
-            Wait(() => bird.currentBehaviourStateIndex == 2, 60);
+            Host.Wait(() => bird.currentBehaviourStateIndex == 2, 60);
             Assert.Equal((true, drone.Id), (bird.screeching, P.SapsuckerHunts[bird.NetworkObjectId]));
-            Wait(() => drone.Health < health, 180);
+            Host.Wait(() => drone.Health < health, 180);
             Assert.Equal(health - HealthRules.Scaled(SapsuckerRules.PeckDamage), drone.Health, 3);
             setting.Value = false; Engine.Frames(15);
             Assert.False(bird.currentBehaviourStateIndex == 2 || P.SapsuckerHunts.ContainsKey(bird.NetworkObjectId));
@@ -204,10 +204,10 @@ public class EnemyJobTests
         var setting = Setting("TulipSnakesGrabDrone");
         try
         {
-            setting.Value = false; Wait(() => Time.realtimeSinceStartup > TulipSnakeRules.Cooldown, 1200); Engine.Frames(30);
+            setting.Value = false; Host.Wait(() => Time.realtimeSinceStartup > TulipSnakeRules.Cooldown, 1200); Engine.Frames(30);
             Assert.Equal(0, P.SnakesOnDrone(drone.Id));
             setting.Value = true;
-            Wait(() => P.SnakesOnDrone(drone.Id) == 2, 120);
+            Host.Wait(() => P.SnakesOnDrone(drone.Id) == 2, 120);
             float height = drone.Position.y;
             Engine.Frames(60);
             Assert.Equal(2, P.SnakesOnDrone(drone.Id));
@@ -275,7 +275,7 @@ public class EnemyJobTests
     {
         TabletInHand();
         if (!drone.Docked && !drone.Returning && drone.Rebuild <= 0f) { Host.Fly(); Host.Press(Key.G, 70); }
-        Wait(() => drone.Docked && drone.Health >= HealthRules.Max && drone.Charge >= 1f && drone.Rebuild <= 0f, 12000);
+        Host.Wait(() => drone.Docked && drone.Health >= HealthRules.Max && drone.Charge >= 1f && drone.Rebuild <= 0f, 12000);
         if (P.View.Active) Host.Press(Key.Escape);
     }
 
@@ -289,23 +289,13 @@ public class EnemyJobTests
     static ConfigEntry<bool> Setting(string key) => (ConfigEntry<bool>)P.Config[Plugin.HealthSection, key];
 
     // The use button held for a tenth of a second (the drone steps at 20 Hz).
-    static void Click() { Mouse.current.leftButton.Press(); Engine.Frames(6); Mouse.current.leftButton.Release(); Engine.Frames(1); }
 
-    static T Spawned<T>(Vector3 at) where T : NetworkBehaviour
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.transform.position = at;
-        var net = go.AddComponent<NetworkObject>();
-        var part = go.AddComponent<T>();
-        net.Spawn();
-        return part;
-    }
 
     // A stand-in enemy that far from the drone, facing it across the ground, with its hit box (a
     // trigger on the enemies layer) of that size around it.
     static T Enemy<T>(DroneState drone, Vector3 offset, float size = 1f) where T : EnemyAI
     {
-        var enemy = Spawned<T>(drone.Position + offset);
+        var enemy = Host.Spawned<T>(drone.Position + offset);
         enemy.transform.rotation = Quaternion.LookRotation(new Vector3(-offset.x, 0f, -offset.z).normalized is var look && look != Vector3.zero ? look : Vector3.forward);
         enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
         var box = new GameObject("HitBox") { layer = 19 };
@@ -346,5 +336,4 @@ public class EnemyJobTests
         Engine.Frames(2);
     }
 
-    static void Wait(Func<bool> done, int frames) { for (int i = 0; i < frames && !done(); i++) Engine.Frame(); }
 }

@@ -171,4 +171,27 @@ static class Host
         items.Add(item);
         return item.spawnPrefab.AddComponent<T>();
     }
+
+    // Runs frames until done, at most that many.
+    internal static void Wait(Func<bool> done, int frames = 12000) { for (int i = 0; i < frames && !done(); i++) Engine.Frame(); }
+
+    // The use button held for a tenth of a second (the drone steps at 20 Hz).
+    internal static void Use()
+    {
+        Mouse.current.leftButton.Press();
+        Engine.Frames(6);
+        Mouse.current.leftButton.Release();
+        Engine.Frames(1);
+    }
+
+    // A game object of that kind spawned on the network at a point.
+    internal static T Spawned<T>(Vector3 at, string name = null) where T : NetworkBehaviour
+    {
+        var go = new GameObject(name ?? typeof(T).Name);
+        go.transform.position = at;
+        var net = go.AddComponent<NetworkObject>();
+        var part = go.AddComponent<T>();
+        net.Spawn();
+        return part;
+    }
 }

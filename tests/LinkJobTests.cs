@@ -86,10 +86,10 @@ public class LinkJobTests
             CustomBoomboxMusic.CustomBoomboxMusic.Instance.IncludeVanilla = false;
             CustomBoomboxMusic.AudioManager.AudioClips.Add(new(AudioClip.Create("Drone Anthem (mod copy)", 8000, 1, 8000, false), file));
             Assert.Equal("Drone Anthem", Playing(drone).clip.name);
-            Click(); Engine.Frames(2);
+            Host.Use(); Engine.Frames(2);
         });
         Assert.Equal("Boombox song", Playing(drone).clip.name);
-        Click(); Engine.Frames(2);
+        Host.Use(); Engine.Frames(2);
     }
 
     [Fact]
@@ -122,14 +122,14 @@ public class LinkJobTests
             Playing(drone);
             var lent = sickBeats.boomBoxes.Single();
             Assert.Equal((0, true), (dog.currentBehaviourStateIndex, lent.isPlayingMusic));
-            Click(); Engine.Frames(2);
+            Host.Use(); Engine.Frames(2);
             Assert.False(lent);
             dog.NetworkObject.Despawn();
         });
         var heard = Dog(drone);
         Playing(drone);
         Assert.Equal(2, heard.currentBehaviourStateIndex);
-        Click(); Engine.Frames(2);
+        Host.Use(); Engine.Frames(2);
         heard.NetworkObject.Despawn();
     }
 
@@ -137,16 +137,16 @@ public class LinkJobTests
     public void WithDeviousTrapsLoadedItsTurretsCanBeHacked()
     {
         var drone = Fitted(8);
-        var unknown = Spawned<global::DeviousTraps.src.FlameTurret>(Ahead(drone, 8f));
+        var unknown = Host.Spawned<global::DeviousTraps.src.FlameTurret>(Ahead(drone, 8f));
         Engine.Frames(40);
-        Click();
+        Host.Use();
         Assert.Equal(ulong.MaxValue, drone.Hacking);
         unknown.NetworkObject.Despawn();
         With(typeof(global::DeviousTraps.Plugin), () =>
         {
-            var turret = Spawned<global::DeviousTraps.src.SawTurret>(Ahead(drone, 8f));
+            var turret = Host.Spawned<global::DeviousTraps.src.SawTurret>(Ahead(drone, 8f));
             Engine.Frames(40);
-            Click();
+            Host.Use();
             Assert.Equal(turret.NetworkObjectId, drone.Hacking);
             Engine.Frames((int)(HackRules.BigSeconds * 60) + 30);
             Assert.Equal((ulong.MaxValue, false), (drone.Hacking, turret.IsSpawned));
@@ -190,7 +190,7 @@ public class LinkJobTests
     static DroneState Flying()
     {
         var drone = P.Fleet.Values.Single();
-        Wait(() => drone.Rebuild <= 0f && !drone.Returning && (!drone.Docked || drone.Charge >= 1f));
+        Host.Wait(() => drone.Rebuild <= 0f && !drone.Returning && (!drone.Docked || drone.Charge >= 1f));
         bool launch = drone.Docked;
         Host.Fly();
         if (launch) Engine.Frames(120);
@@ -224,7 +224,7 @@ public class LinkJobTests
         var drone = P.Fleet.Values.Single();
         if (P.View.Active) Host.Press(Key.Escape);
         if (PilotTabletItem.HeldBy(Host.Player)) { Host.LookAt(Host.Station.TabletTrigger); Host.Press(Key.E); Engine.Frames(30); }
-        Wait(() => drone.Rebuild <= 0f && !drone.Returning && (!drone.Docked || drone.Charge >= 1f));
+        Host.Wait(() => drone.Rebuild <= 0f && !drone.Returning && (!drone.Docked || drone.Charge >= 1f));
         RadioJoin();
         FromRadio(new Command { Op = (int)Op.IssueTablet, Drone = drone.Id });
         var tablet = PilotTabletItem.All.Single(t => t.OwnerClientId == Radio);
@@ -316,19 +316,12 @@ public class LinkJobTests
     // every two seconds).
     static AudioSource Playing(DroneState drone)
     {
-        if (drone.Boombox) Click();
-        Click();
+        if (drone.Boombox) Host.Use();
+        Host.Use();
         Engine.Frames(300);
         return P.Marker(drone.Id).GetComponentsInChildren<AudioSource>().Single(a => a.isPlaying && a.gameObject.name == "Boombox");
     }
 
-    static void Click()
-    {
-        Mouse.current.leftButton.Press();
-        Engine.Frames(6);
-        Mouse.current.leftButton.Release();
-        Engine.Frames(1);
-    }
 
     // Holds the healing beam on a player, from that health, until they are healed as far as it goes.
     static int Healed(DroneState drone, PlayerControllerB player, int health)
@@ -346,7 +339,7 @@ public class LinkJobTests
 
     static MouthDogAI Dog(DroneState drone)
     {
-        var dog = Spawned<MouthDogAI>(Ahead(drone, 10f));
+        var dog = Host.Spawned<MouthDogAI>(Ahead(drone, 10f));
         dog.enemyType = ScriptableObject.CreateInstance<EnemyType>();
         var box = new GameObject("HitBox"); box.transform.SetParent(dog.transform, false); box.layer = 19;
         box.AddComponent<BoxCollider>().isTrigger = true;
@@ -354,19 +347,9 @@ public class LinkJobTests
         return dog;
     }
 
-    static T Spawned<T>(Vector3 at) where T : NetworkBehaviour
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.transform.position = at;
-        var net = go.AddComponent<NetworkObject>();
-        var part = go.AddComponent<T>();
-        net.Spawn();
-        return part;
-    }
 
     static object Tile(AdjacentRoomCullingModified culler) => typeof(AdjacentRoomCullingModified).GetField("currentTile", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(culler);
 
     static Vector3 Ahead(DroneState drone, float metres) => World.Eye(drone) + World.Aim(drone) * Vector3.forward * metres;
 
-    static void Wait(Func<bool> done, int frames = 12000) { for (int i = 0; i < frames && !done(); i++) Engine.Frame(); }
 }

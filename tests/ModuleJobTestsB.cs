@@ -30,7 +30,7 @@ public class ModuleJobTestsB : System.IDisposable
         var drone = Fitted(8);
         var mine = Spawned<Landmine>(Ahead(drone, 8f) - Vector3.up * 0.1f);
         Engine.Frames(40);
-        Click();
+        Host.Use();
         Assert.Equal(mine.NetworkObjectId, drone.Hacking);
         Engine.Frames(540);
         Assert.False(mine.hasExploded);
@@ -42,14 +42,14 @@ public class ModuleJobTestsB : System.IDisposable
     public void TrapHackerFindsNothingWithoutATrapAndASecondClickCancelsForFree()
     {
         var drone = Fitted(8);
-        Click();
+        Host.Use();
         Assert.Equal(ulong.MaxValue, drone.Hacking);
         var mine = Spawned<Landmine>(Ahead(drone, 8f) - Vector3.up * 0.1f);
         Engine.Frames(40);
-        Click();
+        Host.Use();
         Engine.Frames(60);
         var charge = drone.Charge;
-        Click();
+        Host.Use();
         Assert.Equal((ulong.MaxValue, false, true), (drone.Hacking, mine.hasExploded, Shown(HackRules.Cancelled)));
         Assert.True(charge - drone.Charge < HackRules.Cost / 2);
     }
@@ -60,12 +60,12 @@ public class ModuleJobTestsB : System.IDisposable
         var song = Host.Vanilla<BoomboxItem>("Boombox").musicAudios.Single();
         var drone = Fitted(9);
         var dog = Enemy<MouthDogAI>(Ahead(drone, 10f));
-        Click();
+        Host.Use();
         Engine.Frames(240);
         var music = P.Marker(drone.Id).GetComponentsInChildren<AudioSource>().Single(a => a.clip == song);
         Assert.Equal((true, true, 2), (drone.Boombox, music.isPlaying, dog.currentBehaviourStateIndex));
         Assert.True(Vector3.Distance(dog.destination, drone.Position) < 5f);
-        Click();
+        Host.Use();
         Engine.Frames(2);
         Assert.Equal((false, false), (drone.Boombox, music.isPlaying));
     }
@@ -144,7 +144,7 @@ public class ModuleJobTestsB : System.IDisposable
         var drone = Fitted(11);
         var speed = Host.Player.movementSpeed;
         Host.Player.transform.position = Ahead(drone, 5f) - Vector3.up * 1.2f;
-        Click();
+        Host.Use();
         Assert.Equal((3, true), (drone.Needles, NeedleBuff.Boosts(Host.Player)));
         Assert.True(Shown("Injected Host. 3 needles left."));
         Assert.True(Host.Player.movementSpeed > speed);
@@ -158,7 +158,7 @@ public class ModuleJobTestsB : System.IDisposable
     public void StimInjectorSpendsANeedleOnAMissAndAnEmptyGunFiresNothing()
     {
         var drone = Fitted(11);
-        for (int shot = 0; shot < 5; shot++) { Click(); Engine.Frames(60); }
+        for (int shot = 0; shot < 5; shot++) { Host.Use(); Engine.Frames(60); }
         Assert.Equal((0, true, false), (drone.Needles, Shown("Missed. 0 needles left."), NeedleBuff.Active));
     }
 
@@ -169,7 +169,7 @@ public class ModuleJobTestsB : System.IDisposable
         var drone = Fitted(14);
         Floor(drone);
         var enemy = Enemy<EnemyAI>(Ahead(drone, 15f));
-        Click();
+        Host.Use();
         Assert.True(Object.FindObjectOfType<LaunchedGrenade>());
         Assert.Equal((2, 10f), (drone.Grenades, Mathf.Round(drone.GrenadeReload)));
         Engine.Frames(150);
@@ -181,11 +181,11 @@ public class ModuleJobTestsB : System.IDisposable
     {
         Host.Vanilla<StunGrenadeItem>("Stun grenade");
         var drone = Fitted(14);
-        Click();
+        Host.Use();
         Engine.Frames(60);
-        Click();
+        Host.Use();
         Assert.Equal(2, drone.Grenades);
-        for (int shot = 0; shot < 3; shot++) { Engine.Frames(10 * 60 + 30); Click(); }
+        for (int shot = 0; shot < 3; shot++) { Engine.Frames(10 * 60 + 30); Host.Use(); }
         Assert.Equal((0, 0f), (drone.Grenades, drone.GrenadeReload));
     }
 
@@ -195,7 +195,7 @@ public class ModuleJobTestsB : System.IDisposable
         var drone = Fitted(16);
         var crew = NetworkManager.Singleton.CustomMessagingManager; crew.TakeSent(Host.Crewmate.actualClientId);
         Wall(drone);
-        Click();
+        Host.Use();
         Keyboard.current.TypeText("LOOT");
         Mouse.current.Scroll(120);
         Engine.Frames(2);
@@ -213,14 +213,14 @@ public class ModuleJobTestsB : System.IDisposable
     {
         var drone = Fitted(16);
         var wall = Wall(drone);
-        Click();
+        Host.Use();
         Keyboard.current.TypeText("GONE");
         Engine.Frames(2);
         Host.Press(Key.Escape);
         Assert.Equal((true, true), (Shown("Ping cancelled."), P.View.Active));
         Object.Destroy(wall.gameObject);
         Engine.Frames(2);
-        Click();
+        Host.Use();
         Host.Press(Key.Enter);
         Assert.True(Shown(PingRules.Miss));
         Assert.DoesNotContain(GUI.Drawn, d => d.plain.StartsWith("GONE"));
@@ -232,7 +232,7 @@ public class ModuleJobTestsB : System.IDisposable
         var drone = Fitted(17);
         var loot = Loot(Ahead(drone, 8f), 1.1f);
         Engine.Frames(40);
-        Click();
+        Host.Use();
         Assert.Equal((1, loot.NetworkObjectId), (drone.GrappleKind, drone.Grappling));
         Engine.Frames(120);
         Assert.Equal(0, drone.GrappleKind);
@@ -246,14 +246,14 @@ public class ModuleJobTestsB : System.IDisposable
         var heavy = Loot(Ahead(drone, 8f), 1.5f);
         Loot(Ahead(drone, 25f), 1.1f);
         Engine.Frames(40);
-        Click();
+        Host.Use();
         Engine.Frames(120);
         Assert.Equal((1, heavy.NetworkObjectId), (drone.GrappleKind, drone.Grappling));
         Assert.Equal(Ahead(drone, 8f), heavy.transform.position);
-        Click();
+        Host.Use();
         heavy.NetworkObject.Despawn();
         Engine.Frames(60);
-        Click();
+        Host.Use();
         Assert.Equal(0, drone.GrappleKind);
     }
 
@@ -278,13 +278,6 @@ public class ModuleJobTestsB : System.IDisposable
     }
 
     // A player's click: the use button held for a tenth of a second (the drone steps at 20 Hz).
-    static void Click()
-    {
-        Mouse.current.leftButton.Press();
-        Engine.Frames(6);
-        Mouse.current.leftButton.Release();
-        Engine.Frames(1);
-    }
 
     // Fits the one module at the dock, waits for full needles and grenades there, and selects it
     // while flying. The click that opens the view can open the ping prompt: Esc closes it.

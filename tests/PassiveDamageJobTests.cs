@@ -82,7 +82,7 @@ public class PassiveDamageJobTests
     {
         var drone = Flying();
         float health = drone.Health;
-        var shovel = Spawned<Shovel>("Shovel", drone.Position);
+        var shovel = Host.Spawned<Shovel>(drone.Position, "Shovel");
         var held = Host.Player.currentlyHeldObjectServer;
         shovel.isHeld = true; shovel.playerHeldBy = Host.Player; Host.Player.currentlyHeldObjectServer = shovel;
         Host.LookAt(P.Item(drone.Id));
@@ -101,7 +101,7 @@ public class PassiveDamageJobTests
         var drone = Flying();
         Host.Player.transform.position = drone.Position + Vector3.back * 12f;
         float health = drone.Health;
-        var mine = Spawned<Landmine>("Landmine", drone.Position + Vector3.down * 6.85f);
+        var mine = Host.Spawned<Landmine>(drone.Position + Vector3.down * 6.85f, "Landmine");
         mine.SetOffMineAnimation();
         Assert.Equal(health - HealthRules.Scaled(50f), drone.Health, 3);
         var wall = Wall(drone.Position + Vector3.left * 2.9f);
@@ -139,12 +139,12 @@ public class PassiveDamageJobTests
         while (drone.Health > HealthRules.Scaled(100f)) Shoot(drone, 20f); // what a hull upgrade saves
         Host.Player.transform.position = drone.Position + Vector3.back * 12f;
         int said = HUDManager.Instance.UIAudio.OneShots.Count;
-        var mine = Spawned<Landmine>("Landmine", drone.Position);
+        var mine = Host.Spawned<Landmine>(drone.Position, "Landmine");
         var trigger = mine.gameObject.AddComponent<BoxCollider>(); trigger.isTrigger = true; trigger.size = Vector3.one * 0.2f;
         mine.gameObject.layer = 21;
         Engine.Frames(3);
         Assert.True(mine.localPlayerOnMine && !mine.hasExploded);
-        Keyboard.current.Press(Key.W); Wait(() => mine.hasExploded, 120); Keyboard.current.Release(Key.W); Engine.Frames(6);
+        Keyboard.current.Press(Key.W); Host.Wait(() => mine.hasExploded, 120); Keyboard.current.Release(Key.W); Engine.Frames(6);
         Assert.True(mine.hasExploded && drone.Health == 0 && drone.Returning);
         Assert.Contains(HUDManager.Instance.UIAudio.OneShots.Skip(said), s => s.clip.name == "Drone critical damage recalling");
         Assert.True(GameObject.Find("Drone wreck smoke").GetComponentsInChildren<ParticleSystem>().All(p => p.isPlaying));
@@ -176,10 +176,10 @@ public class PassiveDamageJobTests
     static DroneState Flying(params int[] modes)
     {
         var drone = (Host.Station ? P : null).Fleet.Values.Single();
-        Wait(() => !(drone.Rebuild > 0f), 12000);
+        Host.Wait(() => !(drone.Rebuild > 0f), 12000);
         if (drone.Health < HealthRules.Max) Mend(drone);
         if (modes.Length > 0) Host.Fit(modes);
-        Wait(() => !drone.Returning && (!drone.Docked || drone.Charge >= 1f));
+        Host.Wait(() => !drone.Returning && (!drone.Docked || drone.Charge >= 1f));
         bool launch = drone.Docked;
         Host.Fly();
         if (launch) Engine.Frames(120);
@@ -191,7 +191,7 @@ public class PassiveDamageJobTests
     // behind the gun, out of its cone.
     static void Shoot(DroneState drone, float metres)
     {
-        var gun = Spawned<ShotgunItem>("Shotgun", drone.Position + Vector3.right * metres);
+        var gun = Host.Spawned<ShotgunItem>(drone.Position + Vector3.right * metres, "Shotgun");
         gun.isHeld = true; gun.playerHeldBy = Host.Crewmate;
         Host.Player.transform.position = drone.Position + Vector3.right * (metres + 3f);
         gun.ShootGun(gun.transform.position, Vector3.left);
@@ -203,7 +203,7 @@ public class PassiveDamageJobTests
     static void Mend(DroneState drone)
     {
         if (!drone.Docked && !drone.Returning) { Host.Fly(); Host.Press(Key.G, 70); }
-        Wait(() => drone.Docked && drone.Health >= 100f && drone.Charge >= 1f, 9000);
+        Host.Wait(() => drone.Docked && drone.Health >= 100f && drone.Charge >= 1f, 9000);
         if (P.View.Active) Host.Press(Key.Escape);
     }
 
@@ -219,15 +219,6 @@ public class PassiveDamageJobTests
         return wall;
     }
 
-    static T Spawned<T>(string name, Vector3 at) where T : NetworkBehaviour
-    {
-        var go = new GameObject(name);
-        go.transform.position = at;
-        var net = go.AddComponent<NetworkObject>();
-        var part = go.AddComponent<T>();
-        net.Spawn();
-        return part;
-    }
 
     // A body that the camera draws, under a thing.
     static void Body(Component thing, int layer)
@@ -240,14 +231,14 @@ public class PassiveDamageJobTests
 
     static EnemyAI Enemy(Vector3 at)
     {
-        var enemy = Spawned<EnemyAI>("Enemy", at);
+        var enemy = Host.Spawned<EnemyAI>(at, "Enemy");
         Body(enemy, 19);
         return enemy;
     }
 
     static GrabbableObject Scrap(Vector3 at)
     {
-        var item = Spawned<PhysicsProp>("Scrap", at);
+        var item = Host.Spawned<PhysicsProp>(at, "Scrap");
         item.itemProperties = ScriptableObject.CreateInstance<Item>(); item.itemProperties.isScrap = true;
         Body(item, 6);
         return item;
@@ -255,5 +246,4 @@ public class PassiveDamageJobTests
 
     static bool Shows(string text) => GUI.Drawn.Any(d => d.plain.Contains(text));
 
-    static void Wait(Func<bool> done, int frames = 6000) { for (int i = 0; i < frames && !done(); i++) Engine.Frame(); }
 }

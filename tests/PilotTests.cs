@@ -185,9 +185,9 @@ public class PilotTests
         Assert.False(drone.Returning);
         Host.Press(Key.G, 70);
         Assert.True(drone.Returning && drone.Pilot == ulong.MaxValue && !P.View.Active);
-        Wait(() => drone.Docked);
+        Host.Wait(() => drone.Docked);
         Assert.True(drone.Docked && !drone.Returning && P.OnStation(drone.Position));
-        Wait(() => drone.Charge >= 1f);
+        Host.Wait(() => drone.Charge >= 1f);
     }
 
     [Fact]
@@ -222,7 +222,7 @@ public class PilotTests
     {
         Assert.True(Host.Station);
         var drone = P.Fleet.Values.Single();
-        Wait(() => drone.Rebuild <= 0f && !drone.Returning && (!drone.Docked || drone.Charge >= 1f), 12000);
+        Host.Wait(() => drone.Rebuild <= 0f && !drone.Returning && (!drone.Docked || drone.Charge >= 1f), 12000);
         bool launch = drone.Docked;
         Host.Fly();
         if (launch) Engine.Frames(120);
@@ -300,5 +300,4 @@ public class PilotTests
 
     static bool Shows(string text) => GUI.Drawn.Any(d => d.plain.Contains(text));
 
-    static void Wait(Func<bool> done, int frames = 6000) { for (int i = 0; i < frames && !done(); i++) Engine.Frame(); }
 }
