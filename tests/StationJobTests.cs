@@ -68,6 +68,24 @@ public class StationJobTests
     }
 
     [Fact]
+    public void AnOlderSaveHoldingADroneGetsTheStationOnce()
+    {
+        var plugin = Plugin; Docked();
+        var file = SaveFile;
+        GameNetworkManager.Instance.currentSaveFileName = "OlderDroneSave";
+        try
+        {
+            DroneStation.Item.hasBeenUnlockedByPlayer = false;
+            Assert.False(DroneStation.IsOwned);
+            plugin.Docking.Reset();
+            Engine.Frames(400);
+            Assert.True(DroneStation.IsOwned);
+            Assert.True(ES3.Load("UtilityDrone.StationMigrationV1", SaveFile, false));
+        }
+        finally { GameNetworkManager.Instance.currentSaveFileName = file; DroneStation.Item.hasBeenUnlockedByPlayer = true; }
+    }
+
+    [Fact]
     public void TheDroneChargeIsSavedWithTheItemAndALegacySaveRestoresIt()
     {
         var plugin = Plugin;
