@@ -1229,6 +1229,9 @@ internal sealed class PilotView {
         // drone available". Only the lowest id is ever used.
         DroneState[] fleet = plugin.Fleet.Values.Where(s => s.Deployed || s.Docked || s.Rebuild > 0f)
             .OrderBy(s => s.Id).ToArray();
+        if (Rules.IsOlderPilotCommand(command.Trim())) {
+            return OlderTerminalCommand(command);
+        }
         // Any extra word after the command is refused.
         if (command.Trim().Split(new char[] { ' ' },
             StringSplitOptions.RemoveEmptyEntries).Length > 1) {
@@ -1245,6 +1248,27 @@ internal sealed class PilotView {
         // The view does not open here. Tick opens it once the host names this player as Pilot.
         plugin.Submit(new Command { Op = (int)Op.Connect, Drone = fleet[0].Id });
         return "Connecting to drone...\n\n";
+    }
+
+    // The older words: DRONE, DRONE LIST, DRONE RECALL (or DOCK) and DRONE N.
+    private string OlderTerminalCommand(string command) {
+        var active = plugin.Fleet.Values.Where(s => s.Deployed || s.Docked).OrderBy(s => s.Id).ToArray();
+        var words = command.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 2 && words[1].Equals("list", StringComparison.OrdinalIgnoreCase))
+            return active.Length == 0 ? "Purchase DRONE STATION from the ship upgrades store.\n\n" : string.Join("\n", active.Select((s, i) => $"DRONE {i + 1}: {s.Charge:P0} battery, {(s.Returning ? "returning to station" : s.Docked ? (s.Charge >= 1f ? "docked / ready" : "docked / charging") : s.Pilot == ulong.MaxValue ? "available" : "in use")}")) + "\n\n";
+        if (words.Length == 2 && (words[1].Equals("recall", StringComparison.OrdinalIgnoreCase) || words[1].Equals("dock", StringComparison.OrdinalIgnoreCase)))
+        {
+            if (active.Length == 0) return "No drone available.\n\n";
+            // Recall always targets the lowest-id active drone.
+            plugin.Submit(new Command { Op = (int)Op.Return, Drone = active[0].Id }); return "Drone return requested.\n\n";
+        }
+        // With no number given, index 0 selects the first drone; a non-number, zero or a
+        // negative number gets the usage text.
+        int index = 0; if (words.Length > 1 && (!int.TryParse(words[1], out int parsed) || (index = parsed - 1) < 0)) return "Use DRONE, DRONE LIST, or DRONE RECALL.\n\n";
+        if (index >= active.Length) return "No drone available. Purchase DRONE STATION from the store.\n\n";
+        string refusal = CannotPilot(active[index]);
+        if (refusal != null) return refusal + "\n\n";
+        plugin.Submit(new Command { Op = (int)Op.Connect, Drone = active[index].Id }); return "Connecting to drone...\n\n";
     }
 
     /// <summary>

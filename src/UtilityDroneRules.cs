@@ -145,8 +145,13 @@ namespace UtilityDrone {
         internal static bool IsPilotCommand(string text) {
             string trimmed = (text ?? "").Trim();
             return trimmed.Equals(PilotCommand, StringComparison.OrdinalIgnoreCase)
-                || trimmed.StartsWith(PilotCommand + " ", StringComparison.OrdinalIgnoreCase);
+                || trimmed.StartsWith(PilotCommand + " ", StringComparison.OrdinalIgnoreCase)
+                || IsOlderPilotCommand(trimmed);
         }
+
+        // Accepts "drone" alone or "drone <args>", but "drone station..." is left for another
+        // command.
+        internal static bool IsOlderPilotCommand(string t) => t.Equals("drone", StringComparison.OrdinalIgnoreCase) || t.StartsWith("drone ", StringComparison.OrdinalIgnoreCase) && !t.StartsWith("drone station", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// Each level of upgrade 7 adds one slot above the base 4, capped at 6.

@@ -68,7 +68,7 @@ public class PilotTests
     }
 
     [Fact]
-    public void TheTerminalWantsTheTabletAndRefusesExtraWords()
+    public void TheTerminalWantsTheTabletAndAnswersItsWords()
     {
         Grounded();
         var terminal = AtTerminal();
@@ -76,8 +76,15 @@ public class PilotTests
         Assert.StartsWith("Only the player with the pilot tablet", terminal.screenText.text);
         Type(terminal, "utilitydrone list");
         Assert.Equal("Type UTILITYDRONE to pilot the drone.", terminal.screenText.text.Trim());
+        // The older words: DRONE needs the tablet too, DRONE LIST lists, DRONE N and DRONE RECALL.
+        Type(terminal, "drone");
+        Assert.StartsWith("Only the player with the pilot tablet", terminal.screenText.text);
+        Type(terminal, "drone list");
+        Assert.StartsWith("DRONE 1: ", terminal.screenText.text);
+        Type(terminal, "drone 2");
+        Assert.Equal("No drone available. Purchase DRONE STATION from the store.", terminal.screenText.text.Trim());
         Type(terminal, "drone recall");
-        Assert.EndsWith("drone recall", terminal.screenText.text);
+        Assert.Equal("Drone return requested.", terminal.screenText.text.Trim());
         Engine.Frames(5);
         Assert.False(P.View.Active);
         terminal.QuitTerminal();
