@@ -111,16 +111,36 @@ namespace GameNetcodeStuff {
                 deadBody.playerScript = this;
                 deadBody.playerObjectId = StartOfRound.Instance ? Array.IndexOf(StartOfRound.Instance.allPlayerScripts, this) : 0;
                 deadBody.causeOfDeath = causeOfDeath;
-                var torso = new GameObject("spine.002");
-                torso.transform.SetParent(body.transform, false);
-                torso.transform.localPosition = Vector3.up * 0.5f;
-                var part = torso.AddComponent<Rigidbody>();
-                part.isKinematic = true;
-                deadBody.bodyParts = new[] { part };
+                deadBody.bodyParts = RagdollParts.Select(p => {
+                    var limb = new GameObject(p.name);
+                    limb.transform.SetParent(body.transform, false);
+                    limb.transform.localPosition = p.at;
+                    var part = limb.AddComponent<Rigidbody>();
+                    part.isKinematic = true;
+                    return part;
+                }).ToArray();
+                // The server spawns the body's grab object, which finds its ragdoll by the player's id.
+                if (NetworkManager.Singleton && NetworkManager.Singleton.IsServer) {
+                    var grab = new GameObject("RagdollGrabbableObject");
+                    grab.transform.position = deadBody.bodyParts[5].position;
+                    var net = grab.AddComponent<NetworkObject>();
+                    var item = grab.AddComponent<RagdollGrabbableObject>();
+                    item.itemProperties = ScriptableObject.CreateInstance<Item>();
+                    item.itemProperties.itemName = "Body";
+                    item.bodyID = (int)playerClientId;
+                    item.ragdoll = deadBody;
+                    deadBody.grabBodyObject = item;
+                    net.Spawn();
+                }
             }
             if (StartOfRound.Instance) StartOfRound.Instance.livingPlayers = Math.Max(0, StartOfRound.Instance.livingPlayers - 1);
         }
         public CauseOfDeath causeOfDeath;
+        // The ragdoll's limbs, each with its place on the body; part 0 is the hips, part 5 the chest.
+        static readonly (string name, Vector3 at)[] RagdollParts = {
+            ("spine.002", Vector3.up * 0.5f), ("thigh.L", new Vector3(-0.15f, 0.4f, 0f)), ("thigh.R", new Vector3(0.15f, 0.4f, 0f)),
+            ("arm.L", new Vector3(-0.35f, 1.2f, 0f)), ("arm.R", new Vector3(0.35f, 1.2f, 0f)), ("spine.004", Vector3.up * 1.2f),
+            ("spine.005", Vector3.up * 1.6f) };
 
         public void MakeCriticallyInjured(bool enable) { criticallyInjured = enable; bleedingHeavily = enable; }
         public void ResetPlayerBloodObjects(bool resetBodyBlood = true) { }
@@ -689,6 +709,12 @@ public partial class DeadBodyInfo : MonoBehaviour {
     public bool matchPositionExactly = true, lerpBeforeMatchingPosition, deactivated;
     public GrabbableObject grabBodyObject;
     public CauseOfDeath causeOfDeath;
+
+    // An attached body is carried: the whole ragdoll moves so that the attached limb sits on its anchor.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void LateUpdate() {
+        if (attachedTo && attachedLimb && matchPositionExactly) transform.position += attachedTo.position - attachedLimb.position;
+    }
 }
 
 public enum ScreenShakeType { Small, Big, Long, VeryStrong }

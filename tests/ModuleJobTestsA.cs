@@ -180,6 +180,26 @@ public class ModuleJobTestsA : IDisposable
     }
 
     [Fact]
+    public void ClickingTheMagnetOverABodyCarriesItWithTheDroneUntilHeldToDrop()
+    {
+        var mate = Host.Crewmate;
+        Host.Fit(7);
+        var drone = Host.Select(7);
+        Kill(mate, drone.Position + Vector3.down * 3.5f);
+        var body = mate.deadBody;
+        var start = body.bodyParts[5].position.y;
+        Hold(Use, 6);
+        Assert.Equal((3, body.grabBodyObject.NetworkObjectId), (drone.CarryKind, drone.Carrying));
+        Host.Press(Key.Space, 40);
+        Assert.True(body.bodyParts[5].position.y > start + 0.5f);
+        Hold(Use, 40);
+        Assert.Equal((0, null), (drone.CarryKind, body.attachedTo));
+        // The crewmate is revived as a revival event does it on every client.
+        Medical.Restore(mate.actualClientId, mate.transform.position, false);
+        Aside(mate);
+    }
+
+    [Fact]
     public void ClickingTheMagnetOverTheCruiserLiftsItWithTheDroneUntilHeldToDrop()
     {
         Host.Fit(7);

@@ -39,6 +39,32 @@ public class ModuleJobTestsB : System.IDisposable
     }
 
     [Fact]
+    public void ClickingTheTrapHackerAtATurretOrASpikeTrapBlowsItUpAfterTenSeconds()
+    {
+        var drone = Fitted(8);
+        var turret = Spawned<Turret>(Ahead(drone, 8f) - Vector3.up * 0.1f);
+        turret.transform.rotation = World.Aim(drone); // facing away from the drone and the player
+        HackedAway(drone, turret);
+        HackedAway(drone, Spawned<SpikeRoofTrap>(Ahead(drone, 8f) - Vector3.up * 0.1f));
+    }
+
+    // Hacks the trap ahead: the host despawns it and a blast at its point kills an enemy behind it;
+    // the crewmate's client is told where to set off its own blast.
+    void HackedAway(DroneState drone, NetworkBehaviour trap)
+    {
+        var enemy = Enemy<EnemyAI>(Ahead(drone, 9.5f));
+        var crew = NetworkManager.Singleton.CustomMessagingManager; crew.TakeSent(Host.Crewmate.actualClientId);
+        var (id, point) = (trap.NetworkObjectId, World.TrapPoint(trap));
+        Engine.Frames(40);
+        Host.Use();
+        Assert.Equal(id, drone.Hacking);
+        Engine.Frames(620);
+        Assert.Equal((false, true, ulong.MaxValue), (trap && trap.IsSpawned, enemy.isEnemyDead, drone.Hacking));
+        var sent = crew.TakeSent(Host.Crewmate.actualClientId).Where(m => m.Name == "fenvalio.utilitydrone.event.v1");
+        Assert.Contains(sent.Select(m => PacketCodec.Decode<GameEvent>(m.Bytes[4..])), e => e.Kind == PacketKind.TrapExploded && e.Item == id && e.Position == point);
+    }
+
+    [Fact]
     public void TrapHackerFindsNothingWithoutATrapAndASecondClickCancelsForFree()
     {
         var drone = Fitted(8);
