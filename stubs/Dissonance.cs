@@ -34,18 +34,6 @@ namespace Dissonance {
         public ushort SubscriptionId { get; }
     }
 
-    public partial struct PlayerChannel {
-        public PlayerChannel(string playerId, bool positional, ChannelPriority priority, float amplitudeMultiplier, ushort subscriptionId) {
-            TargetId = playerId; Positional = positional; Priority = priority; AmplitudeMultiplier = amplitudeMultiplier; SubscriptionId = subscriptionId;
-        }
-        public string TargetId { get; }
-        public bool Positional { get; }
-        public ChannelPriority Priority { get; }
-        public float AmplitudeMultiplier { get; }
-        public ushort SubscriptionId { get; }
-    }
-
-    // Open transmission channels to rooms; Count is what the plug-in checks before it sends voice.
     public partial class RoomChannels : IEnumerable<RoomChannel> {
         readonly List<RoomChannel> open = new List<RoomChannel>();
         ushort next;
@@ -55,27 +43,13 @@ namespace Dissonance {
             open.Add(channel);
             return channel;
         }
-        public bool Close(RoomChannel channel) => open.RemoveAll(c => c.SubscriptionId == channel.SubscriptionId) > 0;
-        public bool Contains(RoomChannel channel) => open.Any(c => c.SubscriptionId == channel.SubscriptionId);
-        public void Clear() => open.Clear();
         public IEnumerator<RoomChannel> GetEnumerator() => open.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public partial class PlayerChannels : IEnumerable<PlayerChannel> {
-        readonly List<PlayerChannel> open = new List<PlayerChannel>();
-        ushort next;
-        public int Count => open.Count;
-        public PlayerChannel Open(string playerId, bool positional = false, ChannelPriority priority = ChannelPriority.Default, float amplitudeMultiplier = 1f) {
-            var channel = new PlayerChannel(playerId, positional, priority, amplitudeMultiplier, ++next);
-            open.Add(channel);
-            return channel;
-        }
-        public bool Close(PlayerChannel channel) => open.RemoveAll(c => c.SubscriptionId == channel.SubscriptionId) > 0;
-        public bool Contains(PlayerChannel channel) => open.Any(c => c.SubscriptionId == channel.SubscriptionId);
-        public void Clear() => open.Clear();
-        public IEnumerator<PlayerChannel> GetEnumerator() => open.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    // Voice sent to single players; the stand-in opens none.
+    public partial class PlayerChannels {
+        public int Count => 0;
     }
 
     // The voice session. No audio device here: a test or the example feeds microphone samples with StandInPushMicrophoneAudio.
