@@ -322,11 +322,11 @@ public sealed partial class Plugin : BaseUnityPlugin {
     if (grabbable && grabbable.isHeld && grabbable.playerHeldBy == player &&
         player.currentlyHeldObjectServer == grabbable && !pendingDeposits.ContainsKey(command.Item)) {
       // Pending deposits for this drone are counted so several deposits in flight cannot overrun
-      // the four slots.
+      // the cargo slots.
       int reserved = pendingDeposits.Values.Count(p => p.Item1 == s.Id);
       if (!Rules.CanStoreItem(grabbable is RagdollGrabbableObject, ContainsDrone(command.Item, s.Id),
                               IsCargo(command.Item), s.Cargo.Length, reserved)) {
-        Tell(client, "Storage holds four items. Bodies and recursive containers cannot be stored."); return;
+        Tell(client, $"Storage holds {Rules.CargoSlots} items. Bodies and recursive containers cannot be stored."); return;
       }
       if (!Rules.FitsCargoWeight(CargoPounds(s, true, command.Item))) {
         Tell(client,

@@ -319,7 +319,8 @@ public partial class NutcrackerEnemyAI : EnemyAI {
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void TurnTorsoToTargetDegrees() {
         if (!torsoContainer) return;
-        var target = Quaternion.Euler(0f, targetTorsoDegrees, 0f);
+        // The degrees turn the torso the other way about Y: 360 - a (the plug-in's right) faces right.
+        var target = Quaternion.Euler(0f, -targetTorsoDegrees, 0f);
         torsoContainer.localRotation = Quaternion.RotateTowards(torsoContainer.localRotation, target, torsoTurnSpeed * Time.deltaTime);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -430,6 +431,7 @@ public partial class FlowerSnakeEnemy : EnemyAI {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Update() {
         base.Update();
+        if (leaping) transform.position += leapVelocity * Time.deltaTime;
         if (leaping && Time.realtimeSinceStartup - timeOfLastLeap > 1.5f) { leaping = false; fallingFromLeap = true; }
         else if (fallingFromLeap && Time.realtimeSinceStartup - timeOfLastLeap > 2.5f) fallingFromLeap = false;
     }
@@ -446,13 +448,15 @@ public partial class FlowerSnakeEnemy : EnemyAI {
         leaping = false;
         timeOfLastCling = Time.realtimeSinceStartup;
     }
-    public void StartLeapOnLocalClient(Vector3 leapPos) {
+    // The plug-in passes the leap's unit direction; the snake flies along it at LeapSpeed until the leap ends.
+    public const float LeapSpeed = 8f;
+    public void StartLeapOnLocalClient(Vector3 leapDirection) {
         leaping = true;
         fallingFromLeap = false;
         timeOfLastLeap = Time.realtimeSinceStartup;
-        leapVelocity = leapPos - transform.position;
+        leapVelocity = leapDirection * LeapSpeed;
     }
-    public void StartLeapClientRpc(Vector3 leapPos) => StartLeapOnLocalClient(leapPos);
+    public void StartLeapClientRpc(Vector3 leapDirection) => StartLeapOnLocalClient(leapDirection);
     public void StopClingingOnLocalClient(bool isMainSnake) { clingingToPlayer = null; SetFlappingLocalClient(false); }
     private void SetFlappingLocalClient(bool isFlapping, bool isMainSnake = true) { flapping = isFlapping; }
 }
@@ -499,6 +503,7 @@ public partial class CadaverGrowthAI : EnemyAI {
     public List<Vector3> plantPositions = new List<Vector3>();
     public void DestroyPlantAtPosition(Vector3 position, bool playEffect = false) {
         plantPositions.RemoveAll(p => Vector3.Distance(p, position) < 1f);
+        foreach (var batcher in plantBatchers) if (batcher) batcher.RemovePlant(position, 1f);
         if (growingRecentPlant && Vector3.Distance(recentPlantPosition, position) < 1f) growingRecentPlant = false;
     }
 }

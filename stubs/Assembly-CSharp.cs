@@ -944,6 +944,8 @@ public partial class Terminal : NetworkBehaviour {
     public void LoadNewNode(TerminalNode node) {
         currentNode = node;
         if (!node) return;
+        // A purchase the credits don't cover buys nothing and is refused.
+        bool refused = (node.buyItemIndex >= 0 || node.shipUnlockableID >= 0 && node.buyUnlockable) && node.itemCost > groupCredits;
         if (node.buyItemIndex >= 0 && node.itemCost <= groupCredits) { groupCredits -= node.itemCost; orderedItemsFromTerminal.Add(node.buyItemIndex); numberOfItemsInDropship++; }
         var round = StartOfRound.Instance;
         if (node.shipUnlockableID >= 0 && node.buyUnlockable && node.itemCost <= groupCredits && round && round.unlockablesList
@@ -951,7 +953,8 @@ public partial class Terminal : NetworkBehaviour {
             var unlockable = round.unlockablesList.unlockables[node.shipUnlockableID];
             if (!unlockable.hasBeenUnlockedByPlayer && !unlockable.alreadyUnlocked) round.BuyShipUnlockableServerRpc(node.shipUnlockableID, groupCredits - node.itemCost);
         }
-        currentText = node.clearPreviousText ? node.displayText : currentText + node.displayText;
+        string shown = refused ? "Not enough credits to buy that.\n" : node.displayText;
+        currentText = node.clearPreviousText ? shown : currentText + shown;
         if (screenText) screenText.text = currentText;
         textAdded = 0;
     }
@@ -1248,6 +1251,7 @@ public partial class MoldSpreadManager : NetworkBehaviour {
     public BatchAllMeshChildren grassInstancer;
     public void DestroyMoldAtPosition(Vector3 pos, bool playEffect = false) {
         foreach (var m in generatedMold.ToArray()) if (m && Vector3.Distance(m.transform.position, pos) < 0.5f) { m.SetActive(false); generatedMold.Remove(m); }
+        if (grassInstancer) grassInstancer.RemovePlant(pos, 0.5f);
     }
 }
 
@@ -1257,6 +1261,18 @@ public partial class BatchAllMeshChildren : MonoBehaviour {
     public int batchSize = 1023;
     // Each plant's matrix lives in Batches[i / batchSize][i % batchSize], in the order of batchedPositions.
     public (int, int) GetWeedPositionInMatrixList(int index) => (index / batchSize, index % batchSize);
+    // A destroyed plant leaves both lists: the nearest within reach goes, and the plants after it move up a slot.
+    public void RemovePlant(Vector3 position, float within) {
+        int i = batchedPositions.FindIndex(p => Vector3.Distance(p, position) < within);
+        for (int j = i + 1; i >= 0 && j < batchedPositions.Count; j++)
+            if (Vector3.Distance(batchedPositions[j], position) < Vector3.Distance(batchedPositions[i], position)) i = j;
+        if (i < 0) return;
+        batchedPositions.RemoveAt(i);
+        var matrices = Batches.SelectMany(b => b).ToList();
+        if (i < matrices.Count) matrices.RemoveAt(i);
+        Batches.Clear();
+        for (int at = 0; at < matrices.Count; at += batchSize) Batches.Add(matrices.GetRange(at, Math.Min(batchSize, matrices.Count - at)));
+    }
 }
 
 public partial class PlayerVoiceIngameSettings : MonoBehaviour {

@@ -55,7 +55,7 @@ public class CargoJobTests
     }
 
     [Fact]
-    public void TheCargoRefusesAnItemOverTheWeightLimit()
+    public void TheCargoRefusesABodyAndAnItemOverTheWeightLimit()
     {
         var heavy = Grab(Spawn("Cargo anvil", 1f + (Rules.CargoWeightLimit + 5f) / 105f));
         OpenCargo();
@@ -65,6 +65,14 @@ public class CargoJobTests
         Assert.Contains($"Cargo limit: {Rules.CargoWeightLimit:0} lb.", Shown);
         Host.Press(Key.Escape);
         Throw(heavy);
+
+        var body = Grab(Spawn("Cargo body", 1.1f, kind: typeof(RagdollGrabbableObject)));
+        OpenCargo();
+        ClickAt(Slot(0));
+        Assert.Empty(Drone.Cargo);
+        Assert.Contains($"Storage holds {Rules.CargoSlots} items. Bodies", Shown);
+        Host.Press(Key.Escape);
+        Throw(body);
     }
 
     [Fact]
@@ -176,13 +184,13 @@ public class CargoJobTests
 
     // A plain piece of scrap or battery equipment of the given weight, lying within reach beside the
     // drone, on one of five spots taken in turn.
-    static GrabbableObject Spawn(string name, float weight, bool battery = false)
+    static GrabbableObject Spawn(string name, float weight, bool battery = false, Type kind = null)
     {
         var thing = new GameObject(name) { layer = LayerMask.NameToLayer("Props") };
         thing.transform.position = Beside();
         thing.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
         thing.AddComponent<NetworkObject>();
-        var item = thing.AddComponent<PhysicsProp>();
+        var item = (GrabbableObject)thing.AddComponent(kind ?? typeof(PhysicsProp));
         item.itemProperties = ScriptableObject.CreateInstance<Item>();
         item.itemProperties.itemName = name; item.itemProperties.weight = weight; item.itemProperties.requiresBattery = battery;
         thing.GetComponent<NetworkObject>().Spawn();

@@ -88,20 +88,25 @@ public class EnemyJobTests
     }
 
     [Fact]
-    public void ANutcrackerSeeingTheDroneMoveAimsUpAndShootsIt()
+    public void ANutcrackerSeeingTheDroneMoveTurnsItsTorsoAimsUpAndShootsIt()
     {
-        var drone = Flying();
-        var nut = Armed(Enemy<NutcrackerEnemyAI>(drone, new Vector3(0f, -12f, -16f)), out var gun);
-        float health = drone.Health;
-        try
+        // Turned 40° away, the drone on its right and then on its left, the torso brings the gun round.
+        foreach (float away in new[] { -40f, 40f })
         {
-            Host.Press(Key.W, 15);
-            Assert.Equal((2, drone.Id), (nut.currentBehaviourStateIndex, P.NutcrackerHunts[nut.NetworkObjectId]));
-            Host.Wait(() => drone.Health < health, 240);
-            Assert.Equal(health - HealthRules.Scaled(40f), drone.Health, 3);
-            Assert.Equal(1, gun.shellsLoaded);
+            var drone = Flying();
+            var nut = Armed(Enemy<NutcrackerEnemyAI>(drone, new Vector3(0f, -12f, -16f)), out var gun);
+            nut.transform.Rotate(0f, away, 0f);
+            float health = drone.Health;
+            try
+            {
+                Host.Press(Key.W, 15);
+                Assert.Equal((2, drone.Id), (nut.currentBehaviourStateIndex, P.NutcrackerHunts[nut.NetworkObjectId]));
+                Host.Wait(() => drone.Health < health, 360);
+                Assert.Equal(health - HealthRules.Scaled(40f), drone.Health, 3);
+                Assert.Equal(1, gun.shellsLoaded);
+            }
+            finally { Gone(nut); Mend(drone); }
         }
-        finally { Gone(nut); Mend(drone); }
     }
 
     [Fact]
@@ -200,7 +205,8 @@ public class EnemyJobTests
     {
         var drone = Flying();
         var floor = Floor(drone.Position + Vector3.down * 3f);
-        var snakes = new[] { -0.8f, 0.8f }.Select(x => Enemy<FlowerSnakeEnemy>(drone, new Vector3(x, -1f, -1f))).ToArray();
+        // One snake close under the drone, the other leaping at it from about 5 m.
+        var snakes = new[] { new Vector3(-0.8f, -1f, -1f), new Vector3(0.8f, -1f, -5f) }.Select(at => Enemy<FlowerSnakeEnemy>(drone, at)).ToArray();
         var setting = Setting("TulipSnakesGrabDrone");
         try
         {
@@ -312,6 +318,7 @@ public class EnemyJobTests
         nut.torsoContainer.SetParent(nut.transform, false);
         gun = new GameObject("Shotgun").AddComponent<ShotgunItem>();
         gun.transform.SetParent(nut.torsoContainer, false); gun.transform.localPosition = new Vector3(0f, 1.5f, 0.5f);
+        gun.shotgunRayPoint = new GameObject("Muzzle").transform; gun.shotgunRayPoint.SetParent(gun.transform, false);
         gun.isHeldByEnemy = true; gun.heldByEnemy = nut;
         AccessTools.FieldRefAccess<NutcrackerEnemyAI, ShotgunItem>("gun")(nut) = gun;
         AccessTools.FieldRefAccess<NutcrackerEnemyAI, bool>("isInspecting")(nut) = true;

@@ -115,25 +115,34 @@ public class ModuleJobTestsA : IDisposable
     }
 
     [Fact]
-    public void ClickingTheWeedKillerAtMoldRemovesIt()
+    public void ClickingTheWeedKillerAtMoldRemovesItPlantByPlant()
     {
         var bottle = Host.Vanilla<SprayPaintItem>("Weed killer");
         bottle.isWeedKillerSprayBottle = true;
         bottle.sprayParticle = bottle.gameObject.AddComponent<ParticleSystem>();
         Host.Fit(5);
         var drone = Host.Select(5);
-        var spot = Ahead(drone, 1.8f);
+        // Two plants of one patch, 0.7 m apart, both within reach of the nozzle.
+        var spots = new[] { Ahead(drone, 1.8f), Ahead(drone, 1.8f) + World.Aim(drone) * Vector3.right * 0.7f };
         var mold = new GameObject("MoldSpreadManager").AddComponent<MoldSpreadManager>();
         mold.grassInstancer = mold.gameObject.AddComponent<BatchAllMeshChildren>();
-        mold.grassInstancer.batchedPositions.Add(spot);
-        mold.grassInstancer.Batches.Add(new List<Matrix4x4> { Matrix4x4.TRS(spot, Quaternion.identity, Vector3.one * 2f) });
-        var growth = new GameObject("Mold"); growth.transform.position = spot;
-        mold.generatedMold.Add(growth);
+        mold.grassInstancer.Batches.Add(new List<Matrix4x4>());
+        var growths = spots.Select(spot =>
+        {
+            mold.grassInstancer.batchedPositions.Add(spot);
+            mold.grassInstancer.Batches[0].Add(Matrix4x4.TRS(spot, Quaternion.identity, Vector3.one * 2f));
+            var growth = new GameObject("Mold"); growth.transform.position = spot;
+            mold.generatedMold.Add(growth);
+            return growth;
+        }).ToArray();
         // The drone looks for growths once a second.
         Engine.Frames(61);
         Hold(Use, 6);
         Engine.Frames(30);
-        Assert.Equal((false, 0), (growth.activeSelf, mold.generatedMold.Count));
+        Assert.Equal((false, true, 1), (growths[0].activeSelf, growths[1].activeSelf, mold.generatedMold.Count));
+        Hold(Use, 6);
+        Engine.Frames(30);
+        Assert.Equal((false, 0, 0), (growths[1].activeSelf, mold.generatedMold.Count, mold.grassInstancer.batchedPositions.Count));
         Object.Destroy(mold.gameObject);
     }
 
