@@ -946,9 +946,9 @@ public partial class Terminal : NetworkBehaviour {
         if (!node) return;
         // A purchase the credits don't cover buys nothing and is refused.
         bool refused = (node.buyItemIndex >= 0 || node.shipUnlockableID >= 0 && node.buyUnlockable) && node.itemCost > groupCredits;
-        if (node.buyItemIndex >= 0 && node.itemCost <= groupCredits) { groupCredits -= node.itemCost; orderedItemsFromTerminal.Add(node.buyItemIndex); numberOfItemsInDropship++; }
+        if (node.buyItemIndex >= 0 && !refused) { groupCredits -= node.itemCost; orderedItemsFromTerminal.Add(node.buyItemIndex); numberOfItemsInDropship++; }
         var round = StartOfRound.Instance;
-        if (node.shipUnlockableID >= 0 && node.buyUnlockable && node.itemCost <= groupCredits && round && round.unlockablesList
+        if (node.shipUnlockableID >= 0 && node.buyUnlockable && !refused && round && round.unlockablesList
             && node.shipUnlockableID < round.unlockablesList.unlockables.Count) {
             var unlockable = round.unlockablesList.unlockables[node.shipUnlockableID];
             if (!unlockable.hasBeenUnlockedByPlayer && !unlockable.alreadyUnlocked) round.BuyShipUnlockableServerRpc(node.shipUnlockableID, groupCredits - node.itemCost);
