@@ -60,7 +60,7 @@ internal sealed class DroneVoiceRelay : IDisposable {
 			messaging.RegisterNamedMessageHandler(Downlink, ReceiveDownlink);
 		}
 		owner = plugin;
-		DroneState state = plugin.Fleet.Values.FirstOrDefault(s => s.Deployed && !s.Returning && s.Pilot != ulong.MaxValue && s.Charge > 0);
+		DroneState state = plugin.Fleet.Values.FirstOrDefault(s => s.Deployed && !s.Returning && s.Pilot == plugin.LocalId && s.Charge > 0) ?? plugin.Fleet.Values.FirstOrDefault(s => s.Deployed && !s.Returning && s.Pilot != ulong.MaxValue && s.Charge > 0);
 		bool local = state != null && state.Pilot == plugin.LocalId && plugin.View.Active && plugin.Local && !plugin.Local.isPlayerDead && plugin.Local.inTerminalMenu;
 		if (local) {
 			// A change of drone, token or epoch starts a fresh capture session with the send
