@@ -129,7 +129,7 @@ namespace UtilityDrone {
         /// <summary>0 at the start of the lockpick's 15 s, 1 when it completes.</summary>
         internal static float LockpickProgress(float remaining) =>
             MeterFraction(1f - remaining / LockpickSeconds);
-        internal static float CompleteLockpick(float charge) => Math.Max(0f, charge - IdleDrift);
+        internal static float CompleteLockpick(float charge) => Math.Max(0f, charge - LockpickCost);
         internal static float LockpickRemaining(float elapsed) => Math.Max(0f, LockpickSeconds - Math.Max(0f, elapsed));
         /// <summary>
         /// Cycles 0..19 and then wraps. Out-of-range input restarts at 0, and 19 is the highest

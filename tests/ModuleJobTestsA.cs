@@ -69,11 +69,17 @@ public class ModuleJobTestsA : IDisposable
         var drone = Host.Select(2);
         var door = Spawned<DoorLock>("Door", Ahead(drone, 1.5f));
         door.LockDoor();
+        // The unlock takes the host's LockpickerPerDoor cost (20 of 100 points), besides the flight's drain.
+        var cost = (BepInEx.Configuration.ConfigEntry<float>)Plugin.Instance.Config["Battery", "LockpickerPerDoor"];
+        cost.Value = 20f;
         Hold(Use, 6);
         Engine.Frames(600);
         Assert.Equal((true, door.NetworkObjectId), (door.isLocked, drone.LockDoor));
+        float before = drone.Charge;
         Engine.Frames(330);
         Assert.Equal((false, ulong.MaxValue), (door.isLocked, drone.LockDoor));
+        Assert.InRange(before - drone.Charge, 0.2f, 0.21f);
+        cost.Value = 5f;
         Gone(door);
     }
 
