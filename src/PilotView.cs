@@ -1259,8 +1259,9 @@ internal sealed class PilotView {
         if (words.Length == 2 && (words[1].Equals("recall", StringComparison.OrdinalIgnoreCase) || words[1].Equals("dock", StringComparison.OrdinalIgnoreCase)))
         {
             if (active.Length == 0) return "No drone available.\n\n";
-            // Recall always targets the lowest-id active drone.
-            plugin.Submit(new Command { Op = (int)Op.Return, Drone = active[0].Id }); return "Drone return requested.\n\n";
+            // Recall targets the lowest-id active drone that is not docked, else the lowest-id one.
+            var recall = active.FirstOrDefault(s => !s.Docked) ?? active[0];
+            plugin.Submit(new Command { Op = (int)Op.Return, Drone = recall.Id }); return "Drone return requested.\n\n";
         }
         // With no number given, index 0 selects the first drone; a non-number, zero or a
         // negative number gets the usage text.
