@@ -9,7 +9,7 @@ using Xunit;
 
 namespace UtilityDrone.Tests;
 
-// Issue 10: the drone's cargo screen, the station's storage hatch, the battery charger and the
+// The drone's cargo screen, the station's storage hatch, the battery charger and the
 // Maintenance Kit, each used the way a crewmate on the ship uses them.
 public class CargoJobTests
 {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace UtilityDrone.Tests;
 
-// Issue 11: the dock management screen, read through the labels it draws and clicked where they are.
+// The dock management screen, read through the labels it draws and clicked where they are.
 public class DockScreenJobTests : IDisposable
 {
     static Plugin P => Plugin.Instance;

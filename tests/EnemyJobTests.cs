@@ -11,7 +11,7 @@ using Xunit;
 
 namespace UtilityDrone.Tests;
 
-// Issue 14: enemies react to the drone. Each stand-in enemy runs its patched Update, LateUpdate
+// Enemies react to the drone. Each stand-in enemy runs its patched Update, LateUpdate
 // and AI interval from the engine loop, next to the drone flying alone far from the ship.
 public class EnemyJobTests
 {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace UtilityDrone.Tests;
 
-// Issue 15: the pilot's radio voice, and the links to other plug-ins.
+// The pilot's radio voice, and the links to other plug-ins.
 public class LinkJobTests
 {
     const string Up = "samplemaker.utilitydrone.radio.up.v1", Down = "samplemaker.utilitydrone.radio.down.v1";

@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 namespace UtilityDrone.Tests;
 
-// Issue 12, jobs 1-8: the active modules, fitted at the dock, picked with the wheel and used with the
+// The active modules, fitted at the dock, picked with the wheel and used with the
 // left button while piloting; the targets are stand-in game objects placed in front of the drone.
 public class ModuleJobTestsA : IDisposable
 {

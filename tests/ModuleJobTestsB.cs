@@ -7,7 +7,7 @@ using Xunit;
 
 namespace UtilityDrone.Tests;
 
-// Issue 12, jobs 9-15: the active modules, fitted at the dock and used while piloting.
+// The active modules, fitted at the dock and used while piloting.
 public class ModuleJobTestsB : System.IDisposable
 {
     static Plugin P => Plugin.Instance;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace UtilityDrone.Tests;
 
-// Issue 8: the three channels between the host and its clients, seen from a remote client's bytes.
+// The three channels between the host and its clients, seen from a remote client's bytes.
 public class NetworkJobTests
 {
     const string Requests = "fenvalio.utilitydrone.request.v1", States = "fenvalio.utilitydrone.fleet.v1", Events = "fenvalio.utilitydrone.event.v1";

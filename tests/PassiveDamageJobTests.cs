@@ -10,7 +10,7 @@ using Xunit;
 
 namespace UtilityDrone.Tests;
 
-// Issue 13: the passive modules (thermal, scrap scanner, beacon, lightning rod), damage and wear.
+// The passive modules (thermal, scrap scanner, beacon, lightning rod), damage and wear.
 public class PassiveDamageJobTests
 {
     static Plugin P => Plugin.Instance;

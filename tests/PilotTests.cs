@@ -7,7 +7,7 @@ using Xunit;
 
 namespace UtilityDrone.Tests;
 
-// Issue 9: piloting the drone, with the keys and the mouse as a player presses them.
+// Piloting the drone, with the keys and the mouse as a player presses them.
 public class PilotTests
 {
     static Plugin P => Plugin.Instance;

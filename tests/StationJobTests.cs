@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace UtilityDrone.Tests;
 
-// Issue 7: the station, the drone's life on the host, saving and host settings.
+// The station, the drone's life on the host, saving and host settings.
 public class StationJobTests
 {
     static Plugin Plugin => Host.Station ? UtilityDrone.Plugin.Instance : null;
