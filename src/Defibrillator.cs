@@ -66,7 +66,7 @@ internal static class DefibRules { // durations in seconds
     /// These check the same ranges without clamping.
     /// </summary>
     internal static bool ValidUses(int uses) => uses is >= 0 and <= 10;
-    internal static bool ValidCost(int points) => points is >= 25 and <= 100;
+    internal static bool ValidCost(int points) => points is >= MinCostPoints and <= MaxCostPoints;
     internal const int MaxUsesPerMoon = 10;
     internal const int MinCostPoints = 25;
     internal const int MaxCostPoints = 100;

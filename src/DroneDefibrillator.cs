@@ -386,7 +386,7 @@ namespace UtilityDrone
         internal void Shock()
         {
             // Unscaled time, to match the clock that Tick compares it with.
-            flashUntil = Time.unscaledTime + 0.4f;
+            flashUntil = Time.unscaledTime + DefibRules.FlashSeconds;
         }
 
         // Lights the charge screen by the pads' charge, pulses the bolts

@@ -156,7 +156,7 @@ internal sealed class DroneWeedKiller
         // lifetime 0.5, speed 2 and scale 1, the factor is 3.8 / 1 = 3.8. The clamp never shortens
         // the jet and caps it at x12. A zero lifetime or speed falls back to x3.
         float factor = lifetime > 0f && speed > 0f
-            ? Mathf.Clamp(3.8f / (lifetime * scale * speed), 1f, 12f)
+            ? Mathf.Clamp(WeedRules.JetReach / (lifetime * scale * speed), 1f, 12f)
             : 3f;
         Plugin.Instance.Info($"Weed-killer jet {system.name}: lifetime {lifetime:0.###}, speed {speed:0.###}, scaling {main.scalingMode}, space {main.simulationSpace}, gravity {main.gravityModifierMultiplier:0.###}, stretch x{factor:0.##}.");
         main.startSpeed = Scaled(main.startSpeed, factor);
@@ -184,7 +184,7 @@ internal sealed class DroneWeedKiller
         Vector3 camera = position + Vector3.up * DroneModel.CameraHeight + lookDirection * DroneModel.CameraForward;
         // The nozzle offset turns with yaw only, not with pitch.
         Vector3 nozzle = position + Quaternion.Euler(0f, yaw, 0f) * marker.SprayNozzle;
-        Vector3 target = camera + lookDirection * 3.8f;
+        Vector3 target = camera + lookDirection * WeedRules.JetReach;
         effects.transform.SetPositionAndRotation(nozzle, Quaternion.LookRotation(target - nozzle, Vector3.up));
     }
 

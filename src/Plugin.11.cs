@@ -452,7 +452,7 @@ namespace UtilityDrone
             if (!WeedRules.CanUse(Appearance.Modules, state.Mode, state.Deployed, state.Returning, state.Busy,
                 state.Charge) || Time.unscaledTime < runtime.NextWeedBurst) return;
             // Bursts are at least 0.5 s apart in unscaled time.
-            runtime.NextWeedBurst = Time.unscaledTime + 0.5f;
+            runtime.NextWeedBurst = Time.unscaledTime + WeedRules.BurstSeconds;
             Vector3 direction = World.Aim(state) * Vector3.forward;
             Vector3 origin = World.Eye(state);
             Emit(new GameEvent
@@ -461,7 +461,7 @@ namespace UtilityDrone
                 Epoch = state.Epoch, Position = origin, Direction = direction
             });
             // Targets are looked for 1.8 m ahead of the nozzle.
-            FindWeedTarget(state, origin + direction * 1.8f);
+            FindWeedTarget(state, origin + direction * WeedRules.AimOffset);
         }
 
         private void FindWeedTarget(DroneState state, Vector3 point)

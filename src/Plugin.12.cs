@@ -36,7 +36,7 @@ namespace UtilityDrone
 		/// Empty, not null, until costs are bound, so loops over it simply do nothing.
 		/// </summary>
 		ConfigEntry<float>[] costConfigs = Array.Empty<ConfigEntry<float>>();
-		readonly ConfigEntry<bool>[] moduleConfigs = new ConfigEntry<bool>[20];
+		readonly ConfigEntry<bool>[] moduleConfigs = new ConfigEntry<bool>[ModuleRules.CatalogSize];
 
 		internal readonly Dictionary<ulong, DroneState> Fleet = new Dictionary<ulong, DroneState>();
 		readonly Dictionary<ulong, Runtime> running = new Dictionary<ulong, Runtime>();
@@ -260,7 +260,7 @@ namespace UtilityDrone
 			Vector3 offset = point - eye;
 			float along = Vector3.Dot(offset, aim);
 			float across = (offset - aim * along).magnitude;
-			score = across / (0.45f + Mathf.Max(0f, along) * 0.025f);
+			score = across / (GrappleRules.AimSlack + Mathf.Max(0f, along) * GrappleRules.AimSlackPerMetre);
 			if (!GrappleRules.InAim(along, across) || score >= best) return false;
 
 			Collider blocker = World.Blocker(eye, point, drone, target);

@@ -28,21 +28,21 @@ public sealed partial class Plugin : BaseUnityPlugin
             new AcceptableValueRange<int>(5, 200)), "Cargo", "MaxCargoWeight");
         Rules.CargoLimit = cargoConfig.Value;
         flightSpeedConfig = Config.Bind("Drone", "FlightSpeed", 1f, new ConfigDescription(
-            $"Host: the drone's base flight speed. 1 is normal, 2 flies twice as fast and 0.5 half as fast ({0.1f} to {5f}). Cargo, boost, the battery and damage still change it on top of this.",
-            new AcceptableValueRange<float>(0.1f, 5f)));
+            $"Host: the drone's base flight speed. 1 is normal, 2 flies twice as fast and 0.5 half as fast ({Rules.MinFlightSpeed} to {Rules.MaxFlightSpeed}). Cargo, boost, the battery and damage still change it on top of this.",
+            new AcceptableValueRange<float>(Rules.MinFlightSpeed, Rules.MaxFlightSpeed)));
         Rules.FlightSpeed = flightSpeedConfig.Value;
         flightSpeedConfig.SettingChanged += (_, _) => Rules.FlightSpeed = flightSpeedConfig.Value;
         // There are 20 module toggles, indices 0 to 19, and each defaults to allowed.
-        for (var i = 0; i < 20; i++)
+        for (var i = 0; i < ModuleRules.CatalogSize; i++)
             moduleConfigs[i] = Config.Bind("Modules", ModuleRules.ConfigKey(i), true, $"Host: lets players install the {DockManagementUI.ModuleName(i).ToLowerInvariant()}. Off hides it from the Workshop and its presets, and takes it off the drone.");
         ModuleRules.Disabled = DisabledModulesConfig();
-        maxModulesConfig = Config.Bind("Modules", "MaxModules", 4, new ConfigDescription(
+        maxModulesConfig = Config.Bind("Modules", "MaxModules", ModuleRules.DefaultCapacity, new ConfigDescription(
             "Host: how many modules a drone can have installed at once, from 0 to 5. 5 fills every mount. Lowering it takes the extra modules off the drone, starting with the last mounts in the Workshop. Not recommended to change lower than 4, since it will strip modules off the presets.",
-            new AcceptableValueRange<int>(0, 5)));
+            new AcceptableValueRange<int>(ModuleRules.MinCapacity, ModuleRules.MaxCapacity)));
         ModuleRules.Capacity = maxModulesConfig.Value;
-        workshopPriceConfig = Config.Bind("Modules", "WorkshopPrice", 500, new ConfigDescription(
+        workshopPriceConfig = Config.Bind("Modules", "WorkshopPrice", WorkshopRules.DefaultPrice, new ConfigDescription(
             "Host: credits to unlock the drone Workshop, once per ship. Until then only presets can be fitted. 0 leaves the Workshop open from the start.",
-            new AcceptableValueRange<int>(0, 5000)));
+            new AcceptableValueRange<int>(WorkshopRules.MinPrice, WorkshopRules.MaxPrice)));
         WorkshopRules.Price = workshopPriceConfig.Value;
         keepUpgradesConfig = Config.Bind("Modules", "KeepUpgradesWhenFired", false, "Host: keeps the drone's bought upgrades when the crew is fired. Off loses them, like the Workshop unlock.");
         bothSidesConfig = Config.Bind("Modules", "UnlockBothUpgradeSides", false, "Host: buying one side of the upgrade tree (Improved Batteries or Stronger Motors) no longer locks the other, so the crew can buy both.");
@@ -51,10 +51,10 @@ public sealed partial class Plugin : BaseUnityPlugin
         bothSidesConfig.SettingChanged += (_, _) => { if (Server) { UpgradeRules.BothSides = bothSidesConfig.Value; BroadcastFleet(); } };
         carrySpeedConfig = Moved(Config, "Modules", "MagnetCarrySpeedPercent", 50, new ConfigDescription("Host: how fast the drone flies while the magnet is holding a player or cruiser (a dead body slows it by 25% at most). The higher it is, the slower the drone moves. If you want to zoom around full speed while carrying a massive truck set it to 0. Don't set it to 100 unless you want to not move...", new AcceptableValueRange<int>(0, 100)), "Magnet", "CarrySpeedPercent");
         MagnetRules.CarrySpeed = MagnetRules.SpeedAfterSlowdown(carrySpeedConfig.Value);
-        grappleRangeConfig = Config.Bind("Modules", "GrappleWinchRange", 20, new ConfigDescription($"Host: how far away the grapple winch can hook things, in meters ({5f:0} to {50f:0}).", new AcceptableValueRange<int>(5, 50)));
-        grapplePoundsConfig = Config.Bind("Modules", "GrappleWinchMaxWeight", 30, new ConfigDescription($"Host: the heaviest scrap the grapple winch can reel in, in pounds ({0f:0} to {200f:0}). Anything heavier stays hooked where it is. Employees and dead bodies can always be pulled.", new AcceptableValueRange<int>(0, 200)));
+        grappleRangeConfig = Config.Bind("Modules", "GrappleWinchRange", 20, new ConfigDescription($"Host: how far away the grapple winch can hook things, in meters ({GrappleRules.MinRange:0} to {GrappleRules.MaxRange:0}).", new AcceptableValueRange<int>(5, 50)));
+        grapplePoundsConfig = Config.Bind("Modules", "GrappleWinchMaxWeight", 30, new ConfigDescription($"Host: the heaviest scrap the grapple winch can reel in, in pounds ({GrappleRules.MinMaxItemPounds:0} to {GrappleRules.MaxMaxItemPounds:0}). Anything heavier stays hooked where it is. Employees and dead bodies can always be pulled.", new AcceptableValueRange<int>(0, 200)));
         ApplyGrappleConfig();
-        defibUsesConfig = Moved(Config, "Modules", "DefibrillatorRevivesPerMoon", 0, new ConfigDescription("Host: how many revives the defibrillator allows on each moon, shared by every drone. 0 means no limit.", new AcceptableValueRange<int>(0, 10)), "Defibrillator", "RevivesPerMoon");
+        defibUsesConfig = Moved(Config, "Modules", "DefibrillatorRevivesPerMoon", 0, new ConfigDescription("Host: how many revives the defibrillator allows on each moon, shared by every drone. 0 means no limit.", new AcceptableValueRange<int>(0, DefibRules.MaxUsesPerMoon)), "Defibrillator", "RevivesPerMoon");
         windowSizeConfig = Moved(Config, "Display", "ManagementWindowSize", 75, new ConfigDescription(
             "Client: how much of your screen the drone management window fills, in percent (40 to 100). 75 is the default. Changes show the next time the window draws.",
             new AcceptableValueRange<int>(40, 100)), "Interface", "ManagementWindowSize");
@@ -70,7 +70,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         MaintenanceKitItem.Register();
         new Harmony(Id).PatchAll();
         DroneRunner.Ensure(this);
-        Logger.LogInfo($"Utility Drone {Version} loaded. Protocol {56}, build {typeof(Plugin).Module.ModuleVersionId}; store price {StorePrice} credits.");
+        Logger.LogInfo($"Utility Drone {Version} loaded. Protocol {PacketCodec.Protocol}, build {typeof(Plugin).Module.ModuleVersionId}; store price {StorePrice} credits.");
     }
     internal void Frame()
     {

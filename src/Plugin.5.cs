@@ -392,12 +392,12 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         // Thirteen entries, index-aligned with CostRules.Keys, Defaults and Descriptions, each
         // limited to 0–100.
-        costConfigs = new ConfigEntry<float>[13];
-        for (int i = 0; i < 13; i++)
+        costConfigs = new ConfigEntry<float>[CostRules.Count];
+        for (int i = 0; i < CostRules.Count; i++)
             costConfigs[i] = Moved(Config, "Battery", CostRules.Keys[i], CostRules.Defaults[i],
                 new ConfigDescription(CostRules.Descriptions[i], new AcceptableValueRange<float>(0f, 100f)), "Battery Costs", CostRules.Keys[i]);
-        defibCostConfig = Moved(Config, "Battery", "DefibrillatorPerRevive", 25,
-            new ConfigDescription("Host: battery points one revive costs, from 25 to 100.", new AcceptableValueRange<int>(25, 100)), "Defibrillator", "BatteryCost");
+        defibCostConfig = Moved(Config, "Battery", "DefibrillatorPerRevive", DefibRules.DefaultCostPoints,
+            new ConfigDescription("Host: battery points one revive costs, from 25 to 100.", new AcceptableValueRange<int>(DefibRules.MinCostPoints, DefibRules.MaxCostPoints)), "Defibrillator", "BatteryCost");
         flightCostConfig = Moved(Config, "Battery", "FlightCost", 1f,
             new ConfigDescription("Host: how fast flying drains the battery. 1 is normal, 0 makes flight free and 5 drains five times as fast. Zapping and module costs are separate.", new AcceptableValueRange<float>(0f, 5f)), "Battery Costs", "FlightCost");
         rechargeSpeedConfig = Moved(Config, "Battery", "ChargingSpeed", 1f,

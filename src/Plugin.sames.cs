@@ -229,7 +229,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             grappleSeen.Clear();
             // Hits beyond grappleHits' length are dropped, and trigger colliders are included.
             int count = Physics.OverlapSphereNonAlloc(centre, GrappleRules.ItemSearchRadius, grappleHits,
-                1073742400, QueryTriggerInteraction.Collide);
+                GrappleRules.ItemLayers, QueryTriggerInteraction.Collide);
             for (int i = 0; i < count; i++)
             {
                 var item = grappleHits[i] ? grappleHits[i].GetComponentInParent<GrabbableObject>() : null;
@@ -287,7 +287,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             var lateral = (along - dir * depth).magnitude;
             // Example: at 10 m deep a 0.35 m offset scores 0.35 / (0.45 + 0.25) = 0.5, while at
             // the eye 0.45 m scores 1. Targets behind the eye are scored as if at depth 0.
-            score = lateral / (0.45f + Mathf.Max(0f, depth) * 0.025f);
+            score = lateral / (GrappleRules.AimSlack + Mathf.Max(0f, depth) * GrappleRules.AimSlackPerMetre);
             // The sight test runs only for a candidate that already beats the best score so far.
             return GrappleRules.InAim(depth, lateral) && score < best && World.Sight(eye, point, drone, centre);
         }
@@ -343,7 +343,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             var along = point - eye;
             var depth = Vector3.Dot(along, dir);
             var lateral = (along - dir * depth).magnitude;
-            var score = lateral / (0.45f + Mathf.Max(0f, depth) * 0.025f);
+            var score = lateral / (GrappleRules.AimSlack + Mathf.Max(0f, depth) * GrappleRules.AimSlackPerMetre);
             if (!GrappleRules.InAim(depth, lateral) || score >= best || !World.Sight(eye, point, drone, flea.transform)) continue;
             best = score;
             pick = flea;
@@ -392,7 +392,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             var along = point - eye;
             var depth = Vector3.Dot(along, dir);
             var lateral = (along - dir * depth).magnitude;
-            var score = lateral / (0.45f + Mathf.Max(0f, depth) * 0.025f);
+            var score = lateral / (GrappleRules.AimSlack + Mathf.Max(0f, depth) * GrappleRules.AimSlackPerMetre);
             if (!GrappleRules.InAim(depth, lateral) || score >= best) continue;
             var blocker = World.Blocker(eye, point, drone, nut.transform);
             // The line may hit the shotgun itself. Any other blocker skips this nutcracker.

@@ -787,7 +787,7 @@ internal static class World
             }
 
             // 0.6 m is the allowed miss between the aim line and the trap point.
-            if (!HackRules.InReach(from, along, off, 0.6f) || off >= winner || !Sight(eye, at, drone, trap.NetworkObject.transform)) continue;
+            if (!HackRules.InReach(from, along, off, HackRules.AimRadius) || off >= winner || !Sight(eye, at, drone, trap.NetworkObject.transform)) continue;
             best = trap;
             winner = off;
         }
@@ -977,7 +977,7 @@ internal static class World
     internal static bool WeedTarget(Vector3 point, bool inside, out Vector3 plant, out ulong growth, out int type)
     {
         // Squared, so this is 2 m.
-        const float reach = 2f * 2f;
+        const float reach = WeedRules.Radius * WeedRules.Radius;
         if (Time.unscaledTime >= nextWeedScan)
         {
             nextWeedScan = Time.unscaledTime + 1f;
