@@ -26,7 +26,7 @@ namespace UtilityDrone
         // How long the ring takes to grow to full size.
         internal const float SweepSeconds = 1.5f;
 
-        // A scan with the big module.
+        // One hack of a big trap (a DeviousTraps turret) takes this long.
         internal const float BigSeconds = 15f;
         internal const float BigScan = 15f;
 
@@ -48,7 +48,7 @@ namespace UtilityDrone
             return Math.Min(1f, age / SweepSeconds);
         }
 
-        // How many seconds a scan is displayed for.
+        // How many seconds one hack takes, for a big trap or any other.
         internal static float Duration(bool big)
         {
             return big ? BigSeconds : Seconds;

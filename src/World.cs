@@ -867,7 +867,8 @@ internal static class World
             .OrderBy(e => Vector3.Distance(e.entrancePoint.position, s.Position)).FirstOrDefault();
     }
 
-    // A free spot in front of the outside entrance nearest the given point.
+    // A free spot at the inside end of the entrance nearest the given point, where a drone
+    // launched to a crewmate inside the facility appears.
     internal static bool FacilitySpawn(Vector3 near, Transform drone, out Vector3 destination, out float yaw)
     {
         destination = default;
