@@ -58,7 +58,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // The event is sent even without a drone (position zero) or dog (Client 0).
         Emit(new GameEvent
         {
-            Kind = 49,
+            Kind = EyelessDogRules.LetGoEvent,
             Client = dog ? dog.NetworkObjectId : 0UL,
             Item = id,
             Position = drone is not null ? drone.Position : Vector3.zero,
@@ -108,7 +108,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         var dog = DogById(e.Client);
         // Kind 48 records a hold, and any other kind is a let-go. DogHolds is updated before the
         // dog check, so the map stays right even when the dog is gone or dead.
-        if (e.Kind == 48)
+        if (e.Kind == EyelessDogRules.GrabEvent)
         {
             DogHolds[e.Item] = e.Client;
             if (!dog || dog.isEnemyDead) return;

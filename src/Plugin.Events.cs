@@ -34,11 +34,11 @@ public sealed partial class Plugin : BaseUnityPlugin {
    // again if it were received again.
    if (eventOrder.Count > 512) seenEvents.Remove(eventOrder.Dequeue());
   }
-  if (e.Kind == 53) {
+  if (e.Kind == UpgradeRules.LinkEvent) {
    if (network && e.Client == network.LocalClientId) View.Link(e.Item);
    return;
   }
-  if (e.Kind == 28) {
+  if (e.Kind == FlightRules.BumpEvent) {
    // Strength is the direction's length clamped to 0..1. Zero or non-finite values play nothing.
    float strength = Mathf.Clamp01(e.Direction.magnitude);
    if (strength <= 0f || !Rules.Finite(strength)) return;
@@ -50,32 +50,32 @@ public sealed partial class Plugin : BaseUnityPlugin {
    return;
   }
   if (e.Kind == 35 || e.Kind == 36) { ApplyNutcrackerHunt(e); return; }
-  if (e.Kind == 37 || e.Kind == 38) { ApplyTurretAim(e); return; }
-  if (e.Kind == 39 || e.Kind == 40) { ApplyLootBug(e); return; }
+  if (e.Kind == TrapRules.TurretAimEvent || e.Kind == TrapRules.TurretAimEndEvent) { ApplyTurretAim(e); return; }
+  if (e.Kind == (int)GameEventKind.LootBugGrab || e.Kind == (int)GameEventKind.LootBugRelease) { ApplyLootBug(e); return; }
   if (e.Kind == 41 || e.Kind == 42 || e.Kind == 43) {
    try { ApplyButler(e); } catch (Exception ex) { Report("Butler event failed", ex); }
    return;
   }
   if (e.Kind == 44 || e.Kind == 45) { ApplySapsucker(e); return; }
   if (e.Kind == 46 || e.Kind == 47) { ApplySnake(e); return; }
-  if (e.Kind == 48 || e.Kind == 49) {
+  if (e.Kind == EyelessDogRules.GrabEvent || e.Kind == EyelessDogRules.LetGoEvent) {
    try { ApplyDog(e); } catch (Exception ex) { Report("Eyeless dog event failed", ex); }
    return;
   }
-  if (e.Kind == 34) {
+  if (e.Kind == PacketKind.DroneWrecked) {
    try { ApplyWreckBlast(e, 1f); } catch (Exception ex) { Report("Drone wreck blast failed", ex); }
    return;
   }
-  if (e.Kind == 52) {
+  if (e.Kind == HealthRules.KamikazeBlastEvent) {
    try { ApplyWreckBlast(e, HealthRules.KamikazeScale); }
    catch (Exception ex) { Report("Drone kamikaze blast failed", ex); }
    return;
   }
-  if (e.Kind == 33) {
+  if (e.Kind == HealthRules.ShovelHitEvent) {
    try { ApplyShovelHit(e); } catch (Exception ex) { Report("Drone shovel hit failed", ex); }
    return;
   }
-  if (e.Kind == 51) {
+  if (e.Kind == PacketKind.RodStruck) {
    try { ApplyRodStrike(e); } catch (Exception ex) { Report("Drone lightning rod failed", ex); }
    return;
   }
@@ -104,11 +104,11 @@ public sealed partial class Plugin : BaseUnityPlugin {
    if (marker) DroneWeedKiller.For(marker).BeginTreatment(this, e);
    return;
   }
-  if (e.Kind == 19) {
+  if (e.Kind == PacketKind.PlayerHealed) {
    try { ApplyHeal(e); } catch (Exception ex) { Report("Drone healing beam failed", ex); }
    return;
   }
-  if (e.Kind == 26) {
+  if (e.Kind == PacketKind.GrenadeFired) {
    try { ApplyGrenade(e); } catch (Exception ex) { Report("Drone stun grenade launcher failed", ex); }
    return;
   }
@@ -124,16 +124,16 @@ public sealed partial class Plugin : BaseUnityPlugin {
    try { ApplyBlast(e); } catch (Exception ex) { Report("Drone self destruct failed", ex); }
    return;
   }
-  if (e.Kind == 32) {
+  if (e.Kind == BombRules.ArrivedEvent) {
    try { ApplyArrived(e); } catch (Exception ex) { Report("Drone arrival notice failed", ex); }
    return;
   }
-  if (e.Kind == 22) {
+  if (e.Kind == PacketKind.TrapExploded) {
    try { ApplyTrapExplosion(e); } catch (Exception ex) { Report("Drone trap explosion failed", ex); }
    return;
   }
-  if (e.Kind == 21) { PlayMagnetSound(e); return; }
-  if (e.Kind == 20) { ApplyFullHealth(e); return; }
+  if (e.Kind == (int)GameEventKind.MagnetSound) { PlayMagnetSound(e); return; }
+  if (e.Kind == PacketKind.PlayerHealthSet) { ApplyFullHealth(e); return; }
   if (e.Kind == 16) {
    // Damage is applied only by the targeted player's own game, and only for 1 to 100 points. The
    // unit direction is scaled by 5 to give the hit force.
@@ -210,8 +210,8 @@ public sealed partial class Plugin : BaseUnityPlugin {
    }
    return;
   }
-  if (e.Kind == 13) { OpenHatch(e); return; }
-  if (e.Kind == 29) { DropFromHatch(e); return; }
+  if (e.Kind == PacketKind.HatchEmptied) { OpenHatch(e); return; }
+  if (e.Kind == PacketKind.HatchItemDropped) { DropFromHatch(e); return; }
   if (e.Kind == CarLayer || e.Kind == 31) {
    try {
     if (e.Kind == CarLayer) ApplyGrappleLatch(e);
@@ -540,7 +540,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
   // Zeroing velocity keeps leftover motion from carrying the drone out of the jaws.
   if (running.TryGetValue(drone.Id, out Runtime run)) run.Velocity = Vector3.zero;
   Emit(new GameEvent {
-   Kind = 48, Client = dog.NetworkObjectId, Item = drone.Id,
+   Kind = EyelessDogRules.GrabEvent, Client = dog.NetworkObjectId, Item = drone.Id,
    Position = dog.transform.position
   });
   if (drone.Pilot != ulong.MaxValue)

@@ -183,7 +183,7 @@ namespace UtilityDrone
             bug.SwitchToBehaviourState(1);
             // Client carries the bug's NetworkObjectId rather than a player id; ApplyLootBug
             // stores it in LootBugHolds and LootBugArms matches bugs against it.
-            Emit(new GameEvent { Kind = (byte)GameEventKind.LootBugGrab, Client = id, Item = drone.Id, Position = bug.transform.position });
+            Emit(new GameEvent { Kind = (int)GameEventKind.LootBugGrab, Client = id, Item = drone.Id, Position = bug.transform.position });
             // ulong.MaxValue means the drone has no pilot to tell.
             if (drone.Pilot != ulong.MaxValue) Tell(drone.Pilot, "A loot bug grabbed the drone!");
             Info("Loot bug " + id + " grabbed drone " + drone.Id + " and is taking it to its nest");
@@ -223,7 +223,7 @@ namespace UtilityDrone
                     var bug = pair.Value;
                     // The release event still goes out for a drone that has left the fleet, so
                     // LootBugHolds drops it everywhere.
-                    if (!Fleet.TryGetValue(pair.Key, out var drone)) { lootHolds.Remove(pair.Key); lootHeldSince.Remove(pair.Key); Emit(new GameEvent { Kind = (byte)GameEventKind.LootBugRelease, Item = pair.Key }); continue; }
+                    if (!Fleet.TryGetValue(pair.Key, out var drone)) { lootHolds.Remove(pair.Key); lootHeldSince.Remove(pair.Key); Emit(new GameEvent { Kind = (int)GameEventKind.LootBugRelease, Item = pair.Key }); continue; }
                     var usable = drone.Deployed && !drone.Docked && !drone.Returning && !(drone.Rebuild > 0f);
                     // Behaviour state 2 also makes the bug let go.
                     if (!LootBugsOn || !usable || !bug || !bug.IsSpawned || !bug.IsOwner || bug.isEnemyDead
@@ -263,7 +263,7 @@ namespace UtilityDrone
             lootFreed[drone.Id] = new LootFreed { Time = Time.time, Nest = nest ?? new Vector3(float.NaN, float.NaN, float.NaN) };
             // A drone dropped at the nest is put 0.4 m above it.
             if (nest.HasValue) drone.Position = nest.Value + Vector3.up * 0.4f;
-            Emit(new GameEvent { Kind = (byte)GameEventKind.LootBugRelease, Item = drone.Id, Position = drone.Position });
+            Emit(new GameEvent { Kind = (int)GameEventKind.LootBugRelease, Item = drone.Id, Position = drone.Position });
             if (message != null && drone.Pilot != ulong.MaxValue) Tell(drone.Pilot, message);
             Info("Drone " + drone.Id + " let go by a loot bug" + (nest.HasValue ? " at its nest" : ""));
             BroadcastFleet();
@@ -329,7 +329,7 @@ namespace UtilityDrone
             runtime.MagnetArmed = false;
             runtime.MagnetHold = 0f;
             state.DropProgress = 0f;
-            Emit(new GameEvent { Kind = (byte)GameEventKind.MagnetSound, Item = state.Id, Inside = true });
+            Emit(new GameEvent { Kind = (int)GameEventKind.MagnetSound, Item = state.Id, Inside = true });
         }
 
         /// <summary>
@@ -380,7 +380,7 @@ namespace UtilityDrone
         void DropCarried(DroneState state)
         {
             ClearCarry(state);
-            Emit(new GameEvent { Kind = (byte)GameEventKind.MagnetSound, Item = state.Id });
+            Emit(new GameEvent { Kind = (int)GameEventKind.MagnetSound, Item = state.Id });
         }
 
         static void ClearCarry(DroneState state)

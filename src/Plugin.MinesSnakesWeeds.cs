@@ -440,7 +440,7 @@ namespace UtilityDrone
             if (UpgradeRules.Level(13) <= 0 || runtime.Lease.Owner != sender || s.Pilot != sender)
                 return;
             if (!s.Deployed || s.Docked || s.Returning || s.Rebuild > 0f || HealthRules.Wrecked(s.Health)) return;
-            Emit(new GameEvent { Kind = 52, Item = s.Id, Position = s.Position, Inside = s.Inside });
+            Emit(new GameEvent { Kind = HealthRules.KamikazeBlastEvent, Item = s.Id, Position = s.Position, Inside = s.Inside });
             // With health rules off there is no wreck, so the drone returns instead.
             if (HealthRules.Enabled) s.Health = 0f;
             else BeginReturn(s, runtime, "Drone self-destructed. Returning to its charging station.");

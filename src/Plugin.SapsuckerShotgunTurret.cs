@@ -264,7 +264,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     if (DamageDrone(s.Id, 20))
       Info($"Drone {s.Id} hit with a shovel by {player.playerUsername}: {HealthRules.Scaled(20):0} damage, {s.Health:0} health left");
     // The knock event goes out even when DamageDrone refuses the damage.
-    Emit(new GameEvent { Kind = 33, Item = s.Id, Client = sender,
+    Emit(new GameEvent { Kind = HealthRules.ShovelHitEvent, Item = s.Id, Client = sender,
       Position = s.Position, Direction = direction, Inside = s.Inside });
   }
 
@@ -440,7 +440,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     TurretSight.Invoke(turret) = true;
     turret.turretMode = TurretMode.Charging;
     turret.SetToModeClientRpc((int)TurretMode.Charging);
-    Emit(new GameEvent { Kind = 37, Client = id, Item = drone.Id, Position = turret.transform.position });
+    Emit(new GameEvent { Kind = TrapRules.TurretAimEvent, Client = id, Item = drone.Id, Position = turret.transform.position });
     Info($"Turret {id} spotted drone {drone.Id}");
   }
 
@@ -448,7 +448,7 @@ public sealed partial class Plugin : BaseUnityPlugin
   {
     turretLost.Remove(id);
     if (release) { turret.turretMode = TurretMode.Detection; turret.SetToModeClientRpc((int)TurretMode.Detection); }
-    Emit(new GameEvent { Kind = 38, Client = id });
+    Emit(new GameEvent { Kind = TrapRules.TurretAimEndEvent, Client = id });
   }
 
   /// <summary>
@@ -456,7 +456,7 @@ public sealed partial class Plugin : BaseUnityPlugin
   /// </summary>
   void ApplyTurretAim(GameEvent e)
   {
-    if (e.Kind == 37) TurretAims[e.Client] = e.Item;
+    if (e.Kind == TrapRules.TurretAimEvent) TurretAims[e.Client] = e.Item;
     else TurretAims.Remove(e.Client);
   }
 }

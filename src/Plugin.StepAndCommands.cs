@@ -203,7 +203,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     if (bump > 0 && Time.unscaledTime >= runtime.NextBump)
                     {
                         runtime.NextBump = Time.unscaledTime + 0.4f;
-                        Emit(new GameEvent { Kind = 28, Item = state.Id, Client = state.Pilot,
+                        Emit(new GameEvent { Kind = FlightRules.BumpEvent, Item = state.Id, Client = state.Pilot,
                             Position = state.Position, Direction = deflection.normalized * bump, Inside = state.Inside });
                     }
                 }
@@ -408,7 +408,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     state.Position = Docking.DockPosition; state.Yaw = Docking.DockYaw; state.Pitch = 0;
                     state.Inside = false; state.Epoch++; runtime.LaunchElapsed = -1; runtime.Velocity = Vector3.zero;
                     runtime.LinkLeft = 2f; runtime.LinkSpawn = deployPos; runtime.LinkYaw = deployYaw;
-                    Emit(new GameEvent { Kind = 53, Item = state.Id, Client = sender });
+                    Emit(new GameEvent { Kind = UpgradeRules.LinkEvent, Item = state.Id, Client = sender });
                 }
                 else if (state.Docked)
                 {

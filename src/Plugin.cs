@@ -343,7 +343,7 @@ namespace UtilityDrone {
             // back.
             if (!round || round.inShipPhase || round.shipIsLeaving || !round.shipHasLanded || !Docking.Available) Docking.Dock(state);
             else { state.Position += Vector3.down * 1000f; Docking.StartReturn(state, false); }
-            Emit(new GameEvent { Kind = 32, Item = state.Id }); BroadcastFleet();
+            Emit(new GameEvent { Kind = BombRules.ArrivedEvent, Item = state.Id }); BroadcastFleet();
             return true;
         }
         static void CompanyNotice(string text, bool warning) {
