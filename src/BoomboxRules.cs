@@ -12,9 +12,9 @@ namespace UtilityDrone
         /// </summary>
         internal static float BatteryPerSecond => CostRules.Share(8);
         internal static bool CanToggle(uint modules, int mode, bool deployed, bool returning, float charge)
-            => (ModuleRules.Has(modules, 9) && mode == 9) && deployed && !returning && Rules.Finite(charge) && charge > 0;
+            => (ModuleRules.Has(modules, ModuleRules.BoomboxMode) && mode == ModuleRules.BoomboxMode) && deployed && !returning && Rules.Finite(charge) && charge > 0;
         internal static bool KeepsPlaying(uint modules, bool deployed, bool docked, float charge)
-            => ModuleRules.Has(modules, 9) && deployed && !docked && Rules.Finite(charge) && charge > 0;
+            => ModuleRules.Has(modules, ModuleRules.BoomboxMode) && deployed && !docked && Rules.Finite(charge) && charge > 0;
         internal static float Drain(float charge, float seconds)
             => Math.Max(0, charge - (Rules.Finite(seconds) ? Math.Max(0, seconds) : 0) * BatteryPerSecond);
         /// <summary>

@@ -299,7 +299,7 @@ namespace UtilityDrone
 
         internal void Tick(Plugin plugin, DroneState state, Vector3 position, float yaw)
         {
-            bool installed = ModuleRules.Has(plugin.Appearance.Modules, 6) && !plugin.ModulesOff(state);
+            bool installed = ModuleRules.Has(plugin.Appearance.Modules, ModuleRules.HealMode) && !plugin.ModulesOff(state);
             // A drone without the module never builds the pylon.
             if (!installed && !model) return;
             if (!EnsureReady()) return;

@@ -729,7 +729,7 @@ internal static class DroneHud
         // The RESERVE box, left of the battery box, while a spare battery is ready.
         if (UpgradeRules.ReserveReady(UpgradeRules.Level(UpgradeRules.EmergencyReserve), state.ReserveUsed))
         { DrawReserve(antennaTop - ListenGap - ReserveWidth); }
-        bool singleTarget = mode == 0, supportTarget = mode == 1;
+        bool singleTarget = mode == 0, supportTarget = mode == DefibRules.Mode;
         Color modeColor = ModuleColor(mode);
         // From here the module box is drawn at moduleAlpha clamped to 0..1. GUI.color is restored
         // at the end and again in finally.

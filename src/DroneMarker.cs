@@ -436,7 +436,7 @@ internal sealed class DroneMarker : MonoBehaviour
             weedBlock.SetColor("_Color", weedkiller);
             // Module bit 5 tints the reservoir orange; otherwise the block is cleared to the
             // material colour.
-            SprayerReservoir.SetPropertyBlock(ModuleRules.Has(modules, 5) ? weedBlock : null);
+            SprayerReservoir.SetPropertyBlock(ModuleRules.Has(modules, ModuleRules.WeedMode) ? weedBlock : null);
         }
         appliedModules = modules;
     }

@@ -582,7 +582,7 @@ internal sealed class DroneTargetIndicators
                 nextTargets = Time.unscaledTime + 0.05f;
                 zappable.Clear();
                 revive = null;
-                if (mode == 1 && DefibRules.Affordable(state.Charge, plugin.Appearance.Battery)
+                if (mode == DefibRules.Mode && DefibRules.Affordable(state.Charge, plugin.Appearance.Battery)
                     && DefibRules.HasUses(plugin.RevivesUsed))
                     revive = World.Body(aim, drone.transform);
                 if (mode == 0)
@@ -615,7 +615,7 @@ internal sealed class DroneTargetIndicators
 
             // Revive conditions are checked again every frame. The badge disappears as soon as
             // charge or uses run out, without waiting for the next refresh.
-            if (mode == 1 && DefibRules.Affordable(state.Charge, plugin.Appearance.Battery)
+            if (mode == DefibRules.Mode && DefibRules.Affordable(state.Charge, plugin.Appearance.Battery)
                 && DefibRules.HasUses(plugin.RevivesUsed) && revive && Medical.Available(revive) && revive.deadBody.bodyParts is { Length: > 0 }
                 && revive.deadBody.bodyParts[0])
                 DroneHud.DrawTargetBadge(camera, revive.deadBody.bodyParts[0].position + Vector3.up * 0.9f, 1, "REVIVE");

@@ -427,22 +427,22 @@ namespace UtilityDrone
         // Shows or hides the extra constructions that go with each module.
         private void ShowExtras(uint modules)
         {
-            DroneShotgun.For(marker).Show(ModuleRules.Has(modules, 4));
-            DroneHealBeam.For(marker).Show(ModuleRules.Has(modules, 6));
-            DroneMagnet.For(marker).Show(ModuleRules.Has(modules, 7));
-            DroneHacker.For(marker).Show(ModuleRules.Has(modules, 8));
-            DroneBoombox.For(marker).Show(ModuleRules.Has(modules, 9));
-            DroneBomb.For(marker).Show(ModuleRules.Has(modules, 10));
-            DroneNeedleGun.For(marker).Show(ModuleRules.Has(modules, 11));
-            DroneCharger.For(marker).Show(ModuleRules.Has(modules, 12));
-            DroneDefibrillator.For(marker).Show(ModuleRules.Has(modules, 1));
-            DroneThermal.For(marker).Show(ModuleRules.Has(modules, 13));
-            DroneGrenadeLauncher.For(marker).Show(ModuleRules.Has(modules, 14));
-            DroneBeacon.For(marker).Show(ModuleRules.Has(modules, 15));
-            DronePinger.For(marker).Show(ModuleRules.Has(modules, 16));
-            DroneGrapple.For(marker).Show(ModuleRules.Has(modules, 17));
-            DroneLootXray.For(marker).Show(ModuleRules.Has(modules, 18));
-            DroneLightningRod.For(marker).Show(ModuleRules.Has(modules, 19));
+            DroneShotgun.For(marker).Show(ModuleRules.Has(modules, ShotgunRules.Mode));
+            DroneHealBeam.For(marker).Show(ModuleRules.Has(modules, ModuleRules.HealMode));
+            DroneMagnet.For(marker).Show(ModuleRules.Has(modules, ModuleRules.MagnetMode));
+            DroneHacker.For(marker).Show(ModuleRules.Has(modules, ModuleRules.HackMode));
+            DroneBoombox.For(marker).Show(ModuleRules.Has(modules, ModuleRules.BoomboxMode));
+            DroneBomb.For(marker).Show(ModuleRules.Has(modules, BombRules.Mode));
+            DroneNeedleGun.For(marker).Show(ModuleRules.Has(modules, NeedleRules.Mode));
+            DroneCharger.For(marker).Show(ModuleRules.Has(modules, ModuleRules.ChargerMode));
+            DroneDefibrillator.For(marker).Show(ModuleRules.Has(modules, DefibRules.Mode));
+            DroneThermal.For(marker).Show(ModuleRules.Has(modules, ModuleRules.ThermalMode));
+            DroneGrenadeLauncher.For(marker).Show(ModuleRules.Has(modules, ModuleRules.GrenadeMode));
+            DroneBeacon.For(marker).Show(ModuleRules.Has(modules, ModuleRules.BeaconMode));
+            DronePinger.For(marker).Show(ModuleRules.Has(modules, ModuleRules.PingMode));
+            DroneGrapple.For(marker).Show(ModuleRules.Has(modules, ModuleRules.GrappleMode));
+            DroneLootXray.For(marker).Show(ModuleRules.Has(modules, ModuleRules.LootMode));
+            DroneLightningRod.For(marker).Show(ModuleRules.Has(modules, ModuleRules.RodMode));
         }
         // Brings the model to the game's appearance and reads the result back, so the picture
         // cannot drift from the drone attached to the player.

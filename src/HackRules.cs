@@ -78,7 +78,7 @@ namespace UtilityDrone
         internal static bool CanUse(uint modules, int mode, bool deployed, bool returning, bool locked, float charge)
         {
             // The hack uses 8 both as its module number and as its mode value.
-            return ModuleRules.Has(modules, 8) && mode == 8
+            return ModuleRules.Has(modules, ModuleRules.HackMode) && mode == ModuleRules.HackMode
                 && deployed && !returning && !locked && Rules.Finite(charge) && charge > 0f;
         }
 

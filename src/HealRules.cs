@@ -24,7 +24,7 @@ namespace UtilityDrone
         internal static bool CanUse(uint modules, int mode, bool deployed, bool returning,
             bool locked, float charge)
         {
-            return ModuleRules.Has(modules, 6) && mode == 6
+            return ModuleRules.Has(modules, ModuleRules.HealMode) && mode == ModuleRules.HealMode
                 && deployed && !returning && !locked && Rules.Finite(charge) && charge > 0f;
         }
 

@@ -54,7 +54,7 @@ internal static class MagnetRules
     /// </summary>
     internal static bool CanUse(uint modules, int mode, bool deployed, bool returning, bool locked, float charge)
     {
-        return ModuleRules.Has(modules, 7) && mode == 7
+        return ModuleRules.Has(modules, ModuleRules.MagnetMode) && mode == ModuleRules.MagnetMode
             && deployed && !returning && !locked && Rules.Finite(charge) && charge > 0f;
     }
 

@@ -447,7 +447,7 @@ internal sealed class PilotView {
             if (use != null && use.wasPressedThisFrame) {
                 // Ping uses the same button that fires every other module, so the click opens the
                 // colour-and-label prompt instead of firing.
-                if (mode == 16) {
+                if (mode == ModuleRules.PingMode) {
                     // For the ping module, op stays Input, so the click only opens the prompt and
                     // sends no Use.
                     BeginTyping(mine);
@@ -455,7 +455,7 @@ internal sealed class PilotView {
                     op = Op.Rotate;
                 }
                 // A click with no shells left and no reload running shows the empty-gun cue.
-                if (mode == 4 && mine.Shells <= 0 && plugin.ShotgunReloadRemaining(mine) <= 0f) {
+                if (mode == ShotgunRules.Mode && mine.Shells <= 0 && plugin.ShotgunReloadRemaining(mine) <= 0f) {
                     noAmmoClicked = Time.unscaledTime;
                 }
             }
@@ -522,7 +522,7 @@ internal sealed class PilotView {
 
     private void TickTyping(DroneState state) {
         // Anything that makes the ping unusable ends the prompt without sending.
-        if (Keyboard.current == null || mode != 16 ||
+        if (Keyboard.current == null || mode != ModuleRules.PingMode ||
             !PingRules.CanUse(plugin.Appearance.Modules, state.Deployed, state.Returning, state.Busy,
                 state.Charge)) {
             EndTyping();
@@ -1496,42 +1496,42 @@ internal sealed class PilotView {
             state.LockDoor != ulong.MaxValue ? string.Format(
                 "LOCKPICKING — MOVEMENT LOCKED\n{0:F1}s remaining\nCosts {1} {2} on completion",
                 state.LockRemaining, CostRules.Text(1), CostRules.Unit(1)) :
-            mode != 1 ? (mode == 2 ? string.Format("PRESS LMB TO UNLOCK A DOOR. TAKES {0:0} SECONDS AND COSTS {1} {2}.",
+            mode != DefibRules.Mode ? (mode == 2 ? string.Format("PRESS LMB TO UNLOCK A DOOR. TAKES {0:0} SECONDS AND COSTS {1} {2}.",
                     15f, CostRules.Text(1), CostRules.Unit(1).ToUpperInvariant()) :
                 state.Zapping ? "STUNNING" : "Hold LMB to continually zap an enemy (10m range, costs " + CostRules.Text(0) + " " + CostRules.Unit(0) + " per second)") :
             DefibStatus(state);
-        if (mode == 3 && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
+        if (mode == ModuleRules.PaintMode && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
             hint = "Hold LMB to spray paint (unlimited supply)\nUses " + CostRules.Text(2) + " " + CostRules.Unit(2) + " per second.";
         }
         if (mode < 0) {
-            hint = ModuleRules.Has(plugin.Appearance.Modules, 19) && plugin.StormActive
+            hint = ModuleRules.Has(plugin.Appearance.Modules, ModuleRules.RodMode) && plugin.StormActive
                 ? string.Format("Lightning rod up: lightning within {0:0}m strikes the drone and fills its battery.", 40f)
-                : ModuleRules.Has(plugin.Appearance.Modules, 13)
+                : ModuleRules.Has(plugin.Appearance.Modules, ModuleRules.ThermalMode)
                 ? string.Format("Thermal scanner on: enemies within {0:0}m show through walls.", 25f)
-                : ModuleRules.Has(plugin.Appearance.Modules, 18)
+                : ModuleRules.Has(plugin.Appearance.Modules, ModuleRules.LootMode)
                 ? string.Format("Scrap scanner on: scrap within {0:0}m shows through walls.", 16f)
-                : ModuleRules.Has(plugin.Appearance.Modules, 15)
+                : ModuleRules.Has(plugin.Appearance.Modules, ModuleRules.BeaconMode)
                 ? "Beacon on: your crew can see the drone through walls."
                 : "Install modules at the charging station.";
         }
-        if (mode == 4) {
+        if (mode == ShotgunRules.Mode) {
             hint = "LMB: Fire. Costs 1 shell + " + CostRules.Text(3) + " " + CostRules.Unit(3) + " per shot.";
         }
-        if (mode == 5 && state.Charge > 0f &&
+        if (mode == ModuleRules.WeedMode && state.Charge > 0f &&
             state.LockDoor == ulong.MaxValue) {
             hint = "Click LMB to spray weed killer (unlimited supply)\nOne short burst per click.";
         }
-        if (mode == 6 && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
+        if (mode == ModuleRules.HealMode && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
             hint = "Hold LMB on an injured employee to heal them 5HP/s. Costs " + CostRules.Text(4) + " " + CostRules.Unit(4) + "/s.";
         }
-        if (mode == 7 && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
+        if (mode == ModuleRules.MagnetMode && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
             hint = state.CarryKind != CarryKind.None
                 ? string.Format("Holding: {0:0}% speed, {1} battery points per second\nHold LMB for 0.5s to drop.",
                     MagnetRules.SpeedFactor(state.CarryKind) * 100f,
                     CostRules.Text(MagnetRules.BatteryPerSecond(state.CarryKind) * 100f))
                 : "HOVER OVER AN EMPLOYEE OR THE CRUISER AND PRESS LMB TO PICK UP. DRAINS BATTERY RAPIDLY WHILE IN USE!";
         }
-        if (state.Hacking != ulong.MaxValue || mode == 8 && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
+        if (state.Hacking != ulong.MaxValue || mode == ModuleRules.HackMode && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
             hint = state.Hacking != ulong.MaxValue
                 ? string.Format("HACKING — MOVEMENT LOCKED\n{0:F1}s remaining. {1}.\nCosts {2} {3} on completion",
                     HackRules.Remaining(state.HackProgress, plugin.HackSeconds(state.Hacking)),
@@ -1539,39 +1539,39 @@ internal sealed class PilotView {
                 : string.Format("CLICK LMB TO HACK A TRAP IN RANGE. DESTROYS THE TRAP UPON COMPLETION. COSTS " +
                     "{0} BATTERY PER HACK. PINGS NEARBY TRAPS EVERY {1:0} SECONDS.", CostRules.Text(7), 5f);
         }
-        if (mode == 9 && state.LockDoor == ulong.MaxValue && state.Hacking == ulong.MaxValue) {
+        if (mode == ModuleRules.BoomboxMode && state.LockDoor == ulong.MaxValue && state.Hacking == ulong.MaxValue) {
             hint = state.Boombox
                 ? "MUSIC ON — click LMB to stop\nKeeps playing while you swap modules. Uses " +
                     CostRules.Text(8) + " " + CostRules.Unit(8) + " per second."
                 : "Click LMB to play music\nKeeps playing while you swap modules. Uses " +
                     CostRules.Text(8) + " " + CostRules.Unit(8) + " per second.";
         }
-        if (mode == 10 && state.LockDoor == ulong.MaxValue && state.Hacking == ulong.MaxValue) {
+        if (mode == BombRules.Mode && state.LockDoor == ulong.MaxValue && state.Hacking == ulong.MaxValue) {
             hint = state.BombArm > 0f
                 ? "ARMING SELF DESTRUCT\nKeep holding LMB. Let go to cancel."
                 : string.Format("Hold LMB to arm the bomb. Triggers a {0:0}m explosion after a {1:0.#} second delay. Usable once per mission.",
                     50f, 8.5f);
         }
-        if (mode == 11 && state.LockDoor == ulong.MaxValue &&
+        if (mode == NeedleRules.Mode && state.LockDoor == ulong.MaxValue &&
             state.Hacking == ulong.MaxValue) {
             hint = state.Needles > 0
                 ? string.Format("Click LMB on a teammate within range to inject him with combat stimulants. " +
                     "Boosts speed, defense, melee damage, and stamina for {0:0}s.", 20f)
                 : string.Format("OUT OF NEEDLES\nReturn to the charging dock to reload ({0:0}s per needle).", 15f);
         }
-        if (mode == 14 && state.LockDoor == ulong.MaxValue &&
+        if (mode == ModuleRules.GrenadeMode && state.LockDoor == ulong.MaxValue &&
             state.Hacking == ulong.MaxValue) {
             hint = state.Grenades <= 0
                 ? string.Format("Return to the charging dock to refill ({0:0}s per grenade).", 15f)
                 : "Click LMB to fire a stun grenade";
         }
-        if (mode == 16 && state.LockDoor == ulong.MaxValue &&
+        if (mode == ModuleRules.PingMode && state.LockDoor == ulong.MaxValue &&
             state.Hacking == ulong.MaxValue) {
             hint = typing ? "Type the ping's label, scroll to pick red, blue or green, then press Enter or click " +
                     ControlsRules.MouseName(useButton.Value) + " to send it."
                 : "CLICK LMB TO PLACE A PING. EVERYONE IN RANGE CAN SEE IT, EVEN THROUGH WALLS.";
         }
-        if (mode == 17 && state.LockDoor == ulong.MaxValue &&
+        if (mode == ModuleRules.GrappleMode && state.LockDoor == ulong.MaxValue &&
             state.Hacking == ulong.MaxValue) {
             // A refusal outranks the reel-in line.
             hint = plugin.GrappleTooHeavy(state)
@@ -1609,10 +1609,10 @@ internal sealed class PilotView {
             KeyLabel("Listen"), Time.unscaledTime - listenSwapped);
         float diameter = 30f * HudTheme.UserScale;
         // Modules that draw their own aim markers, and a busy drone, get no centre cross.
-        if (mode != 3 && mode != 4 &&
-            mode != 5 && mode != 6 &&
-            mode != 9 && mode != 10 && mode != 11 &&
-            mode != 14 && mode != 17 && !state.Busy) {
+        if (mode != ModuleRules.PaintMode && mode != ShotgunRules.Mode &&
+            mode != ModuleRules.WeedMode && mode != ModuleRules.HealMode &&
+            mode != ModuleRules.BoomboxMode && mode != BombRules.Mode && mode != NeedleRules.Mode &&
+            mode != ModuleRules.GrenadeMode && mode != ModuleRules.GrappleMode && !state.Busy) {
             centreStyle.fontSize = Mathf.RoundToInt(20f * HudTheme.UserScale);
             GUI.Label(new Rect(Screen.width * 0.5f - diameter * 0.5f, Screen.height * 0.5f - diameter * 0.5f, diameter, diameter), "+", centreStyle);
             // centreStyle is shared, so its size goes back to 20 after the cross.
@@ -1643,36 +1643,36 @@ internal sealed class PilotView {
             } else if (state.Hacking != ulong.MaxValue) {
                 targetIndicators.DrawHackProgress(plugin, state);
             } else {
-                if (mode == 4) {
+                if (mode == ShotgunRules.Mode) {
                     DrawShotgunAim(state);
                 }
-                if (mode == 3) {
+                if (mode == ModuleRules.PaintMode) {
                     targetIndicators.DrawPaint(camera, state, plugin.RenderPose(state), yaw, pitch);
                 }
-                if (mode == 5) {
+                if (mode == ModuleRules.WeedMode) {
                     targetIndicators.DrawWeed(camera, state, plugin.RenderPose(state), yaw, pitch);
                 }
-                if (mode == 6) {
+                if (mode == ModuleRules.HealMode) {
                     targetIndicators.DrawHeal(plugin, camera, state, plugin.RenderPose(state), yaw, pitch);
                 }
-                if (mode == 7) {
+                if (mode == ModuleRules.MagnetMode) {
                     targetIndicators.DrawMagnet(plugin, camera, state, plugin.RenderPose(state));
                 }
-                if (mode == 8) {
+                if (mode == ModuleRules.HackMode) {
                     targetIndicators.DrawHack(plugin, camera, state, plugin.RenderPose(state), yaw, pitch);
                 }
-                if (mode == 17) {
+                if (mode == ModuleRules.GrappleMode) {
                     targetIndicators.DrawGrapple(plugin, camera, state, plugin.RenderPose(state), yaw, pitch);
                 }
-                if (mode == 11) {
+                if (mode == NeedleRules.Mode) {
                     targetIndicators.DrawNeedle(plugin, camera, state, plugin.RenderPose(state), yaw, pitch);
                 }
-                if (mode == 14) {
+                if (mode == ModuleRules.GrenadeMode) {
                     targetIndicators.DrawGrenade(camera, state, plugin.RenderPose(state), yaw, pitch);
                 }
             }
         }
-        if (mode == 1 && state.Reviving != ulong.MaxValue) {
+        if (mode == DefibRules.Mode && state.Reviving != ulong.MaxValue) {
             // Revive progress is shown as a fraction of 5.
             DroneHud.DrawReviveProgress(state.ReviveProgress / 5f);
         }

@@ -81,7 +81,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     // rejected requests count too.
     if (nextRecharge.TryGetValue(sender, out float next) && Time.unscaledTime < next) return;
     nextRecharge[sender] = Time.unscaledTime + 0.5f;
-    if (!ModuleRules.Has(Appearance.Modules, 12)) {
+    if (!ModuleRules.Has(Appearance.Modules, ModuleRules.ChargerMode)) {
       Tell(sender, "The drone has no battery charger fitted.");
       return;
     }
@@ -128,7 +128,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     Tip("Equipment recharged.");
   }
   private void TickChargerModels() {
-    bool hasCharger = ModuleRules.Has(Appearance.Modules, 12);
+    bool hasCharger = ModuleRules.Has(Appearance.Modules, ModuleRules.ChargerMode);
     foreach (DroneState state in Fleet.Values) {
       bool visible = hasCharger && !ModulesOff(state);
       DroneMarker marker = Marker(state.Id);

@@ -642,7 +642,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // The same sets are cleared and reused each frame.
         var wanted = grapplePlayers; wanted.Clear();
         var bodies = grappleBodies; bodies.Clear();
-        var hold = ModuleRules.Has(Appearance.Modules, 17);
+        var hold = ModuleRules.Has(Appearance.Modules, ModuleRules.GrappleMode);
         foreach (var s in Fleet.Values)
         {
             var shown = hold && !ModulesOff(s);

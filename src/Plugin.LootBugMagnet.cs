@@ -440,7 +440,7 @@ namespace UtilityDrone
             magnetPlayers.Clear();
             magnetCruisers.Clear();
             magnetBodies.Clear();
-            var magnetFitted = ModuleRules.Has(Appearance.Modules, 7);
+            var magnetFitted = ModuleRules.Has(Appearance.Modules, ModuleRules.MagnetMode);
             foreach (var state in Fleet.Values)
             {
                 var visuallyActive = magnetFitted && !ModulesOff(state);

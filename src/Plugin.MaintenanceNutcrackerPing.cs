@@ -182,7 +182,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             return;
         // An empty gun on the needle mode still starts the one-second cooldown, so this case runs
         // at most once a second and reports nothing.
-        if (state.Needles <= 0 && ModuleRules.Has(Appearance.Modules, 11) && state.Mode == 11)
+        if (state.Needles <= 0 && ModuleRules.Has(Appearance.Modules, NeedleRules.Mode) && state.Mode == NeedleRules.Mode)
         {
             runtime.NextNeedle = Time.unscaledTime + 1f;
             return;
@@ -240,7 +240,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     private void TickNeedleGuns()
     {
         NeedleBuff.Tick(Local);
-        var installed = ModuleRules.Has(Appearance.Modules, 11);
+        var installed = ModuleRules.Has(Appearance.Modules, NeedleRules.Mode);
         foreach (var state in Fleet.Values)
         {
             var enabled = installed && !ModulesOff(state);
@@ -606,7 +606,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 
     private void TickPings()
     {
-        var installed = ModuleRules.Has(Appearance.Modules, 16);
+        var installed = ModuleRules.Has(Appearance.Modules, ModuleRules.PingMode);
         foreach (var state in Fleet.Values)
         {
             var enabled = installed && !ModulesOff(state);

@@ -58,7 +58,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 
     private void TickGrenadeLaunchers()
     {
-        bool publicModule = ModuleRules.Has(Appearance.Modules, 14);
+        bool publicModule = ModuleRules.Has(Appearance.Modules, ModuleRules.GrenadeMode);
         foreach (DroneState state in Fleet.Values)
         {
             bool enabled = publicModule && !ModulesOff(state);
@@ -197,7 +197,7 @@ public sealed partial class Plugin : BaseUnityPlugin
      */
     private void TickHackers()
     {
-        bool publicModule = ModuleRules.Has(Appearance.Modules, 8);
+        bool publicModule = ModuleRules.Has(Appearance.Modules, ModuleRules.HackMode);
         foreach (DroneState state in Fleet.Values)
         {
             bool enabled = publicModule && !ModulesOff(state);
@@ -564,7 +564,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             DroneMarker marker = Marker(state.Id);
             // As with the launcher, an existing beam is ticked after the module goes off.
-            if (marker && (marker.HealModule != null || (ModuleRules.Has(Appearance.Modules, 6) && !ModulesOff(state))))
+            if (marker && (marker.HealModule != null || (ModuleRules.Has(Appearance.Modules, ModuleRules.HealMode) && !ModulesOff(state))))
             {
                 ModulePose(state, out Vector3 point, out float yaw, out float pitch);
                 DroneHealBeam.For(marker).Tick(this, state, point, yaw);
@@ -801,7 +801,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 
     private bool RodCatches(DroneState state)
     {
-        return RodRules.Catches(ModuleRules.Has(Appearance.Modules, 19), state.Deployed, state.Docked, state.Inside, state.Rebuild, ModulesOff(state));
+        return RodRules.Catches(ModuleRules.Has(Appearance.Modules, ModuleRules.RodMode), state.Deployed, state.Docked, state.Inside, state.Rebuild, ModulesOff(state));
     }
 
     private Vector3 RodTip(DroneState state)
@@ -895,7 +895,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 
     private void TickLightningRods()
     {
-        bool publicModule = ModuleRules.Has(Appearance.Modules, 19);
+        bool publicModule = ModuleRules.Has(Appearance.Modules, ModuleRules.RodMode);
         foreach (DroneState state in Fleet.Values)
         {
             bool enabled = publicModule && !ModulesOff(state);
@@ -913,7 +913,7 @@ public sealed partial class Plugin : BaseUnityPlugin
      */
     private void TickLootXray()
     {
-        bool publicModule = ModuleRules.Has(Appearance.Modules, 18);
+        bool publicModule = ModuleRules.Has(Appearance.Modules, ModuleRules.LootMode);
         foreach (DroneState state in Fleet.Values)
         {
             bool enabled = publicModule && !ModulesOff(state);

@@ -132,7 +132,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             View.LocalLook(posedState.Id, ref headedYaw, ref headedPitch);
             // The local look pitch is used, so the local pilot sees their own aim rather than the
             // synced one.
-            DroneShotgun.For(spatial).Tick(posedState, ModuleRules.Has(Appearance.Modules, 4) && !ModulesOff(posedState), headedPitch);
+            DroneShotgun.For(spatial).Tick(posedState, ModuleRules.Has(Appearance.Modules, ShotgunRules.Mode) && !ModulesOff(posedState), headedPitch);
         }
 
         // Modules that are switched off draw as no modules at all.
@@ -204,8 +204,8 @@ public sealed partial class Plugin : BaseUnityPlugin
                 visual.Lamp.transform.rotation = Quaternion.Euler(headPitch, headYaw, 0f);
                 visual.WearEffect?.Swing(item.transform, visual.Lamp, visual.HeadlightPosition);
                 bool alive = state.Charge > 0f;
-                visual.UpdateReviveAudio(alive && state.Mode == 1 && state.Pilot != ulong.MaxValue, state.Reviving);
-                DroneDefibrillator.For(visual).Tick(ModuleRules.Has(Appearance.Modules, 1) && !ModulesOff(state), state.Reviving == ulong.MaxValue ? 0f : state.ReviveProgress);
+                visual.UpdateReviveAudio(alive && state.Mode == DefibRules.Mode && state.Pilot != ulong.MaxValue, state.Reviving);
+                DroneDefibrillator.For(visual).Tick(ModuleRules.Has(Appearance.Modules, DefibRules.Mode) && !ModulesOff(state), state.Reviving == ulong.MaxValue ? 0f : state.ReviveProgress);
                 // A flying drone's beacon is lit for the first quarter of each second. At
                 // PoseClock 3.2 it is lit; at 3.6 it is dark. A docked drone's beacon stays lit.
                 bool blink = state.Docked || PoseClock % 1.0 < 0.25;
@@ -561,7 +561,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             }
             // Spraying needs mode 3, a drone not held, and a pose updated within the last 0.5 s.
             bool spraying = Rules.CanSpray(state.Deployed, state.Charge, state.Pilot, PoseClock - state.PoseTime < 0.5, state.Spraying, state.Mode)
-                && state.Mode == 3 && !Item(entry.Key).isHeld;
+                && state.Mode == ModuleRules.PaintMode && !Item(entry.Key).isHeld;
             entry.Value.Tick(spraying, RenderPose(state));
         }
     }

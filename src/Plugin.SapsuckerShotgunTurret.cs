@@ -320,7 +320,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 
   void TickThermal()
   {
-    bool camera = ModuleRules.Has(Appearance.Modules, 13);
+    bool camera = ModuleRules.Has(Appearance.Modules, ModuleRules.ThermalMode);
     foreach (var s in Fleet.Values)
     {
       bool on = camera && !ModulesOff(s);

@@ -99,9 +99,9 @@ public sealed partial class Plugin : BaseUnityPlugin
                 // Lockpick, boombox, needle and grenade fire on the press edge only. UseDown holds
                 // the last frame's use, so holding the button triggers once.
                 if (use && !runtime.UseDown && state.Mode == 2 && state.Charge > 0 && state.Hacking == ulong.MaxValue) TryAction(state, runtime.Lease.Owner, () => StartLockpick(state, runtime.Lease.Owner, item.transform));
-                if (use && !runtime.UseDown && state.Mode == 9) ToggleBoombox(state, runtime.Lease.Owner);
-                if (use && !runtime.UseDown && state.Mode == 11) FireNeedle(state, runtime, item.transform);
-                if (use && !runtime.UseDown && state.Mode == 14) FireGrenade(state);
+                if (use && !runtime.UseDown && state.Mode == ModuleRules.BoomboxMode) ToggleBoombox(state, runtime.Lease.Owner);
+                if (use && !runtime.UseDown && state.Mode == NeedleRules.Mode) FireNeedle(state, runtime, item.transform);
+                if (use && !runtime.UseDown && state.Mode == ModuleRules.GrenadeMode) FireGrenade(state);
                 runtime.UseDown = use;
                 var reviving = state.Busy;
                 var blockRevive = DefibRules.Locked(use, state.Mode, runtime.Revive.Target);
@@ -212,7 +212,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     // Spraying drains charge every frame. Mode 3 emits a spray event only once per
                     // spray interval, starting from the camera position.
                     state.Spraying = true; state.Charge = Spend(state.Charge, Rules.DrainSpray(state.Charge, dt));
-                    if (state.Mode == 3 && Time.unscaledTime >= runtime.NextSpray)
+                    if (state.Mode == ModuleRules.PaintMode && Time.unscaledTime >= runtime.NextSpray)
                     {
                         var spray = SprayFor(state.Id); runtime.NextSpray = Time.unscaledTime + spray.Interval;
                         var rotation = Quaternion.Euler(state.Pitch, state.Yaw, 0);
@@ -229,7 +229,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 if (use && state.Mode == 0) Zap(state, item.transform, preferredEnemy);
                 // A revive needs the drone held still (input magnitude below about 0.03), enough
                 // charge for the battery type, and revives left this moon.
-                if (use && state.Mode == 1 && input.sqrMagnitude < 0.001f
+                if (use && state.Mode == DefibRules.Mode && input.sqrMagnitude < 0.001f
                     && DefibRules.Affordable(state.Charge, Appearance.Battery) && DefibRules.HasUses(RevivesUsed))
                 {
                     var dead = World.Body(state, item.transform);
@@ -441,11 +441,11 @@ public sealed partial class Plugin : BaseUnityPlugin
                 // A running shock ends as soon as fire is released or the mode leaves 0.
                 if (!c.Fire || c.Mode != 0)
                     if (state.Zapping) { EndShock(state); BroadcastFleet(); }
-                if (c.Op == (byte)Op.Rotate && c.Fire && state.Mode == 4) FireShotgun(state, runtime, sender);
-                if (c.Op == (byte)Op.Rotate && c.Fire && state.Mode == 5) FireWeedKiller(state, runtime, sender);
-                if (c.Op == (byte)Op.Rotate && c.Fire && state.Mode == 7) PickUpWithMagnet(state, runtime, drone.transform, sender);
-                if (c.Op == (byte)Op.Rotate && c.Fire && state.Mode == 8) StartHack(state, drone.transform, sender);
-                if (c.Op == (byte)Op.Rotate && c.Fire && state.Mode == 17) FireGrapple(state, drone.transform, sender);
+                if (c.Op == (byte)Op.Rotate && c.Fire && state.Mode == ShotgunRules.Mode) FireShotgun(state, runtime, sender);
+                if (c.Op == (byte)Op.Rotate && c.Fire && state.Mode == ModuleRules.WeedMode) FireWeedKiller(state, runtime, sender);
+                if (c.Op == (byte)Op.Rotate && c.Fire && state.Mode == ModuleRules.MagnetMode) PickUpWithMagnet(state, runtime, drone.transform, sender);
+                if (c.Op == (byte)Op.Rotate && c.Fire && state.Mode == ModuleRules.HackMode) StartHack(state, drone.transform, sender);
+                if (c.Op == (byte)Op.Rotate && c.Fire && state.Mode == ModuleRules.GrappleMode) FireGrapple(state, drone.transform, sender);
                 // Interact is limited to one try every 0.4 seconds per drone.
                 if (c.Op == (byte)Op.Interact && Time.unscaledTime >= runtime.NextInteract)
                 {

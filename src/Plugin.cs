@@ -231,7 +231,7 @@ namespace UtilityDrone {
         internal bool ChargerOwnsInput => chargerDrone != ulong.MaxValue;
         DroneState ChargerTarget(PlayerControllerB local) {
             // See if the player is aiming at a drone's docking underside.
-            if (!ModuleRules.Has(Appearance.Modules, 12) || !local || local.isPlayerDead || local.inTerminalMenu || local.isTypingChat ||
+            if (!ModuleRules.Has(Appearance.Modules, ModuleRules.ChargerMode) || !local || local.isPlayerDead || local.inTerminalMenu || local.isTypingChat ||
                 local.quickMenuManager.isMenuOpen || View.Active || DockUI.Active || Storage.Active) return null;
             GrabbableObject carried = local.currentlyHeldObjectServer;
             if (!carried || !carried.itemProperties || !carried.itemProperties.requiresBattery) return null;
@@ -261,7 +261,7 @@ namespace UtilityDrone {
                                       new AcceptableValueRange<float>(0.25f, 4f)), "Beacon", "BrightnessMultiplier");
         }
         void TickBeacons() {
-            bool equipped = ModuleRules.Has(Appearance.Modules, 15);
+            bool equipped = ModuleRules.Has(Appearance.Modules, ModuleRules.BeaconMode);
             // Uses a brightness of 1 when the entry is not bound.
             float brightness = BeaconRules.Brightness(beaconBrightness?.Value ?? 1f);
             foreach (DroneState state in Fleet.Values) {
@@ -276,7 +276,7 @@ namespace UtilityDrone {
         }
         void DrawBeacons() {
             // OnGUI runs for several event types each frame, so drawing happens only on Repaint.
-            if (Event.current.type != EventType.Repaint || !ModuleRules.Has(Appearance.Modules, 15)) return;
+            if (Event.current.type != EventType.Repaint || !ModuleRules.Has(Appearance.Modules, ModuleRules.BeaconMode)) return;
             PlayerControllerB local = Local; StartOfRound round = StartOfRound.Instance;
             if (!local || !round || View.Active || DockUI.Active || Storage.Active) return;
             if (local.inTerminalMenu || (local.quickMenuManager && local.quickMenuManager.isMenuOpen)) return;
@@ -398,7 +398,7 @@ namespace UtilityDrone {
             if (shake == 3) HUDManager.Instance.ShakeCamera(ScreenShakeType.Long);
         }
         void TickBombs() {
-            bool equipped = ModuleRules.Has(Appearance.Modules, 10);
+            bool equipped = ModuleRules.Has(Appearance.Modules, BombRules.Mode);
             foreach (DroneState state in Fleet.Values) {
                 bool on = equipped && !ModulesOff(state);
                 DroneMarker drone = Marker(state.Id);
@@ -422,7 +422,7 @@ namespace UtilityDrone {
             state.Charge = Spend(state.Charge, BoomboxRules.Drain(state.Charge, dt));
         }
         void TickBoomboxes() {
-            bool equipped = ModuleRules.Has(Appearance.Modules, 9);
+            bool equipped = ModuleRules.Has(Appearance.Modules, ModuleRules.BoomboxMode);
             foreach (DroneState state in Fleet.Values) {
                 bool on = equipped && !ModulesOff(state);
                 DroneMarker drone = Marker(state.Id);

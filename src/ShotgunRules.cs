@@ -61,7 +61,7 @@ internal static class ShotgunRules
     /// </summary>
     internal static bool CanFire(uint modules, int mode, int shells, bool deployed,
         bool returning, bool reloading, float charge) =>
-        ModuleRules.Has(modules, 4) && mode == Mode && ValidAmmo(shells)
+        ModuleRules.Has(modules, Mode) && mode == Mode && ValidAmmo(shells)
         && shells > 0 && deployed && !returning && !reloading && Rules.Finite(charge) && charge > 0f;
 
     // Damage falls off with distance and ends at the shotgun's range.

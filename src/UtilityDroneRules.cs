@@ -85,7 +85,7 @@ namespace UtilityDrone {
             deployed && Finite(charge) && charge > 0f && pilot != Nobody && pilot != local && alive && !muted;
 
         internal static bool CanSpray(bool deployed, float charge, ulong pilot, bool fresh, bool held, int mode) =>
-            deployed && Finite(charge) && charge > 0f && pilot != Nobody && fresh && held && mode == 3;
+            deployed && Finite(charge) && charge > 0f && pilot != Nobody && fresh && held && mode == ModuleRules.PaintMode;
 
         internal static float ZapDrain => CostRules.Share(0);
         internal static float SprayDrain => CostRules.Share(2);

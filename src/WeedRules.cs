@@ -24,7 +24,7 @@ namespace UtilityDrone
         internal static bool CanUse(uint modules, int mode, bool deployed, bool returning, bool locked, float charge)
         {
             // Finite rejects an infinite charge, which charge > 0 alone would let through.
-            return ModuleRules.Has(modules, 5) && mode == 5 && deployed && !returning && !locked && Rules.Finite(charge) && charge > 0f;
+            return ModuleRules.Has(modules, ModuleRules.WeedMode) && mode == ModuleRules.WeedMode && deployed && !returning && !locked && Rules.Finite(charge) && charge > 0f;
         }
     }
 }
