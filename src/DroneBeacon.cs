@@ -68,42 +68,42 @@ namespace UtilityDrone
                 // The lamp dome: an unlit warm tint while lit, a dull lit material while dark.
                 domeLit = new Material(unlit);
                 // HDRP/Unlit takes its colour from _UnlitColor rather than _BaseColor.
-                domeLit.SetColor("_UnlitColor", new Color(1f, 0.86f, 0.62f));
+                domeLit.SetColor("_UnlitColor", new Color(BeaconRules.Red, BeaconRules.Green, BeaconRules.Blue));
                 domeDark = Lit(lit, new Color(0.42f, 0.36f, 0.26f), 0.9f, 0f);
 
                 var parts = model.transform;
-                DroneHealBeam.Part(PrimitiveType.Cylinder, parts, "Beacon base plate", new Vector3(0.013f, 0.33f, 0.017f), new Vector3(0.130f, 0.008f, 0.130f), rim);
-                DroneHealBeam.Part(PrimitiveType.Cylinder, parts, "Beacon collar", new Vector3(0.013f, 0.352f, 0.017f), new Vector3(0.098f, 0.014f, 0.098f), metal);
-                DroneHealBeam.Part(PrimitiveType.Cylinder, parts, "Beacon stripe", new Vector3(0.013f, 0.352f, 0.017f), new Vector3(0.100f, 0.004f, 0.100f), stripe);
+                DroneHealBeam.Part(PrimitiveType.Cylinder, parts, "Beacon base plate", new Vector3(BeaconRules.X, 0.33f, BeaconRules.Z), new Vector3(0.130f, 0.008f, 0.130f), rim);
+                DroneHealBeam.Part(PrimitiveType.Cylinder, parts, "Beacon collar", new Vector3(BeaconRules.X, 0.352f, BeaconRules.Z), new Vector3(0.098f, 0.014f, 0.098f), metal);
+                DroneHealBeam.Part(PrimitiveType.Cylinder, parts, "Beacon stripe", new Vector3(BeaconRules.X, 0.352f, BeaconRules.Z), new Vector3(0.100f, 0.004f, 0.100f), stripe);
                 // All parts share the centre (0.013, 0.017) in x and z. The dome's 0.078 scale
                 // gives it a radius of 0.039.
-                dome = DroneHealBeam.Part(PrimitiveType.Sphere, parts, "Beacon dome", new Vector3(0.013f, 0.392f, 0.017f), new Vector3(0.078f, 0.092f, 0.078f), domeLit).GetComponent<Renderer>();
+                dome = DroneHealBeam.Part(PrimitiveType.Sphere, parts, "Beacon dome", new Vector3(BeaconRules.X, BeaconRules.DomeY, BeaconRules.Z), new Vector3(BeaconRules.DomeWidth, BeaconRules.DomeHeight, BeaconRules.DomeWidth), domeLit).GetComponent<Renderer>();
 
                 // The cage: four vertical bars around the dome, set at 45 degrees, plus a band around them.
                 float cageBottom = 0.366f;
-                float cageTop = 0.446f;
+                float cageTop = BeaconRules.CageTop;
                 float cageHeight = cageTop - cageBottom;
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < BeaconRules.CageBars; i++)
                 {
                     // The bars stand at 45, 135, 225 and 315 degrees.
-                    float angle = (45f + i * 360f / 4f) * Mathf.Deg2Rad;
+                    float angle = (45f + i * 360f / BeaconRules.CageBars) * Mathf.Deg2Rad;
                     // The 0.047 radius sits outside the dome's 0.039 radius. Each 0.08-tall bar is
                     // centred at 0.406, half-way between cageBottom and cageTop.
-                    var position = new Vector3(0.013f + Mathf.Cos(angle) * 0.047f, cageBottom + cageHeight * 0.5f, 0.017f + Mathf.Sin(angle) * 0.047f);
+                    var position = new Vector3(BeaconRules.X + Mathf.Cos(angle) * BeaconRules.CageRadius, cageBottom + cageHeight * 0.5f, BeaconRules.Z + Mathf.Sin(angle) * BeaconRules.CageRadius);
                     DroneHealBeam.Part(PrimitiveType.Cube, parts, "Beacon cage bar", position, new Vector3(0.006f, cageHeight, 0.006f), metal);
                 }
                 // The ring is at the dome's centre height.
-                DroneHealBeam.Part(PrimitiveType.Cylinder, parts, "Beacon cage ring", new Vector3(0.013f, 0.392f, 0.017f), new Vector3(0.100f, 0.003f, 0.100f), metal);
+                DroneHealBeam.Part(PrimitiveType.Cylinder, parts, "Beacon cage ring", new Vector3(BeaconRules.X, BeaconRules.DomeY, BeaconRules.Z), new Vector3(0.100f, 0.003f, 0.100f), metal);
                 // Cap across the top of the bars, so the cage reads as a fitted unit.
-                DroneHealBeam.Part(PrimitiveType.Cylinder, parts, "Beacon cap", new Vector3(0.013f, cageTop, 0.017f), new Vector3(0.060f, 0.005f, 0.060f), metal);
+                DroneHealBeam.Part(PrimitiveType.Cylinder, parts, "Beacon cap", new Vector3(BeaconRules.X, cageTop, BeaconRules.Z), new Vector3(0.060f, 0.005f, 0.060f), metal);
 
                 var source = new GameObject("Beacon light");
                 source.transform.SetParent(parts, false);
-                source.transform.localPosition = new Vector3(0.013f, 0.392f, 0.017f);
+                source.transform.localPosition = new Vector3(BeaconRules.X, BeaconRules.DomeY, BeaconRules.Z);
                 light = source.AddComponent<Light>();
                 light.type = LightType.Point;
-                light.color = new Color(1f, 0.86f, 0.62f);
-                light.range = 35f;
+                light.color = new Color(BeaconRules.Red, BeaconRules.Green, BeaconRules.Blue);
+                light.range = BeaconRules.Range;
                 light.shadows = LightShadows.None;
                 // The light starts off; Tick switches it on only when the beacon is fitted and
                 // lit.
@@ -113,15 +113,15 @@ namespace UtilityDrone
                 // as the Light component.
                 HDAdditionalLightData.InitDefaultHDAdditionalLightData(hdLight);
                 hdLight.EnableColorTemperature(false);
-                hdLight.SetColor(new Color(1f, 0.86f, 0.62f), -1f);
-                hdLight.SetRange(35f);
-                hdLight.SetIntensity(2000f, LightUnit.Lumen);
-                hdLight.volumetricDimmer = 0.40f;
+                hdLight.SetColor(new Color(BeaconRules.Red, BeaconRules.Green, BeaconRules.Blue), -1f);
+                hdLight.SetRange(BeaconRules.Range);
+                hdLight.SetIntensity(BeaconRules.Lumens, LightUnit.Lumen);
+                hdLight.volumetricDimmer = BeaconRules.FogDimmer;
                 light.shadows = LightShadows.None;
                 // These values match the state just built: 2000 lumen and the glowing dome
                 // material. Tick then skips redundant writes and swaps the dome on the first unlit
                 // frame.
-                shownBrightness = 2000f;
+                shownBrightness = BeaconRules.Lumens;
                 shownLit = true;
 
                 marker.AddPaint(model, null, metal);

@@ -147,7 +147,7 @@ internal sealed class DroneBomb
                 // The clip position runs 8.5 s ahead of the countdown, so the alarm ends as the
                 // countdown reaches zero. At 3 s left it starts at 5.5 s; at 10 s it starts at 0.
                 // The upper clamp leaves 0.05 s so playback never starts at the very end.
-                alarm.time = Mathf.Clamp(8.5f - countdown, 0f, Mathf.Max(0f, alarm.clip.length - 0.05f));
+                alarm.time = Mathf.Clamp(BombRules.Countdown - countdown, 0f, Mathf.Max(0f, alarm.clip.length - 0.05f));
                 alarm.Play();
             }
             else if (!counting && alarm.isPlaying)
@@ -229,7 +229,7 @@ internal sealed class DroneBomb
         // An AudioSource plays at volume 1 at most, so a louder total is split evenly over several
         // sources. A close blast gives 2, which is two sources at 1. A far volume of 0.3 gives 0.6
         // on one source. A total of 0 makes no sources.
-        var volume = (close ? 1f : BombRules.FarVolume(distance)) * 2f;
+        var volume = (close ? 1f : BombRules.FarVolume(distance)) * BombRules.Loudness;
         var voices = Mathf.CeilToInt(volume);
         for (var i = 0; i < voices; i++)
         {

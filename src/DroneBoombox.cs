@@ -248,16 +248,16 @@ internal sealed class DroneBoombox
         {
             return;
         }
-        nextNoise = Time.unscaledTime + 1f;
+        nextNoise = Time.unscaledTime + BoomboxRules.NoiseInterval;
         var ship = StartOfRound.Instance;
         // Counts as aboard only with the hangar doors closed and the drone inside the ship's room
         // bounds.
         var aboard = ship && ship.hangarDoorsClosed && ship.shipInnerRoomBounds && ship.shipInnerRoomBounds.bounds.Contains(position);
         // A range of 0 or less makes no noise.
-        var draw = SickBeatsLink.NoiseRange(16f);
+        var draw = SickBeatsLink.NoiseRange(BoomboxRules.NoiseRange);
         if (RoundManager.Instance && draw > 0f)
         {
-            RoundManager.Instance.PlayAudibleNoise(position, draw, 0.9f, 0, aboard, 5);
+            RoundManager.Instance.PlayAudibleNoise(position, draw, BoomboxRules.NoiseLoudness, 0, aboard, BoomboxRules.NoiseKind);
         }
     }
 

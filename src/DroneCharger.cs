@@ -111,13 +111,13 @@ namespace UtilityDrone
                 var parent = model.transform;
 
                 // The housing panel set into the belly.
-                var centre = new Vector3(0.0085f, -0.262f, -0.075f);
+                var centre = new Vector3(ChargerRules.CenterX, -0.262f, ChargerRules.CenterZ);
                 // The housing is 0.46 by 0.42, spanning ±0.23 in x and ±0.21 in z around the
                 // centre. The parts below sit at small negative y offsets so they lie on its
                 // underside.
                 DroneHealBeam.Part(
                     PrimitiveType.Cube, parent, "Charger housing", centre,
-                    new Vector3(0.46f, 0.022f, 0.42f),
+                    new Vector3(ChargerRules.Width, 0.022f, ChargerRules.Length),
                     green);
 
                 // An inset well with a contact pad and two contact rails

@@ -12,7 +12,7 @@ namespace UtilityDrone
         /// The charge screen's unlit color, and the bolts' and lights' base color; Tick multiplies
         /// it above 1 so it glows in HDR.
         /// </summary>
-        private static readonly Color Cyan = new Color(0.25f, 0.85f, 1f);
+        private static readonly Color Cyan = new Color(DefibRules.Red, DefibRules.Green, DefibRules.Blue);
         private static readonly Color Amber = new Color(1f, 0.55f, 0.08f);
         /// <summary>
         /// The color of a charge light that is not lit.
@@ -108,20 +108,20 @@ namespace UtilityDrone
                     float x = DefibRules.PadX(side);
 
                     // The two posts the pad hangs from.
-                    const float grip = 0.2105f;
+                    const float grip = DefibRules.PadZ;
                     foreach (float gripX in new[] { 0.14f, 0.205f })
                         DroneHealBeam.Part(PrimitiveType.Cube, root, "Defibrillator post",
-                            new Vector3(x, -0.25f, gripX), new Vector3(0.03f, 0.006f, 0.02f), metal);
+                            new Vector3(x, DefibRules.PostY, gripX), new Vector3(0.03f, 0.006f, 0.02f), metal);
 
                     // The stacked plates: shell, body, red rim.
-                    Stadium(root, "Defibrillator shell", x, -0.258f, grip, 0.13f, 0.010f, 0.19f, painted);
+                    Stadium(root, "Defibrillator shell", x, DefibRules.ShellY, grip, DefibRules.Width, 0.010f, DefibRules.Length, painted);
                     // Each plate sits a little lower and is a little smaller than the one above,
                     // so its edge shows around the next one.
-                    Stadium(root, "Defibrillator body", x, -0.267f, grip, 0.122f, 0.008f, 0.182f, white);
-                    Stadium(root, "Defibrillator rim", x, -0.272f, grip, 0.116f, 0.002f, 0.176f, red);
+                    Stadium(root, "Defibrillator body", x, DefibRules.BodyY, grip, 0.122f, 0.008f, 0.182f, white);
+                    Stadium(root, "Defibrillator rim", x, DefibRules.RimY, grip, 0.116f, 0.002f, 0.176f, red);
 
                     // The metal contact plate.
-                    Stadium(root, "Defibrillator electrode", x, -0.275f, grip, 0.104f, 0.004f, 0.164f, metal);
+                    Stadium(root, "Defibrillator electrode", x, DefibRules.PlateY, grip, 0.104f, 0.004f, 0.164f, metal);
 
                     // The glowing bolt on the pad.
                     GameObject slot = new GameObject("Defibrillator bolt");
@@ -135,14 +135,14 @@ namespace UtilityDrone
                     bolts.Add(bolt);
 
                     // The handgrip beside the pad, held by two mounts.
-                    float gripR = x + side * 0.074f;
-                    float gripY = -0.262f;
+                    float gripR = x + side * DefibRules.GripOut;
+                    float gripY = DefibRules.GripY;
                     foreach (float sideGap in new[] { -0.045f, 0.045f })
                         DroneHealBeam.Part(PrimitiveType.Cube, root, "Defibrillator grip mount",
                             new Vector3(x + side * 0.066f, gripY, grip + sideGap),
                             new Vector3(0.014f, 0.010f, 0.014f), white);
                     DroneHealBeam.Part(PrimitiveType.Cylinder, root, "Defibrillator grip",
-                        new Vector3(gripR, gripY, grip), new Vector3(0.019f, 0.06f, 0.019f), dark).transform.localRotation = pivot;
+                        new Vector3(gripR, gripY, grip), new Vector3(DefibRules.GripWidth, DefibRules.GripHalf, DefibRules.GripWidth), dark).transform.localRotation = pivot;
                     // Five ribs at grip - 0.04, -0.02, 0, +0.02 and +0.04.
                     for (int rib = 0; rib < 5; rib++) // rubber ribs along the grip
                         DroneHealBeam.Part(PrimitiveType.Cylinder, root, "Defibrillator grip rib",
@@ -150,9 +150,9 @@ namespace UtilityDrone
                     // The trigger and the cap sit 0.063 from the middle, just past the grip's ends
                     // at ±0.06.
                     DroneHealBeam.Part(PrimitiveType.Cylinder, root, "Defibrillator trigger",
-                        new Vector3(gripR, gripY, grip + 0.06f + 0.003f), new Vector3(0.015f, 0.004f, 0.015f), red).transform.localRotation = pivot;
+                        new Vector3(gripR, gripY, grip + DefibRules.GripHalf + 0.003f), new Vector3(0.015f, 0.004f, 0.015f), red).transform.localRotation = pivot;
                     DroneHealBeam.Part(PrimitiveType.Cylinder, root, "Defibrillator grip cap",
-                        new Vector3(gripR, gripY, grip - 0.06f - 0.003f), new Vector3(0.017f, 0.004f, 0.017f), painted).transform.localRotation = pivot;
+                        new Vector3(gripR, gripY, grip - DefibRules.GripHalf - 0.003f), new Vector3(0.017f, 0.004f, 0.017f), painted).transform.localRotation = pivot;
 
                     // The cord: a tube along the path from the pad to the plate.
                     GameObject cord = new GameObject("Defibrillator cord");
@@ -163,19 +163,19 @@ namespace UtilityDrone
 
                     // The socket where the cord meets the capacitor.
                     DroneHealBeam.Part(PrimitiveType.Cylinder, root, "Defibrillator socket",
-                        new Vector3(0.0085f + side * 0.052f, -0.257f, 0.030f),
+                        new Vector3(DefibRules.UnitX + side * 0.052f, DefibRules.UnitY, DefibRules.UnitZ),
                         new Vector3(0.012f, 0.004f, 0.012f), metal).transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
                 }
 
                 // The charge screen on the plate: five lights for the energy
                 // left, a lamp for the readiness.
-                float panelX = 0.0085f, panelY = -0.257f, panelZ = 0.030f;
+                float panelX = DefibRules.UnitX, panelY = DefibRules.UnitY, panelZ = DefibRules.UnitZ;
                 // The capacitor's underside (half of its 0.018 thickness below its center). The
                 // parts below are set 0.0002 to 0.0008 lower still so they do not flicker against
                 // it.
                 float plate = panelY - 0.009f;
                 DroneHealBeam.Part(PrimitiveType.Cube, root, "Defibrillator capacitor",
-                    new Vector3(panelX, panelY, panelZ), new Vector3(0.100f, 0.018f, 0.070f), white);
+                    new Vector3(panelX, panelY, panelZ), new Vector3(DefibRules.UnitWidth, DefibRules.UnitHeight, DefibRules.UnitDepth), white);
                 DroneHealBeam.Part(PrimitiveType.Cube, root, "Defibrillator capacitor plate",
                     new Vector3(panelX, -0.2475f, panelZ), new Vector3(0.11f, 0.003f, 0.08f), metal);
                 DroneHealBeam.Part(PrimitiveType.Cube, root, "Defibrillator cross panel",
@@ -185,7 +185,7 @@ namespace UtilityDrone
                 DroneHealBeam.Part(PrimitiveType.Cube, root, "Defibrillator cross",
                     new Vector3(panelX - 0.030f, plate - 0.0008f, panelZ - 0.008f), new Vector3(0.005f, 0.0006f, 0.016f), bright);
                 // Added left to right, because Tick lights the first `count` entries of this list.
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < DefibRules.Segments; i++)
                     lights.Add(DroneHealBeam.Part(PrimitiveType.Cube, root, "Defibrillator charge light",
                         new Vector3(panelX + 0.002f + i * 0.0105f, plate - 0.0005f, panelZ + 0.015f),
                         new Vector3(0.008f, 0.0012f, 0.007f), glow).GetComponent<Renderer>());
@@ -243,10 +243,10 @@ namespace UtilityDrone
             float[] outline = BatteryRules.FastBoltOutline;
             Vector3[] rim = new Vector3[outline.Length / 2];
             for (int i = 0; i < rim.Length; i++)
-                rim[i] = new Vector3(x + (outline[i * 2] - 0.5f) * 0.085f * 0.62f, 0f, z + (outline[i * 2 + 1] - 0.5f) * 0.085f);
+                rim[i] = new Vector3(x + (outline[i * 2] - 0.5f) * DefibRules.BoltSize * DefibRules.BoltSlim, 0f, z + (outline[i * 2 + 1] - 0.5f) * DefibRules.BoltSize);
 
             // A bolt 0.0012 thick, just under the electrode at y -0.275.
-            const float top = -0.277f, bottom = -0.2782f;
+            const float top = DefibRules.BoltY, bottom = DefibRules.Lowest;
             var vertices = new List<Vector3>();
             var normals = new List<Vector3>();
             var triangles = new List<int>();
@@ -311,7 +311,7 @@ namespace UtilityDrone
                 center[i] = new Vector3(path[i * 3], path[i * 3 + 1], path[i * 3 + 2]);
 
             const int round = 6;
-            const float radius = 0.0016f;
+            const float radius = DefibRules.CordWire;
             Vector3[] vertices = new Vector3[points * round];
             Vector3[] normals = new Vector3[points * round];
             Vector3 previous = Vector3.zero;
@@ -412,7 +412,7 @@ namespace UtilityDrone
             // Swings between 0.6 and 1.0 at about 3.2 Hz (20 rad/s).
             float beat = 0.8f + 0.2f * Mathf.Sin(now * 20f);
             Color pulse = flash ? Spark * 6f
-                : lit ? Cyan * ((1f + 2.5f * Mathf.Clamp01(progress / 5f)) * beat)
+                : lit ? Cyan * ((1f + 2.5f * Mathf.Clamp01(progress / Rules.ReviveSeconds)) * beat)
                 : Cyan * 0.35f;
             foreach (Renderer one in bolts) Paint(one, pulse);
             int count = DefibRules.Lit(progress);

@@ -51,12 +51,12 @@ internal sealed class DroneGrenadeLauncher {
             Quaternion lying = Quaternion.Euler(90f, 0f, 0f);
             DroneHealBeam.Part(PrimitiveType.Cube, t, "Stun launcher mount", new(0.0085f, -0.245f, 0.04f), new(0.13f, 0.014f, 0.24f), trim);
             // Z is the barrel; the cylinder long axis is local Y, so rotate it.
-            DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Stun launcher tube", new(0.0085f, -0.29f, 0.04f), new(0.11f, 0.16f, 0.11f), body).transform.localRotation = lying;
+            DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Stun launcher tube", new(0.0085f, -0.29f, GrenadeRules.TubeZ), new(GrenadeRules.TubeDiameter, 0.16f, GrenadeRules.TubeDiameter), body).transform.localRotation = lying;
             // Unity's cylinder is 2 units tall, so the tube (Y scale 0.16, centred on 0.04) spans
             // z −0.12 to 0.20. The bands sit at −0.05 and 0.11, and the muzzle ring and bore sit
             // at the front end.
             foreach (float z in (float[]) [-0.0896f, 0.0704f]) {
-                DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Stun launcher band", new(0.0085f, -0.29f, 0.04f + z), new(0.118f, 0.01f, 0.118f), trim).transform.localRotation = lying;
+                DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Stun launcher band", new(0.0085f, -0.29f, GrenadeRules.TubeZ + z), new(0.118f, 0.01f, 0.118f), trim).transform.localRotation = lying;
             }
             DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Stun launcher muzzle", new(0.0085f, -0.29f, 0.19f), new(0.124f, 0.012f, 0.124f), dark).transform.localRotation = lying;
             DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Stun launcher bore", new(0.0085f, -0.29f, 0.2025f), new(0.0858f, 0.001f, 0.0858f), dark).transform.localRotation = lying;
@@ -126,7 +126,7 @@ internal sealed class DroneGrenadeLauncher {
     /// roll are ignored.
     /// </summary>
     internal static Vector3 Muzzle(Vector3 position, float yaw)
-        => position + Quaternion.Euler(0f, yaw, 0f) * new Vector3(0.0085f, -0.29f, 0.205f);
+        => position + Quaternion.Euler(0f, yaw, 0f) * new Vector3(GrenadeRules.MuzzleX, GrenadeRules.MuzzleY, GrenadeRules.MuzzleZ);
 }
 
 /// <summary>
@@ -161,7 +161,7 @@ internal sealed class LaunchedGrenade : MonoBehaviour {
     internal static void Step(ref UnityEngine.Vector3 position, ref UnityEngine.Vector3 velocity, ref bool resting, float dt) {
         if (resting || dt <= 0f) return;
         var start = position;
-        velocity += UnityEngine.Vector3.down * 9.81f * dt;
+        velocity += UnityEngine.Vector3.down * GrenadeRules.Gravity * dt;
         var delta = velocity * dt;
         float distance = delta.magnitude;
         // The fallback -5 has every bit set except bit 2, so it hits all layers but Ignore
@@ -178,10 +178,10 @@ internal sealed class LaunchedGrenade : MonoBehaviour {
             var into = UnityEngine.Vector3.Project(velocity, hit.normal);
             var along = velocity - into;
             // Keep 60% of the sliding speed and bounce back 35% of the impact speed.
-            velocity = along * 0.6f - into * 0.35f;
+            velocity = along * GrenadeRules.Slide - into * GrenadeRules.Bounce;
             // A normal with y above 0.5 means the surface is tilted less than 60°. Walls and
             // ceilings never bring it to rest.
-            if (hit.normal.y > 0.5f && velocity.magnitude < 0.6f) {
+            if (hit.normal.y > 0.5f && velocity.magnitude < GrenadeRules.RestSpeed) {
                 velocity = UnityEngine.Vector3.zero;
                 resting = true;
             }
@@ -197,13 +197,13 @@ internal sealed class LaunchedGrenade : MonoBehaviour {
         bool resting = false;
         // Fixed 30 Hz steps, while the live flight uses frame time, so the real path can differ
         // slightly.
-        const float dt = 1f / 30f;
+        const float dt = GrenadeRules.PreviewStep;
         int count = 0;
         // The 3 s cap bounds the work per call even with a long fuse.
-        for (float elapsed = 0f; elapsed < System.Math.Min(fuse, 3f) && !resting; elapsed += dt) {
+        for (float elapsed = 0f; elapsed < System.Math.Min(fuse, GrenadeRules.PreviewSeconds) && !resting; elapsed += dt) {
             Step(ref position, ref velocity, ref resting, dt);
             // A point is kept every second step (15 per second), plus the resting point.
-            if (++count % 2 == 0 || resting) path.Add(position);
+            if (++count % GrenadeRules.ArcEvery == 0 || resting) path.Add(position);
         }
         // Guarantees the last point is the returned end position.
         if (path[path.Count - 1] != position) path.Add(position);
@@ -214,7 +214,7 @@ internal sealed class LaunchedGrenade : MonoBehaviour {
     /// Falls back to 2.25 s when there is no source or its time is not positive. Launch uses the
     /// same rule.
     /// </summary>
-    internal static float FuseSeconds() => Source() is { TimeToExplode: > 0f } s ? s.TimeToExplode : 2.25f;
+    internal static float FuseSeconds() => Source() is { TimeToExplode: > 0f } s ? s.TimeToExplode : GrenadeRules.Fuse;
 
     /// <summary>Spawns a copy of the game's stun grenade at the position, flying with the velocity.</summary>
     internal static void Launch(UnityEngine.Vector3 position, UnityEngine.Vector3 velocity, ulong drone = ulong.MaxValue) {
@@ -250,13 +250,13 @@ internal sealed class LaunchedGrenade : MonoBehaviour {
             foreach (var r in renderers) b.Encapsulate(r.bounds);
             float size = UnityEngine.Mathf.Max(b.size.x, UnityEngine.Mathf.Max(b.size.y, b.size.z));
             // For example, a largest side of 0.26 m gives a scale of 0.5.
-            if (size > 0f && Rules.Finite(size)) clone.transform.localScale = UnityEngine.Vector3.one * (0.13f / size);
+            if (size > 0f && Rules.Finite(size)) clone.transform.localScale = UnityEngine.Vector3.one * (GrenadeRules.GrenadeSize / size);
             clone.transform.rotation = rotation;
         }
         var grenade = clone.AddComponent<LaunchedGrenade>();
         grenade.velocity = velocity;
         grenade.drone = drone;
-        grenade.fuse = item.TimeToExplode > 0f ? item.TimeToExplode : 2.25f;
+        grenade.fuse = item.TimeToExplode > 0f ? item.TimeToExplode : GrenadeRules.Fuse;
         var speaker = grenade.audio = clone.AddComponent<AudioSource>();
         speaker.playOnAwake = false;
         speaker.spatialBlend = 1f;

@@ -85,19 +85,19 @@ namespace UtilityDrone
                 Transform p = model.transform;
                 const float collar = 0.344f;
                 const float top = 0.487f;
-                Part(PrimitiveType.Cylinder, p, "Pylon base plate", new Vector3(0.0125f, 0.323f, 0.0165f), new Vector3(0.13f, 0.009f, 0.13f), chrome);
-                Part(PrimitiveType.Cylinder, p, "Pylon collar", new Vector3(0.0125f, collar, 0.0165f), new Vector3(0.1f, 0.012f, 0.1f), light);
-                Part(PrimitiveType.Cylinder, p, "Pylon collar band", new Vector3(0.0125f, 0.353f, 0.0165f), new Vector3(0.103f, 0.0015f, 0.103f), glow);
+                Part(PrimitiveType.Cylinder, p, "Pylon base plate", new Vector3(HealRules.X, 0.323f, HealRules.Z), new Vector3(0.13f, 0.009f, 0.13f), chrome);
+                Part(PrimitiveType.Cylinder, p, "Pylon collar", new Vector3(HealRules.X, collar, HealRules.Z), new Vector3(0.1f, 0.012f, 0.1f), light);
+                Part(PrimitiveType.Cylinder, p, "Pylon collar band", new Vector3(HealRules.X, 0.353f, HealRules.Z), new Vector3(0.103f, 0.0015f, 0.103f), glow);
                 const float badgeY = 0.342f;
                 // The collar radius is 0.05 (a unit cylinder scaled by 0.1), so the badge sits on
                 // its front face.
-                const float badgeZ = 0.0165f + 0.05f;
-                Part(PrimitiveType.Cube,     p, "Pylon badge", new Vector3(0.0125f, badgeY, badgeZ), new Vector3(0.028f, 0.016f, 0.004f), light);
+                const float badgeZ = HealRules.Z + HealRules.CollarRadius;
+                Part(PrimitiveType.Cube,     p, "Pylon badge", new Vector3(HealRules.X, badgeY, badgeZ), new Vector3(0.028f, 0.016f, 0.004f), light);
                 // Offsetting 0.0025 forward makes the cross stand proud of the badge face; two
                 // bars form it.
-                Part(PrimitiveType.Cube,     p, "Pylon badge cross", new Vector3(0.0125f, badgeY, badgeZ + 0.0025f), new Vector3(0.012f, 0.0035f, 0.002f), glow);
-                Part(PrimitiveType.Cube,     p, "Pylon badge cross", new Vector3(0.0125f, badgeY, badgeZ + 0.0025f), new Vector3(0.0035f, 0.012f, 0.002f), glow);
-                for (int i = 0; i < 4; i++)
+                Part(PrimitiveType.Cube,     p, "Pylon badge cross", new Vector3(HealRules.X, badgeY, badgeZ + 0.0025f), new Vector3(0.012f, 0.0035f, 0.002f), glow);
+                Part(PrimitiveType.Cube,     p, "Pylon badge cross", new Vector3(HealRules.X, badgeY, badgeZ + 0.0025f), new Vector3(0.0035f, 0.012f, 0.002f), glow);
+                for (int i = 0; i < HealRules.Fins; i++)
                 {
                     float azimuth = 45f + i * 90f;
                     float a = azimuth * Mathf.Deg2Rad;
@@ -106,23 +106,23 @@ namespace UtilityDrone
                     fin.SetParent(p, false);
                     // Fins stand at 45°, 135°, 225° and 315°, 0.043 from the pylon axis at
                     // (0.0125, 0.0165).
-                    fin.localPosition = new Vector3(0.0125f + Mathf.Cos(a) * 0.043f, 0.356f, 0.0165f + Mathf.Sin(a) * 0.043f);
+                    fin.localPosition = new Vector3(HealRules.X + Mathf.Cos(a) * HealRules.FinRadius, HealRules.CollarTop, HealRules.Z + Mathf.Sin(a) * HealRules.FinRadius);
                     // Yawing by -azimuth points the fin's local x outward; the 7° roll about local
                     // z then leans its top toward the pylon axis.
-                    fin.localRotation = Quaternion.Euler(0, -azimuth, 0) * Quaternion.Euler(0, 0, 7f);
+                    fin.localRotation = Quaternion.Euler(0, -azimuth, 0) * Quaternion.Euler(0, 0, HealRules.FinLean);
                     // Centering at half the height puts the fin's base on its pivot.
-                    Part(PrimitiveType.Cube, fin, "Pylon fin", new Vector3(0f, 0.065f, 0f), new Vector3(0.016f, 0.13f, 0.006f), light);
+                    Part(PrimitiveType.Cube, fin, "Pylon fin", new Vector3(0f, 0.065f, 0f), new Vector3(HealRules.FinDepth, HealRules.FinHeight, HealRules.FinThickness), light);
                     // Local x is outward, and the fin's half-width is 0.008, so at 0.0092 the
                     // strip stands on the outer edge.
                     Part(PrimitiveType.Cube, fin, "Pylon fin strip", new Vector3(0.0092f, 0.065f, 0), new Vector3(0.0025f, 0.091f, 0.004f), glow);
                     Part(PrimitiveType.Cube, fin, "Pylon fin foot", new Vector3(0.002f, 0.005f, 0f), new Vector3(0.022f, 0.01f, 0.01f), dark);
                 }
-                Part(PrimitiveType.Capsule,  p, "Pylon core", new Vector3(0.0125f, 0.42f, 0.0165f), new Vector3(0.026f, 0.06f, 0.026f), glow);
-                Part(PrimitiveType.Cylinder, p, "Pylon core cap", new Vector3(0.0125f, 0.362f, 0.0165f), new Vector3(0.036f, 0.003f, 0.036f), dark);
-                Part(PrimitiveType.Cylinder, p, "Pylon top cap", new Vector3(0.0125f, top, 0.0165f), new Vector3(0.08f, 0.003f, 0.08f), chrome);
-                Part(PrimitiveType.Cylinder, p, "Pylon top hub", new Vector3(0.0125f, top + 0.004f, 0.0165f), new Vector3(0.03f, 0.003f, 0.03f), dark);
-                lowerRing = Shape(p, "Pylon lower ring", new Vector3(0.0125f, 0.39f, 0.0165f), RingMesh(0.06f), glow).transform;
-                upperRing = Shape(p, "Pylon upper ring", new Vector3(0.0125f, 0.45f, 0.0165f), RingMesh(0.052f), glow).transform;
+                Part(PrimitiveType.Capsule,  p, "Pylon core", new Vector3(HealRules.X, 0.42f, HealRules.Z), new Vector3(HealRules.CoreWidth, 0.06f, HealRules.CoreWidth), glow);
+                Part(PrimitiveType.Cylinder, p, "Pylon core cap", new Vector3(HealRules.X, 0.362f, HealRules.Z), new Vector3(0.036f, 0.003f, 0.036f), dark);
+                Part(PrimitiveType.Cylinder, p, "Pylon top cap", new Vector3(HealRules.X, top, HealRules.Z), new Vector3(0.08f, 0.003f, 0.08f), chrome);
+                Part(PrimitiveType.Cylinder, p, "Pylon top hub", new Vector3(HealRules.X, top + 0.004f, HealRules.Z), new Vector3(0.03f, 0.003f, 0.03f), dark);
+                lowerRing = Shape(p, "Pylon lower ring", new Vector3(HealRules.X, HealRules.LowerRingY, HealRules.Z), RingMesh(HealRules.LowerRingRadius), glow).transform;
+                upperRing = Shape(p, "Pylon upper ring", new Vector3(HealRules.X, HealRules.UpperRingY, HealRules.Z), RingMesh(HealRules.UpperRingRadius), glow).transform;
                 marker.AddPaint(model, null, light);
 
                 GameObject lens = Shape(p, "Pylon crystal", LocalLens, CrystalMesh(), glow);
@@ -171,16 +171,16 @@ namespace UtilityDrone
             return shape;
         }
 
-        private static readonly Vector3 LocalLens = new Vector3(0.0125f, 0.532f, 0.0165f);
+        private static readonly Vector3 LocalLens = new Vector3(HealRules.X, HealRules.CrystalY, HealRules.Z);
 
         // A faceted diamond crystal (octahedron).
         private static Mesh CrystalMesh()
         {
-            Vector3 top = new Vector3(0, 0.03f, 0);
-            Vector3 bottom = new Vector3(0, -0.03f, 0);
+            Vector3 top = new Vector3(0, HealRules.CrystalHeight, 0);
+            Vector3 bottom = new Vector3(0, -HealRules.CrystalHeight, 0);
             Vector3[] equator = {
-                new Vector3(0.022f, 0, 0), new Vector3(0, 0, 0.022f),
-                new Vector3(-0.022f, 0, 0), new Vector3(0, 0, -0.022f)
+                new Vector3(HealRules.CrystalWidth, 0, 0), new Vector3(0, 0, HealRules.CrystalWidth),
+                new Vector3(-HealRules.CrystalWidth, 0, 0), new Vector3(0, 0, -HealRules.CrystalWidth)
             };
             List<Vector3> vertices = new List<Vector3>();
             for (int i = 0; i < equator.Length; i++)
@@ -208,14 +208,14 @@ namespace UtilityDrone
         {
             const int segments = 10;
             const int sides = 6;
-            const float thickness = 0.0035f;
-            const float turn = 360f / 3;
+            const float thickness = HealRules.RingTube;
+            const float turn = 360f / HealRules.RingArcs;
             // Each arc starts 120° after the last and spans 90°, leaving a 30° gap.
-            const float visible = turn - 30f;
+            const float visible = turn - HealRules.RingGap;
             List<Vector3> vertices = new List<Vector3>();
             List<Vector3> normals = new List<Vector3>();
             List<int> triangles = new List<int>();
-            for (int band = 0; band < 3; band++)
+            for (int band = 0; band < HealRules.RingArcs; band++)
             {
                 int first = vertices.Count;
                 // Looping to segments inclusive gives 11 cross-sections per arc, so the last one
@@ -263,13 +263,13 @@ namespace UtilityDrone
         {
             // Repeat keeps spin within [0, 360). That is 220°/s while healing and 45°/s idle, in
             // unscaled time.
-            spin = Mathf.Repeat(spin + Time.unscaledDeltaTime * (healing ? 220f : 45f), 360f);
+            spin = Mathf.Repeat(spin + Time.unscaledDeltaTime * (healing ? HealRules.HealingSpin : HealRules.IdleSpin), 360f);
             if (crystal)
             {
                 crystal.localRotation = Quaternion.Euler(0, spin, 0);
                 // The lens bobs ±0.006 around LocalLens.
                 crystal.localPosition = LocalLens + Vector3.up
-                    * (Mathf.Sin(Time.unscaledTime * (healing ? 6f : 2f)) * 0.006f);
+                    * (Mathf.Sin(Time.unscaledTime * (healing ? 6f : 2f)) * HealRules.Bob);
             }
             // The rings counter-rotate at 0.6 and 0.8 of the lens speed.
             if (lowerRing) lowerRing.localRotation = Quaternion.Euler(0, -spin * 0.6f, 0);

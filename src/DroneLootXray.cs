@@ -56,28 +56,28 @@ namespace UtilityDrone
                 var stripeDark = Lit(lit, new Color(0.025f, 0.025f, 0.028f), 0.5f, 0f);
                 // Glowing green material for the window and the lamp.
                 var window = new Material(unlit);
-                window.SetColor("_UnlitColor", new Color(0.2f, 1f, 0.35f));
+                window.SetColor("_UnlitColor", new Color(LootRules.Red, LootRules.Green, LootRules.Blue));
                 var t = model.transform;
                 // Cylinders stand on local Y; a 90 degree turn about X points their flat faces
                 // along Z.
                 var faceZ = Quaternion.Euler(90f, 0f, 0f);
                 // A mounting bracket, an instrument housing, dark bands, a yellow stripe
                 // with dark ticks, a dark front collar, a green window and a small lamp.
-                DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray bracket", new Vector3(-0.392f, 0.14f, 0.01f), new Vector3(0.028f, 0.12f, 0.14f), steel);
-                DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray housing", new Vector3(-0.448f, 0.14f, 0.01f), new Vector3(0.075f, 0.085f, 0.16f), body);
-                for (int b = 0; b < 3; b++)
+                DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray bracket", new Vector3(LootRules.BracketX, LootRules.PodY, LootRules.PodZ), new Vector3(0.028f, 0.12f, 0.14f), steel);
+                DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray housing", new Vector3(LootRules.PodX, LootRules.PodY, LootRules.PodZ), new Vector3(LootRules.PodWidth, LootRules.PodHeight, LootRules.PodLength), body);
+                for (int b = 0; b < LootRules.Rings; b++)
                 {
                     // Bands sit at z -0.038, 0.010 and 0.058, so the middle one is at the
                     // housing's centre.
                     float bandZ = -0.038f + b * 0.048f;
-                    DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray band", new Vector3(-0.448f, 0.14f, bandZ), new Vector3(0.083f, 0.093f, 0.012f), dark);
+                    DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray band", new Vector3(LootRules.PodX, LootRules.PodY, bandZ), new Vector3(0.083f, 0.093f, 0.012f), dark);
                 }
-                DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray stripe", new Vector3(-0.4865f, 0.12725f, 0.01f), new Vector3(0.002f, 0.014f, 0.128f), yellow);
+                DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray stripe", new Vector3(-0.4865f, 0.12725f, LootRules.PodZ), new Vector3(0.002f, 0.014f, 0.128f), yellow);
                 // Ticks are spaced 0.032 apart along z: -0.038, -0.006, 0.026 and 0.058.
                 for (int s = 0; s < 4; s++)
-                    DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray stripe tick", new Vector3(-0.4873f, 0.12725f, -0.038f + s * 0.16f * 0.2f), new Vector3(0.001f, 0.014f, 0.008f), stripeDark);
-                DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Loot x-ray collar", new Vector3(-0.448f, 0.14f, 0.098f), new Vector3(0.066f, 0.008f, 0.066f), dark).transform.localRotation = faceZ;
-                DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Loot x-ray window", new Vector3(-0.448f, 0.14f, 0.1065f), new Vector3(0.05f, 0.001f, 0.05f), window).transform.localRotation = faceZ;
+                    DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray stripe tick", new Vector3(-0.4873f, 0.12725f, -0.038f + s * LootRules.PodLength * 0.2f), new Vector3(0.001f, 0.014f, 0.008f), stripeDark);
+                DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Loot x-ray collar", new Vector3(LootRules.PodX, LootRules.PodY, 0.098f), new Vector3(0.066f, 0.008f, 0.066f), dark).transform.localRotation = faceZ;
+                DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Loot x-ray window", new Vector3(LootRules.PodX, LootRules.PodY, 0.1065f), new Vector3(0.05f, 0.001f, 0.05f), window).transform.localRotation = faceZ;
                 DroneHealBeam.Part(PrimitiveType.Cube, t, "Loot x-ray lamp", new Vector3(-0.42925f, 0.18450001f, -0.0604f), new Vector3(0.01f, 0.004f, 0.01f), window);
                 marker.AddPaint(model, null, body);
                 return true;
@@ -142,7 +142,7 @@ namespace UtilityDrone
             volume.injectionPoint = CustomPassInjectionPoint.BeforePostProcess;
             pass = new ThermalPass { name = "Drone loot x-ray" };
             var material = new Material(unlit) { hideFlags = HideFlags.HideAndDontSave };
-            material.SetColor("_UnlitColor", new Color(0.2f, 1f, 0.35f));
+            material.SetColor("_UnlitColor", new Color(LootRules.Red, LootRules.Green, LootRules.Blue));
             // The depth test always passes and nothing is written to depth, so loot
             // shows through walls; the unlit shader keeps a steady brightness.
             const float Always = 8f;
@@ -221,7 +221,7 @@ namespace UtilityDrone
         // shadow-only renderers and scan nodes are left out.
         private void Scan(Camera camera, Vector3 eye)
         {
-            nextScan = Time.unscaledTime + 1f;
+            nextScan = Time.unscaledTime + LootRules.ScanSeconds;
             scannedMask = camera.cullingMask;
             tracked.Clear();
             // No sort mode means the lookup skips ordering; inactive objects are not returned.
@@ -229,7 +229,7 @@ namespace UtilityDrone
             {
                 if (item == null || !Loot(item))
                     continue;
-                if (Vector3.Distance(eye, item.transform.position) > 24f)
+                if (Vector3.Distance(eye, item.transform.position) > LootRules.SearchRange)
                     continue;
                 // hidden and parts are reused for every item so no new collections are allocated
                 // per item.

@@ -14,7 +14,7 @@ namespace UtilityDrone
         /// <summary>
         /// Shared local-space point at the mount's x and z, near the height of the pole faces.
         /// </summary>
-        internal static readonly Vector3 LocalPoint = new Vector3(0.0085f, -0.310f, -0.03f);
+        internal static readonly Vector3 LocalPoint = new Vector3(MagnetRules.X, -0.310f, MagnetRules.Z);
         internal static readonly Color Red = new Color(0.95f, 0.25f, 0.2f);
         private static readonly Color Field = new Color(0.3f, 0.65f, 1f);
         private readonly DroneMarker marker;
@@ -78,14 +78,14 @@ namespace UtilityDrone
                 var t = model.transform;
                 const float mountY = -0.25f;
                 const float mountHalf = 0.006f;
-                DroneHealBeam.Part(PrimitiveType.Cube, t, "Magnet mount", new Vector3(0.0085f, mountY, -0.03f), new Vector3(0.16f, mountHalf, 0.08f), steel);
-                DroneHealBeam.Part(PrimitiveType.Cube, t, "Magnet clamp", new Vector3(0.0085f, -0.259f, -0.03f), new Vector3(0.04f, 0.014f, 0.068f), metal);
+                DroneHealBeam.Part(PrimitiveType.Cube, t, "Magnet mount", new Vector3(MagnetRules.X, mountY, MagnetRules.Z), new Vector3(0.16f, mountHalf, 0.08f), steel);
+                DroneHealBeam.Part(PrimitiveType.Cube, t, "Magnet clamp", new Vector3(MagnetRules.X, -0.259f, MagnetRules.Z), new Vector3(0.04f, 0.014f, 0.068f), metal);
                 const float boltSide = 0.06f;
                 const float boltY = -0.254f;
                 const float boltWidth = 0.009f;
                 const float boltDepth = 0.009f;
                 foreach (var sign in new[] { -1f, 1f })
-                    DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Magnet mount bolt", new Vector3(0.0085f + boltSide * sign, boltY, -0.03f), new Vector3(boltWidth, 0.001f, boltDepth), metal);
+                    DroneHealBeam.Part(PrimitiveType.Cylinder, t, "Magnet mount bolt", new Vector3(MagnetRules.X + boltSide * sign, boltY, MagnetRules.Z), new Vector3(boltWidth, 0.001f, boltDepth), metal);
                 var horseshoe = new GameObject("Magnet horseshoe") { layer = model.layer };
                 horseshoe.transform.SetParent(t, false);
                 horseshoe.AddComponent<MeshFilter>().sharedMesh = HorseshoeMesh();
@@ -95,11 +95,11 @@ namespace UtilityDrone
                 foreach (var side in new[] { -1, 1 })
                 {
                     // Pole bodies are centred at y -0.3055, half their height below -0.3.
-                    DroneHealBeam.Part(PrimitiveType.Cube, t, "Magnet pole", new Vector3(MagnetRules.PoleX(side), -0.3f - poleHeight * 0.5f, -0.03f), new Vector3(poleWidth, poleHeight, 0.06f), metal);
+                    DroneHealBeam.Part(PrimitiveType.Cube, t, "Magnet pole", new Vector3(MagnetRules.PoleX(side), MagnetRules.LegBottom - poleHeight * 0.5f, MagnetRules.Z), new Vector3(poleWidth, poleHeight, MagnetRules.Depth), metal);
                     // Only the faces go into poles, so only they pulse.
-                    poles.Add(DroneHealBeam.Part(PrimitiveType.Cube, t, "Magnet pole face", new Vector3(MagnetRules.PoleX(side), -0.3115f, -0.03f), new Vector3(poleWidth - 0.004f, 0.001f, 0.054f), trace).GetComponent<Renderer>());
+                    poles.Add(DroneHealBeam.Part(PrimitiveType.Cube, t, "Magnet pole face", new Vector3(MagnetRules.PoleX(side), -0.3115f, MagnetRules.Z), new Vector3(poleWidth - 0.004f, 0.001f, 0.054f), trace).GetComponent<Renderer>());
                 }
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < MagnetRules.FieldArcs; i++)
                 {
                     var line = new GameObject("Magnet field").AddComponent<LineRenderer>();
                     line.gameObject.layer = model.layer;
@@ -107,7 +107,7 @@ namespace UtilityDrone
                     line.sharedMaterial = trace;
                     line.useWorldSpace = false;
                     // 14 points, matching the loop in Animate.
-                    line.positionCount = 14;
+                    line.positionCount = MagnetRules.FieldPoints;
                     line.widthMultiplier = 0.004f;
                     line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     line.receiveShadows = false;
@@ -142,8 +142,8 @@ namespace UtilityDrone
             // since segment s joins point s of each.
             int count = outer.Length / 2;
             const float front = 0f;
-            const float back = -0.06f;
-            var centre = new Vector3(0.0085f, -0.287f, -0.03f);
+            const float back = -MagnetRules.Depth;
+            var centre = new Vector3(MagnetRules.X, MagnetRules.ArchY, MagnetRules.Z);
             var vertices = new List<Vector3>();
             var triangles = new List<int>();
 
@@ -242,7 +242,7 @@ namespace UtilityDrone
                 pole.SetPropertyBlock(block);
             }
             float start = MagnetRules.PoleX(-1), end = MagnetRules.PoleX(1);
-            const float depth = -0.03f;
+            const float depth = MagnetRules.Z;
             for (int i = 0; i < field.Count; i++)
             {
                 var line = field[i];
@@ -252,17 +252,17 @@ namespace UtilityDrone
                 if (carrying)
                 {
                     // Each line sags further than the last: 0.025, 0.035 and 0.045.
-                    float sag = 0.045f * (0.55f + 0.225f * i);
+                    float sag = MagnetRules.FieldDrop * (0.55f + 0.225f * i);
                     // Lines spread across z by -0.018, 0 and 0.018.
                     float spread = (i - 1) * 0.06f * 0.3f;
-                    for (int k = 0; k < 14; k++)
+                    for (int k = 0; k < MagnetRules.FieldPoints; k++)
                     {
                         // phase runs from 0 to 1 over the 14 points. arc is 0 at both ends, so
                         // every line meets the poles and the jitter vanishes there.
                         float phase = k / 13f;
                         float arc = Mathf.Sin(phase * Mathf.PI);
                         float noise = Mathf.Sin(now * (23f + i * 7f) + k * 2.1f) * 0.003f * arc;
-                        line.SetPosition(k, new Vector3(Mathf.Lerp(start, end, phase) + noise, -0.311f - sag * arc, depth + spread + noise));
+                        line.SetPosition(k, new Vector3(Mathf.Lerp(start, end, phase) + noise, MagnetRules.PoleBottom - sag * arc, depth + spread + noise));
                     }
                     // Width flickers between 0.0015 and 0.0045.
                     line.widthMultiplier = 0.003f + 0.0015f * Mathf.Sin(now * 17f + i);

@@ -152,8 +152,8 @@ sealed class DroneNeedleGun
             // The vials stand in sockets on the deck; each head assembly rides
             // its own transform so a spent vial's cap can sink while the rest
             // stay up.
-            vials = new Renderer[4];
-            caps = new Transform[4];
+            vials = new Renderer[NeedleRules.Shots];
+            caps = new Transform[NeedleRules.Shots];
             for (var i = 0; i < vials.Length; i++)
             {
                 // Vials sit at Z -0.0595, -0.0155, 0.0285 and 0.0725, 0.044 apart.
@@ -232,13 +232,13 @@ sealed class DroneNeedleGun
         }
 
         // Clamped so the column never outgrows its window or goes negative.
-        var n = Mathf.Clamp(needles, 0, 4);
+        var n = Mathf.Clamp(needles, 0, NeedleRules.Shots);
         if (gauge && n != shownGauge)
         {
             shownGauge = n;
             // Example: 2 rounds gives a length of 0.0675 centred at -0.00625. The rear end stays
             // at GaugeBack.
-            var len = GaugeLength * n / 4f;
+            var len = GaugeLength * n / NeedleRules.Shots;
             gauge.gameObject.SetActive(n > 0);
             // An empty gauge is hidden, and the scale is kept off zero.
             gauge.localScale = new(gauge.localScale.x, gauge.localScale.y, Mathf.Max(0.0001f, len));

@@ -47,30 +47,30 @@ sealed class DronePinger
             var metal = Lit(lit, new(0.5f, 0.52f, 0.52f), 0.55f, 0.8f);
             var strobe = Lit(lit, new(1f, 0.48f, 0.06f), 0.35f, 0f);
             var emit = new Material(unlit);
-            emit.SetColor("_UnlitColor", new Color(0.35f, 0.9f, 1f)); // cyan head
+            emit.SetColor("_UnlitColor", new Color(PingRules.Red, PingRules.Green, PingRules.Blue)); // cyan head
 
             var b = model.transform;
             // Lays the cylinders along Z so the bezel and emitter face forward off the housing's
             // end.
             var up = Quaternion.Euler(90f, 0f, 0f);
-            DroneHealBeam.Part(PrimitiveType.Cube, b, "Pinger bracket", new(-0.392f, 0.13f, 0.01f), new(0.028f, 0.11f, 0.12f), metal);
+            DroneHealBeam.Part(PrimitiveType.Cube, b, "Pinger bracket", new(PingRules.BracketX, PingRules.PodY, PingRules.PodZ), new(0.028f, 0.11f, 0.12f), metal);
             // The main housing.
-            DroneHealBeam.Part(PrimitiveType.Cube, b, "Pinger housing", new(-0.448f, 0.13f, 0.01f), new(0.07f, 0.07f, 0.13f), dark);
+            DroneHealBeam.Part(PrimitiveType.Cube, b, "Pinger housing", new(PingRules.PodX, PingRules.PodY, PingRules.PodZ), new(PingRules.PodWidth, PingRules.PodHeight, PingRules.PodLength), dark);
             // A stripe down the outward face.
-            DroneHealBeam.Part(PrimitiveType.Cube, b, "Pinger stripe", new(-0.484f, 0.13f, 0.01f), new(0.002f, 0.012f, 0.104f), strobe);
+            DroneHealBeam.Part(PrimitiveType.Cube, b, "Pinger stripe", new(-0.484f, PingRules.PodY, PingRules.PodZ), new(0.002f, 0.012f, 0.104f), strobe);
             // The bezel cased over the emitter on the housing's end.
-            DroneHealBeam.Part(PrimitiveType.Cylinder, b, "Pinger bezel", new(-0.448f, 0.13f, 0.081f), new(0.05f, 0.006f, 0.05f), gaugeFace).transform.localRotation = up;
+            DroneHealBeam.Part(PrimitiveType.Cylinder, b, "Pinger bezel", new(PingRules.PodX, PingRules.PodY, 0.081f), new(0.05f, 0.006f, 0.05f), gaugeFace).transform.localRotation = up;
             // The housing ends at Z 0.075. The bezel spans 0.075–0.087, and the emitter spans
             // 0.0865–0.0885, just proud of the bezel.
-            var emitGo = DroneHealBeam.Part(PrimitiveType.Cylinder, b, "Pinger emitter", new(-0.448f, 0.13f, 0.0875f), new(0.034f, 0.001f, 0.034f), emit);
+            var emitGo = DroneHealBeam.Part(PrimitiveType.Cylinder, b, "Pinger emitter", new(PingRules.PodX, PingRules.PodY, 0.0875f), new(0.034f, 0.001f, 0.034f), emit);
             emitGo.transform.localRotation = up;
             // The mast on top of the housing, with its base and glowing tip.
             var top = 0.165f;
-            DroneHealBeam.Part(PrimitiveType.Cylinder, b, "Pinger mast base", new(-0.448f, top + 0.008f, -0.029f), new(0.024f, 0.008f, 0.024f), gaugeFace);
+            DroneHealBeam.Part(PrimitiveType.Cylinder, b, "Pinger mast base", new(PingRules.PodX, top + 0.008f, -0.029f), new(0.024f, 0.008f, 0.024f), gaugeFace);
             // The mast runs from the housing top up to top + 0.16, where the tip sphere is
             // centred.
-            DroneHealBeam.Part(PrimitiveType.Cylinder, b, "Pinger mast", new(-0.448f, top + 0.08f, -0.029f), new(0.007f, 0.08f, 0.007f), metal);
-            DroneHealBeam.Part(PrimitiveType.Sphere, b, "Pinger mast tip", new(-0.448f, top + 0.16f, -0.029f), new(0.018f, 0.018f, 0.018f), emit);
+            DroneHealBeam.Part(PrimitiveType.Cylinder, b, "Pinger mast", new(PingRules.PodX, top + 0.08f, -0.029f), new(0.007f, 0.08f, 0.007f), metal);
+            DroneHealBeam.Part(PrimitiveType.Sphere, b, "Pinger mast tip", new(PingRules.PodX, top + PingRules.MastHeight, -0.029f), new(0.018f, 0.018f, 0.018f), emit);
 
             marker.AddPaint(model, null, dark);
             return true;

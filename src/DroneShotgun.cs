@@ -146,7 +146,7 @@ internal sealed class DroneShotgun
         // beyond the camera-anchored origin.
         Quaternion rotation = Quaternion.Euler(pitch, yaw, 0); direction = rotation * Vector3.forward;
         origin = position + Vector3.up * DroneModel.CameraHeight + direction * DroneModel.CameraForward;
-        target = origin + direction * 15f;
+        target = origin + direction * ShotgunRules.Range;
     }
 
     internal void Blast(Plugin plugin, ulong operatorId, Vector3 position, Vector3 direction, bool inside, bool inShip)

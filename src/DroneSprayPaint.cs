@@ -57,7 +57,7 @@ internal sealed class DroneSprayPaint : IDisposable
         hit = default;
         SprayPaintItem source = Template();
         // Surfaces count only within 7 units, and trigger colliders are ignored.
-        return source && PaintMask != null && Physics.Raycast(origin, direction, out hit, 7f, SurfaceMask(source), QueryTriggerInteraction.Ignore);
+        return source && PaintMask != null && Physics.Raycast(origin, direction, out hit, Rules.SprayRange, SurfaceMask(source), QueryTriggerInteraction.Ignore);
     }
 
     private void Initialize()

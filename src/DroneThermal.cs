@@ -57,35 +57,35 @@ internal sealed class DroneThermal {
       var root = model.transform;
       var along = Quaternion.Euler(90f, 0f, 0f);
       DroneHealBeam.Part(PrimitiveType.Cube, root, "Thermal scanner bracket",
-          new Vector3(-0.392f, 0.14f, 0.01f), new Vector3(0.028f, 0.12f, 0.14f), metal);
+          new Vector3(ThermalRules.BracketX, ThermalRules.PodY, ThermalRules.PodZ), new Vector3(0.028f, 0.12f, 0.14f), metal);
       DroneHealBeam.Part(PrimitiveType.Cube, root, "Thermal scanner housing",
-          new Vector3(-0.448f, 0.14f, 0.01f), new Vector3(0.075f, 0.085f, 0.16f), body);
+          new Vector3(ThermalRules.PodX, ThermalRules.PodY, ThermalRules.PodZ), new Vector3(ThermalRules.PodWidth, ThermalRules.PodHeight, ThermalRules.PodLength), body);
       // Cooling fins along the top of the housing.
-      for (var i = 0; i < 4; i++) {
+      for (var i = 0; i < ThermalRules.Fins; i++) {
         // Four fins spread evenly over 0.112 in z and centred on the housing: -0.046, about
         // -0.0087, 0.0287 and 0.066.
         var dz = -0.046f + i * (0.112f / 3f);
         // Fin height 0.14 + 0.0425 + 0.006 puts the fins just above the housing top.
         DroneHealBeam.Part(PrimitiveType.Cube, root, "Thermal scanner fin",
-            new Vector3(-0.448f, 0.14f + 0.085f / 2f + 0.006f, dz),
+            new Vector3(ThermalRules.PodX, ThermalRules.PodY + ThermalRules.PodHeight / 2f + 0.006f, dz),
             new Vector3(0.085f * 0.75f, 0.012f, 0.006f), body);
       }
       // x = -0.448 - 0.0375 - 0.001, so the 0.002-thick stripe sits flush on the outer face of the
       // housing.
       DroneHealBeam.Part(PrimitiveType.Cube, root, "Thermal scanner stripe",
-          new Vector3(-0.4865f, 0.14f + 0.017f, 0.01f),
-          new Vector3(0.002f, 0.012f, 0.16f * 0.8f), accent);
+          new Vector3(-0.4865f, ThermalRules.PodY + 0.017f, ThermalRules.PodZ),
+          new Vector3(0.002f, 0.012f, ThermalRules.PodLength * 0.8f), accent);
       // The rotation turns the cylinder's axis from y to z. A cylinder's y scale is half its
       // height, so this 0.008 offset places the bezel flush against the housing front.
       DroneHealBeam.Part(PrimitiveType.Cylinder, root, "Thermal scanner bezel",
-          new Vector3(-0.448f, 0.14f, 0.01f + 0.16f / 2f + 0.008f),
+          new Vector3(ThermalRules.PodX, ThermalRules.PodY, ThermalRules.PodZ + ThermalRules.PodLength / 2f + 0.008f),
           new Vector3(0.064f, 0.008f, 0.064f), dark).transform.localRotation = along;
       // The lens spans 0.0155 to 0.0175 past the front face, so it stands just proud of the bezel,
       // which ends at 0.016.
       DroneHealBeam.Part(PrimitiveType.Cylinder, root, "Thermal scanner lens",
-          new Vector3(-0.448f, 0.14f, 0.01f + 0.16f / 2f + 0.0165f),
+          new Vector3(ThermalRules.PodX, ThermalRules.PodY, ThermalRules.PodZ + ThermalRules.PodLength / 2f + 0.0165f),
           new Vector3(0.048f, 0.001f, 0.048f), glass).transform.localRotation = along;
-      var lampX = -0.448f + 0.075f / 4f;
+      var lampX = ThermalRules.PodX + ThermalRules.PodWidth / 4f;
       DroneHealBeam.Part(PrimitiveType.Cube, root, "Thermal scanner lamp",
           new Vector3(lampX, 0.1845f, -0.0604f),
           new Vector3(0.010f, 0.004f, 0.010f), power);

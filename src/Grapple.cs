@@ -43,7 +43,7 @@ namespace UtilityDrone
         internal static readonly Color Orange = new Color(1f, 0.55f, 0.15f);
 
         // Where the hook rests while the cable is rolled in.
-        internal static readonly Vector3 LocalHook = new Vector3(0.0085f, -0.06f, 0.53f);
+        internal static readonly Vector3 LocalHook = new Vector3(GrappleRules.X, GrappleRules.HookY, GrappleRules.HookZ);
 
         private readonly DroneMarker marker;
         private GameObject model;
@@ -84,8 +84,8 @@ namespace UtilityDrone
                 model.layer = marker.gameObject.layer;
                 model.transform.SetParent(marker.transform, false);
 
-                Vector3 hull = new Vector3(0.0085f, 0.02f, 0.395f);
-                model.transform.localScale = Vector3.one * 1.5f;
+                Vector3 hull = new Vector3(GrappleRules.X, GrappleRules.PlateY, 0.395f);
+                model.transform.localScale = Vector3.one * GrappleRules.ModelScale;
                 // A local point p lands at 1.5p - 0.5 × hull. x = 0.0085 stays at 0.0085, and the
                 // plate's z of 0.401 lands at 0.6015 - 0.1975 = 0.404.
                 model.transform.localPosition = hull * -0.5f;
@@ -105,14 +105,14 @@ namespace UtilityDrone
                 // Turns a cylinder's Y axis onto X, so the drum and the caps roll across the
                 // drone.
                 Quaternion round = Quaternion.Euler(0f, 0f, 90f);
-                float x = 0.0085f;         // centered over the heal beam
+                float x = GrappleRules.X;         // centered over the heal beam
                 // Used as the drum's half-length along the axle: the flanges sit just inside its
                 // ends, and the cheeks and caps outside them.
                 float r = 0.06f;           // drum radius
 
                 // The mounting plate over the front of the chassis.
                 DroneHealBeam.Part(PrimitiveType.Cube, body, "Winch mounting plate",
-                    new Vector3(x, 0.02f, 0.401f), new Vector3(0.17f, 0.045f, 0.012f), metal);
+                    new Vector3(x, GrappleRules.PlateY, GrappleRules.PlateZ), new Vector3(0.17f, 0.045f, 0.012f), metal);
 
                 foreach (int side in new[] { -1, 1 })
                 {
@@ -123,18 +123,18 @@ namespace UtilityDrone
 
                     // Polished axle caps.
                     DroneHealBeam.Part(PrimitiveType.Cylinder, body, "Winch axle cap",
-                        new Vector3(x + side * (r + 0.016f), -0.035f, 0.45f),
+                        new Vector3(x + side * (r + 0.016f), GrappleRules.DrumY, GrappleRules.DrumZ),
                         new Vector3(0.03f, 0.004f, 0.03f), polished).transform.localRotation = round;
                 }
 
                 // The drum: a polished roller on the axle.
                 DroneHealBeam.Part(PrimitiveType.Cylinder, body, "Winch drum",
-                    new Vector3(x, -0.035f, 0.45f), new Vector3(0.064f, r, 0.064f), polished).transform.localRotation = round;
+                    new Vector3(x, GrappleRules.DrumY, GrappleRules.DrumZ), new Vector3(0.064f, r, 0.064f), polished).transform.localRotation = round;
 
                 // Orange flanges at both ends.
                 foreach (int side in new[] { -1, 1 })
                     DroneHealBeam.Part(PrimitiveType.Cylinder, body, "Winch drum flange",
-                        new Vector3(x + side * (r - 0.003f), -0.035f, 0.45f),
+                        new Vector3(x + side * (r - 0.003f), GrappleRules.DrumY, GrappleRules.DrumZ),
                         new Vector3(0.080f, 0.004f, 0.080f), orange).transform.localRotation = round;
 
                 // The motor beside the drum.
@@ -147,7 +147,7 @@ namespace UtilityDrone
                 DroneHealBeam.Part(PrimitiveType.Cube, body, "Winch guide arm",
                     new Vector3(x, -0.043f, 0.4875f), new Vector3(0.040f, 0.012f, 0.070f), metal);
                 DroneHealBeam.Part(PrimitiveType.Cylinder, body, "Winch guide roller",
-                    new Vector3(x, -0.047f, 0.505f), new Vector3(0.022f, 0.018f, 0.022f), polished).transform.localRotation = round;
+                    new Vector3(x, -0.047f, GrappleRules.GuideZ), new Vector3(0.022f, 0.018f, 0.022f), polished).transform.localRotation = round;
 
                 // The hook hangs under the body while the cable is rolled in.
                 hook = new GameObject("Grapple hook")
@@ -179,7 +179,7 @@ namespace UtilityDrone
                 // not scaled.
                 cable.useWorldSpace = true;
                 cable.positionCount = 2;
-                cable.widthMultiplier = 0.016f;
+                cable.widthMultiplier = GrappleRules.CableWidth;
                 cable.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 cable.receiveShadows = false;
                 // Shown only while a load hangs or a throw is in flight.
@@ -305,7 +305,7 @@ namespace UtilityDrone
             if (!EnsureReady()) return;
             yankPoint = point;
             // The hook stays at the point for 0.35 s of game time.
-            yankUntil = Time.time + 0.35f;
+            yankUntil = Time.time + GrappleRules.YankSeconds;
             if (shots) shots.PlayOneShot(DroneAudio.GrenadeLaunch(), 0.8f);
         }
 

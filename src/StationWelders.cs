@@ -148,7 +148,7 @@ internal sealed class StationWelders {
             holder = new GameObject("Station welders") { layer = 0 };
             holder.transform.SetParent(station.transform, false);
             Vector3 dock = StationModel.DockOffset;
-            float dockWorldY = 1.369f - StationModel.ModelOrigin.y;
+            float dockWorldY = StationDetailRules.Top - StationModel.ModelOrigin.y;
             float shoulderY = dockWorldY + 0.05f;
             float restOffset = dock.y + TipLift;
             // The upper arm is sized so that, with the forearm dropped 10°, the tip sits TipLift
@@ -169,7 +169,7 @@ internal sealed class StationWelders {
                     new Vector3(0.03f, 0.025f, span), seam).layer = 0;
                 // railInner is the station wall, ±0.49 in model space. The housing reaches from
                 // there out past the rail by 0.015.
-                float railInner = side * 0.49f - StationModel.ModelOrigin.x;
+                float railInner = side * StationDetailRules.Half - StationModel.ModelOrigin.x;
                 float housingLength = Mathf.Abs(out_ - railInner) + 0.015f;
                 float housingCenter = railInner + side * housingLength * 0.5f;
                 DroneHealBeam.Part(PrimitiveType.Cube, holder.transform, "Welder rail housing",
@@ -309,11 +309,11 @@ internal sealed class StationWelders {
         main.maxParticles = 300;
         // World space leaves emitted sparks behind as the arm moves.
         main.simulationSpace = ParticleSystemSimulationSpace.World;
-        main.startLifetime = new ParticleSystem.MinMaxCurve(SparkLifeLow, 0.24f);
+        main.startLifetime = new ParticleSystem.MinMaxCurve(SparkLifeLow, SparkLifeHigh);
         main.startSpeed = new ParticleSystem.MinMaxCurve(SparkSpeedLow, SparkSpeedHigh);
         main.startSize = new ParticleSystem.MinMaxCurve(SparkWidthLow, SparkWidthHigh);
         main.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.9f, 0.45f), new Color(1f, 0.7f, 0.18f));
-        main.gravityModifier = 0.8f;
+        main.gravityModifier = SparkGravity;
         ParticleSystem.EmissionModule emission = sparks.emission;
         emission.enabled = true;
         // No steady rate; particles come only from the bursts in Torch. The loop and Play keep the
@@ -322,7 +322,7 @@ internal sealed class StationWelders {
         ParticleSystem.ShapeModule shape = sparks.shape;
         shape.enabled = true;
         shape.shapeType = ParticleSystemShapeType.Cone;
-        shape.angle = 25f;
+        shape.angle = SparkFan;
         shape.radius = 0.004f;
         shape.radiusThickness = 1f;
         ParticleSystem.SizeOverLifetimeModule sizeOverLifetime = sparks.sizeOverLifetime;
