@@ -8,7 +8,7 @@ namespace UtilityDrone;
 [Serializable]
 public sealed class DamageLayoutData {
     public int version = 1;
-    public DamagePoint smoke = new DamagePoint { x = 0f, y = 0.316f, z = 0f };
+    public DamagePoint smoke = new DamagePoint { x = 0f, y = DroneDamage.SmokeTop, z = 0f };
     public DamageMarkData[] marks = Array.Empty<DamageMarkData>();
 }
 
@@ -20,7 +20,7 @@ public sealed class DamagePoint {
 [Serializable]
 public sealed class DamageMarkData {
     public string kind = "";
-    public int tier = 2;
+    public int tier = HealthRules.Damaged;
     public float x, y, z, size, spin;
     public int seed;
 }
@@ -52,7 +52,7 @@ internal static class DamageLayout {
             DamagePoint p = Current.smoke;
             // A missing or out-of-range smoke point falls back to (0, 0.316, 0).
             return p == null || !DamageLayoutRules.ValidPoint(p.x, p.y, p.z)
-                ? new Vector3(0f, 0.316f, 0f)
+                ? new Vector3(0f, DroneDamage.SmokeTop, 0f)
                 : new Vector3(p.x, p.y, p.z);
         }
     }
@@ -61,7 +61,7 @@ internal static class DamageLayout {
     internal static void Poll() {
         if (Time.unscaledTime < nextPoll) return;
         // Unscaled time keeps the poll running while game time is paused.
-        nextPoll = Time.unscaledTime + 2f;
+        nextPoll = Time.unscaledTime + DamageLayoutRules.PollSeconds;
         DateTime write;
         try { write = File.Exists(CustomPath) ? File.GetLastWriteTimeUtc(CustomPath) : DateTime.MinValue; }
         catch { return; }
@@ -99,7 +99,7 @@ internal static class DamageLayout {
         value.marks ??= Array.Empty<DamageMarkData>();
         // Null or invalid marks are dropped one by one instead of rejecting the whole file.
         value.marks = Array.FindAll(value.marks, m => m != null && DamageLayoutRules.Valid(m.kind, m.tier, m.x, m.y, m.z, m.size, m.spin));
-        if (value.marks.Length > 600) Array.Resize(ref value.marks, 600); // bounds the per-refresh work
+        if (value.marks.Length > DamageLayoutRules.MaxMarks) Array.Resize(ref value.marks, DamageLayoutRules.MaxMarks); // bounds the per-refresh work
         return value;
     }
 }

@@ -55,8 +55,8 @@ namespace UtilityDrone
         internal static bool Valid(string kind, int tier, float x, float y, float z, float size, float spin) =>
             kind != null
             && Array.IndexOf(Kinds, kind) >= 0
-            && tier >= 1
-            && tier <= 3
+            && tier >= HealthRules.Scratched
+            && tier <= HealthRules.Critical
             && ValidPoint(x, y, z)
             && Rules.Finite(spin)
             && SizeOf(kind) is var size_bounds

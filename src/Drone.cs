@@ -97,7 +97,7 @@ namespace UtilityDrone
             marker.Motor.maxDistance = 25f;
             marker.Motor.rolloffMode = AudioRolloffMode.Linear;
             // The looping motor is kept much quieter than the one-shot sounds at 0.85.
-            marker.Motor.volume = 0.22f;
+            marker.Motor.volume = FlightRules.MotorIdleVolume;
             marker.Warning = prefab.AddComponent<AudioSource>();
             marker.Warning.playOnAwake = false;
             marker.Warning.clip = DroneAudio.Warning();
@@ -164,7 +164,7 @@ namespace UtilityDrone
             item.disallowUtilitySlot = true;
             item.twoHanded = item.twoHandedAnimation = false;
             item.requiresBattery = false;
-            item.batteryUsage = 600f;
+            item.batteryUsage = Rules.FlightSeconds;
             item.saveItemVariable = true;
             item.syncGrabFunction = item.syncDiscardFunction = true;
             item.highestSalePercentage = 0;
@@ -345,8 +345,8 @@ namespace UtilityDrone
             var dt = lastTime < 0f ? 0f : Mathf.Clamp(now - lastTime, 0f, .1f);
             lastTime = now;
             // A full 0-to-1 change takes 1.5 s.
-            rain = Mathf.MoveTowards(rain, Mathf.Clamp01(rainTarget), dt / 1.5f);
-            fog = Mathf.MoveTowards(fog, Mathf.Clamp01(fogTarget), dt / 1.5f);
+            rain = Mathf.MoveTowards(rain, Mathf.Clamp01(rainTarget), dt / ScreenRules.LensFadeSeconds);
+            fog = Mathf.MoveTowards(fog, Mathf.Clamp01(fogTarget), dt / ScreenRules.LensFadeSeconds);
             if (Event.current.type != EventType.Repaint)
                 return;
             Build();
@@ -355,14 +355,14 @@ namespace UtilityDrone
             var scale = Mathf.Clamp(Screen.height / 1080f, .8f, 1.4f);
             if (fog > 0f)
             {
-                GUI.color = new Color(.85f, .88f, .9f, .22f * fog);
+                GUI.color = new Color(.85f, .88f, .9f, ScreenRules.FogMist * fog);
                 GUI.DrawTexture(new Rect(0, 0, Screen.width, Screen.height), mist);
             }
-            if (rain > 0f && now >= nextDrop && drops.Count < 100)
+            if (rain > 0f && now >= nextDrop && drops.Count < ScreenRules.MaxDrops)
             {
                 // The average interval is 1/(14·rain) s, never longer than 2 s, jittered by ±50%.
                 // At full rain that is about 14 drops a second, and the total is capped at 100.
-                nextDrop = now + 1f / Mathf.Max(.5f, 14f * rain) * Random.Range(.5f, 1.5f);
+                nextDrop = now + 1f / Mathf.Max(.5f, ScreenRules.DropsPerSecond * rain) * Random.Range(.5f, 1.5f);
                 drops.Add(new Drop { Position = new Vector2(Random.value * Screen.width, Random.value * Screen.height),
                     Size = Random.Range(10f, 34f) * scale, Born = now, Life = Random.Range(2.5f, 5f),
                     Slide = Random.value < .35f ? Random.Range(15f, 60f) * scale : 0f });

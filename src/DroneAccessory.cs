@@ -18,7 +18,7 @@ namespace UtilityDrone
         /// <summary>
         /// Indexed by accessory id, so slot 0 is never filled.
         /// </summary>
-        private readonly GameObject[] hats = new GameObject[6];
+        private readonly GameObject[] hats = new GameObject[AccessoryRules.Count];
         private GameObject root;
         private int shown = -1;
         private float nextBuild;
@@ -40,18 +40,18 @@ namespace UtilityDrone
             // After a build failure the cooldown is running, so the remaining slots in this loop
             // return null at once.
             for (int accessory = 1; accessory < hats.Length; accessory++) Hat(accessory);
-            Show(0);
+            Show(AccessoryRules.None);
         }
 
         internal void Show(int accessory)
         {
             // Unknown ids fall back to no hat.
-            if (!AccessoryRules.Valid(accessory)) accessory = 0;
+            if (!AccessoryRules.Valid(accessory)) accessory = AccessoryRules.None;
             // Hide every hat first so at most one is ever active.
             for (int i = 1; i < hats.Length; i++) if (hats[i]) hats[i].SetActive(false);
             shown = accessory;
 
-            GameObject hat = accessory == 0 ? null : Hat(accessory);
+            GameObject hat = accessory == AccessoryRules.None ? null : Hat(accessory);
             if (!hat) return;
             hat.SetActive(true);
             Seat();
@@ -175,7 +175,7 @@ namespace UtilityDrone
         {
             switch (accessory)
             {
-                case 1:
+                case AccessoryRules.TopHat:
                 {
                     Material material = Paint(new Color(.035f, .035f, .04f), .35f);
                     Turned(t, "Top hat brim", material,
@@ -187,7 +187,7 @@ namespace UtilityDrone
                         .042f);
                     break;
                 }
-                case 2:
+                case AccessoryRules.Beanie:
                 {
                     Material material = Paint(new Color(.07f, .32f, .34f), .15f);
                     List<float> half = new List<float>();
@@ -205,7 +205,7 @@ namespace UtilityDrone
                     Ball(t, "Beanie bobble", Paint(new Color(.93f, .9f, .82f), .1f), new Vector3(0, .088f, 0), .046f);
                     break;
                 }
-                case 3:
+                case AccessoryRules.PartyHat:
                 {
                     Material pink = Paint(new Color(.95f, .25f, .6f), .4f), gold = Paint(new Color(1, .85f, .15f), .4f);
                     for (int band = 0; band < 4; band++)
@@ -224,7 +224,7 @@ namespace UtilityDrone
                         .032f);
                     break;
                 }
-                case 4:
+                case AccessoryRules.CowboyHat:
                 {
                     Material tan = Paint(new Color(.42f, .25f, .12f), .25f);
                     Turned(t, "Cowboy hat brim", tan, 0, 0, .14f, 0, .14f, 0, .162f, .022f, .162f, .022f,
@@ -235,7 +235,7 @@ namespace UtilityDrone
                         .03f);
                     break;
                 }
-                case 5:
+                case AccessoryRules.HardHat:
                 {
                     Material hat = Paint(new Color(1, .78f, .05f), .6f);
                     // Starts with a bottom disc and a crease, then a quarter ellipse .09 wide and

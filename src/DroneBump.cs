@@ -43,6 +43,6 @@ internal static class DroneBump
         // strength to 0..1. The pitch varies by ±5%. PlayOneShot lets quick hits overlap without
         // cutting each other off.
         source.pitch = Mathf.Lerp(1.15f, 0.85f, strength) * Random.Range(0.95f, 1.05f);
-        source.PlayOneShot(audio, Mathf.Lerp(0.45f, 1f, strength) * 0.7f);
+        source.PlayOneShot(audio, Mathf.Lerp(0.45f, 1f, strength) * FlightRules.BumpVolume);
     }
 }

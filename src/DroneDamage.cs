@@ -407,7 +407,7 @@ namespace UtilityDrone
             // tick gets past EnsureReady.
             struck = false;
             lastHealth = health;
-            bool damaged = damage >= 2;
+            bool damaged = damage >= HealthRules.Damaged;
 
             // Nothing to show and nothing built yet: leave the drone untouched.
             if (!damaged && !knocked && !holder)
@@ -427,7 +427,7 @@ namespace UtilityDrone
                 holder.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
             }
 
-            bool critical = damage >= 3;
+            bool critical = damage >= HealthRules.Critical;
             // This runs before the damage check, so dropping below tier 3 always restores the
             // rotor.
             Snap(critical);

@@ -346,9 +346,9 @@ internal sealed class DroneMarker : MonoBehaviour
         // y from 0 by height, z from -0.368 by depth. With width 1.5 a rest x of 0.103 becomes
         // 0.003 + 0.1 * 1.5 = 0.153; with depth 2 a rest z of -0.268 becomes -0.168.
         Vector3 Deepen(Vector3 point) => new(
-            0.003f + (point.x - 0.003f) * width,
+            BatteryRules.Center + (point.x - BatteryRules.Center) * width,
             point.y * height,
-            -0.368f + (point.z - -0.368f) * depth);
+            BatteryRules.Back + (point.z - BatteryRules.Back) * depth);
         for (int i = 0; i < BatteryParts.Length; i++)
             if (BatteryParts[i])
             {
@@ -365,7 +365,7 @@ internal sealed class DroneMarker : MonoBehaviour
                 Vector3 rest = contactRest[i];
                 // Same pivot as Deepen, but y is left at rest so contacts keep their height
                 // whatever the pack height.
-                BatteryContacts[i].localPosition = unibody ? new Vector3(0.003f + (rest.x - 0.003f) * width, rest.y, -0.368f + (rest.z - -0.368f) * depth) : rest;
+                BatteryContacts[i].localPosition = unibody ? new Vector3(BatteryRules.Center + (rest.x - BatteryRules.Center) * width, rest.y, BatteryRules.Back + (rest.z - BatteryRules.Back) * depth) : rest;
                 BatteryContacts[i].localScale = new Vector3(contactScale[i].x * contactWidth, contactScale[i].y, contactScale[i].z * contactWidth);
             }
         bool embedded = BatteryRules.PackShown(battery);
@@ -375,12 +375,12 @@ internal sealed class DroneMarker : MonoBehaviour
         // The AA cell is shown exactly when the embedded pack and meter are hidden.
         if (AaCell) AaCell.SetActive(!embedded);
         // Kit scale is set absolutely to the three factors, not relative to its own scale.
-        if (FastChargeKit) { FastChargeKit.SetActive(battery == 3); FastChargeKit.transform.localScale = new Vector3(width, height, depth); }
+        if (FastChargeKit) { FastChargeKit.SetActive(battery == BatteryRules.Lightning); FastChargeKit.transform.localScale = new Vector3(width, height, depth); }
         if (BatteryMeter)
         {
             // Battery 4 tints the meter; every other battery clears the block back to the material
             // colour.
-            if (battery == 4)
+            if (battery == BatteryRules.PowerPack)
             {
                 meterBlock ??= new MaterialPropertyBlock();
                 meterBlock.Clear();
@@ -468,7 +468,7 @@ internal sealed class DroneMarker : MonoBehaviour
         paintBlock.SetColor("_UnlitColor", paint);
         paintBlock.SetColor("_Color", paint);
         // Slot 16777216 clears the block so the renderers show their material's own colour.
-        foreach (Renderer part in parts) if (part) part.SetPropertyBlock(color == 16777216u ? null : paintBlock);
+        foreach (Renderer part in parts) if (part) part.SetPropertyBlock(color == PaintRules.Factory ? null : paintBlock);
     }
 
     /// <summary>Resizes the chassis meter without rebuilding geometry every frame.</summary>
@@ -610,9 +610,9 @@ internal sealed class DroneMarker : MonoBehaviour
             Vector3 velocity = leanSeen && airborne && seconds > 0f ? (position - leanLast) / seconds : Vector3.zero;
             // Speeds above 40 units per second are treated as no motion, so a teleport does not
             // tip the model.
-            if (velocity.magnitude > 40f) velocity = Vector3.zero; // a rescue move or snap home, not motion worth leaning into
+            if (velocity.magnitude > FlightRules.TeleportSpeed) velocity = Vector3.zero; // a rescue move or snap home, not motion worth leaning into
             Vector3 sideways = Quaternion.Inverse(Quaternion.Euler(0f, yaw, 0f)) * velocity;
-            float blend = FlightRules.Blend(seconds, 6f);
+            float blend = FlightRules.Blend(seconds, FlightRules.TiltResponse);
             leanRoll = Mathf.Lerp(leanRoll, FlightRules.BodyRoll(sideways.x), blend);
             leanPitch = Mathf.Lerp(leanPitch, FlightRules.BodyPitch(sideways.z), blend);
             MotorThrottle = FlightRules.EaseThrottle(MotorThrottle, velocity.magnitude, seconds);

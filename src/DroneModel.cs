@@ -76,7 +76,7 @@ internal static class DroneModel {
 			Vector3 emission = ReadVector(reader);
 			// The zap gun's colour comes from the drone's appearance, not the file.
 			if (ModuleRules.Part(name) == ZapGun)
-				color = DroneAppearance.Color(0x01000000u, true);
+				color = DroneAppearance.Color(PaintRules.Factory, true);
 			int vertexCount = reader.ReadInt32(), indexCount = reader.ReadInt32();
 			// At most 65000 vertices keeps every index within Unity's default 16-bit index range;
 			// the index count must make whole triangles.
@@ -413,7 +413,7 @@ internal static class DroneModel {
 	private static Transform FlashlightHead(GameObject root) {
 		Transform head = new GameObject("Flashlight head") { layer = root.layer }.transform;
 		head.SetParent(root.transform, false);
-		head.localPosition = new Vector3(0.0085f, -0.165f, 0.233f);
+		head.localPosition = new Vector3(DetailRules.MiddleX, DetailRules.FlashlightMountY, DetailRules.FlashlightMountZ);
 		List<Transform> lamp = new List<Transform>();
 		// Children are collected first because reparenting while iterating the root's children
 		// would change the list being walked.
@@ -472,23 +472,23 @@ internal static class DroneModel {
 		GameObject cell = new GameObject("AA cell") { layer = root.layer };
 		cell.transform.SetParent(root.transform, false);
 		// Turned on its side.
-		cell.transform.localPosition = new Vector3(0.003f, 0.130f, -0.398f);
+		cell.transform.localPosition = new Vector3(BatteryRules.CellX, BatteryRules.CellY, BatteryRules.CellZ);
 		// Rotating 90 degrees about z turns the cell's positive end, its +y, towards the root's
 		// -x.
 		cell.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
 		Material body = Paint(new Color(0.06f, 0.06f, 0.065f), 0.55f, 0f);
 		Material band = Paint(new Color(0.78f, 0.46f, 0.20f), 0.70f, 0.9f);
 		Material pin = Paint(new Color(0.72f, 0.73f, 0.75f), 0.75f, 1f);
-		float length = 0.2f, radius = 0.055f;
+		float length = BatteryRules.CellLength, radius = BatteryRules.CellDiameter;
 		// With length 0.2, cap is 0.044 and half 0.1: the body spans -0.1 to 0.056 and the band
 		// 0.056 to 0.1.
-		float cap = length * 0.22f, half = length * 0.5f;
+		float cap = length * BatteryRules.CellBand, half = length * 0.5f;
 		DroneHealBeam.Part(PrimitiveType.Cylinder, cell.transform, "AA cell body",
 			new Vector3(0f, -cap * 0.5f, 0f), new Vector3(radius, (length - cap) * 0.5f, radius), body);
 		DroneHealBeam.Part(PrimitiveType.Cylinder, cell.transform, "AA cell band",
 			new Vector3(0f, half - cap * 0.5f, 0f), new Vector3(radius * 1.005f, cap * 0.5f, radius * 1.005f), band);
 		DroneHealBeam.Part(PrimitiveType.Cylinder, cell.transform, "AA cell nub",
-			new Vector3(0f, half + 0.006f, 0f), new Vector3(0.022f, 0.006f, 0.022f), pin);
+			new Vector3(0f, half + 0.006f, 0f), new Vector3(BatteryRules.CellNubDiameter, 0.006f, BatteryRules.CellNubDiameter), pin);
 		DroneHealBeam.Part(PrimitiveType.Cylinder, cell.transform, "AA cell cap",
 			new Vector3(0f, -half - 0.002f, 0f), new Vector3(radius * 0.86f, 0.002f, radius * 0.86f), pin);
 		GameObject wiring = new GameObject("AA cell wiring") {
@@ -508,7 +508,7 @@ internal static class DroneModel {
 				Vector3 from = new Vector3(path[span], path[span + 1], path[span + 2]);
 				Vector3 to = new Vector3(path[span + 3], path[span + 4], path[span + 5]);
 				// Each span runs a little long so the joints close.
-				float wire = 0.0035f;
+				float wire = BatteryRules.WireDiameter;
 				GameObject segment = DroneHealBeam.Part(PrimitiveType.Cylinder, wiring.transform, "AA cell wire",
 					(from + to) * 0.5f,
 					new Vector3(wire, (to - from).magnitude * 0.5f + wire * 0.5f, wire), band);
@@ -519,7 +519,7 @@ internal static class DroneModel {
 			DroneHealBeam.Part(PrimitiveType.Sphere, wiring.transform, "AA cell solder", new Vector3(path[0], path[1], path[2]), Vector3.one * 0.009f, band);
 			(float plugX, float plugY, float plugZ) = BatteryRules.PlugAt(pole);
 			DroneHealBeam.Part(PrimitiveType.Cube, wiring.transform, "AA cell wire plug", new Vector3(plugX, plugY, plugZ),
-				new Vector3(0.018f, 0.012f, 0.026f), sheath);
+				new Vector3(BatteryRules.PlugWidth, BatteryRules.PlugHeight, BatteryRules.PlugDepth), sheath);
 		}
 		cell.SetActive(false);
 		return cell;
@@ -533,12 +533,12 @@ internal static class DroneModel {
 		for (int point = 0; point < outline.Length; point++) {
 			// unit outline coordinates, scaled about the bolt's centre
 			outline[point] = new Vector2(
-				0.152f + (flat[point * 2] - 0.5f) * 0.12f,
-				0.139f + (flat[point * 2 + 1] - 0.5f) * 0.12f);
+				BatteryRules.FastBoltX + (flat[point * 2] - 0.5f) * BatteryRules.FastBoltSize,
+				BatteryRules.FastBoltY + (flat[point * 2 + 1] - 0.5f) * BatteryRules.FastBoltSize);
 		}
 		float back = -0.18499997f;
 		// The bolt is a slab 0.006 thick.
-		float front = back + 0.006f;
+		float front = back + BatteryRules.FastBoltThickness;
 		List<Vector3> vertices = new List<Vector3>(), normals = new List<Vector3>();
 		List<int> triangles = new List<int>();
 		// Flip any triangle wound against its normal.

@@ -131,8 +131,8 @@ internal static class DroneStation
         var hatchCollider = hatchObject.AddComponent<BoxCollider>();
         // Hatch and tablet positions are written in model space. Subtracting ModelOrigin moves
         // them into prefab space, as StationModel does for its own boxes.
-        hatchCollider.center = new Vector3(0f, 0.4f, 0.53f) - StationModel.ModelOrigin;
-        hatchCollider.size = new Vector3(0.62f, 0.44f, 0.06f);
+        hatchCollider.center = new Vector3(0f, HatchRules.CentreY, HatchRules.TriggerZ) - StationModel.ModelOrigin;
+        hatchCollider.size = new Vector3(HatchRules.Width, HatchRules.Height, HatchRules.TriggerDepth);
         hatchCollider.isTrigger = true;
         var hatchTrigger = hatchObject.AddComponent<InteractTrigger>();
         station.HatchTrigger = hatchTrigger;
@@ -160,9 +160,9 @@ internal static class DroneStation
         tabletObject.layer = LayerMask.NameToLayer("InteractableObject");
         tabletObject.tag = "InteractTrigger";
         var tabletCollider = tabletObject.AddComponent<BoxCollider>();
-        tabletCollider.center = new Vector3(-0.509f, 0.95f, 0f) - StationModel.ModelOrigin;
+        tabletCollider.center = new Vector3(-TabletRules.DockOut, TabletRules.DockY, TabletRules.DockZ) - StationModel.ModelOrigin;
         // Padding of 0.06 on every axis makes the dock box 0.088 x 0.40 x 0.54.
-        tabletCollider.size = new Vector3(0.028f, 0.34f, 0.48f) + (Vector3.one * 0.06f);
+        tabletCollider.size = new Vector3(0.028f, 0.34f, 0.48f) + (Vector3.one * TabletRules.DockTriggerMargin);
         tabletCollider.isTrigger = true;
         var tabletTrigger = tabletObject.AddComponent<InteractTrigger>();
         station.TabletTrigger = tabletTrigger;

@@ -66,7 +66,7 @@ internal sealed class DroneWear
         if (tier == shown)
             return;
         // Tier 0 never builds, so a drone that is never damaged creates nothing.
-        if (tier > 0 && !built)
+        if (tier > HealthRules.Unmarked && !built)
         {
             // Built lazily and once, only when the drone is first damaged.
             built = true;
@@ -85,8 +85,8 @@ internal sealed class DroneWear
             if (mark.Part) mark.Part.SetActive(mark.Tier <= tier);
         // The antenna kinks from tier 2 on, and the leg, antenna and flashlight break from tier 3
         // on. Both calls do nothing when their state is unchanged.
-        Kink(tier >= 2);
-        Break(tier >= 3);
+        Kink(tier >= HealthRules.Damaged);
+        Break(tier >= HealthRules.Critical);
         shown = tier;
     }
 
@@ -453,7 +453,7 @@ internal sealed class DroneWear
         renderer.shadowCastingMode = ShadowCastingMode.Off;
         part.SetActive(false);
         // The full web shows from tier 3 and the chip from tier 2.
-        marks.Add(new Mark { Part = part, Tier = 3 });
+        marks.Add(new Mark { Part = part, Tier = HealthRules.Critical });
         var chip = new GameObject("Drone wear lens chip") { layer = marker.gameObject.layer };
         chip.transform.SetParent(lens, false);
         chip.transform.localPosition = new Vector3(bounds.center.x - radius * 0.38f, bounds.center.y + radius * 0.3f, bounds.max.z + 0.0011f);
@@ -462,7 +462,7 @@ internal sealed class DroneWear
         chipRenderer.sharedMaterial = glass;
         chipRenderer.shadowCastingMode = ShadowCastingMode.Off;
         chip.SetActive(false);
-        marks.Add(new Mark { Part = chip, Tier = 2 });
+        marks.Add(new Mark { Part = chip, Tier = HealthRules.Damaged });
     }
 
     /// <summary>Fine hairline cracks running out from a small impact spot.
@@ -695,7 +695,7 @@ internal sealed class DroneWear
             var elapsed = Mathf.Clamp(Time.deltaTime, 0, 0.05f);
             // This is a Verlet step. The previous motion is damped by exp(-1.4 * dt) and gravity
             // is added as g * dt squared.
-            var verlet = bob + (bob - bobBefore) * Mathf.Exp(-1.4f * elapsed) + Physics.gravity * (elapsed * elapsed);
+            var verlet = bob + (bob - bobBefore) * Mathf.Exp(-FlashlightDamping * elapsed) + Physics.gravity * (elapsed * elapsed);
             bobBefore = bob;
             bob = verlet;
         }

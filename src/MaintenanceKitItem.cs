@@ -98,7 +98,7 @@ namespace UtilityDrone
             var collider = prefab.AddComponent<BoxCollider>();
             // Spans y from -.085 to .125, from the bottom of the base to the top of the handle
             // grip.
-            collider.size = new Vector3(.32f, .21f, .15f);
+            collider.size = new Vector3(MaintenanceRules.Width, .21f, MaintenanceRules.Depth);
             collider.center = new Vector3(0, .02f, 0);
             prefab.AddComponent<AudioSource>().playOnAwake = false;
             var visual = new GameObject("Maintenance kit model"){ layer = prefab.layer };
@@ -123,8 +123,8 @@ namespace UtilityDrone
             item.materialVariants = Array.Empty<Material>();
             item.clinkAudios = Array.Empty<AudioClip>();
             // Matches HoldX and HoldPitch, HoldYaw in MaintenanceRules.
-            item.positionOffset = new Vector3(-.125f, 0, 0);
-            item.rotationOffset = new Vector3(90, 90, 0);
+            item.positionOffset = new Vector3(MaintenanceRules.HoldX, MaintenanceRules.HoldY, MaintenanceRules.HoldZ);
+            item.rotationOffset = new Vector3(MaintenanceRules.HoldPitch, MaintenanceRules.HoldYaw, MaintenanceRules.HoldRoll);
             item.restingRotation = Vector3.zero;
             item.verticalOffset = .085f; item.allowDroppingAheadOfPlayer = true;
             item.itemIcon = icon;
@@ -151,16 +151,16 @@ namespace UtilityDrone
                 if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", metal);
                 return material;
             }
-            var orange = Flat(new Color(.93f,.42f,.05f), .45f, .3f);
+            var orange = Flat(new Color(MaintenanceRules.Red,MaintenanceRules.Green,MaintenanceRules.Blue), .45f, .3f);
             var charcoal = Flat(new Color(.16f,.17f,.18f), .45f, .5f);
             var black = Flat(new Color(.03f,.03f,.035f), .25f);
             var metal = Flat(new Color(.62f,.64f,.66f), .65f, .85f);
             var steel = Flat(new Color(.8f,.82f,.84f), .7f, .9f);
             var grip = Flat(new Color(.95f,.78f,.1f), .4f);
             var box = DroneHealBeam.Part(PrimitiveType.Cube, t, "Kit box",
-                new Vector3(0,-.02f,0), new Vector3(.32f,.13f,.15f), orange);
+                new Vector3(0,-.02f,0), new Vector3(MaintenanceRules.Width,.13f,MaintenanceRules.Depth), orange);
             DroneHealBeam.Part(PrimitiveType.Cube, t, "Kit lid", new Vector3(0,.065f,0),
-                new Vector3(.328f,.04f,.158f), charcoal);
+                new Vector3(.328f,MaintenanceRules.LidHeight,.158f), charcoal);
             DroneHealBeam.Part(PrimitiveType.Cube, t, "Kit base", new Vector3(0,-.079f,0),
                 new Vector3(.326f,.012f,.156f), charcoal);
             var latchY = .045f;
@@ -168,12 +168,12 @@ namespace UtilityDrone
             {
                 for (int side = -1; side <= 1; side += 2)
                     DroneHealBeam.Part(PrimitiveType.Cube, t, "Kit latch",
-                        new Vector3(end * .32f * .33f, latchY, side * .076f + side * .004f),
+                        new Vector3(end * MaintenanceRules.Width * .33f, latchY, side * .076f + side * .004f),
                         new Vector3(.034f,.045f,.01f), metal);
                 DroneHealBeam.Part(PrimitiveType.Cube, t, "Kit end guard",
                     new Vector3(end * .162f,-.02f,0), new Vector3(.006f,.104f,.09f), metal);
                 DroneHealBeam.Part(PrimitiveType.Cube, t, "Kit handle post",
-                    new Vector3(end * .14f * .5f,.105f,0), new Vector3(.018f,.04f,.018f), metal);
+                    new Vector3(end * MaintenanceRules.HandleWidth * .5f,.105f,0), new Vector3(MaintenanceRules.HandleThick,MaintenanceRules.HandleHeight,MaintenanceRules.HandleThick), metal);
             }
             DroneHealBeam.Part(PrimitiveType.Cube, t, "Kit handle grip",
                 new Vector3(0,.125f,0), new Vector3(.158f,.0234f,.027f), black);

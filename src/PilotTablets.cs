@@ -75,7 +75,7 @@ static class PilotTablets
         };
         var rt = root.transform;
         Model(rt);
-        rt.localScale = Vector3.one * 2f;
+        rt.localScale = Vector3.one * TabletRules.Scale;
         return new Tablet
         {
             Root = root,
@@ -102,7 +102,7 @@ static class PilotTablets
         // crosshair, battery and button sit 1.2 mm above it.
         const float H = 0.007f;
         var casing = DroneHealBeam.Part(PrimitiveType.Cube, t, "Tablet casing", Vector3.zero,
-            new Vector3(0.24f, 0.17f, 0.014f), Paint(new Color(0.11f, 0.12f, 0.12f)));
+            new Vector3(TabletRules.Width, TabletRules.Height, TabletRules.Depth), Paint(new Color(0.11f, 0.12f, 0.12f)));
         DroneHealBeam.Part(PrimitiveType.Cube, t, "Tablet screen", new Vector3(0, 0.006f, H + 0.0006f),
             new Vector3(0.216f, 0.134f, 0.001f), unlit);
         DroneHealBeam.Part(PrimitiveType.Cube, t, "Tablet crosshair", new Vector3(0, 0.010f, H + 0.0012f),
@@ -126,9 +126,9 @@ static class PilotTablets
         forward.Normalize();
         // Cross(up, forward) gives the player's right-hand side on the level plane.
         var outward = Vector3.Cross(Vector3.up, forward).normalized;
-        var head = tablet.Head ? tablet.Head.position : body.position + Vector3.up * 1.6f;
+        var head = tablet.Head ? tablet.Head.position : body.position + Vector3.up * TabletRules.FallbackHeadHeight;
         // The screen is placed 0.30 ahead of the head and 0.12 below it.
-        var screen = head + forward * 0.30f - Vector3.up * 0.12f;
+        var screen = head + forward * TabletRules.Reach - Vector3.up * TabletRules.Drop;
         // The tablet's +Z faces the head, and the screen parts are offset along +Z so they sit on
         // the side the player sees.
         var rotation = Quaternion.LookRotation((head - screen).normalized, Vector3.up);

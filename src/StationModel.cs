@@ -208,7 +208,7 @@ namespace UtilityDrone
                 // Its pivot sits at the hatch panel's bottom edge.
                 var hatch = new GameObject("Maintenance hatch") { layer = 0 };
                 hatch.transform.SetParent(root, false);
-                hatch.transform.localPosition = new Vector3(0f, 0.18f, 0.498f) - ModelOrigin;
+                hatch.transform.localPosition = new Vector3(0f, HatchRules.HingeY, HatchRules.HingeZ) - ModelOrigin;
                 // Subtracting the hatch position keeps the hatch details where they would sit
                 // under root, now relative to the pivot.
                 DroneModel.Details(hatch, shader, StationDetailRules.Hatch, -ModelOrigin - hatch.transform.localPosition, new List<Renderer>(), new List<Renderer>(), null, null);
@@ -218,9 +218,9 @@ namespace UtilityDrone
                 tablet.transform.SetParent(root, false);
                 // Just outside the tablet dock plate (-0.494) at TabletDockY, facing -x and drawn
                 // at double size.
-                tablet.transform.localPosition = new Vector3(-0.509f, 0.95f, 0f) - ModelOrigin;
+                tablet.transform.localPosition = new Vector3(-TabletRules.DockOut, TabletRules.DockY, TabletRules.DockZ) - ModelOrigin;
                 tablet.transform.localRotation = Quaternion.LookRotation(Vector3.left, Vector3.up);
-                tablet.transform.localScale = Vector3.one * 2f;
+                tablet.transform.localScale = Vector3.one * TabletRules.Scale;
                 PilotTablets.Model(tablet.transform);
                 marker.Tablet = tablet;
 
@@ -229,12 +229,12 @@ namespace UtilityDrone
                 var glowMaterial = new Material(Shader.Find("HDRP/Unlit") ?? shader);
                 // The colour is multiplied by 8 so the unlit glow reads as bright under HDRP
                 // exposure.
-                if (glowMaterial.HasProperty("_UnlitColor")) glowMaterial.SetColor("_UnlitColor", new Color(1f, 0.7f, 0.05f) * 8f);
+                if (glowMaterial.HasProperty("_UnlitColor")) glowMaterial.SetColor("_UnlitColor", new Color(1f, 0.7f, 0.05f) * HatchRules.LampGlow);
                 if (glowMaterial.HasProperty("_BaseColor")) glowMaterial.SetColor("_BaseColor", new Color(1f, 0.7f, 0.05f));
-                var housing = DroneHealBeam.Part(PrimitiveType.Cube, root, "Hatch light bezel", new Vector3(0f, 0.642f, 0.4925f) - ModelOrigin,
+                var housing = DroneHealBeam.Part(PrimitiveType.Cube, root, "Hatch light bezel", new Vector3(0f, HatchRules.LightY, 0.4925f) - ModelOrigin,
                     new Vector3(0.094f, 0.032f, 0.005f), housingMaterial);
-                var glow = DroneHealBeam.Part(PrimitiveType.Cube, root, "Hatch light", new Vector3(0f, 0.642f, 0.4955f) - ModelOrigin,
-                    new Vector3(0.08f, 0.02f, 0.004f), glowMaterial);
+                var glow = DroneHealBeam.Part(PrimitiveType.Cube, root, "Hatch light", new Vector3(0f, HatchRules.LightY, 0.4955f) - ModelOrigin,
+                    new Vector3(HatchRules.LightWidth, HatchRules.LightHeight, 0.004f), glowMaterial);
                 // Forced back to layer 0 whatever Part assigned.
                 housing.layer = glow.layer = 0;
                 marker.HatchLight = glow.GetComponent<Renderer>();
@@ -242,12 +242,12 @@ namespace UtilityDrone
                 marker.HatchLight.enabled = false;
                 var glowPoint = new GameObject("Hatch light glow") { layer = 0 };
                 glowPoint.transform.SetParent(root, false);
-                glowPoint.transform.localPosition = new Vector3(0f, 0.642f, 0.554f) - ModelOrigin;
+                glowPoint.transform.localPosition = new Vector3(0f, HatchRules.LightY, 0.554f) - ModelOrigin;
                 var light = glowPoint.AddComponent<Light>();
                 light.type = LightType.Point;
                 light.color = new Color(1f, 0.7f, 0.1f);
-                light.range = 1.6f;
-                light.intensity = 4f;
+                light.range = HatchRules.GlowRange;
+                light.intensity = HatchRules.GlowIntensity;
                 light.shadows = LightShadows.None;
                 light.enabled = false;
                 marker.HatchGlow = light;
