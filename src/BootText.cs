@@ -21,7 +21,7 @@ namespace UtilityDrone
             using var glyphs = HudTheme.Stylized();
             Color color = HudTheme.Main; color.a = alpha;
             // The label rect is two font sizes tall, centred on mid-screen.
-            HudTheme.Label(new Rect(0, Screen.height * .5f - size, Screen.width, size * 2f), "Company Utility Drone OS 0.8 Starting...", style, color, 2f);
+            HudTheme.Label(new Rect(0, Screen.height * .5f - size, Screen.width, size * 2f), "Company Utility Drone OS 0.8 Starting...", style, color, HudThemeRules.ShadowOffset);
         }
 
         internal static void DrawRecall(float progress, float top, string text = null)
@@ -33,10 +33,10 @@ namespace UtilityDrone
             using var glyphs = HudTheme.Stylized();
             Color main = HudTheme.Main;
             var label = new Rect(0, top, Screen.width, size * 1.4f);
-            HudTheme.Label(label, text ?? "RECALLING DRONE...", recallStyle, main, 2);
+            HudTheme.Label(label, text ?? "RECALLING DRONE...", recallStyle, main, HudThemeRules.ShadowOffset);
             // The bar is 11 font sizes wide and 0.7 tall, rounded to whole pixels.
             float width = Mathf.Round(size * 11f), height = Mathf.Round(size * .7f);
-            HudTheme.Bar(new Rect(Mathf.Round((Screen.width - width) * .5f), Mathf.Round(label.yMax + size * .25f), width, height), progress, main, 20, false);
+            HudTheme.Bar(new Rect(Mathf.Round((Screen.width - width) * .5f), Mathf.Round(label.yMax + size * .25f), width, height), progress, main, Rules.RecallSegments, false);
         }
     }
 }

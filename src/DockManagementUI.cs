@@ -164,7 +164,7 @@ internal sealed class DockManagementUI
         "THERMAL SCANNER", "STUN LAUNCHER", "BEACON", "PINGER", "GRAPPLE WINCH", "SCRAP SCANNER", "LIGHTNING ROD"];
     internal static string ModuleName(int mode) => mode < 0 || mode >= Names.Length ? "" : Names[mode];
     private static readonly Rect Stage = new(26f, 146f, 1068f, 499f);
-    private static readonly Rect StageImage = new(570f, 178f, 516f, 460f);
+    private static readonly Rect StageImage = new(ImageLeft, 178f, 516f, 460f);
     internal const float ImageLeft = 570f;
     internal const float DropLeft = 218f;
     internal const float DropWidth = 340f;
@@ -1176,8 +1176,8 @@ internal sealed class DockManagementUI
     {
         // Cells are 1068 / 6 = 178 by 462 / 4 = 115.5. Nodes are centred in their cell, leaving 8
         // between horizontal neighbours.
-        float column = UpgradeArea.width / 6f;
-        float row = UpgradeArea.height / 4f;
+        float column = UpgradeArea.width / UpgradeRules.Columns;
+        float row = UpgradeArea.height / UpgradeRules.Rows;
         return new Rect(UpgradeArea.x + (upgrade.Column + 0.5f) * column - UpgradeNodeWidth / 2,
             UpgradeArea.y + (upgrade.Row + 0.5f) * row - UpgradeNodeHeight / 2, UpgradeNodeWidth, UpgradeNodeHeight);
     }
@@ -1213,7 +1213,7 @@ internal sealed class DockManagementUI
                 Rect from = UpgradeNode(parent);
                 Rect to = UpgradeNode(upgrade);
                 // A wire fades if either end is in state 2.
-                Color wire = UpgradeRules.State(all, upgrade, level) == 2 || UpgradeRules.State(all, parent, level) == 2 ? faded : Line;
+                Color wire = UpgradeRules.State(all, upgrade, level) == UpgradeRules.Locked || UpgradeRules.State(all, parent, level) == UpgradeRules.Locked ? faded : Line;
                 float bend = (from.center.y + to.center.y) * 0.5f;
                 Fill(new Rect(from.center.x - 1.5f, Mathf.Min(from.center.y, bend), 3f, Mathf.Abs(bend - from.center.y)), wire);
                 Fill(new Rect(Mathf.Min(from.center.x, to.center.x) - 1.5f, bend - 1.5f, Mathf.Abs(to.center.x - from.center.x) + 3f, 3f), wire);
@@ -1256,16 +1256,16 @@ internal sealed class DockManagementUI
             Rect node = UpgradeNode(upgrade);
             int owned = level(upgrade.Id);
             int state = UpgradeRules.State(all, upgrade, level);
-            bool complete = state == 1;
+            bool complete = state == UpgradeRules.Maxed;
             // Buying is blocked while undocked or while the respec prompt is up.
             bool buyable = docked && !respecAsk && UpgradeRules.Unlockable(upgrade, level);
             bool hover = node.Contains(Event.current.mousePosition);
             Color tint = GUI.color;
-            if (state == 2)
+            if (state == UpgradeRules.Locked)
             {
                 GUI.color = new Color(1f, 1f, 1f, CardTitleWhiten);
             }
-            else if (state == 3)
+            else if (state == UpgradeRules.Waiting)
             {
                 GUI.color = new Color(1f, 1f, 1f, 0.7f);
             }
@@ -1447,7 +1447,7 @@ internal sealed class DockManagementUI
             bool usable = ModuleRules.Valid(preset.Modules) && spendable && charged;
             bool hover = docked && !pending && usable && card.Contains(Event.current.mousePosition);
             Fill(card, hover ? PanelHover : PanelFill);
-            Frame(card, chosen || hover ? Green : Line, 3f);
+            Frame(card, chosen || hover ? Green : Line, CardEdge);
             FitText(new Rect(card.x + 16f, card.y + 12f, card.width - 32f - 80f, 40f), preset.Name, presetName);
             Rect body = new(card.xMax - 90f, card.y + 16f, 32f, 32f);
             Rect chassis = new(card.xMax - 50f, card.y + 16f, 32f, 32f);
@@ -1581,7 +1581,7 @@ internal sealed class DockManagementUI
     private void LockedWorkshop(Rect r, bool docked)
     {
         Fill(r, PanelFill);
-        Frame(r, Line, 3f);
+        Frame(r, Line, CardEdge);
         GlowText(new Rect(r.x + 20f, r.y + 12f, r.width - 40f, 60f), "WORKSHOP", cardTitle);
         Color tint = GUI.color;
         GUI.color = new Color(1f, 1f, 1f, 0.18f);
@@ -1630,7 +1630,7 @@ internal sealed class DockManagementUI
     {
         bool hover = r.Contains(Event.current.mousePosition);
         Fill(r, hover ? PanelHover : PanelFill);
-        Frame(r, hover ? Green : Line, 3f);
+        Frame(r, hover ? Green : Line, CardEdge);
         // The hover prefix doesn't change the size, because GlowText fits to LongestCardTitle.
         GlowText(new Rect(r.x + 20f, r.y + 12f, r.width - 40f, 60f), hover ? "> " + title : title, cardTitle);
         if (image)
@@ -1800,7 +1800,7 @@ internal sealed class DockManagementUI
             bool charged = DroneAppearance.FullyCharged(plugin);
             // Batteries 0 to 6. Without a full charge, only the current battery and ones that
             // don't count as a swap stay allowed.
-            for (int battery = 0; battery < 7; battery++)
+            for (int battery = 0; battery < BatteryRules.Count; battery++)
             {
                 bool locked = ModuleRules.SwapsBattery(battery, plugin.Appearance.Battery) && !charged;
                 options.Add(new Choice(battery, BatteryRules.Name(battery), locked && battery != draftBattery ? "CHARGING" : "", !locked, battery == draftBattery));
@@ -2018,7 +2018,7 @@ internal sealed class DockManagementUI
         Frame(new Rect(738f, PresetTop, 356f, HomeCardHeight), Line);
         Label(44f, 163f, 290f, "PICK ONE");
         // Six accessories. Card 0 is named "No accessory" in the status line.
-        for (int slot = 0; slot < 6; slot++)
+        for (int slot = 0; slot < AccessoryRules.Count; slot++)
         {
             int column = slot % 2;
             int row = slot / 2;
@@ -2026,7 +2026,7 @@ internal sealed class DockManagementUI
             bool chosen = draftAccessory == slot;
             bool hover = docked && !pending && card.Contains(Event.current.mousePosition);
             Fill(card, hover ? PanelHover : PanelFill);
-            Frame(card, chosen || hover ? Green : Line, 3f);
+            Frame(card, chosen || hover ? Green : Line, CardEdge);
             FitText(new Rect(card.x + 14f, card.y + 10f, card.width - 28f - (chosen ? 96 : 0), 36f), AccessoryRules.Name(slot), presetName);
             if (chosen)
             {
@@ -2040,7 +2040,7 @@ internal sealed class DockManagementUI
             {
                 Click();
                 draftAccessory = slot;
-                paintStatus = (slot == 0 ? "No accessory" : AccessoryRules.Name(slot)) + " selected. Apply to save.";
+                paintStatus = (slot == AccessoryRules.None ? "No accessory" : AccessoryRules.Name(slot)) + " selected. Apply to save.";
             }
             GUI.enabled = true;
         }
@@ -2098,7 +2098,7 @@ internal sealed class DockManagementUI
             GUI.DrawTexture(image, preview.Picture);
         }
         TvGlass(image);
-        Frame(image, Green, 2f);
+        Frame(image, Green, PreviewFrame);
         // A hidden part gets a red box at its spot instead.
         if (emphasized >= 0 && emphasized != openSlot && !preview.Shows(emphasized) && preview.Spot(emphasized, out float sx, out float sy))
         {

@@ -19,8 +19,8 @@ sealed class DroneCargoUI : IDisposable
     readonly Action<ulong> take;
     readonly GameObject root;
     readonly GameObject panel;
-    readonly GameObject[] slots = new GameObject[6];
-    readonly Image[] icons = new Image[6];
+    readonly GameObject[] slots = new GameObject[Rules.MaxCargoSlots];
+    readonly Image[] icons = new Image[Rules.MaxCargoSlots];
     readonly Image draggingIcon;
     readonly int createdFrame;
     /// <summary>
@@ -118,13 +118,13 @@ sealed class DroneCargoUI : IDisposable
             float cell = templateRect ? Mathf.Clamp(templateRect.rect.width, 48, 90) : 64,
                   height = templateRect ? Mathf.Clamp(templateRect.rect.height, 48, 90) : 64;
             grid.cellSize = new(cell, height); grid.spacing = new(8, 8);
-            grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount; grid.constraintCount = 6;
+            grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount; grid.constraintCount = Rules.MaxCargoSlots;
             grid.childAlignment = TextAnchor.MiddleCenter;
             var gridRect = (RectTransform)group.transform;
             gridRect.pivot = gridRect.anchorMin = gridRect.anchorMax = new(.5f, .5f);
             // Five 8-unit gaps between six columns add 40. A 64 cell gives 6*64+40 = 424.
-            gridRect.anchoredPosition = Vector2.zero; gridRect.sizeDelta = new(cell * 6 + 40, height);
-            for (int i = 0; i < 6; i++)
+            gridRect.anchoredPosition = Vector2.zero; gridRect.sizeDelta = new(cell * Rules.MaxCargoSlots + 40, height);
+            for (int i = 0; i < Rules.MaxCargoSlots; i++)
             {
                 // When the stock bag has fewer than six slots, the first valid slot and icon stand
                 // in for the rest.

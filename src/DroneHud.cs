@@ -39,14 +39,14 @@ internal static class DroneHud
     /// One cached badge texture per mode 0-19. BadgeTexture replaces the array when the Classic
     /// look changes.
     /// </summary>
-    static Texture2D?[] badges = new Texture2D[20];
+    static Texture2D?[] badges = new Texture2D[ModuleRules.CatalogSize];
 
     // The shotgun's aiming HUD: a ring the size of the spread cone 15 m out, the reticle, the shell
     // counter with its reload bar, and a warning when nothing is loaded.
     internal static void DrawShotgunAim(Camera camera, bool armed, int shells, float reloadRemaining, bool noAmmo = false)
     {
         Vector3 origin = camera.transform.position, axis = camera.transform.forward;
-        Vector3 centre = origin + axis * 15f;
+        Vector3 centre = origin + axis * ShotgunRules.Range;
         float cx = Screen.width * 0.5f, cy = Screen.height * 0.5f;
 
         Color orange = armed ? new Color(1.00f, 0.75f, 0.25f) : new Color(1.00f, 0.25f, 0.20f);
@@ -59,7 +59,7 @@ internal static class DroneHud
         // the camera at the ring centre.
         Vector3 upward = Vector3.Cross(cross, axis).normalized;
         // The distance is always 15 here, so the radius is 15 * tan(15°) * 0.5, about 2.0 m.
-        float ringRadius = Mathf.Max(0.12f, Vector3.Distance(origin, centre)) * Mathf.Tan(15f * Mathf.Deg2Rad) * 0.5f;
+        float ringRadius = Mathf.Max(0.12f, Vector3.Distance(origin, centre)) * Mathf.Tan(ShotgunRules.HalfAngle * Mathf.Deg2Rad) * ShotgunRules.ReticleScale;
         // The lowest on-screen point of the ring, so the warning sits below it.
         float lowest = cy;
         const int Segments = 64;
@@ -280,8 +280,8 @@ internal static class DroneHud
             float a0 = i * Mathf.PI * 2f / Segments, a1 = (i + 1) * Mathf.PI * 2f / Segments;
             // A 0.3-unit circle in the horizontal XZ plane around the landing point, in 24
             // segments.
-            Vector3 p0 = burstCenter + new Vector3(Mathf.Cos(a0), 0f, Mathf.Sin(a0)) * 0.3f;
-            Vector3 p1 = burstCenter + new Vector3(Mathf.Cos(a1), 0f, Mathf.Sin(a1)) * 0.3f;
+            Vector3 p0 = burstCenter + new Vector3(Mathf.Cos(a0), 0f, Mathf.Sin(a0)) * GrenadeRules.RingRadius;
+            Vector3 p1 = burstCenter + new Vector3(Mathf.Cos(a1), 0f, Mathf.Sin(a1)) * GrenadeRules.RingRadius;
             Vector3 v0 = camera.WorldToViewportPoint(p0), v1 = camera.WorldToViewportPoint(p1);
             if (v0.z > 0f && v1.z > 0f) { ShotgunLine(Screen2(v0), Screen2(v1), line); }
         }
@@ -346,7 +346,7 @@ internal static class DroneHud
         {
             DrawCrosshair(DroneBomb.Red, $"DETONATION IN {countdown:0.0}s");
             // The bar runs down with the 8.5-second countdown.
-            DrawProgress(y, countdown / 8.5f, DroneBomb.Red);
+            DrawProgress(y, countdown / BombRules.Countdown, DroneBomb.Red);
         }
         else if (arm > 0f)
         {
@@ -358,10 +358,10 @@ internal static class DroneHud
     static void DrawProgress(float y, float progress, Color color, float grow = 1f)
     {
         float scale = HudTheme.Scale * grow;
-        float width = 220f * scale;
+        float width = HudThemeRules.BarWidth * scale;
         // Position and size are rounded so the bar's edges fall on whole pixels.
         HudTheme.Bar(new Rect(Mathf.Round((Screen.width - width) * 0.5f), Mathf.Round(y),
-            Mathf.Round(width), Mathf.Round(12f * scale)), progress, color, 20, false);
+            Mathf.Round(width), Mathf.Round(HudThemeRules.BarHeight * scale)), progress, color, HudThemeRules.Segments, false);
     }
 
     internal static void DrawMagnetPrompt(float progress)
@@ -425,7 +425,7 @@ internal static class DroneHud
         // captionSize, captionGrow and the HUD scale.
         weedLabel.fontSize = Mathf.RoundToInt(captionSize * captionGrow * scale);
         float width = 440f * captionGrow * scale;
-        Rect box = new(x - width * 0.5f, y + 26f * scale, width, 25f * captionGrow * scale);
+        Rect box = new(x - width * 0.5f, y + HudThemeRules.CaptionTop * scale, width, HudThemeRules.CaptionHeight * captionGrow * scale);
         // captionAlpha fades only the caption, not the crosshair.
         Color color = captionColor ?? accent; color.a *= captionAlpha;
         Text(box, caption, weedLabel, color);
@@ -461,7 +461,7 @@ internal static class DroneHud
             // scaled pixels above the target point.
             GUI.matrix = outer * Matrix4x4.TRS(new Vector3(x - size * 0.5f, y - size - 16f * scale, 0f),
                 Quaternion.identity, new Vector3(size / 64f, size / 64f, 1f));
-            Panel(new Rect(0f, 0f, 64f, 64f), color, backingAlpha: 0.55f);
+            Panel(new Rect(0f, 0f, 64f, 64f), color, backingAlpha: HudThemeRules.BackingAlpha);
             DrawModuleIcon(new Rect(0f, 0f, 64f, 64f), mode, color);
         }
         finally { GUI.matrix = outer; }
@@ -521,7 +521,7 @@ internal static class DroneHud
         try
         {
             Rect box = new(left, 20f, ListenWidth, 116f);
-            Panel(box, highlight, backingAlpha: 0.55f);
+            Panel(box, highlight, backingAlpha: HudThemeRules.BackingAlpha);
             Text(new Rect(left + 8f, 27f, 134f, 22f), "LISTENING", listenLabel, HudTheme.Bright(HudTheme.Main));
             Text(new Rect(left + 8f, 47f, 134f, 22f), "[" + key + "] SWITCH", listenLabel, HudTheme.Bright(HudTheme.Main));
             DrawListenIcon(new Rect(left + 46f, 73f, ListenIcon, ListenIcon), hearingBody, HudTheme.Bright(highlight));
@@ -544,7 +544,7 @@ internal static class DroneHud
         listenLabel ??= Style(15, FontStyle.Bold, TextAnchor.MiddleCenter);
         Color highlight = HudTheme.Main;
         Color brightColor = HudTheme.Bright(highlight);
-        Panel(new Rect(left, 20f, ReserveWidth, 116f), highlight, backingAlpha: 0.55f);
+        Panel(new Rect(left, 20f, ReserveWidth, 116f), highlight, backingAlpha: HudThemeRules.BackingAlpha);
         Text(new Rect(left + 8f, 27f, 104f, 22f), "RESERVE", listenLabel, brightColor);
         Rect dock = new(left + 24f, 55f, 64f, 34f);
         // The battery outline with its terminal on the right.
@@ -649,15 +649,15 @@ internal static class DroneHud
         {
             // NaN or infinite health shows as 0, and the value is clamped to 0..100 for both the
             // caption and the bar.
-            float health = Mathf.Clamp(Rules.Finite(state.Health) ? state.Health : 0f, 0f, 100f);
-            Panel(new Rect(left, 142f, 308f, 42f), HealthRed, backingAlpha: 0.55f);
+            float health = Mathf.Clamp(Rules.Finite(state.Health) ? state.Health : 0f, 0f, HealthRules.Max);
+            Panel(new Rect(left, 142f, 308f, 42f), HealthRed, backingAlpha: HudThemeRules.BackingAlpha);
             // Rounded up, so 0.4 health shows as HP 1 rather than 0.
             int roundedHp = Mathf.CeilToInt(health);
             // The string is rebuilt only when the shown number changes. Max is unused here and
             // kept at 0.
             if (hpText.Caption == null || hpText.Charge != roundedHp) { hpText = (roundedHp, 0, $"HP {roundedHp}"); }
             Text(new Rect(left + 14f, 148f, 110f, 30f), hpText.Caption, healthLabel, HealthRed);
-            HudTheme.Bar(new Rect(left + 104f, 156f, 186f, 14f), health / 100f, HealthRed, 20, true);
+            HudTheme.Bar(new Rect(left + 104f, 156f, 186f, 14f), health / HealthRules.Max, HealthRed, HudThemeRules.Segments, true);
             if (HealthRules.StaysUp(state.Health))
             {
                 // A pulsing red damage warning under the bar.
@@ -688,7 +688,7 @@ internal static class DroneHud
         try
         {
         Color accent = HudTheme.Accent;
-        Panel(new Rect(24, 24, 318, 155), accent, backingAlpha: 0.55f);
+        Panel(new Rect(24, 24, 318, 155), accent, backingAlpha: HudThemeRules.BackingAlpha);
         Text(new Rect(39, 34, 290, 25), "UTILITY DRONE", title, HudTheme.Main);
         Text(new Rect(39, 63, 290, 19), "SOFTWARE VERSION 0.8.5 BETA", small, HudTheme.Dim);
         Rect(new Rect(39, 88, 287, 1), HudTheme.Line);
@@ -704,7 +704,7 @@ internal static class DroneHud
 
         int battery = Rules.BatteryPercent(state.Charge);
         // No plugin instance counts as no battery upgrade.
-        int upgrade = Plugin.Instance != null ? Plugin.Instance.Appearance.Battery : 0;
+        int upgrade = Plugin.Instance != null ? Plugin.Instance.Appearance.Battery : BatteryRules.Standard;
         // Band 1 is yellow, band 2 green, and anything else red.
         Color batteryColor = Rules.BatteryBand(battery) switch
         {
@@ -715,13 +715,13 @@ internal static class DroneHud
         // Half the panel width less 154, which is half of the 308 box, so the battery box is
         // centred horizontally.
         float antennaTop = Screen.width / scale * 0.5f - 154f;
-        Panel(new Rect(antennaTop, 20f, 308f, 116f), batteryColor, backingAlpha: 0.55f);
+        Panel(new Rect(antennaTop, 20f, 308f, 116f), batteryColor, backingAlpha: HudThemeRules.BackingAlpha);
         Text(new Rect(antennaTop + 12, 27f, 284, 22), "BATTERY POINTS", batteryLabel, HudTheme.Bright(HudTheme.Main));
         int points = BatteryRules.Points(state.Charge, upgrade), maxPoints = BatteryRules.MaxPoints(upgrade);
         if (pointsText.Caption == null || pointsText.Charge != points || pointsText.Max != maxPoints)
         { pointsText = (points, maxPoints, $"{points}/{maxPoints}"); }
         Text(new Rect(antennaTop + 12, 46f, 284, 55), pointsText.Caption, number, HudTheme.Bright(batteryColor));
-        HudTheme.Bar(new Rect(antennaTop + 18, 106f, 272, 14), battery / 100f, batteryColor, 20, true);
+        HudTheme.Bar(new Rect(antennaTop + 18, 106f, 272, 14), battery / 100f, batteryColor, HudThemeRules.Segments, true);
 
         DrawHealth(state, antennaTop, baseColor);
         // The listening box sits ListenGap to the right of the 308-wide battery box.
@@ -743,7 +743,7 @@ internal static class DroneHud
         // 108 is half the base height of 216, so an unexpanded box is centred vertically and extra
         // status lines push only its bottom edge down.
         float top = height * 0.5f - 108f;
-        Panel(new Rect(24, top, 350, 216f + halfExtra), modeColor, backingAlpha: 0.85f);
+        Panel(new Rect(24, top, 350, 216f + halfExtra), modeColor, backingAlpha: HudThemeRules.ModuleBackingAlpha);
         Rect(new Rect(24, top + 13, 4, 190f + halfExtra), modeColor);
         Text(new Rect(43, top + 13, 260, 20), "ACTIVE MODULE", small, HudTheme.Dim);
         if (HudTheme.Classic && mode >= 0)
@@ -771,11 +771,11 @@ internal static class DroneHud
             GUIStyle entering = Style(18, FontStyle.Bold);
             moduleNoteStyle = HudTheme.Striped(entering);
         }
-        Rect nameBox = new(121f, top + 42f, 240f, 46f), noteBox = new(121f, top + 88f, 240f, 48f);
+        Rect nameBox = new(121f, top + ModuleWindowRules.NameTop, ModuleWindowRules.TextWidth, ModuleWindowRules.NameHeight), noteBox = new(121f, top + ModuleWindowRules.NoteTop, ModuleWindowRules.TextWidth, ModuleWindowRules.NoteHeight);
         // Fit keeps the largest size from 38 down to 24 (18 down to 11 for the note) that fits.
         // Both styles are used only here, so the fitted size carries over between frames.
-        Fit(moduleNameStyle, name, 38, 24, nameBox, wrap: false);
-        Fit(moduleNoteStyle, summary, 18, 11, noteBox, wrap: true);
+        Fit(moduleNameStyle, name, ModuleWindowRules.NameLargest, ModuleWindowRules.NameSmallest, nameBox, wrap: false);
+        Fit(moduleNoteStyle, summary, ModuleWindowRules.NoteLargest, ModuleWindowRules.NoteSmallest, noteBox, wrap: true);
         // Classic draws the name in the main colour, otherwise in the brightened module colour.
         Color modeColorBright = HudTheme.Bright(modeColor);
         Text(nameBox, name, moduleNameStyle, HudTheme.Classic ? HudTheme.Main : modeColorBright);
@@ -811,16 +811,16 @@ internal static class DroneHud
                 float chipWidth = ControlsRules.ChipWidth(chipKey.CalcSize(new GUIContent(chipText)).x);
                 float actionWidth = chipAction.CalcSize(new GUIContent(action)).x;
                 // For example, a 40-wide chip and a 60-wide action add 40 + 7 + 60 + 20 = 127.
-                widths[row] += chipWidth + 7f + actionWidth + 20f;
+                widths[row] += chipWidth + ControlsRules.ActionGap + actionWidth + ControlsRules.EntryGap;
             }
         }
 
         // The widest row, at least 200, less its trailing 20 plus 24 of padding, capped 30 short
         // of the panel width. With no rows this is 204.
         float panelWidth = UnityEngine.Mathf.Min(width - 30f,
-            UnityEngine.Mathf.Max(widths.Length > 0 ? widths.Max() : 0f, 200f) - 20f + 24f);
+            UnityEngine.Mathf.Max(widths.Length > 0 ? widths.Max() : 0f, 200f) - ControlsRules.EntryGap + 24f);
         float panelHeight = ControlsRules.PanelHeight(rows.Length);
-        Rect box = new((width - panelWidth) * 0.5f, height - 14f - panelHeight,
+        Rect box = new((width - panelWidth) * 0.5f, height - ControlsRules.BottomGap - panelHeight,
             panelWidth, panelHeight);
 
         // Kept 6px inside the right screen edge.
@@ -828,20 +828,20 @@ internal static class DroneHud
         GUI.matrix = outer * Matrix4x4.Scale(new Vector3(scale, scale, 1f));
         try
         {
-        Panel(box, accent, backingAlpha: 0.55f);
+        Panel(box, accent, backingAlpha: HudThemeRules.BackingAlpha);
         for (int row = 0; row < rows.Length; row++)
         {
             // Centered on the text span, without the last entry's trailing space.
-            float rowX = (width - (widths[row] - 20f)) * 0.5f;
+            float rowX = (width - (widths[row] - ControlsRules.EntryGap)) * 0.5f;
             // Rows are 32 units apart, starting 12 below the panel top.
-            float rowY = box.y + 12f + row * 32f;
+            float rowY = box.y + ControlsRules.Padding + row * 32f;
 
             foreach ((string key, string action) in rows[row])
             {
                 // Measured with the same call as the width sums above, so entries land where their
                 // widths were counted.
                 float chipWidth = ControlsRules.ChipWidth(chipKey.CalcSize(new GUIContent(key)).x);
-                Rect chip = new(rowX, rowY, chipWidth, 24f);
+                Rect chip = new(rowX, rowY, chipWidth, ControlsRules.ChipHeight);
                 // A faint backing and a half-strength outline in the accent colour.
                 Rect(chip, new Color(accent.r, accent.g, accent.b, 0.12f));
                 Color activeLine = new(accent.r, accent.g, accent.b, 0.5f);
@@ -850,12 +850,12 @@ internal static class DroneHud
                 Rect(new Rect(chip.x, chip.y, 1, chip.height), activeLine);
                 Rect(new Rect(chip.xMax - 1, chip.y, 1, chip.height), activeLine);
                 Text(chip, key, chipKey, HudTheme.Main);
-                rowX += chipWidth + 7f;
+                rowX += chipWidth + ControlsRules.ActionGap;
                 float actionWidth = chipAction.CalcSize(new GUIContent(action)).x;
                 // The action box gets 12 units of slack past its measured width, while the step to
                 // the next entry stays width + 20.
-                Text(new Rect(rowX, rowY, actionWidth + 12f, 24f), action, chipAction, HudTheme.Dim);
-                rowX += actionWidth + 20f;
+                Text(new Rect(rowX, rowY, actionWidth + ControlsRules.LabelSlack, ControlsRules.ChipHeight), action, chipAction, HudTheme.Dim);
+                rowX += actionWidth + ControlsRules.EntryGap;
             }
         }
         }
@@ -875,7 +875,7 @@ internal static class DroneHud
         // The tint is reset to white so only the current alpha carries over; the colour comes from the argument.
         Color baseColor = GUI.color;
         GUI.color = new Color(1f, 1f, 1f, baseColor.a);
-        HudTheme.Label(rect, text, style, color, shadow ? 2f : 0f);
+        HudTheme.Label(rect, text, style, color, shadow ? HudThemeRules.ShadowOffset : 0f);
         GUI.color = baseColor;
     }
 
@@ -926,7 +926,7 @@ internal static class DroneHud
         GUI.color = baseColor;
     }
 
-    static void Panel(Rect r, Color accent, float backingAlpha = 0.55f)
+    static void Panel(Rect r, Color accent, float backingAlpha = HudThemeRules.BackingAlpha)
     {
         HudTheme.Panel(r, accent, backingAlpha);
     }
@@ -981,15 +981,15 @@ internal static class DroneHud
     {
         DroneGrapple.Mode => DroneGrapple.Orange,
         DronePinger.Mode => new Color(0.35f, 0.90f, 1.00f),
-        19 => RodColor,
-        18 => LootColor,
-        13 => ThermalColor,
-        12 => DroneCharger.Yellow,
+        ModuleRules.RodMode => RodColor,
+        ModuleRules.LootMode => LootColor,
+        ModuleRules.ThermalMode => ThermalColor,
+        ModuleRules.ChargerMode => DroneCharger.Yellow,
         DroneWeedKiller.Mode => new Color(1.00f, 0.48f, 0.06f),
         DroneSprayPaint.Mode => new Color(0.30f, 1.00f, 0.55f),
-        1 => new Color(0.30f, 0.83f, 1.00f),
+        DefibRules.Mode => new Color(0.30f, 0.83f, 1.00f),
         0 => new Color(1.00f, 0.79f, 0.22f),
-        15 => BeaconColor,
+        ModuleRules.BeaconMode => BeaconColor,
         DroneGrenadeLauncher.Mode => DroneGrenadeLauncher.Olive,
         DroneNeedleGun.Mode => NeedleBuff.Blue,
         DroneBomb.Mode => DroneBomb.Red,
@@ -1027,7 +1027,7 @@ internal static class DroneHud
     {
         // The unsigned cast also rejects negative modes, which keeps the index inside the 20
         // cached slots.
-        if ((uint)mode >= 20u) { return null; }
+        if ((uint)mode >= ModuleRules.CatalogSize) { return null; }
         // Switching the Classic look drops every cached texture so they are baked again.
         if (badgesClassic != HudTheme.Classic)
         {
@@ -1038,7 +1038,7 @@ internal static class DroneHud
                 if (texture != null) { UnityEngine.Object.Destroy(texture); }
             }
 
-            badges = new Texture2D[20];
+            badges = new Texture2D[ModuleRules.CatalogSize];
             badgesClassic = HudTheme.Classic;
         }
 
@@ -1116,8 +1116,8 @@ internal static class DroneHud
 
                 break;
             }
-            case 1: DrawArt(r, IconArt.Heart, 7, color); break;   // DEFIBRILLATOR: a heart
-            case 12:
+            case DefibRules.Mode: DrawArt(r, IconArt.Heart, IconArt.HeartTop, color); break;   // DEFIBRILLATOR: a heart
+            case ModuleRules.ChargerMode:
                 {
                     // CHARGER: a battery with a white lightning stroke.
                     Color casing = new(0.02f, 0.04f, 0.05f);
@@ -1140,7 +1140,7 @@ internal static class DroneHud
                     Rect(new Rect(r.x + 44f + dot * 5f, r.y + 10f + dot * 4f, 3f, 3f), color);
                 }
                 break;
-            case 13:
+            case ModuleRules.ThermalMode:
                 {
                     Rect(new Rect(r.x + 8f, r.y + 8f, 14f, 4f), color);
                     Rect(new Rect(r.x + 8f, r.y + 8f, 4f, 14f), color);
@@ -1158,7 +1158,7 @@ internal static class DroneHud
                     Rect(new Rect(r.x + 30f, r.y + 30f, 4f, 5f), White);
                     break;
                 }
-            case 15:
+            case ModuleRules.BeaconMode:
                 Rect(new Rect(r.x + 16f, r.y + 46f, 32f, 7f), color);
                 Rect(new Rect(r.x + 20f, r.y + 40f, 24f, 6f), color);
                 Rect(new Rect(r.x + 22f, r.y + 26f, 20f, 14f), White);
@@ -1179,7 +1179,7 @@ internal static class DroneHud
                 Rect(new Rect(r.x + 14f, r.y + 34f, 6f, 14f), color);
                 Rect(new Rect(r.x + 10f, r.y + 32f, 8f, 5f), color);
                 break;
-            case 19:
+            case ModuleRules.RodMode:
                 Rect(new Rect(r.x + 30f, r.y + 14f, 4f, 32f), color);
                 Rect(new Rect(r.x + 31f, r.y + 10f, 2f, 4f), color);
                 Rect(new Rect(r.x + 26f, r.y + 46f, 12f, 4f), White);
@@ -1191,7 +1191,7 @@ internal static class DroneHud
                 Rect(new Rect(r.x + 38f, r.y + 22f, 8f, 4f), White);
                 Rect(new Rect(r.x + 36f, r.y + 16f, 4f, 7f), White);
                 break;
-            case 18:
+            case ModuleRules.LootMode:
             {
                 Rect(new Rect(r.x + 8f, r.y + 8f, 14f, 4f), color);
                 Rect(new Rect(r.x + 8f, r.y + 8f, 4f, 14f), color);
@@ -1269,7 +1269,7 @@ internal static class DroneHud
                 Text(r0, "FENTANYL", stimLabel, color, shadow: false);
                 break;
             case DroneBomb.Mode:
-                DrawArt(r, IconArt.Nuke, 17, color);
+                DrawArt(r, IconArt.Nuke, IconArt.NukeTop, color);
                 break;
             case DroneBoombox.Mode:
                 {
@@ -1319,10 +1319,10 @@ internal static class DroneHud
                 Rect(new Rect(r.x + 18f, r.y + 18f, 4f, 9f), color);
                 break;
             case DroneShotgun.Mode:
-                DrawArt(r, IconArt.Shells, 13, color);
+                DrawArt(r, IconArt.Shells, IconArt.ShellsTop, color);
                 break;
             default:
-                DrawArt(r, IconArt.Key, 21, color);
+                DrawArt(r, IconArt.Key, IconArt.KeyTop, color);
                 break;
         }
     }

@@ -66,8 +66,8 @@ namespace UtilityDrone
         private readonly List<MeshRenderer> sources = new List<MeshRenderer>();
         private readonly List<Mesh> meshes = new List<Mesh>();
 
-        private float yaw = -30f, pitch = 20f;          // where the drone looks from right now
-        private float targetYaw = -30f, targetPitch = 20f;
+        private float yaw = PreviewFocus.HomeYaw, pitch = PreviewFocus.HomePitch;          // where the drone looks from right now
+        private float targetYaw = PreviewFocus.HomeYaw, targetPitch = PreviewFocus.HomePitch;
         private uint shownModules = uint.MaxValue, shownBody = uint.MaxValue, shownChassis = uint.MaxValue;
         private int shownBattery = -1, shownAccessory = -1;
         private bool stale = true;                      // the picture needs redrawing
@@ -131,8 +131,8 @@ namespace UtilityDrone
         internal void Unfocus()
         {
             // Back to the whole drone, from the usual angle.
-            yaw = targetYaw = -30f;
-            pitch = targetPitch = 20f;
+            yaw = targetYaw = PreviewFocus.HomeYaw;
+            pitch = targetPitch = PreviewFocus.HomePitch;
             // The zoom drops at once, with no easing. At zoom 0 the old look point no longer
             // affects the view.
             zoom = targetZoom = 0f;
@@ -253,11 +253,11 @@ namespace UtilityDrone
                 // picture is drawn once turning stops.
                 PreviewRaster target = moving ? quick : fine;
                 // Zoomed in, the camera looks towards the mount and comes closer.
-                Vector3 view = Vector3.Lerp(center, point, zoom * 0.6f);
+                Vector3 view = Vector3.Lerp(center, point, zoom * PreviewFocus.Shift);
                 // At zoom 1 the camera looks 60% of the way from the centre to the mount, from
                 // 0.62 of the fitted distance. At zoom 0 it looks at the centre, and the look
                 // point has no effect.
-                float far = radius * Mathf.Lerp(1f, 0.62f, zoom);
+                float far = radius * Mathf.Lerp(1f, PreviewFocus.Zoom, zoom);
                 target.Render(parts, view.x, view.y, view.z, far, yaw, pitch);
                 last = target;
                 lastView = view;
@@ -305,7 +305,7 @@ namespace UtilityDrone
                 ?? throw new InvalidOperationException("Missing HDRP/Lit shader."));
             // All 20 module bits are set so that every extra is built and taken in by the mesh
             // scan.
-            ShowExtras(0xFFFFFu);
+            ShowExtras(ModuleRules.KnownMask);
             // The accessories are built too, so the mesh scan below takes them in.
             DroneAccessory.For(marker).BuildAll();
 
@@ -350,7 +350,7 @@ namespace UtilityDrone
             for (int i = 0; i < slots.Length; i++) slots[i] = -1;
 
             bool[] bare = Showing(0);
-            for (int bit = 0; bit < 20; bit++)
+            for (int bit = 0; bit < ModuleRules.CatalogSize; bit++)
             {
                 // Bits are tried in order from 0 to 19, so on a tie the lowest bit wins. Bits
                 // whose mount name is not in the mount order are skipped.

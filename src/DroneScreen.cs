@@ -22,22 +22,22 @@ namespace UtilityDrone
 			Build();
 			Rect screen=new Rect(0,0,Screen.width,Screen.height);Color old=GUI.color;
 			double time=Time.realtimeSinceStartupAsDouble;
-			GUI.color=new Color(0,0,0,.45f*strength*fade);
+			GUI.color=new Color(0,0,0,ScreenRules.Corners*strength*fade);
 			GUI.DrawTexture(screen,corners);
-			GUI.color=new Color(1,1,1,(ScreenRules.StaticAlpha(strength,charge)+burst*.35f)*fade);
+			GUI.color=new Color(1,1,1,(ScreenRules.StaticAlpha(strength,charge)+burst*ScreenRules.BumpStatic)*fade);
 			Texture2D texture=noise[UnityEngine.Random.Range(0,NoiseFrames)];
 			// One noise texel spans two screen pixels. At 1920 wide the 128 texture repeats 7.5
 			// times. A random offset and frame each call make the static jump.
 			float pixel=Screen.width/(float)(NoiseSize*NoisePixel),pixelHeight=Screen.height/(float)(NoiseSize*NoisePixel);
 			GUI.DrawTextureWithTexCoords(screen,texture,new Rect(UnityEngine.Random.value,
 				UnityEngine.Random.value,pixel,pixelHeight));
-			GUI.color=new Color(0,0,0,.12f*strength*fade);
+			GUI.color=new Color(0,0,0,ScreenRules.Scanlines*strength*fade);
 			// Scrolls once every 9 s. A height of Screen.height/3 repeats the 1×3 texture so every
 			// third row is dark.
-			float scanY=(float)(time/9d%1);
+			float scanY=(float)(time/ScreenRules.ScanlineRollSeconds%1);
 			GUI.DrawTextureWithTexCoords(screen,scanline,new Rect(0,scanY,1,Screen.height/3f));
-			float sweep=(float)(time/6d%1);float height=Screen.height*.18f;
-			GUI.color=new Color(.8f,1,.85f,.035f*strength*fade);
+			float sweep=(float)(time/ScreenRules.BandSeconds%1);float height=Screen.height*.18f;
+			GUI.color=new Color(.8f,1,.85f,ScreenRules.Band*strength*fade);
 			// The band, 18% of the screen tall, travels from just above the top to below the
 			// bottom every 6 s.
 			GUI.DrawTexture(new Rect(0,sweep*(Screen.height+height)-height,Screen.width,height),band);
@@ -59,7 +59,7 @@ namespace UtilityDrone
 			if(amount<=0f||Event.current.type!=EventType.Repaint)return;
 			Build();Rect screen=new Rect(0,0,Screen.width,Screen.height);Color old=GUI.color;
 			GUI.color=new Color(.02f,.03f,.02f,amount);GUI.DrawTexture(screen,Texture2D.whiteTexture);
-			GUI.color=new Color(1,1,1,.75f*amount);Texture2D texture=noise[UnityEngine.Random.Range(0,6)];
+			GUI.color=new Color(1,1,1,.75f*amount);Texture2D texture=noise[UnityEngine.Random.Range(0,NoiseFrames)];
 			float pixel=Screen.width/(float)(NoiseSize*NoisePixel),pixelHeight=Screen.height/(float)(NoiseSize*NoisePixel);
 			GUI.DrawTextureWithTexCoords(screen,texture,new Rect(UnityEngine.Random.value,
 				UnityEngine.Random.value,pixel,pixelHeight));

@@ -154,7 +154,7 @@ namespace UtilityDrone
                 if (Classic) return ClassicMuted;
                 var m = Main;
                 // 62% of Main: the default main (0.66, 0.88, 0.66) gives about (0.41, 0.55, 0.41).
-                return new Color(m.r * 0.62f, m.g * 0.62f, m.b * 0.62f, 1f);
+                return new Color(m.r * HudThemeRules.DimShare, m.g * HudThemeRules.DimShare, m.b * HudThemeRules.DimShare, 1f);
             }
         }
 
@@ -167,12 +167,12 @@ namespace UtilityDrone
             {
                 if (Classic) return ClassicLine;
                 var line = Dim;
-                line.a = 0.55f;
+                line.a = HudThemeRules.LineAlpha;
                 return line;
             }
         }
 
-        internal static float UserScale => HudThemeRules.UserScale(ScaleSetting?.Value ?? 1f);
+        internal static float UserScale => HudThemeRules.UserScale(ScaleSetting?.Value ?? HudThemeRules.DefaultScale);
 
         /// <summary>
         /// Goes by height alone: 720p gives 0.67, clamped to 0.8; 1440p gives 1.33; 2160p gives 2,
@@ -263,7 +263,7 @@ namespace UtilityDrone
             Box(new Rect(r.xMax - t, r.y + t, t, r.height - t * 2f), c);
         }
 
-        internal static void Label(Rect r, string text, GUIStyle style, Color color, float shadow = 2f)
+        internal static void Label(Rect r, string text, GUIStyle style, Color color, float shadow = HudThemeRules.ShadowOffset)
         {
             var before = GUI.color;
             // Tint is white and only the outer alpha is kept, so the text colour comes from
@@ -273,7 +273,7 @@ namespace UtilityDrone
             {
                 if (shadow > 0f)
                 {
-                    style.normal.textColor = new Color(0f, 0f, 0f, 0.8f * color.a);
+                    style.normal.textColor = new Color(0f, 0f, 0f, HudThemeRules.ClassicShadeAlpha * color.a);
                     GUI.Label(new Rect(r.x + 1f, r.y + 1f, r.width, r.height), text, style);
                 }
                 style.normal.textColor = color;
@@ -305,14 +305,14 @@ namespace UtilityDrone
             GUI.color = before;
         }
 
-        internal static void Panel(Rect r, Color accent, float backingAlpha = 0.55f)
+        internal static void Panel(Rect r, Color accent, float backingAlpha = HudThemeRules.BackingAlpha)
         {
             if (Classic)
             {
                 var ink = ClassicInk;
                 ink.a = HudThemeRules.ClassicBacking(backingAlpha);
                 Box(r, ink);
-                Frame(r, 1f, new Color(accent.r, accent.g, accent.b, 0.34f));
+                Frame(r, 1f, new Color(accent.r, accent.g, accent.b, HudThemeRules.ClassicFrameAlpha));
                 Corners(r, accent);
                 return;
             }
@@ -321,7 +321,7 @@ namespace UtilityDrone
             backing.a = backingAlpha;
             Box(r, backing);
             var edge = Main;
-            edge.a = 0.55f;
+            edge.a = HudThemeRules.FrameAlpha;
             Frame(r, 1f, edge);
             Corners(r, accent);
         }
@@ -334,7 +334,7 @@ namespace UtilityDrone
             Box(new Rect(r.xMax - 3f, r.yMax - 12f, 3f, 12f), accent);
         }
 
-        internal static void Bar(Rect r, float progress, Color color, int segments = 20, bool roundUp = false)
+        internal static void Bar(Rect r, float progress, Color color, int segments = HudThemeRules.Segments, bool roundUp = false)
         {
             if (Classic)
             {
@@ -352,7 +352,7 @@ namespace UtilityDrone
             // Example: width 200 and t 2 give (200 - 8 - 38) / 20 = 7.7 per segment.
             var width = (r.width - inset * 2f - gap * (segments - 1)) / segments;
             var lit = HudThemeRules.Lit(progress, segments, roundUp);
-            var unlit = new Color(color.r, color.g, color.b, 0.14f);
+            var unlit = new Color(color.r, color.g, color.b, HudThemeRules.UnlitAlpha);
             for (var i = 0; i < segments; i++)
                 Box(new Rect(Mathf.Round(r.x + inset + i * (width + gap)), r.y + inset, Mathf.Max(1f, Mathf.Round(width)), r.height - inset * 2f), i < lit ? color : unlit);
         }
@@ -364,14 +364,14 @@ namespace UtilityDrone
                 var lit = HudThemeRules.Lit(progress, segments, roundUp);
                 var pitch = r.width / segments;
                 // Each block fills 73% of its pitch; the rest is the gap.
-                var width = Mathf.Max(1f, Mathf.Round(pitch * 0.73f));
-                var height = Mathf.Max(1f, Mathf.Round(r.height * 0.65f));
+                var width = Mathf.Max(1f, Mathf.Round(pitch * HudThemeRules.ClassicBlockShare));
+                var height = Mathf.Max(1f, Mathf.Round(r.height * HudThemeRules.ClassicBlockHeight));
                 var top = Mathf.Round(r.y + (r.height - height) * 0.5f);
                 for (var i = 0; i < segments; i++)
                     Box(new Rect(Mathf.Round(r.x + i * pitch), top, width, height), i < lit ? color : new Color(0.14f, 0.22f, 0.24f, color.a));
                 return;
             }
-            Box(r, new Color(0f, 0f, 0f, 0.8f));
+            Box(r, new Color(0f, 0f, 0f, HudThemeRules.ClassicTrackAlpha));
             // A NaN progress draws an empty bar.
             var fill = Mathf.Clamp01(Rules.Finite(progress) ? progress : 0f);
             if (fill > 0f)
@@ -384,8 +384,8 @@ namespace UtilityDrone
         private static readonly Color ClassicAccent = new Color(0.25f, 1f, 0.65f);
         private static readonly Color ClassicInk = new Color(0.025f, 0.045f, 0.055f, 0.5f);
         private static Color main = new Color(0.66f, 0.88f, 0.66f);
-        internal static readonly Color Shade = new Color(0f, 0f, 0f, 0.6f);
-        internal static readonly Color Backing = new Color(0.01f, 0.03f, 0.03f, 0.55f);
+        internal static readonly Color Shade = new Color(0f, 0f, 0f, HudThemeRules.ShadeAlpha);
+        internal static readonly Color Backing = new Color(0.01f, 0.03f, 0.03f, HudThemeRules.BackingAlpha);
 
         /// <summary>
         /// Entries go away with their style, so nothing here needs removing by hand.

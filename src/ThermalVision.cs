@@ -36,7 +36,7 @@ internal sealed class ThermalVision {
     volume.injectionPoint = CustomPassInjectionPoint.BeforePostProcess;
     pass = new ThermalPass { name = "Drone thermal scanner" };
     var heat = new Material(unlit) { hideFlags = HideFlags.HideAndDontSave };
-    heat.SetColor("_UnlitColor", new Color(1f, 0.08f, 0.04f));
+    heat.SetColor("_UnlitColor", new Color(ThermalRules.Red, ThermalRules.Green, ThermalRules.Blue));
     // Depth compare Always (8) so walls never hide the overlay; no depth writes.
     heat.SetFloat("_ZTestDepthEqualForOpaque", 8f);
     heat.SetFloat("_ZTestTransparent", 8f);
@@ -82,14 +82,14 @@ internal sealed class ThermalVision {
   }
 
   void Scan(Camera camera, Vector3 eye) {
-    nextScan = Time.unscaledTime + 1f;
+    nextScan = Time.unscaledTime + ThermalRules.ScanSeconds;
     scannedMask = camera.cullingMask;
     enemies.Clear();
     var spawned = RoundManager.Instance ? RoundManager.Instance.SpawnedEnemies : null;
     if (spawned != null) {
       foreach (var enemy in spawned) {
         if (!enemy || enemy.isEnemyDead) continue;
-        if (Vector3.Distance(eye, enemy.transform.position) > 37.5f) continue;
+        if (Vector3.Distance(eye, enemy.transform.position) > ThermalRules.SearchRange) continue;
         enemies.Add(enemy);
       }
     }

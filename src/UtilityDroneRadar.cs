@@ -75,7 +75,7 @@ namespace UtilityDrone {
 
             // Adds 4 px of padding around the feed plus the 26 px label strip above it, matching
             // RadarRules.LabelHeight.
-            var frameRect = new Rect(x - 4f, y - 26f - 4f, w + 8f, h + 26f + 8f);
+            var frameRect = new Rect(x - 4f, y - RadarRules.LabelHeight - 4f, w + 8f, h + RadarRules.LabelHeight + 8f);
             HudTheme.Box(frameRect, new Color(0f, 0f, 0f, 0.8f));
             var border = HudTheme.Accent;
             border.a = 0.55f;
@@ -89,8 +89,8 @@ namespace UtilityDrone {
             // fixed title.
             string name = live && StartOfRound.Instance && StartOfRound.Instance.mapScreenPlayerName
                 ? StartOfRound.Instance.mapScreenPlayerName.text : "";
-            HudTheme.Label(new Rect(x + 4f, y - 26f - 2f, w - 8f, 26f),
-                string.IsNullOrEmpty(name) ? "SHIP MONITOR" : name, labelStyle, HudTheme.Main, 2f);
+            HudTheme.Label(new Rect(x + 4f, y - RadarRules.LabelHeight - 2f, w - 8f, RadarRules.LabelHeight),
+                string.IsNullOrEmpty(name) ? "SHIP MONITOR" : name, labelStyle, HudTheme.Main, HudThemeRules.ShadowOffset);
 
             var r = new Rect(x, y, w, h);
             if (live) {
@@ -101,7 +101,7 @@ namespace UtilityDrone {
                     centredStyle = new GUIStyle(labelStyle) { alignment = TextAnchor.MiddleCenter };
                 // "MONITOR OFF" means a monitor was found but is off or has no texture. "NO
                 // SIGNAL" means none was found.
-                HudTheme.Label(r, monitor ? "MONITOR OFF" : "NO SIGNAL", centredStyle, HudTheme.Main, 2f);
+                HudTheme.Label(r, monitor ? "MONITOR OFF" : "NO SIGNAL", centredStyle, HudTheme.Main, HudThemeRules.ShadowOffset);
             }
         }
     }
