@@ -7,7 +7,7 @@ namespace UtilityDrone {
     internal const float ChargePerSecond = 0.015f;
     internal const float DefaultRechargeSpeed = 1f, MinRechargeSpeed = 0.1f, MaxRechargeSpeed = 5f;
 
-    static float rechargeSpeed = 1f;
+    static float rechargeSpeed = DefaultRechargeSpeed;
 
     internal static bool ValidRechargeSpeed(float value) {
       return Rules.Finite(value) && value >= MinRechargeSpeed && value <= MaxRechargeSpeed;

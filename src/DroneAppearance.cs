@@ -70,7 +70,7 @@ namespace UtilityDrone
                     Body = configuration[0];
                     Chassis = configuration[1];
                     Modules = ModuleRules.FromSaved(configuration[2]);
-                    if (configuration.Length == 4 && configuration[3] < 7u)
+                    if (configuration.Length == 4 && configuration[3] < BatteryRules.Count)
                         Battery = (int)configuration[3];
                     // When FromSaved changes the mask, the 4-entry form is written back so the
                     // migration runs once. A write failure is only reported and the migrated
@@ -279,10 +279,10 @@ namespace UtilityDrone
             uint before = Modules;
             // Disabled modes are dropped before trimming, so they use no capacity. Each removal
             // goes through Unequip, which writes the save once per mode.
-            for (int mode = 0; mode < 20; mode++)
+            for (int mode = 0; mode < ModuleRules.CatalogSize; mode++)
                 if (ModuleRules.Has(Modules, mode) && !ModuleRules.Enabled(mode)) Unequip(plugin, mode);
             uint shown = ModuleRules.Trim(Modules, ModuleRules.Capacity);
-            for (int mode = 0; mode < 20; mode++) if (ModuleRules.Has(Modules, mode) && !ModuleRules.Has(shown, mode)) Unequip(plugin, mode);
+            for (int mode = 0; mode < ModuleRules.CatalogSize; mode++) if (ModuleRules.Has(Modules, mode) && !ModuleRules.Has(shown, mode)) Unequip(plugin, mode);
             return Modules != before;
         }
 

@@ -44,7 +44,7 @@ namespace UtilityDrone
         internal static AudioClip Metal()
         {
             // Only this clip passes a peak to LoadPcm; every other call uses the default of 0.
-            if (!metal) metal = LoadPcm("UtilityDrone.metal.pcm", "Drone wall bump", 0.9f);
+            if (!metal) metal = LoadPcm("UtilityDrone.metal.pcm", "Drone wall bump", FlightRules.BumpPeak);
             return metal;
         }
 

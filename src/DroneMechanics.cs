@@ -186,7 +186,7 @@ internal sealed class DroneTargetIndicators
                     && World.WeedTarget(eye + forward * 1.8f, state.Inside, out weedPlant, out _, out _);
             }
             DroneHud.DrawWeedAim(weedFound);
-            if (weedFound) DroneHud.DrawTargetBadge(camera, weedPlant + Vector3.up * 0.9f, 5, "PLANT", null);
+            if (weedFound) DroneHud.DrawTargetBadge(camera, weedPlant + Vector3.up * 0.9f, ModuleRules.WeedMode, "PLANT", null);
         }
         catch (Exception error)
         {
@@ -224,7 +224,7 @@ internal sealed class DroneTargetIndicators
             var target = secured ? secured : healAim;
             if (!target || target.isPlayerDead) { DroneHud.DrawHealAim(false, ""); return; }
             DroneHud.DrawHealAim(true, "");
-            DroneHud.DrawTargetBadge(camera, World.HealPoint(target) + Vector3.up * 1.3f, 6,
+            DroneHud.DrawTargetBadge(camera, World.HealPoint(target) + Vector3.up * 1.3f, ModuleRules.HealMode,
                 secured ? "HEALING" : "HEAL", $"{target.health}/{PlayerHealthCap.For(target)} HP");
         }
         catch (Exception error)
@@ -261,7 +261,7 @@ internal sealed class DroneTargetIndicators
                 return;
             }
             DroneHud.DrawNeedleAim(true, count, false);
-            DroneHud.DrawTargetBadge(camera, World.HealPoint(needleAim) + Vector3.up * 1.3f, 11, "INJECT", null);
+            DroneHud.DrawTargetBadge(camera, World.HealPoint(needleAim) + Vector3.up * 1.3f, NeedleRules.Mode, "INJECT", null);
         }
         catch (Exception error)
         {
@@ -300,17 +300,17 @@ internal sealed class DroneTargetIndicators
             if (magnetPlayer)
             {
                 DroneHud.DrawMagnetAim(true, 0f);
-                DroneHud.DrawTargetBadge(camera, magnetPlayer.transform.position + Vector3.up * 2.3f, 7, "MAGNET");
+                DroneHud.DrawTargetBadge(camera, magnetPlayer.transform.position + Vector3.up * MagnetRules.PlayerHeight, ModuleRules.MagnetMode, "MAGNET");
             }
             else if (BodyPins.BodyOf(magnetBody) is { } body)
             {
                 DroneHud.DrawMagnetAim(true, 0f);
-                DroneHud.DrawTargetBadge(camera, BodyPins.Chest(body) + Vector3.up * 0.3f, 7, "MAGNET");
+                DroneHud.DrawTargetBadge(camera, BodyPins.Chest(body) + Vector3.up * 0.3f, ModuleRules.MagnetMode, "MAGNET");
             }
             else if (magnetCruiser)
             {
                 DroneHud.DrawMagnetAim(true, 0f);
-                DroneHud.DrawTargetBadge(camera, magnetCruiser.boundsCollider.bounds.center, 7, "MAGNET");
+                DroneHud.DrawTargetBadge(camera, magnetCruiser.boundsCollider.bounds.center, ModuleRules.MagnetMode, "MAGNET");
             }
             else DroneHud.DrawMagnetAim(false, 0f);
         }
@@ -371,28 +371,28 @@ internal sealed class DroneTargetIndicators
             {
                 DroneHud.DrawGrappleAim(true, "CLICK TO YANK THE SNARE FLEA");
                 DroneHud.DrawTargetBadge(camera,
-                    grappleFlea.transform.position + (grappleFlea.currentBehaviourStateIndex == 3 ? Vector3.up : Vector3.down) * 0.3f,
-                    17, "PULL");
+                    grappleFlea.transform.position + (grappleFlea.currentBehaviourStateIndex == GrappleRules.FleaOnHead ? Vector3.up : Vector3.down) * 0.3f,
+                    ModuleRules.GrappleMode, "PULL");
             }
             else if (grappleNut && Plugin.Armed(grappleNut) && plugin.NutcrackerGun(grappleNut) is { } gun)
             {
                 DroneHud.DrawGrappleAim(true, "CLICK TO PULL THE NUTCRACKER'S SHOTGUN");
-                DroneHud.DrawTargetBadge(camera, gun.transform.position + Vector3.up * 0.3f, 17, "PULL");
+                DroneHud.DrawTargetBadge(camera, gun.transform.position + Vector3.up * 0.3f, ModuleRules.GrappleMode, "PULL");
             }
             else if (grappleCabinet)
             {
                 DroneHud.DrawGrappleAim(true, "CLICK TO YANK THE DOOR");
-                DroneHud.DrawTargetBadge(camera, cabinetPoint + Vector3.up * 0.2f, 17, "PULL");
+                DroneHud.DrawTargetBadge(camera, cabinetPoint + Vector3.up * 0.2f, ModuleRules.GrappleMode, "PULL");
             }
             else if (grapplePlayer)
             {
                 DroneHud.DrawGrappleAim(true, "");
-                DroneHud.DrawTargetBadge(camera, grapplePlayer.transform.position + Vector3.up * 2.3f, 17, "HOOK");
+                DroneHud.DrawTargetBadge(camera, grapplePlayer.transform.position + Vector3.up * 2.3f, ModuleRules.GrappleMode, "HOOK");
             }
             else if (grappleItem)
             {
                 DroneHud.DrawGrappleAim(true, "");
-                DroneHud.DrawTargetBadge(camera, grappleItem.transform.position + Vector3.up * 0.45f, 17, "HOOK");
+                DroneHud.DrawTargetBadge(camera, grappleItem.transform.position + Vector3.up * 0.45f, ModuleRules.GrappleMode, "HOOK");
             }
             else DroneHud.DrawGrappleAim(false, "");
         }
@@ -431,7 +431,7 @@ internal sealed class DroneTargetIndicators
                 // Sonar sweeps every 5 s, rebuilding the list and playing the ping. Between sweeps
                 // the list is reused, but each entry's spawn and explosion state is checked every
                 // frame.
-                nextTrapPing = Time.unscaledTime + 5f;
+                nextTrapPing = Time.unscaledTime + HackRules.PingSeconds;
                 pinged.Clear();
                 foreach (var trap in TrapIndex.All())
                 {
@@ -450,13 +450,13 @@ internal sealed class DroneTargetIndicators
                 // The aimed trap is skipped here because it gets the HACK badge below.
                 if (!trap || !trap.IsSpawned || trap == hackAim) continue;
                 if (trap is Landmine dud && dud.hasExploded) continue;
-                DroneHud.DrawTargetBadge(camera, World.TrapPoint(trap) + Vector3.up * 0.5f, 8,
+                DroneHud.DrawTargetBadge(camera, World.TrapPoint(trap) + Vector3.up * 0.5f, ModuleRules.HackMode,
                     World.TrapName(trap), $"{World.TrapDistance(trap, eye):0}m");
             }
 
             if (!hackAim) return;
             var distance = World.TrapDistance(hackAim, eye);
-            DroneHud.DrawTargetBadge(camera, World.TrapPoint(hackAim) + Vector3.up * 0.5f, 8, "HACK",
+            DroneHud.DrawTargetBadge(camera, World.TrapPoint(hackAim) + Vector3.up * 0.5f, ModuleRules.HackMode, "HACK",
                 $"{distance:0}m");
             if (HackRules.InBlast(distance))
                 DroneHud.DrawBlastWarning("WARNING: INSIDE BLAST RADIUS — MOVE BACK BEFORE HACKING");
@@ -485,7 +485,7 @@ internal sealed class DroneTargetIndicators
                 // Simulates a 14-speed launch along the view for the fuse length, reusing the
                 // grenadePath buffer.
                 LaunchedGrenade.Path(DroneGrenadeLauncher.Muzzle(new Vector3(pose.X, pose.Y, pose.Z), yaw),
-                    Quaternion.Euler(pitch, yaw, 0f) * Vector3.forward * 14f,
+                    Quaternion.Euler(pitch, yaw, 0f) * Vector3.forward * GrenadeRules.LaunchSpeed,
                     LaunchedGrenade.FuseSeconds(), grenadePath);
             }
             var empty = state.Grenades <= 0;
@@ -519,7 +519,7 @@ internal sealed class DroneTargetIndicators
                 paintHit = DroneSprayPaint.AimSurface(eye, rotation * Vector3.forward, out paintSurface);
             }
             // On a miss, the marker is placed 7 along the view.
-            DroneHud.DrawPaintAim(camera, paintHit ? paintSurface.point : eye + rotation * Vector3.forward * 7f, paintHit);
+            DroneHud.DrawPaintAim(camera, paintHit ? paintSurface.point : eye + rotation * Vector3.forward * Rules.SprayRange, paintHit);
         }
         catch (Exception error)
         {
@@ -618,7 +618,7 @@ internal sealed class DroneTargetIndicators
             if (mode == DefibRules.Mode && DefibRules.Affordable(state.Charge, plugin.Appearance.Battery)
                 && DefibRules.HasUses(plugin.RevivesUsed) && revive && Medical.Available(revive) && revive.deadBody.bodyParts is { Length: > 0 }
                 && revive.deadBody.bodyParts[0])
-                DroneHud.DrawTargetBadge(camera, revive.deadBody.bodyParts[0].position + Vector3.up * 0.9f, 1, "REVIVE");
+                DroneHud.DrawTargetBadge(camera, revive.deadBody.bodyParts[0].position + Vector3.up * 0.9f, DefibRules.Mode, "REVIVE");
 
             foreach (var gun in zappable)
             {

@@ -15,8 +15,8 @@ internal sealed class DroneState
     /// <summary>
     /// Song and Mode start at -1, and Needles and Grenades start with 4 and 3.
     /// </summary>
-    public int CarryKind, Song = -1, Needles = 4, Grenades = 3, GrappleKind, Mode = -1;
-    public float DropProgress, Health = 100f, Charge = 1;
+    public int CarryKind, Song = -1, Needles = NeedleRules.Shots, Grenades = GrenadeRules.Shots, GrappleKind, Mode = -1;
+    public float DropProgress, Health = HealthRules.Max, Charge = 1;
     public bool Handheld, Boombox;
     public ulong[] Cargo = Array.Empty<ulong>();
     public float HackProgress, BombArm, BombTimer;

@@ -28,7 +28,7 @@ internal sealed class DroneVoiceRelay : IDisposable {
 	DroneVoiceSpeaker audioReader;
 	int uploaded, accepted, received, forwarded, rejected, speakerStarts, speakerStops;
 	float diagnosticAt;
-	readonly float[] captureFrame = new float[320];
+	readonly float[] captureFrame = new float[RadioVoiceCodec.Frame];
 	VoicePcmBuffer playback;
 	RadioVoicePacket playing;
 	uint receivedSequence;
@@ -84,7 +84,7 @@ internal sealed class DroneVoiceRelay : IDisposable {
 			// At most three 320-sample frames are sent per tick, which bounds the burst after a
 			// stall.
 			for (int i = 0; usable && i < 3 && microphone != null && microphone.ReadFrame(captureFrame); i++) {
-				byte[] audio = new byte[320];
+				byte[] audio = new byte[RadioVoiceCodec.Frame];
 				for (int j = 0; j < audio.Length; j++) audio[j] = RadioVoiceCodec.EncodeSample(captureFrame[j]);
 				// Zero is skipped on wraparound so that the receiver's reset value of zero never
 				// matches a live packet.
@@ -178,7 +178,7 @@ internal sealed class DroneVoiceRelay : IDisposable {
 			if (marker && marker.Motor) speaker.outputAudioMixerGroup = marker.Motor.outputAudioMixerGroup;
 			// The resampler rate is floored at 8000, so output never runs slower than the source
 			// audio.
-			int rate = Math.Max(8000, AudioSettings.outputSampleRate);
+			int rate = Math.Max(RadioVoiceCodec.Rate, AudioSettings.outputSampleRate);
 			audioReader = new DroneVoiceSpeaker(playback, rate);
 			output = speakerObject.AddComponent<DroneVoiceOutput>(); output.Reader = audioReader;
 			speakerObject.AddComponent<AudioHighPassFilter>().cutoffFrequency = 300;
@@ -192,7 +192,7 @@ internal sealed class DroneVoiceRelay : IDisposable {
 		// the last played one is a late or duplicate arrival and is skipped. The comparison resets
 		// only when playback stops.
 		if (packet.Sequence <= receivedSequence) return;
-		receivedSequence = packet.Sequence; playing = packet; lastAudio = Time.unscaledTime; float[] pcm = new float[320];
+		receivedSequence = packet.Sequence; playing = packet; lastAudio = Time.unscaledTime; float[] pcm = new float[RadioVoiceCodec.Frame];
 		for (int i = 0; i < pcm.Length; i++) pcm[i] = RadioVoiceCodec.DecodeSample(packet.Audio[i]);
 		playback.Write(pcm, 1, -1);
 		speaker.volume = CanHear(packet, out _) ? .85f * Mathf.Clamp(owner.Player(state.Pilot).voicePlayerState.Volume, 0, 2) : 0;
@@ -204,8 +204,8 @@ internal sealed class DroneVoiceRelay : IDisposable {
 	static bool TryRead(FastBufferReader reader, out RadioVoicePacket packet) {
 		// Every valid packet is exactly 354 bytes; any other remaining length is dropped before
 		// reading, so a short or padded message never reaches Decode.
-		packet = null; if (reader.Length - reader.Position != 354 || !reader.TryBeginRead(354)) return false;
-		byte[] bytes = new byte[354]; reader.ReadBytesSafe(ref bytes, bytes.Length);
+		packet = null; if (reader.Length - reader.Position != RadioVoiceCodec.PacketSize || !reader.TryBeginRead(RadioVoiceCodec.PacketSize)) return false;
+		byte[] bytes = new byte[RadioVoiceCodec.PacketSize]; reader.ReadBytesSafe(ref bytes, bytes.Length);
 		try { packet = RadioVoiceCodec.Decode(bytes); return true; } catch (InvalidDataException) { return false; }
 	}
 	void StopCapture() { microphone?.Enable(false); if (comms && microphone != null) comms.UnsubscribeFromRecordedAudio(microphone); microphone = null; comms = null; captureDrone = ulong.MaxValue; }

@@ -302,7 +302,7 @@ namespace UtilityDrone
         {
             // High above the outside entrance point.
             var point = EntrancePoint(false);
-            point.y = round.shipInnerRoomBounds.bounds.max.y + 13.716001f;
+            point.y = round.shipInnerRoomBounds.bounds.max.y + DockingRules.ReturnHeight;
             return point;
         }
 
@@ -331,7 +331,7 @@ namespace UtilityDrone
         {
             var bounds = round.shipInnerRoomBounds.bounds;
             // Inside points lie 1.4 m in from the door, outside points 2 m out.
-            var point = DoorPoint + DoorInward * (inside ? 1.4f : -2f);
+            var point = DoorPoint + DoorInward * (inside ? DockingRules.EntryDepth : -2f);
             float height = DockPosition.y + 0.2f;
             // With the dock at 1 and the room from 0 to 3, the height 1.2 stays inside the clamp
             // range of 0.7 to 2.6.
@@ -389,14 +389,14 @@ namespace UtilityDrone
                 leg < 4 ? LaunchPosition : DockPosition;
             // Docking descends at 0.1875 m/s; a drone recalled from far away enters at 1.5 m/s;
             // all other legs fly at 3 m/s.
-            float flightSpeed = leg == 4 ? 0.1875f : leg == 0 && !localReturns.Contains(state.Id) ? 1.5f : 3f;
+            float flightSpeed = leg == 4 ? DockingRules.LandingSpeed : leg == 0 && !localReturns.Contains(state.Id) ? DockingRules.ReturnDescentSpeed : DockingRules.ReturnSpeed;
             var distance = target - state.Position;
             float horizontal = new Vector2(distance.x, distance.z).magnitude;
-            if (leg >= 3) state.Yaw = Mathf.MoveTowardsAngle(state.Yaw, DockYaw, dt * 87.75f);
+            if (leg >= 3) state.Yaw = Mathf.MoveTowardsAngle(state.Yaw, DockYaw, dt * DockingRules.DockTurnSpeed);
             else if (horizontal > 0.1f)
             {
                 float course = Mathf.Atan2(distance.x, distance.z) * Mathf.Rad2Deg;
-                state.Yaw = Mathf.MoveTowardsAngle(state.Yaw, course, dt * 156f);
+                state.Yaw = Mathf.MoveTowardsAngle(state.Yaw, course, dt * DockingRules.ApproachTurnSpeed);
                 // Turn before moving on the corner and launch legs.
                 if ((leg == 1 || leg == 2) && DockingRules.TurnFirst(Mathf.DeltaAngle(state.Yaw, course), horizontal)) return;
             }

@@ -7,27 +7,27 @@ namespace UtilityDrone;
 [Serializable]
 internal sealed class Fleet
 {
-    public int Protocol = 56;
+    public int Protocol = PacketCodec.Protocol;
     public int Price = 500;
-    public float CargoLimit = 50f;
-    public int MaxModules = 4;
-    public int WorkshopPrice = 500;
-    public int DefibCost = 25;
+    public float CargoLimit = Rules.DefaultCargoLimit;
+    public int MaxModules = ModuleRules.DefaultCapacity;
+    public int WorkshopPrice = WorkshopRules.DefaultPrice;
+    public int DefibCost = DefibRules.DefaultCostPoints;
     /// <summary>
     /// Cloned, so editing one fleet's costs never changes CostRules.Defaults.
     /// </summary>
     public float[] Costs = (float[])CostRules.Defaults.Clone();
-    public float FlightCost = 1f;
-    public float RechargeSpeed = 1f;
+    public float FlightCost = CostRules.DefaultFlight;
+    public float RechargeSpeed = DockingRules.DefaultRechargeSpeed;
     public bool HealthEnabled = true;
 
     public uint DisabledModules;
     public bool WorkshopUnlocked;
 
-    public float CarrySpeed = 0.5f;
-    public float GrappleRange = 20f;
-    public float GrapplePounds = 30f;
-    public int KitPrice = 150;
+    public float CarrySpeed = MagnetRules.DefaultCarrySpeed;
+    public float GrappleRange = GrappleRules.DefaultRange;
+    public float GrapplePounds = GrappleRules.DefaultMaxItemPounds;
+    public int KitPrice = MaintenanceRules.DefaultPrice;
     /// <summary>
     /// One slot per entry in UpgradeRules.All.
     /// </summary>
@@ -44,8 +44,8 @@ internal sealed class Fleet
     public ulong StationId = ulong.MaxValue;
     public uint Modules;
     public int Battery;
-    public uint BodyPaint = 0x01000000u;
-    public uint ChassisPaint = 0x01000000u;
+    public uint BodyPaint = PaintRules.Factory;
+    public uint ChassisPaint = PaintRules.Factory;
     public int Accessory;
     /// <summary>
     /// Start as empty arrays, so a new Fleet never holds null arrays here.

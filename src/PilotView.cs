@@ -158,7 +158,7 @@ internal sealed class PilotView {
             keys[item.Item1] = config.Bind("Controls", item.Item1, item.Item2,
                 item.Item1 == "Recall"
                     ? string.Format("Hold for {0:0} second to send the drone back to its charging station.",
-                        1f) :
+                        Rules.RecallHoldSeconds) :
                 item.Item1 == "Radar"
                     ? "Show or hide the ship's radar monitor in the corner of the drone view." :
                 item.Item1 == "RadarSwitch"
@@ -166,9 +166,9 @@ internal sealed class PilotView {
                 item.Item1 == "Listen"
                     ? "Switch what you hear while flying: the drone's surroundings, or your own back on the ship." :
                 item.Item1 == "Kamikaze"
-                    ? string.Format("Hold for {0:0} seconds to blow up the drone. Needs the Kamikaze upgrade.", 2f) :
+                    ? string.Format("Hold for {0:0} seconds to blow up the drone. Needs the Kamikaze upgrade.", UpgradeRules.KamikazeHoldSeconds) :
                 item.Item1 == "Unstuck"
-                    ? string.Format("Move a drone stuck in a door or ceiling to the nearest open space in the same area. Once every {0:0} seconds.", 10f) :
+                    ? string.Format("Move a drone stuck in a door or ceiling to the nearest open space in the same area. Once every {0:0} seconds.", UnstuckRules.Cooldown) :
                     "Drone " + item.Item1 + " key.");
         }
         sensitivity = config.Bind("Controls", "MouseSensitivity", 0.12f,
@@ -176,16 +176,16 @@ internal sealed class PilotView {
         useButton = config.Bind("Controls", "UseMouseButton", 0,
             new ConfigDescription("0 = left, 1 = right, 2 = middle.",
                 new AcceptableValueRange<int>(0, 2)));
-        screenEffect = config.Bind("Display", "ScreenEffect", 1.5f,
+        screenEffect = config.Bind("Display", "ScreenEffect", ScreenRules.DefaultStrength,
             new ConfigDescription("Strength of the drone camera's monitor static and scanlines. " +
                 "0 turns it off, 1 is light and 2 is twice as strong as 1.",
-                new AcceptableValueRange<float>(0f, 2f)));
+                new AcceptableValueRange<float>(0f, ScreenRules.MaxStrength)));
         HudTheme.StyleSetting = config.Bind("Display", "HudStyle", HudStyle.Stylized,
             "Look of the drone's HUD, for you only. Stylized is the drone OS look in the game's" +
             " terminal font; Simplistic is the cleaner, simpler look in plain white text.");
-        HudTheme.ScaleSetting = config.Bind("Display", "HudScale", 1f,
+        HudTheme.ScaleSetting = config.Bind("Display", "HudScale", HudThemeRules.DefaultScale,
             new ConfigDescription("Size of the drone's HUD, for you only. 1 is normal, 0.5 is half" +
-                " size and 2 is double.", new AcceptableValueRange<float>(0.5f, 2f)));
+                " size and 2 is double.", new AcceptableValueRange<float>(HudThemeRules.MinScale, HudThemeRules.MaxScale)));
         scanButton = config.Bind("Controls", "ScanMouseButton", 1,
             new ConfigDescription("Scan: 0 = left, 1 = right, 2 = middle. If this matches the module " +
                 "button, scan uses middle mouse (or right if the module uses middle).",
@@ -285,7 +285,7 @@ internal sealed class PilotView {
         // view to open instead.
         if (!Active && stationPending && (mine == null ||
             plugin.Local == null || plugin.Local.isPlayerDead) &&
-            Time.unscaledTime - stationRequested > 3f) {
+            Time.unscaledTime - stationRequested > Rules.StationPilotWait) {
             EndStationRequest();
         }
         if (!Active && mine != null) {
@@ -399,7 +399,7 @@ internal sealed class PilotView {
         if (Down("Recall") && Rules.CanHoldRecall(mine.Busy)) {
             if (!recallSent) {
                 recallHeld += Time.unscaledDeltaTime;
-                if (recallHeld >= 1f) {
+                if (recallHeld >= Rules.RecallHoldSeconds) {
                     recallSent = true;
                     plugin.Submit(new Command { Op = (int)Op.Return, Drone = mine.Id });
                 }
@@ -409,9 +409,9 @@ internal sealed class PilotView {
             recallSent = false;
         }
         // Self-destruct is held on its own key and needs the upgrade.
-        if (UpgradeRules.Level(13) > 0 && Down("Kamikaze")) {
+        if (UpgradeRules.Level(UpgradeRules.Kamikaze) > 0 && Down("Kamikaze")) {
             kamikazeHeld += Time.unscaledDeltaTime;
-            if (!kamikazeSent && kamikazeHeld >= 2f) {
+            if (!kamikazeSent && kamikazeHeld >= UpgradeRules.KamikazeHoldSeconds) {
                 kamikazeSent = true;
                 plugin.Submit(new Command { Op = (int)Op.Kamikaze, Drone = mine.Id });
             }
@@ -515,7 +515,7 @@ internal sealed class PilotView {
     }
     private void TypeCharacter(char c) {
         // The 32 character limit matches the counter shown in DrawTyping.
-        if (typing && PingRules.Typable(c) && pingText.Length < 32) {
+        if (typing && PingRules.Typable(c) && pingText.Length < PingRules.MaxLength) {
             pingText += c;
         }
     }
@@ -574,7 +574,7 @@ internal sealed class PilotView {
         GUI.DrawTexture(box, Texture2D.whiteTexture);
         GUI.color = previous;
         Color frame = HudTheme.Accent;
-        frame.a = 0.55f;
+        frame.a = HudThemeRules.FrameAlpha;
         HudTheme.Frame(box, 1f, frame);
         typingStyle.normal.textColor = PingMarkers.Tint(pingColor, 1f);
         string caret = Time.unscaledTime % 1f < 0.5f ? "_" : " ";
@@ -613,7 +613,7 @@ internal sealed class PilotView {
                 "ENTER / " + ControlsRules.MouseName(useButton.Value) + ": SEND   |   SCROLL: COLOR", typingHint,
                 HudTheme.Main);
             HudTheme.Label(new Rect(box.x, box.y + 134f, box.width, 24f),
-                string.Format("ESC: CANCEL   |   {0}/{1}", pingText.Length, 32),
+                string.Format("ESC: CANCEL   |   {0}/{1}", pingText.Length, PingRules.MaxLength),
                 typingHint, HudTheme.Main);
         }
         } finally { GUI.matrix = userScale; }
@@ -735,7 +735,7 @@ internal sealed class PilotView {
             doorPrompt.raycastTarget = false;
             doorPrompt.alignment = TextAlignmentOptions.Center;
             doorPrompt.enableAutoSizing = false;
-            doorPrompt.fontSize = 24f;
+            doorPrompt.fontSize = Rules.DoorPromptSize;
             RectTransform r = doorPrompt.rectTransform;
             r.pivot = r.anchorMin = r.anchorMax = new Vector2(0.5f, 0.5f);
             r.localScale = Vector3.one;
@@ -775,7 +775,7 @@ internal sealed class PilotView {
             ? (position - lastView) / delta : Vector3.zero;
         // More than 40 units per second is treated as a jump in position, so a teleport gives no
         // tilt.
-        if (velocity.magnitude > 40f) {
+        if (velocity.magnitude > FlightRules.TeleportSpeed) {
             velocity = Vector3.zero;          // teleported, not moving
         }
         lastView = position;
@@ -783,7 +783,7 @@ internal sealed class PilotView {
         // Velocity is turned into the drone's yaw frame: x is sideways, which drives roll, and z
         // is forward, which drives pitch.
         Vector3 local = Quaternion.Inverse(Quaternion.Euler(0f, yaw, 0f)) * velocity;
-        float strength = FlightRules.Blend(delta, 6f);
+        float strength = FlightRules.Blend(delta, FlightRules.TiltResponse);
         tiltRoll = Mathf.Lerp(tiltRoll, FlightRules.Roll(local.x), strength);
         tiltPitch = Mathf.Lerp(tiltPitch, FlightRules.Pitch(local.z), strength);
     }
@@ -844,8 +844,8 @@ internal sealed class PilotView {
             nightLight = holder.AddComponent<Light>();
             nightLight.type = UnityEngine.LightType.Point;
             nightLight.color = new Color(0.75f, 1f, 0.78f);
-            nightLight.range = 50f;
-            nightLight.intensity = 5f;
+            nightLight.range = UpgradeRules.NightVisionRange;
+            nightLight.intensity = UpgradeRules.NightVisionIntensity;
             nightLight.shadows = LightShadows.None;
         }
         if (nightLight && nightLight.enabled != nightVision) {
@@ -923,7 +923,7 @@ internal sealed class PilotView {
             m ? m.transform : null);
         Tilt(position);
         // Decays to zero, so a bump never leaves the camera tilted.
-        float jolt = FlightRules.BumpLeft(Time.unscaledTime - bumped) * bumpStrength * 2.5f;
+        float jolt = FlightRules.BumpLeft(Time.unscaledTime - bumped) * bumpStrength * FlightRules.BumpShake;
         float wobble = Mathf.Sin((Time.unscaledTime - bumped) * 55f);
         camera.transform.rotation = Quaternion.Euler(
             pitch + tiltPitch + bumpShake.x * jolt * wobble,
@@ -945,11 +945,11 @@ internal sealed class PilotView {
             };
             // The prompt looks 3.5 units ahead. The lockpick prompt needs the same door within 2.5
             // units.
-            DoorLock door = marker ? World.DoorTarget(state, marker.transform, 3.5f) : null;
+            DoorLock door = marker ? World.DoorTarget(state, marker.transform, Rules.DoorRange) : null;
             InteractTrigger trigger = !door ? null : door.doorTrigger ? door.doorTrigger : door.doorTriggerB;
             // A locked door in lockpick reach shows the lockpick prompt instead.
             bool weldOnDoor = mode == 2 && marker &&
-                door != null && World.DoorTarget(state, marker.transform, 2.5f) == door;
+                door != null && World.DoorTarget(state, marker.transform, Rules.LockpickRange) == door;
             // An unlocked door, or one out of lockpick reach, shows its trigger tip. Without a
             // trigger it shows the entrance prompt, then another mod's door. While a lockpick is
             // running the text is blank.
@@ -1423,7 +1423,7 @@ internal sealed class PilotView {
             controls.Add(new ValueTuple<string, string>(KeyLabel("RadarSwitch"), "Switch radar"));
         }
         controls.Add(new ValueTuple<string, string>("HOLD " + KeyLabel("Recall"), "Recall"));
-        if (UpgradeRules.Level(13) > 0) {
+        if (UpgradeRules.Level(UpgradeRules.Kamikaze) > 0) {
             controls.Add(new ValueTuple<string, string>("HOLD " + KeyLabel("Kamikaze"), "Self-destruct"));
         }
         controls.Add(new ValueTuple<string, string>(KeyLabel("Listen"), "Listening mode"));
@@ -1457,10 +1457,10 @@ internal sealed class PilotView {
         DroneLens.Draw(ScreenRules.Rain(Weather, Exposed(state)),
             ScreenRules.Fog(Weather, Exposed(state)));
         DroneLens.DrawSaliva(drone);
-        DroneCracks.Draw(HealthRules.Tier(state.Health) >= 3);
+        DroneCracks.Draw(HealthRules.Tier(state.Health) >= HealthRules.Critical);
         if (nightVision) {
             // A green tint over the render, under the screen effect.
-            DroneScreen.DrawTint(new Color(0.1f, 1f, 0.2f, 0.16f));
+            DroneScreen.DrawTint(new Color(0.1f, 1f, 0.2f, UpgradeRules.NightVisionTint));
         }
         DroneScreen.Draw(screenEffect.Value, state.Charge, 1f,
             Mathf.Max(FlightRules.BumpLeft(Time.unscaledTime - bumped) * bumpStrength,
@@ -1495,34 +1495,34 @@ internal sealed class PilotView {
         string hint = state.Charge <= 0f ? "BATTERY EMPTY — RETURNING TO STATION" :
             state.LockDoor != ulong.MaxValue ? string.Format(
                 "LOCKPICKING — MOVEMENT LOCKED\n{0:F1}s remaining\nCosts {1} {2} on completion",
-                state.LockRemaining, CostRules.Text(1), CostRules.Unit(1)) :
+                state.LockRemaining, CostRules.Text(CostRules.Lockpick), CostRules.Unit(CostRules.Lockpick)) :
             mode != DefibRules.Mode ? (mode == 2 ? string.Format("PRESS LMB TO UNLOCK A DOOR. TAKES {0:0} SECONDS AND COSTS {1} {2}.",
-                    15f, CostRules.Text(1), CostRules.Unit(1).ToUpperInvariant()) :
-                state.Zapping ? "STUNNING" : "Hold LMB to continually zap an enemy (10m range, costs " + CostRules.Text(0) + " " + CostRules.Unit(0) + " per second)") :
+                    Rules.LockpickSeconds, CostRules.Text(CostRules.Lockpick), CostRules.Unit(CostRules.Lockpick).ToUpperInvariant()) :
+                state.Zapping ? "STUNNING" : "Hold LMB to continually zap an enemy (10m range, costs " + CostRules.Text(CostRules.Zap) + " " + CostRules.Unit(CostRules.Zap) + " per second)") :
             DefibStatus(state);
         if (mode == ModuleRules.PaintMode && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
-            hint = "Hold LMB to spray paint (unlimited supply)\nUses " + CostRules.Text(2) + " " + CostRules.Unit(2) + " per second.";
+            hint = "Hold LMB to spray paint (unlimited supply)\nUses " + CostRules.Text(CostRules.Spray) + " " + CostRules.Unit(CostRules.Spray) + " per second.";
         }
         if (mode < 0) {
             hint = ModuleRules.Has(plugin.Appearance.Modules, ModuleRules.RodMode) && plugin.StormActive
-                ? string.Format("Lightning rod up: lightning within {0:0}m strikes the drone and fills its battery.", 40f)
+                ? string.Format("Lightning rod up: lightning within {0:0}m strikes the drone and fills its battery.", RodRules.Radius)
                 : ModuleRules.Has(plugin.Appearance.Modules, ModuleRules.ThermalMode)
-                ? string.Format("Thermal scanner on: enemies within {0:0}m show through walls.", 25f)
+                ? string.Format("Thermal scanner on: enemies within {0:0}m show through walls.", ThermalRules.Range)
                 : ModuleRules.Has(plugin.Appearance.Modules, ModuleRules.LootMode)
-                ? string.Format("Scrap scanner on: scrap within {0:0}m shows through walls.", 16f)
+                ? string.Format("Scrap scanner on: scrap within {0:0}m shows through walls.", LootRules.Range)
                 : ModuleRules.Has(plugin.Appearance.Modules, ModuleRules.BeaconMode)
                 ? "Beacon on: your crew can see the drone through walls."
                 : "Install modules at the charging station.";
         }
         if (mode == ShotgunRules.Mode) {
-            hint = "LMB: Fire. Costs 1 shell + " + CostRules.Text(3) + " " + CostRules.Unit(3) + " per shot.";
+            hint = "LMB: Fire. Costs 1 shell + " + CostRules.Text(CostRules.Shotgun) + " " + CostRules.Unit(CostRules.Shotgun) + " per shot.";
         }
         if (mode == ModuleRules.WeedMode && state.Charge > 0f &&
             state.LockDoor == ulong.MaxValue) {
             hint = "Click LMB to spray weed killer (unlimited supply)\nOne short burst per click.";
         }
         if (mode == ModuleRules.HealMode && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
-            hint = "Hold LMB on an injured employee to heal them 5HP/s. Costs " + CostRules.Text(4) + " " + CostRules.Unit(4) + "/s.";
+            hint = "Hold LMB on an injured employee to heal them 5HP/s. Costs " + CostRules.Text(CostRules.Heal) + " " + CostRules.Unit(CostRules.Heal) + "/s.";
         }
         if (mode == ModuleRules.MagnetMode && state.Charge > 0f && state.LockDoor == ulong.MaxValue) {
             hint = state.CarryKind != CarryKind.None
@@ -1535,34 +1535,34 @@ internal sealed class PilotView {
             hint = state.Hacking != ulong.MaxValue
                 ? string.Format("HACKING — MOVEMENT LOCKED\n{0:F1}s remaining. {1}.\nCosts {2} {3} on completion",
                     HackRules.Remaining(state.HackProgress, plugin.HackSeconds(state.Hacking)),
-                    "Click LMB to cancel", CostRules.Text(7), CostRules.Unit(7))
+                    "Click LMB to cancel", CostRules.Text(CostRules.Hack), CostRules.Unit(CostRules.Hack))
                 : string.Format("CLICK LMB TO HACK A TRAP IN RANGE. DESTROYS THE TRAP UPON COMPLETION. COSTS " +
-                    "{0} BATTERY PER HACK. PINGS NEARBY TRAPS EVERY {1:0} SECONDS.", CostRules.Text(7), 5f);
+                    "{0} BATTERY PER HACK. PINGS NEARBY TRAPS EVERY {1:0} SECONDS.", CostRules.Text(CostRules.Hack), HackRules.PingSeconds);
         }
         if (mode == ModuleRules.BoomboxMode && state.LockDoor == ulong.MaxValue && state.Hacking == ulong.MaxValue) {
             hint = state.Boombox
                 ? "MUSIC ON — click LMB to stop\nKeeps playing while you swap modules. Uses " +
-                    CostRules.Text(8) + " " + CostRules.Unit(8) + " per second."
+                    CostRules.Text(CostRules.Boombox) + " " + CostRules.Unit(CostRules.Boombox) + " per second."
                 : "Click LMB to play music\nKeeps playing while you swap modules. Uses " +
-                    CostRules.Text(8) + " " + CostRules.Unit(8) + " per second.";
+                    CostRules.Text(CostRules.Boombox) + " " + CostRules.Unit(CostRules.Boombox) + " per second.";
         }
         if (mode == BombRules.Mode && state.LockDoor == ulong.MaxValue && state.Hacking == ulong.MaxValue) {
             hint = state.BombArm > 0f
                 ? "ARMING SELF DESTRUCT\nKeep holding LMB. Let go to cancel."
                 : string.Format("Hold LMB to arm the bomb. Triggers a {0:0}m explosion after a {1:0.#} second delay. Usable once per mission.",
-                    50f, 8.5f);
+                    BombRules.Radius, BombRules.Countdown);
         }
         if (mode == NeedleRules.Mode && state.LockDoor == ulong.MaxValue &&
             state.Hacking == ulong.MaxValue) {
             hint = state.Needles > 0
                 ? string.Format("Click LMB on a teammate within range to inject him with combat stimulants. " +
-                    "Boosts speed, defense, melee damage, and stamina for {0:0}s.", 20f)
-                : string.Format("OUT OF NEEDLES\nReturn to the charging dock to reload ({0:0}s per needle).", 15f);
+                    "Boosts speed, defense, melee damage, and stamina for {0:0}s.", NeedleRules.Seconds)
+                : string.Format("OUT OF NEEDLES\nReturn to the charging dock to reload ({0:0}s per needle).", NeedleRules.RefillSeconds);
         }
         if (mode == ModuleRules.GrenadeMode && state.LockDoor == ulong.MaxValue &&
             state.Hacking == ulong.MaxValue) {
             hint = state.Grenades <= 0
-                ? string.Format("Return to the charging dock to refill ({0:0}s per grenade).", 15f)
+                ? string.Format("Return to the charging dock to refill ({0:0}s per grenade).", GrenadeRules.RefillSeconds)
                 : "Click LMB to fire a stun grenade";
         }
         if (mode == ModuleRules.PingMode && state.LockDoor == ulong.MaxValue &&
@@ -1579,9 +1579,9 @@ internal sealed class PilotView {
                     GrappleRules.MaxItemPounds)
                 : state.GrappleKind != GrappleKind.None
                 ? "Reeling in at 20% flight speed. Click LMB to let go early.\nCosts " +
-                    CostRules.Text(12) + " " + CostRules.Unit(12) + " per second while reeling."
+                    CostRules.Text(CostRules.GrappleReel) + " " + CostRules.Unit(CostRules.GrappleReel) + " per second while reeling."
                 : "CLICK LMB ON AN ITEM OR EMPLOYEE TO PULL THEM IN. CAN ALSO YANK OPEN CABINETS AND PULL SNARE FLEAS. COSTS "
-                    + CostRules.Text(11) + " BATTERY PER PULL";
+                    + CostRules.Text(CostRules.GrapplePull) + " BATTERY PER PULL";
         }
         string held = TulipSnakeRules.Status(plugin.SnakesOnDrone(state.Id));
         if (held != null) {
@@ -1626,9 +1626,9 @@ internal sealed class PilotView {
         if (recallHeld > 0f && !recallSent) {
             // Both bars show a fraction of the hold: recall over 1 second, self-destruct over 2,
             // e.g. 1 second of kamikaze gives 0.5.
-            DroneHud.DrawRecallHold(recallHeld / 1f, null);
+            DroneHud.DrawRecallHold(recallHeld / Rules.RecallHoldSeconds, null);
         } else if (kamikazeHeld > 0f && !kamikazeSent) {
-            DroneHud.DrawRecallHold(kamikazeHeld / 2f, "SELF-DESTRUCT");
+            DroneHud.DrawRecallHold(kamikazeHeld / UpgradeRules.KamikazeHoldSeconds, "SELF-DESTRUCT");
         }
         if (typing) {
             DrawTyping();
@@ -1674,7 +1674,7 @@ internal sealed class PilotView {
         }
         if (mode == DefibRules.Mode && state.Reviving != ulong.MaxValue) {
             // Revive progress is shown as a fraction of 5.
-            DroneHud.DrawReviveProgress(state.ReviveProgress / 5f);
+            DroneHud.DrawReviveProgress(state.ReviveProgress / Rules.ReviveSeconds);
         }
         // The render is drawn again over the HUD at 1 minus alpha, so the HUD fades in as the boot
         // ends.
@@ -1776,7 +1776,7 @@ internal sealed class PilotView {
         // The notice sits 70 px below the centre while flying, and 120 px below it otherwise, both
         // scaled by the HUD scale.
         HudTheme.Label(new Rect(0f, Screen.height * 0.5f + (Active ? 70f : 120f) * scale,
-            Screen.width, 32f * scale), flashText, flashStyle, new Color(1f, 0.22f, 0.18f), 2f);
+            Screen.width, 32f * scale), flashText, flashStyle, new Color(1f, 0.22f, 0.18f), HudThemeRules.ShadowOffset);
     }
 
     // Drawn through HudTheme.ScaleAbout so the prompt follows the user's HUD scale.
@@ -1795,7 +1795,7 @@ internal sealed class PilotView {
             Matrix4x4 userScale = HudTheme.ScaleAbout(new Vector2(Screen.width * 0.5f, y + 55f),
                 HudTheme.UserScale);
             try {
-                HudTheme.Panel(new Rect(Screen.width * 0.5f - 300f, y, 600f, 55f), HudTheme.Accent, 0.55f);
+                HudTheme.Panel(new Rect(Screen.width * 0.5f - 300f, y, 600f, 55f), HudTheme.Accent, HudThemeRules.BackingAlpha);
                 HudTheme.Label(new Rect(Screen.width * 0.5f - 285f, y + 5f, 570f, 45f), toast, text, HudTheme.Accent);
             } finally { GUI.matrix = userScale; }
             GUI.color = previous;

@@ -39,18 +39,18 @@ namespace UtilityDrone
         {
             if (!searched) FindUpgrades();
             // Without all three members, every player gets the base 100.
-            if (instance == null || levels == null || healthFor == null) return 100;
+            if (instance == null || levels == null || healthFor == null) return HealRules.VanillaHealth;
             try
             {
                 var value = instance.GetValue(null);
-                if (value == null) return 100;
+                if (value == null) return HealRules.VanillaHealth;
                 var table = levels.GetValue(value) as Dictionary<ulong, int>;
                 // Players without an upgrade level use 100 without calling into the plugin.
-                if (table == null || !table.ContainsKey(player.playerSteamId)) return 100;
-                return (int)healthFor.Invoke(null, new object[] { 100, player.playerSteamId });
+                if (table == null || !table.ContainsKey(player.playerSteamId)) return HealRules.VanillaHealth;
+                return (int)healthFor.Invoke(null, new object[] { HealRules.VanillaHealth, player.playerSteamId });
             }
             catch (Exception e) { instance = null; Plugin.Instance.Report(
-                "Lategame Upgrades health lookup failed", e); return 100; }
+                "Lategame Upgrades health lookup failed", e); return HealRules.VanillaHealth; }
         }
         internal static int For(PlayerControllerB player)
         {
@@ -205,7 +205,7 @@ namespace UtilityDrone
                     // The 240 px box stays 5 px from both screen edges. Max keeps the bound valid
                     // on screens narrower than 250 px.
                     HudTheme.Label(new Rect(Mathf.Clamp(x - 120, 5, Mathf.Max(5, Screen.width - 245)), y + 13, 240, 42),
-                        text, label, tint, 2f);
+                        text, label, tint, HudThemeRules.ShadowOffset);
                 }
                 finally { GUI.matrix = hudMatrix; }
             }

@@ -8,7 +8,7 @@ namespace UtilityDrone
     {
         private readonly List<VisualPose> samples = new List<VisualPose>();
         private double spacing;
-        private double delay = 0.075;
+        private double delay = Rules.MinRenderDelay;
         private double lastRead = double.NaN;
 
         internal void Add(VisualPose pose)

@@ -473,7 +473,7 @@ internal static class SurfaceRules
 	{
 		// Seeded with Seed so every client builds identical maps. The order and count of the
 		// random draws below fix the result, so adding or moving one draw changes every map.
-		System.Random random = new System.Random(4127);
+		System.Random random = new System.Random(Seed);
 		// 256 × 256 = 65536 pixels; Maps stores four bytes per pixel, 262144 in total.
 		int num = 65536;
 		float[] array = new float[num];
@@ -482,20 +482,20 @@ internal static class SurfaceRules
 		float[] array4 = new float[num];
 		float[] grid = Lattice(random, 8);
 		float[] grid2 = Lattice(random, 32);
-		for (int i = 0; i < 256; i++)
+		for (int i = 0; i < Size; i++)
 		{
-			for (int j = 0; j < 256; j++)
+			for (int j = 0; j < Size; j++)
 			{
-				int num2 = i * 256 + j;
+				int num2 = i * Size + j;
 				// Weights 0.65 and 0.35 sum to 1, so the blended noise stays in 0 to 1.
 				array[num2] = 0.65f * Noise(grid, 8, j, i) + 0.35f * Noise(grid2, 32, j, i);
 				array2[num2] = (float)random.NextDouble();
 			}
 		}
-		for (int k = 0; k < 110; k++)
+		for (int k = 0; k < Scratches; k++)
 		{
-			double num3 = random.NextDouble() * 256.0;
-			double num4 = random.NextDouble() * 256.0;
+			double num3 = random.NextDouble() * Size;
+			double num4 = random.NextDouble() * Size;
 			double num5 = random.NextDouble() * Math.PI;
 			// Scratches run 6 to 40 pixels in half-pixel steps. Their sine profile is zero at both
 			// ends and peaks mid-length at a strength of 0.45 to 1.
@@ -508,16 +508,16 @@ internal static class SurfaceRules
 				float num11 = (float)Math.Sin(Math.PI * num10 / num6);
 				// Wrap continues a mark that crosses one edge on the opposite side, so the texture
 				// tiles.
-				int num12 = Wrap((int)Math.Floor(num4)) * 256 + Wrap((int)Math.Floor(num3));
+				int num12 = Wrap((int)Math.Floor(num4)) * Size + Wrap((int)Math.Floor(num3));
 				array3[num12] = Math.Max(array3[num12], num7 * num11);
 				num3 += num8;
 				num4 += num9;
 			}
 		}
-		for (int l = 0; l < 34; l++)
+		for (int l = 0; l < Chips; l++)
 		{
-			double num13 = random.NextDouble() * 256.0;
-			double num14 = random.NextDouble() * 256.0;
+			double num13 = random.NextDouble() * Size;
+			double num14 = random.NextDouble() * Size;
 			// A radius of 1 to 3.5 pixels always fits inside the ±4 window below.
 			double num15 = 1.0 + random.NextDouble() * 2.5;
 			for (int m = -4; m <= 4; m++)
@@ -527,7 +527,7 @@ internal static class SurfaceRules
 					double num16 = Math.Sqrt(n * n + m * m) / num15;
 					if (!(num16 >= 1.0))
 					{
-						int num17 = Wrap((int)num14 + m) * 256 + Wrap((int)num13 + n);
+						int num17 = Wrap((int)num14 + m) * Size + Wrap((int)num13 + n);
 						array4[num17] = Math.Max(array4[num17], (float)(1.0 - num16));
 					}
 				}
@@ -540,13 +540,13 @@ internal static class SurfaceRules
 			// Height used only for normals: scratches and chips cut into the noise.
 			array5[num18] = 0.5f * array[num18] + 0.06f * array2[num18] - 0.5f * array3[num18] - 0.45f * array4[num18];
 		}
-		for (int num19 = 0; num19 < 256; num19++)
+		for (int num19 = 0; num19 < Size; num19++)
 		{
-			for (int num20 = 0; num20 < 256; num20++)
+			for (int num20 = 0; num20 < Size; num20++)
 			{
-				int num21 = num19 * 256 + num20;
+				int num21 = num19 * Size + num20;
 				int num22 = num21 * 4;
-				float num23 = 0.88f + 0.065f * (array[num21] * 2f - 1f) + 0.035f * (array2[num21] * 2f - 1f);
+				float num23 = Base + 0.065f * (array[num21] * 2f - 1f) + 0.035f * (array2[num21] * 2f - 1f);
 				// Scratches brighten toward white by up to 85% of the remaining gap; chips then
 				// darken by up to 45%.
 				num23 += (1f - num23) * array3[num21] * 0.85f;
@@ -558,8 +558,8 @@ internal static class SurfaceRules
 				maps.Albedo[num22 + 3] = byte.MaxValue;
 				// Central differences that wrap at the edges, scaled by Bump. For example,
 				// neighbours 0.1 apart give a slope of 0.22.
-				float num24 = (array5[num19 * 256 + Wrap(num20 + 1)] - array5[num19 * 256 + Wrap(num20 - 1)]) * 2.2f;
-				float num25 = (array5[Wrap(num19 + 1) * 256 + num20] - array5[Wrap(num19 - 1) * 256 + num20]) * 2.2f;
+				float num24 = (array5[num19 * Size + Wrap(num20 + 1)] - array5[num19 * Size + Wrap(num20 - 1)]) * Bump;
+				float num25 = (array5[Wrap(num19 + 1) * Size + num20] - array5[Wrap(num19 - 1) * Size + num20]) * Bump;
 				float num26 = (float)Math.Sqrt((double)(num24 * num24 + num25 * num25 + 1f));
 				maps.Normal[num22] = Pack(-num24 / num26);
 				maps.Normal[num22 + 1] = Pack(-num25 / num26);
@@ -588,8 +588,8 @@ internal static class SurfaceRules
 	private static float Noise(float[] grid, int cells, int px, int py)
 	{
 		// Samples at pixel centres. With 8 cells, pixel 0 maps to 0.5 × 8 / 256 = 0.015625.
-		float num = ((float)px + 0.5f) * (float)cells / 256f;
-		float num2 = ((float)py + 0.5f) * (float)cells / 256f;
+		float num = ((float)px + 0.5f) * (float)cells / Size;
+		float num2 = ((float)py + 0.5f) * (float)cells / Size;
 		int num3 = (int)Math.Floor(num);
 		int num4 = (int)Math.Floor(num2);
 		float num5 = num - (float)num3;
@@ -609,7 +609,7 @@ internal static class SurfaceRules
 	private static int Wrap(int value)
 	{
 		// Also correct for negatives: -1 gives 255, and 256 gives 0.
-		return ((value % 256) + 256) % 256;
+		return ((value % Size) + Size) % Size;
 	}
 
 	private static float Clamp(float value)
@@ -650,18 +650,18 @@ internal static class SurfaceRules
 		// On ties, X wins over Y, and Y wins over Z.
 		if (num >= num2 && num >= num3)
 		{
-			u = pz * 2.5f;
-			v = py * 2.5f;
+			u = pz * Tiling;
+			v = py * Tiling;
 		}
 		else if (num2 >= num3)
 		{
-			u = px * 2.5f;
-			v = pz * 2.5f;
+			u = px * Tiling;
+			v = pz * Tiling;
 		}
 		else
 		{
-			u = px * 2.5f;
-			v = py * 2.5f;
+			u = px * Tiling;
+			v = py * Tiling;
 		}
 	}
 
@@ -770,7 +770,7 @@ internal static class TabletRules
 		return wasCarried && !carried;
 	}
 
-	internal static bool Anywhere => UpgradeRules.Level(11) > 0;
+	internal static bool Anywhere => UpgradeRules.Level(UpgradeRules.RemoteLink) > 0;
 
 	internal static bool CanFlyFrom(bool inShip)
 	{
@@ -794,7 +794,7 @@ internal static class TabletRules
 		{
 			// Not carried, never held, and aged between 0 and 4 s means keep. A negative age, 4 s
 			// or more, or an earlier hold means take back.
-			if (!everHeld && !(age >= 4f))
+			if (!everHeld && !(age >= ClaimSeconds))
 			{
 				return !(age >= 0f);
 			}
@@ -939,7 +939,7 @@ internal static class ThermalRules
 		// NaN, infinities and negative distances are out of range; exactly 25 is in range.
 		if (Rules.Finite(distance) && distance >= 0f)
 		{
-			return distance <= 25f;
+			return distance <= Range;
 		}
 		return false;
 	}

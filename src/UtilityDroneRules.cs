@@ -156,7 +156,7 @@ namespace UtilityDrone {
         /// <summary>
         /// Each level of upgrade 7 adds one slot above the base 4, capped at 6.
         /// </summary>
-        internal static int CargoSlots => Math.Min(MaxCargoSlots, BaseCargoSlots + UpgradeRules.Level(7));
+        internal static int CargoSlots => Math.Min(MaxCargoSlots, BaseCargoSlots + UpgradeRules.Level(UpgradeRules.ExtraCargoSlot));
 
         /// <summary>
         /// Refuses bodies, nested containers, anything already aboard, and anything that would
@@ -169,7 +169,7 @@ namespace UtilityDrone {
             // The 1.01 bound leaves float slack over unit axes. Seq 0 and ops beyond LastOp are
             // rejected.
             if (c.Seq == 0 || c.Op < 0 || c.Op > LastOp
-                || c.Mode < -1 || c.Mode >= 20
+                || c.Mode < -1 || c.Mode >= ModuleRules.CatalogSize
                 || !Finite(c.X) || !Finite(c.Y) || !Finite(c.Z)
                 || !Finite(c.Yaw) || !Finite(c.Pitch) || Math.Abs(c.X) > 1.01
                 || Math.Abs(c.Y) > 1.01 || Math.Abs(c.Z) > 1.01 || Math.Abs(c.Pitch) > 75f) {
@@ -203,7 +203,7 @@ namespace UtilityDrone {
                 rate *= BoostFactor;
             }
             if (idle && !zapping && !boost) {
-                rate *= 0.5f;
+                rate *= IdleDrain;
             }
             if (!zapping && !boost) {
                 rate *= UpgradeRules.FlightFactor;

@@ -111,7 +111,7 @@ internal static class World
         return doors.FirstOrDefault(d => d && (d.doorTrigger == trigger || d.doorTriggerB == trigger));
     }
 
-    internal static DoorLock? DoorTarget(DroneState s, Transform drone, float range = 3.5f)
+    internal static DoorLock? DoorTarget(DroneState s, Transform drone, float range = Rules.DoorRange)
     {
         // Triggers are included because door triggers are triggers. The hits are sorted because
         // SphereCastAll returns them in no set order.
@@ -226,7 +226,7 @@ internal static class World
         PressTarget(s, drone, range, YankableFor, out point, out distance);
 
     internal static InteractTrigger? ModdedDoorTarget(DroneState s, Transform drone) =>
-        PressTarget(s, drone, 3.5f, ModdedDoorFor, out _, out _);
+        PressTarget(s, drone, Rules.DoorRange, ModdedDoorFor, out _, out _);
 
     // Puts an item the drone carried down where it was released and lets it fall to the ground.
     internal static void ReleaseCargo(GrabbableObject item, Vector3 position, bool inside, bool inShip, PlayerControllerB? dropper = null)
@@ -244,7 +244,7 @@ internal static class World
         Vector3 top = position + Vector3.down * 0.5f;
         // The ray starts 0.1 m up so ground at the release height is still hit. The item's own
         // colliders and other items are not ground.
-        RaycastHit onGround = Physics.RaycastAll(position + Vector3.up * 0.1f, Vector3.down, 500f, ~0, QueryTriggerInteraction.Ignore)
+        RaycastHit onGround = Physics.RaycastAll(position + Vector3.up * 0.1f, Vector3.down, Rules.DropSearchDepth, ~0, QueryTriggerInteraction.Ignore)
             .Where(h => !h.collider.transform.IsChildOf(item.transform) && !h.collider.GetComponentInParent<GrabbableObject>() && Solid(h.collider, null))
             .OrderBy(h => h.distance).FirstOrDefault();
         if (onGround.collider) top = onGround.point + Vector3.up * item.itemProperties.verticalOffset;
@@ -275,7 +275,7 @@ internal static class World
         // With lens and centre at the same point there is no direction to cast along.
         if (distance < 0.0001f) return lens;
         Vector3 direction = offset / distance;
-        int found = Physics.SphereCastNonAlloc(centre, 0.1f, direction, cameraHits, distance, ~0, QueryTriggerInteraction.Ignore);
+        int found = Physics.SphereCastNonAlloc(centre, Rules.CameraClearance, direction, cameraHits, distance, ~0, QueryTriggerInteraction.Ignore);
         float reach = distance;
         for (int i = 0; i < found; i++)
         {
@@ -391,7 +391,7 @@ internal static class World
         point = target.GetShockablePosition();
         // A shock position that is NaN or infinite is rejected before any distance or ray uses it.
         if (!Rules.Finite(point.x) || !Rules.Finite(point.y) || !Rules.Finite(point.z)) return false;
-        if (Vector3.Distance(Eye(state), point) > 15.5f) return false;
+        if (Vector3.Distance(Eye(state), point) > Rules.ZapPointRange) return false;
         return flea ? FleaInSight(Eye(state), point, drone, flea) : Sight(Eye(state), point, drone, obj.transform);
     }
 
@@ -429,7 +429,7 @@ internal static class World
     {
         point = Vector3.zero;
         // Crosshair first, limited to 15 m and to zappable things.
-        RaycastHit? hit = Target(state, 15f, drone, true);
+        RaycastHit? hit = Target(state, Rules.ZapRange, drone, true);
         IShockableWithGun? aimed = hit.HasValue ? DroneZapGun.FromHit(hit.Value.collider) : null;
         if (aimed != null && CanZap(state, drone, aimed, previous, out point)) return aimed;
         return ZapLockOn(state, drone, previous, out point);
@@ -486,7 +486,7 @@ internal static class World
         if (flea) return FleaInSight(Eye(state), point, drone, flea);
         // The beam is cast from the eye toward the target point, not along the crosshair, so it
         // tests what is really in the way of that shot.
-        RaycastHit? beam = Target(state, 15f, drone, true, (point - Eye(state)).normalized);
+        RaycastHit? beam = Target(state, Rules.ZapRange, drone, true, (point - Eye(state)).normalized);
         if (!beam.HasValue) return false;
         IShockableWithGun? first = DroneZapGun.FromHit(beam.Value.collider);
         // Network objects are compared, so any collider belonging to the target counts as reaching
@@ -543,7 +543,7 @@ internal static class World
             if (h.distance >= nearest || !Solid(h.collider, drone)) continue;
             nearest = h.distance;
             // Pushed 0.3 m out along the surface normal.
-            point = h.point + h.normal * 0.3f;
+            point = h.point + h.normal * PingRules.Lift;
         }
 
         // False when nothing solid was hit.
@@ -551,7 +551,7 @@ internal static class World
     }
 
     // Chest height, so the needle points at the body rather than the toes.
-    internal static Vector3 HealPoint(PlayerControllerB player) => player.transform.position + Vector3.up * 1.2f;
+    internal static Vector3 HealPoint(PlayerControllerB player) => player.transform.position + Vector3.up * HealRules.ChestHeight;
 
     // Nearest living player the cone points at, within range and in clear line of sight.
     internal static PlayerControllerB? NeedleTarget(DroneState s, Transform drone)
@@ -659,7 +659,7 @@ internal static class World
             nextVehicleScan = Time.unscaledTime + 1f;
             vehicles.Clear();
             // Triggers are included, and overlaps past the 256-slot buffer are not seen.
-            int lots = Physics.OverlapSphereNonAlloc(s.Position, 6f, magnetHits, ~0, QueryTriggerInteraction.Collide);
+            int lots = Physics.OverlapSphereNonAlloc(s.Position, MagnetRules.SearchRange, magnetHits, ~0, QueryTriggerInteraction.Collide);
             for (int i = 0; i < lots; i++)
             {
                 VehicleController? v = magnetHits[i] ? magnetHits[i].GetComponentInParent<VehicleController>() : null;
@@ -672,7 +672,7 @@ internal static class World
         {
             if (!Liftable(p, s.Pilot)) continue;
             // Aimed 2.3 m above the player's feet.
-            Vector3 at = p.transform.position + Vector3.up * 2.3f;
+            Vector3 at = p.transform.position + Vector3.up * MagnetRules.PlayerHeight;
             // A copy is scored so that closest only moves once line of sight has also passed.
             float was = closest;
             if (!Hovering(s, at, ref was) || !Sight(s.Position, at, drone, p.transform)) continue;
@@ -802,7 +802,7 @@ internal static class World
         point = default;
         // Checked against the trap's root, squared to avoid a square root: more than 15 m away and
         // it is not aimed at.
-        if ((trap.transform.position - s.Position).sqrMagnitude > 15f * 15f) return false;
+        if ((trap.transform.position - s.Position).sqrMagnitude > HackRules.BigScan * HackRules.BigScan) return false;
         Vector3 eye = Eye(s);
         Vector3 aim = Aim(s) * Vector3.forward;
         Bounds box = DeviousTraps.Box(trap);
@@ -860,7 +860,7 @@ internal static class World
         if (Time.unscaledTime >= nextEntranceScan) { entries = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>(); nextEntranceScan = Time.unscaledTime + 0.5f; }
         // Needs an entrance on the other side with the same id, within 4 m, and roughly ahead: a
         // dot above 0.05 is just under 90 degrees.
-        return entries.Where(e => e && e.entrancePoint && e.isEntranceToBuilding != s.Inside && Vector3.Distance(e.entrancePoint.position, s.Position) <= 4f &&
+        return entries.Where(e => e && e.entrancePoint && e.isEntranceToBuilding != s.Inside && Vector3.Distance(e.entrancePoint.position, s.Position) <= Rules.EntranceRange &&
             Vector3.Dot((e.entrancePoint.position + Vector3.up * 0.5f - Eye(s)).normalized, Aim(s) * Vector3.forward) > 0.05f &&
             entries.Any(pair => pair && pair != e && pair.entrancePoint && pair.entranceId == e.entranceId && pair.isEntranceToBuilding != e.isEntranceToBuilding) &&
             Sight(Eye(s), e.entrancePoint.position + Vector3.up * 0.5f, drone, e.transform))
@@ -930,16 +930,16 @@ internal static class World
         // A zero ring gives one sample at the start; other rings give eight, 45 degrees apart,
         // each snapped to the nav mesh within 2.5 m.
         foreach (float radius in UnstuckRules.Rings)
-        foreach (int slot in Enumerable.Range(0, radius <= 0f ? 1 : 8))
+        foreach (int slot in Enumerable.Range(0, radius <= 0f ? 1 : UnstuckRules.RingSteps))
         {
-            float angle = slot * Mathf.PI * 2f / (radius <= 0f ? 1 : 8);
-            if (NavMesh.SamplePosition(start + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius, out NavMeshHit around, 2.5f, NavMesh.AllAreas)) towards.Add(around.position);
+            float angle = slot * Mathf.PI * 2f / (radius <= 0f ? 1 : UnstuckRules.RingSteps);
+            if (NavMesh.SamplePosition(start + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius, out NavMeshHit around, UnstuckRules.GroundSearch, NavMesh.AllAreas)) towards.Add(around.position);
         }
 
         RoundManager? rounds = RoundManager.Instance;
         GameObject[]? nodes = rounds ? (s.Inside ? rounds.insideAINodes : rounds.outsideAINodes) : null;
         // Only the 40 nearest AI nodes of the drone's own area are added.
-        if (nodes != null) towards.AddRange(nodes.Where(n => n).Select(n => n.transform.position).OrderBy(p => (p - start).sqrMagnitude).Take(40));
+        if (nodes != null) towards.AddRange(nodes.Where(n => n).Select(n => n.transform.position).OrderBy(p => (p - start).sqrMagnitude).Take(UnstuckRules.NodeTries));
 
         foreach (Vector3 floor in towards.OrderBy(p => (p - start).sqrMagnitude))
         {
@@ -1033,7 +1033,7 @@ internal static class World
         if (!round) return null;
         // The first body part is what distance, facing and sight are measured to.
         return round.allPlayerScripts.Where(p => p && Medical.Available(p) && !p.disconnectedMidGame && p.deadBody && p.deadBody.bodyParts != null && p.deadBody.bodyParts.Length > 0 && p.deadBody.bodyParts[0])
-            .Where(p => Vector3.Distance(p.deadBody.bodyParts[0].position, s.Position) <= 5f &&
+            .Where(p => Vector3.Distance(p.deadBody.bodyParts[0].position, s.Position) <= Rules.ReviveRange &&
                 Vector3.Dot((p.deadBody.bodyParts[0].position - Eye(s)).normalized, Aim(s) * Vector3.forward) > 0.15f &&
                 Sight(Eye(s), p.deadBody.bodyParts[0].position, drone, p.deadBody.transform))
             .OrderBy(p => Vector3.Distance(p.deadBody.bodyParts[0].position, s.Position)).FirstOrDefault();

@@ -64,7 +64,7 @@ namespace UtilityDrone {
                     w.Write(f.DefibUses); w.Write(f.DefibCost); w.Write(f.RevivesUsed);
                     // There must be exactly 13 costs, because no count is written and Decode
                     // always reads 13.
-                    if (f.Costs == null || f.Costs.Length != 13 || !f.Costs.All(CostRules.ValidPoints) || !CostRules.ValidFlight(f.FlightCost))
+                    if (f.Costs == null || f.Costs.Length != CostRules.Count || !f.Costs.All(CostRules.ValidPoints) || !CostRules.ValidFlight(f.FlightCost))
                         throw new InvalidDataException("Invalid battery costs.");
                     foreach (var cost in f.Costs) w.Write(cost);
                     w.Write(f.FlightCost);
@@ -91,7 +91,7 @@ namespace UtilityDrone {
                     w.Write(f.BothSides);
                     // This is the same cap of 32 that Decode applies. Drones are capped at 128 and
                     // each Cargo at 6 in the same way.
-                    if (f.Stored == null || f.Stored.Length > 32)
+                    if (f.Stored == null || f.Stored.Length > HatchRules.Capacity)
                         throw new InvalidDataException("Invalid hatch contents.");
                     w.Write(f.Stored.Length);
                     foreach (var item in f.Stored) w.Write(item);
@@ -108,7 +108,7 @@ namespace UtilityDrone {
                         w.Write(state.ShotgunReadyAt);
                         w.Write(state.ReserveUsed);
                         w.Write(state.PoseTime);
-                        if (state.Cargo == null || state.Cargo.Length > 6)
+                        if (state.Cargo == null || state.Cargo.Length > Rules.MaxCargoSlots)
                             throw new InvalidDataException("Invalid cargo count.");
                         w.Write(state.Cargo.Length);
                         foreach (var item in state.Cargo) w.Write(item);
@@ -162,7 +162,7 @@ namespace UtilityDrone {
                         CargoLimit = r.ReadSingle(), DisabledModules = r.ReadUInt32(), MaxModules = r.ReadInt32(),
                         WorkshopPrice = r.ReadInt32(), WorkshopUnlocked = r.ReadBoolean(),
                         DefibUses = r.ReadInt32(), DefibCost = r.ReadInt32(), RevivesUsed = r.ReadInt32(),
-                        Costs = Enumerable.Range(0, 13).Select(_ => r.ReadSingle()).ToArray(),
+                        Costs = Enumerable.Range(0, CostRules.Count).Select(_ => r.ReadSingle()).ToArray(),
                         FlightCost = r.ReadSingle(), RechargeSpeed = r.ReadSingle(), HealthEnabled = r.ReadBoolean(), CarrySpeed = r.ReadSingle(), GrappleRange = r.ReadSingle(), GrapplePounds = r.ReadSingle(), KitPrice = r.ReadInt32(),
                         StationId = r.ReadUInt64(), StationOffset = Vector(r), StationRotation = Vector(r),
                         BodyPaint = r.ReadUInt32(), ChassisPaint = r.ReadUInt32(),
@@ -194,7 +194,7 @@ namespace UtilityDrone {
                     if (!DockingRules.ValidRechargeSpeed(fleet.RechargeSpeed))
                         throw new InvalidDataException("Invalid recharge speed.");
                     if (!ModuleRules.ValidCapacity(fleet.MaxModules)) throw new InvalidDataException("Invalid module limit.");
-                    if (!ModuleRules.Valid(fleet.Modules, ModuleRules.WithBay(fleet.MaxModules, fleet.Upgrades[12]))) throw new InvalidDataException("Invalid module loadout.");
+                    if (!ModuleRules.Valid(fleet.Modules, ModuleRules.WithBay(fleet.MaxModules, fleet.Upgrades[UpgradeRules.ExtraBay]))) throw new InvalidDataException("Invalid module loadout.");
                     if (!BatteryRules.Valid(fleet.Battery)) throw new InvalidDataException("Invalid battery.");
                     if (!AccessoryRules.Valid(fleet.Accessory))
                         throw new InvalidDataException("Invalid accessory.");
@@ -203,7 +203,7 @@ namespace UtilityDrone {
                     // Protocol is checked only after the settings above. A peer on another
                     // protocol may therefore be reported through one of those errors instead.
                     if (fleet.Protocol != Protocol) throw new InvalidDataException("Drone protocol mismatch.");
-                    fleet.Stored = new ulong[Count(r, 32)];
+                    fleet.Stored = new ulong[Count(r, HatchRules.Capacity)];
                     for (var i = 0; i < fleet.Stored.Length; i++) fleet.Stored[i] = r.ReadUInt64();
                     fleet.Drones = new DroneState[Count(r, 128)];
                     for (var i = 0; i < fleet.Drones.Length; i++) {
@@ -224,13 +224,13 @@ namespace UtilityDrone {
                         // deployed.
                         if (double.IsNaN(state.ShotgunReadyAt) || double.IsInfinity(state.ShotgunReadyAt) ||
                             state.ShotgunReadyAt < 0 || double.IsNaN(state.PoseTime) || double.IsInfinity(state.PoseTime) ||
-                            state.Mode < -1 || state.Mode >= 20 ||
+                            state.Mode < -1 || state.Mode >= ModuleRules.CatalogSize ||
                             !ShotgunRules.ValidAmmo(state.Shells) ||
                             state.Charge < 0 || state.Charge > 1 ||
                             (state.Docked && (state.Deployed || state.Returning)) ||
                             (state.Returning && !state.Deployed))
                             throw new InvalidDataException("Invalid drone state.");
-                        state.Cargo = new ulong[Count(r, 6)];
+                        state.Cargo = new ulong[Count(r, Rules.MaxCargoSlots)];
                         for (var j = 0; j < state.Cargo.Length; j++) state.Cargo[j] = r.ReadUInt64();
                         state.ShockType = Text(r);
                         state.LockDoor = r.ReadUInt64(); state.LockRemaining = Number(r); state.CargoOpen = r.ReadBoolean();
@@ -268,7 +268,7 @@ namespace UtilityDrone {
                         if (state.CargoWeight < 0 || state.CargoWeight > 100000)
                             throw new InvalidDataException("Invalid cargo weight.");
                         // The lock timer is accepted from 0 to 15 inclusive.
-                        if (state.LockRemaining < 0 || state.LockRemaining > 15)
+                        if (state.LockRemaining < 0 || state.LockRemaining > Rules.LockpickSeconds)
                             throw new InvalidDataException("Invalid lockpicker timer.");
                         fleet.Drones[i] = state;
                     }
