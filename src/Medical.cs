@@ -94,7 +94,7 @@ namespace UtilityDrone
             player.isInsideFactory = inside;
             player.isInElevator = player.isInHangarShipRoom = onShip;
             // Keep in step with UpdateHealthUI(20) for the owner's HUD.
-            player.health = 20;
+            player.health = DefibRules.ReviveHealth;
             player.isPlayerControlled = true;
             // Weight of everything still carried, so the revived player is slowed as before.
             player.carryWeight = 1f + (player.ItemSlots ?? Array.Empty<GrabbableObject>())
@@ -160,7 +160,7 @@ namespace UtilityDrone
                         AccessTools.Field(typeof(HUDManager), "boxesAdded")?.SetValue(hud, 0);
                         AccessTools.Method(typeof(HUDManager), "HideHUD")
                             ?.Invoke(hud, new object[] { false });
-                        hud.UpdateHealthUI(20, false);
+                        hud.UpdateHealthUI(DefibRules.ReviveHealth, false);
                         if (hud.gameOverAnimator) hud.gameOverAnimator.SetTrigger("revive");
                         if (hud.audioListenerLowPass)
                         {

@@ -98,7 +98,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
       Tell(sender, "This equipment is already fully charged."); return;
     }
     if (!ChargerRules.CanAfford(state.Charge, Appearance.Battery)) {
-      Tell(sender, ChargerRules.NeedPoints(Math.Round(CostRules.Points(9), 2)));
+      Tell(sender, ChargerRules.NeedPoints(Math.Round(CostRules.Points(CostRules.Charger), 2)));
       return;
     }
     state.Charge = Spend(state.Charge, ChargerRules.Charge(state.Charge));
@@ -114,7 +114,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
         ItemCharger charger = FindObjectOfType<ItemCharger>();
         chargerClip = charger && charger.zapAudio ? charger.zapAudio.clip : null;
       }
-      if (chargerClip) marker.Warning.PlayOneShot(chargerClip, 0.7058824f);
+      if (chargerClip) marker.Warning.PlayOneShot(chargerClip, FlightRules.OneShotVolume);
       DroneCharger.For(marker).Flash();
     }
     // Every client plays the zap and flash. Only the requester who still holds the item gets the
@@ -165,7 +165,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     if (grappleRangeConfig != null) GrappleRules.Range = grappleRangeConfig.Value;
     if (grapplePoundsConfig != null) GrappleRules.MaxItemPounds = grapplePoundsConfig.Value;
   }
-  internal int ManagementWindowSize => windowSizeConfig?.Value ?? 75;
+  internal int ManagementWindowSize => windowSizeConfig?.Value ?? DockUIRules.DefaultSize;
   private uint DisabledModulesConfig() {
     uint value = 0;
     // Bit i is set when module i is turned off. A null entry counts as enabled. Example: entries 0
@@ -194,7 +194,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
       ? spawned.GetComponentInChildren<DoorLock>() : null;
   private void StartLockpick(DroneState state, ulong client, Transform drone) {
     if (lockpickJobs.Values.Any(j => j.Drone == state.Id)) return;
-    DoorLock door = World.DoorTarget(state, drone, 2.5f);
+    DoorLock door = World.DoorTarget(state, drone, Rules.LockpickRange);
     if (!door || !door.NetworkObject || !door.NetworkObject.IsSpawned) return;
     if (!door.isLocked) return;
     ulong id = door.NetworkObjectId;
@@ -203,7 +203,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     if (door.isPickingLock || (door.twinDoor && door.twinDoor.isPickingLock) || lockpickJobs.ContainsKey(id))
       return;
     lockpickJobs[id] = new LockpickJob { Drone = state.Id, Client = client, Door = door, Started = Time.time };
-    state.LockDoor = id; state.LockRemaining = 15;
+    state.LockDoor = id; state.LockRemaining = Rules.LockpickSeconds;
     Emit(new GameEvent { Kind = 8, Item = id });
   }
   private void TickLockpicks() {
@@ -259,7 +259,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     // matches the LockRemaining set when a job starts.
     LockpickVisual visual = new() { Door = door, PreviousMaximum = door.maxTimeLeft, PreviousTime = door.lockPickTimeLeft };
     lockpickVisuals[id] = visual;
-    door.maxTimeLeft = 15; door.lockPickTimeLeft = Mathf.Clamp(remaining, 0, 15);
+    door.maxTimeLeft = Rules.LockpickSeconds; door.lockPickTimeLeft = Mathf.Clamp(remaining, 0, Rules.LockpickSeconds);
     door.isPickingLock = true;
     if (door.pickingLockSFX) {
       visual.Audio = door.gameObject.AddComponent<AudioSource>();

@@ -43,15 +43,15 @@ public sealed partial class Plugin : BaseUnityPlugin
             }
 
             // 17 across and 6 up gives a launch speed of about 18.0.
-            impulse = forward.normalized * 17f + Vector3.up * 6f;
+            impulse = forward.normalized * EyelessDogRules.ThrowSpeed + Vector3.up * EyelessDogRules.ThrowLift;
             // Only a drone found in running gets the velocity, but the impulse is still emitted.
             if (running.TryGetValue(id, out var loose))
             {
                 loose.Velocity = impulse;
-                loose.Tumble = 1.3f;
+                loose.Tumble = EyelessDogRules.TumbleSeconds;
                 // This pushes the next bump damage to at least two seconds from now, never earlier
                 // than it already was.
-                loose.NextBumpDamage = Mathf.Max(loose.NextBumpDamage, Time.unscaledTime + 2f);
+                loose.NextBumpDamage = Mathf.Max(loose.NextBumpDamage, Time.unscaledTime + EyelessDogRules.ThrowShield);
             }
         }
 
@@ -69,7 +69,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             if (thrown)
             {
-                DamageDrone(id, 50f);
+                DamageDrone(id, EyelessDogRules.ThrowDamage);
             }
 
             // ulong.MaxValue means no pilot.
@@ -169,13 +169,13 @@ public sealed partial class Plugin : BaseUnityPlugin
     /// </summary>
     internal Vector3? GrapplePoint(DroneState state)
     {
-        if (state.GrappleKind == 2)
+        if (state.GrappleKind == GrappleRules.Player)
         {
             var player = Player(state.Grappling);
             return player ? PlayerPoint(player) : (Vector3?)null;
         }
 
-        if (state.GrappleKind == 1)
+        if (state.GrappleKind == GrappleRules.Item)
         {
             var item = Item(state.Grappling);
             return item ? item.transform.position : (Vector3?)null;
@@ -189,23 +189,23 @@ public sealed partial class Plugin : BaseUnityPlugin
     internal bool GrappleTooHeavy(DroneState state)
     {
         // Players are never too heavy.
-        if (state.GrappleKind != 1) return false;
+        if (state.GrappleKind != GrappleRules.Item) return false;
         var item = Item(state.Grappling);
         return item is not null && !BodyOf(item)
-            && !GrappleRules.CanReel(1, item.itemProperties ? Rules.ItemPounds(item.itemProperties.weight) : float.NaN);
+            && !GrappleRules.CanReel(GrappleRules.Item, item.itemProperties ? Rules.ItemPounds(item.itemProperties.weight) : float.NaN);
     }
 
     // Whether some drone already carries or winches this player or item.
     private bool PlayerTaken(PlayerControllerB player)
-        => Fleet.Values.Any(s => s.CarryKind == 1 && s.Carrying == PlayerIds.IdOf(player)
-            || s.GrappleKind == 2 && s.Grappling == PlayerIds.IdOf(player));
+        => Fleet.Values.Any(s => s.CarryKind == CarryKind.Player && s.Carrying == PlayerIds.IdOf(player)
+            || s.GrappleKind == GrappleRules.Player && s.Grappling == PlayerIds.IdOf(player));
 
     /// <summary>
     /// An item counts as taken when grappled or carried as cargo kind 3.
     /// </summary>
     private bool ItemTaken(GrabbableObject item)
-        => Fleet.Values.Any(s => s.GrappleKind == 1 && s.Grappling == item.NetworkObjectId
-            || s.CarryKind == 3 && s.Carrying == item.NetworkObjectId);
+        => Fleet.Values.Any(s => s.GrappleKind == GrappleRules.Item && s.Grappling == item.NetworkObjectId
+            || s.CarryKind == CarryKind.Body && s.Carrying == item.NetworkObjectId);
 
     private bool CanGrappleItem(GrabbableObject item) => item && item.NetworkObject && item.NetworkObject.IsSpawned
         && item.grabbable && !item.isHeld && !item.isHeldByEnemy && !item.deactivated
@@ -224,7 +224,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // returns the items found around the earlier centre, whatever centre it is given.
         if (Time.unscaledTime >= nextGrappleItems)
         {
-            nextGrappleItems = Time.unscaledTime + 0.5f;
+            nextGrappleItems = Time.unscaledTime + GrappleRules.ItemSearchSeconds;
             grappleItems.Clear();
             grappleSeen.Clear();
             // Hits beyond grappleHits' length are dropped, and trigger colliders are included.
@@ -298,7 +298,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         // Only players are logged, and the three second throttle is shared by all targets.
         if (!target.GetComponent<PlayerControllerB>() || Time.unscaledTime < nextHookBlockedLog) return;
-        nextHookBlockedLog = Time.unscaledTime + 3f;
+        nextHookBlockedLog = Time.unscaledTime + GrappleRules.BlockedLogSeconds;
         var held = blocker.GetComponentInParent<GrabbableObject>();
         Info("Grapple: line to " + target.name + " blocked by " + blocker.name
             + " (layer " + LayerMask.LayerToName(blocker.gameObject.layer)
@@ -410,7 +410,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             // In behaviour state 3 it reacts as if hurt; in any other state the server is asked to
             // drop it. Failures are reported under the caller's name, not rethrown.
-            if (flea.currentBehaviourStateIndex == 3) flea.ReactBehaviourToBeingHurt();
+            if (flea.currentBehaviourStateIndex == GrappleRules.FleaOnHead) flea.ReactBehaviourToBeingHurt();
             else flea.TriggerCentipedeFallServerRpc(flea.OwnerClientId);
         }
         catch (Exception error)
@@ -426,7 +426,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         var id = flea.NetworkObjectId;
         // Each flea can be knocked loose by the zap gun at most once a second.
         if (fleaZapped.TryGetValue(id, out var until) && Time.unscaledTime < until) return;
-        fleaZapped[id] = Time.unscaledTime + 1f;
+        fleaZapped[id] = Time.unscaledTime + Rules.ZapFleaRetrySeconds;
         KnockFleaLoose(flea, "Zap gun");
     }
 
@@ -453,7 +453,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // With no local player nothing happens and no charge is spent.
         if (!hand) return;
         state.Charge = Spend(state.Charge, Mathf.Max(0f, state.Charge - GrappleRules.FireCost));
-        nextGrapple[state.Id] = Time.unscaledTime + 1f;
+        nextGrapple[state.Id] = Time.unscaledTime + GrappleRules.CabinetCooldown;
         var source = cabinet.GetComponent<Collider>();
         var door = source ? World.CabinetFor(source) : null;
         if (door)
@@ -477,7 +477,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     /// </summary>
     private void FireGrapple(DroneState state, Transform drone, ulong sender)
     {
-        if (state.GrappleKind != 0)
+        if (state.GrappleKind != GrappleRules.None)
         {
             ReleaseGrapple(state);
             return;
@@ -500,7 +500,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // spent.
             if (!Disarm(nut, out var shotgun) || !CanGrappleItem(shotgun)) return;
             state.Grappling = shotgun.NetworkObjectId;
-            state.GrappleKind = 1;
+            state.GrappleKind = GrappleRules.Item;
         }
         else
         {
@@ -510,8 +510,8 @@ public sealed partial class Plugin : BaseUnityPlugin
                 YankCabinet(state, cabinet, cabinetPoint);
                 return;
             }
-            if (player) { state.Grappling = PlayerIds.IdOf(player); state.GrappleKind = 2; }
-            else if (item) { state.Grappling = item.NetworkObjectId; state.GrappleKind = 1; }
+            if (player) { state.Grappling = PlayerIds.IdOf(player); state.GrappleKind = GrappleRules.Player; }
+            else if (item) { state.Grappling = item.NetworkObjectId; state.GrappleKind = GrappleRules.Item; }
             else return;
         }
 
@@ -528,11 +528,11 @@ public sealed partial class Plugin : BaseUnityPlugin
     // taken too long, lost sight of it, or the drone can no longer hold it.
     private void StepGrapple(DroneState state, Transform drone, float dt)
     {
-        if (state.GrappleKind == 0) return;
+        if (state.GrappleKind == GrappleRules.None) return;
         // The drone must be deployed, not returning and still charged, and the target must still
         // be free.
         var ready = state.Deployed && !state.Returning && state.Charge > 0f;
-        if (state.GrappleKind == 2)
+        if (state.GrappleKind == GrappleRules.Player)
         {
             var player = Player(state.Grappling);
             ready &= player && CanGrapplePlayer(player);
@@ -552,9 +552,9 @@ public sealed partial class Plugin : BaseUnityPlugin
         state.Charge = Spend(state.Charge, GrappleRules.Drain(state.Charge, dt));
         var hook = GrappleHook(state);
         var elapsed = grappleTime[state.Id] = (grappleTime.TryGetValue(state.Id, out var base0) ? base0 : 0f) + dt;
-        var body = state.GrappleKind == 2 ? null : BodyOf(Item(state.Grappling));
+        var body = state.GrappleKind == GrappleRules.Player ? null : BodyOf(Item(state.Grappling));
         // Sight to a body is tested against the body's transform, not the item's.
-        var blockSight = state.GrappleKind == 2 ? Player(state.Grappling).transform
+        var blockSight = state.GrappleKind == GrappleRules.Player ? Player(state.Grappling).transform
             : body is not null ? body.transform : Item(state.Grappling).transform;
         // One clear frame resets the count, so the line breaks only after 0.4 seconds of unbroken
         // blockage.
@@ -566,22 +566,22 @@ public sealed partial class Plugin : BaseUnityPlugin
         // arrival or by the 8 second limit. Anything else is released on arrival or after 8
         // seconds.
         bool snapped = GrappleTooHeavy(state) ? GrappleRules.Snapped(gap)
-            : GrappleRules.Arrived(state.GrappleKind, gap) || elapsed >= 8f;
-        if (snapped || blocked >= 0.4f) ReleaseGrapple(state);
+            : GrappleRules.Arrived(state.GrappleKind, gap) || elapsed >= GrappleRules.MaxSeconds;
+        if (snapped || blocked >= GrappleRules.BlockedSeconds) ReleaseGrapple(state);
     }
 
     // Lets go of whatever the line holds, tells everyone where it was dropped and starts a short cooldown.
     private void ReleaseGrapple(DroneState state)
     {
         // This is a no-op when idle, so a second release emits nothing.
-        if (state.GrappleKind == 0) return;
+        if (state.GrappleKind == GrappleRules.None) return;
         // The drop point is the item's position, or the eye for a player or a vanished item.
-        var carryPoint = state.GrappleKind == 1
+        var carryPoint = state.GrappleKind == GrappleRules.Item
             ? Item(state.Grappling)?.transform.position ?? World.Eye(state)
             : World.Eye(state);
         Emit(new GameEvent
         {
-            Kind = 31,
+            Kind = GrappleRules.ReleaseEvent,
             Item = state.Id,
             Client = state.Grappling,
             Epoch = (uint)state.GrappleKind,
@@ -590,11 +590,11 @@ public sealed partial class Plugin : BaseUnityPlugin
             InShip = InShip(carryPoint)
         });
         state.Grappling = ulong.MaxValue;
-        state.GrappleKind = 0;
+        state.GrappleKind = GrappleRules.None;
         grappleTime.Remove(state.Id);
         grappleBlocked.Remove(state.Id);
         // This 0.5 second cooldown is shorter than the 1 second after a yank.
-        nextGrapple[state.Id] = Time.unscaledTime + 0.5f;
+        nextGrapple[state.Id] = Time.unscaledTime + GrappleRules.Cooldown;
     }
 
     // Shows the line firing, or a quick yank when the hook only pulled something loose.
@@ -615,10 +615,10 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (Fleet.TryGetValue(e.Item, out var drone) && drone.Grappling == e.Client)
         {
             drone.Grappling = ulong.MaxValue;
-            drone.GrappleKind = 0;
+            drone.GrappleKind = GrappleRules.None;
         }
 
-        if (e.Epoch == 1u)
+        if (e.Epoch == GrappleRules.Item)
         {
             var item = Item(e.Client);
             if (BodyOf(item)) grappledBodies.Release(e.Item);
@@ -653,14 +653,14 @@ public sealed partial class Plugin : BaseUnityPlugin
             var grapple = DroneGrapple.For(marker);
             var hook = GrappleHook(s);
             var goal = GrapplePoint(s);
-            if (s.GrappleKind == 0 || goal is null)
+            if (s.GrappleKind == GrappleRules.None || goal is null)
             {
                 grapple.Tick(shown, null, hook);
                 continue;
             }
 
             var step = GrappleRules.Speed(s.GrappleKind) * Time.deltaTime;
-            if (s.GrappleKind == 2)
+            if (s.GrappleKind == GrappleRules.Player)
             {
                 var player = Player(s.Grappling);
                 // A dead player is not added to wanted, so the sweep below lets them go.

@@ -49,15 +49,15 @@ public sealed partial class Plugin : BaseUnityPlugin {
    } catch (Exception ex) { Report("Drone bump failed", ex); }
    return;
   }
-  if (e.Kind == 35 || e.Kind == 36) { ApplyNutcrackerHunt(e); return; }
+  if (e.Kind == NutcrackerRules.HuntEvent || e.Kind == NutcrackerRules.HuntEndEvent) { ApplyNutcrackerHunt(e); return; }
   if (e.Kind == TrapRules.TurretAimEvent || e.Kind == TrapRules.TurretAimEndEvent) { ApplyTurretAim(e); return; }
   if (e.Kind == (int)GameEventKind.LootBugGrab || e.Kind == (int)GameEventKind.LootBugRelease) { ApplyLootBug(e); return; }
-  if (e.Kind == 41 || e.Kind == 42 || e.Kind == 43) {
+  if (e.Kind == ButlerRules.HuntEvent || e.Kind == ButlerRules.HuntEndEvent || e.Kind == ButlerRules.StabEvent) {
    try { ApplyButler(e); } catch (Exception ex) { Report("Butler event failed", ex); }
    return;
   }
-  if (e.Kind == 44 || e.Kind == 45) { ApplySapsucker(e); return; }
-  if (e.Kind == 46 || e.Kind == 47) { ApplySnake(e); return; }
+  if (e.Kind == SapsuckerRules.HuntEvent || e.Kind == SapsuckerRules.HuntEndEvent) { ApplySapsucker(e); return; }
+  if (e.Kind == TulipSnakeRules.LatchEvent || e.Kind == TulipSnakeRules.ReleaseEvent) { ApplySnake(e); return; }
   if (e.Kind == EyelessDogRules.GrabEvent || e.Kind == EyelessDogRules.LetGoEvent) {
    try { ApplyDog(e); } catch (Exception ex) { Report("Eyeless dog event failed", ex); }
    return;
@@ -178,7 +178,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
    // The door is removed from the ended set before the 15-second visual starts. Kind 9 adds it
    // back when the lockpick ends.
    endedLockpickDoors.Remove(e.Item);
-   BeginLockpickVisual(e.Item, 15f);
+   BeginLockpickVisual(e.Item, Rules.LockpickSeconds);
    return;
   }
   if (e.Kind == 9) {
@@ -212,7 +212,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
   }
   if (e.Kind == PacketKind.HatchEmptied) { OpenHatch(e); return; }
   if (e.Kind == PacketKind.HatchItemDropped) { DropFromHatch(e); return; }
-  if (e.Kind == CarLayer || e.Kind == 31) {
+  if (e.Kind == CarLayer || e.Kind == GrappleRules.ReleaseEvent) {
    try {
     if (e.Kind == CarLayer) ApplyGrappleLatch(e);
     else ApplyGrappleRelease(e);
@@ -272,7 +272,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
    NetworkWarning($"could not send {typeof(T).Name} to client {client}", ex);
   }
  }
- T Read<T>(FastBufferReader reader, int maximum = 65536) where T : class {
+ T Read<T>(FastBufferReader reader, int maximum = PacketCodec.Maximum) where T : class {
   try {
    if (!reader.TryBeginRead(4)) throw new InvalidDataException("Missing packet length");
    reader.ReadValueSafe(out int length);
@@ -452,7 +452,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
  }
  void SteerDog(MouthDogAI dog, DroneState drone, DogAnger anger) {
   if (Time.time < anger.NextSteer || DogKilling(dog)) return;
-  anger.NextSteer = Time.time + .25f;
+  anger.NextSteer = Time.time + EyelessDogRules.SteerGap;
   // The target is snapped to the nav mesh within 5 units, since a flying drone's position is
   // usually off the mesh.
   Vector3 target = RoundManager.Instance
@@ -505,7 +505,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     offset.y = 0f;
     Vector3 forward = dog.transform.forward;
     forward.y = 0f;
-    Vector3 mouth = offset - forward.normalized * 1.2f;
+    Vector3 mouth = offset - forward.normalized * EyelessDogRules.MouthAhead;
     if (EyelessDogRules.InReach(Mathf.Min(offset.magnitude, mouth.magnitude), height))
      GrabWithDog(dog, drone);
    }

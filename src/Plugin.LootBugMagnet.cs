@@ -56,7 +56,7 @@ namespace UtilityDrone
                     if (s == null || !Takeable(s)) { lootChases.Remove(id); return; }
                     // Vision, not a flat range: a drone out of sight for too long is given up.
                     if (LootBugSees(bug, s) && LootBugRules.Low(FloorRise(s))) commitment.Seen = Time.time;
-                    else if (Time.time - commitment.Seen >= 3f)
+                    else if (Time.time - commitment.Seen >= LootBugRules.LoseSight)
                     {
                         lootChases.Remove(id);
                         Info("Loot bug " + id + " lost sight of drone " + s.Id);
@@ -100,7 +100,7 @@ namespace UtilityDrone
         /// Written as !(Rebuild &gt; 0f) so a NaN rebuild timer also counts as not rebuilding.
         /// </summary>
         bool Takeable(DroneState s) => LootBugsOn && s.Deployed && !s.Docked && !s.Returning
-            && !(s.Rebuild > 0f) && !HealthRules.Wrecked(s.Health) && s.CarryKind == 0 && s.GrappleKind == 0
+            && !(s.Rebuild > 0f) && !HealthRules.Wrecked(s.Health) && s.CarryKind == CarryKind.None && s.GrappleKind == GrappleRules.None
             && !lootHolds.ContainsKey(s.Id) && !dogHolds.ContainsKey(s.Id)
             // A drone a snake is on is left to that snake.
             && SnakesOnDrone(s.Id) == 0;
@@ -212,12 +212,12 @@ namespace UtilityDrone
             if (!Server) { lootHolds.Clear(); lootHeldSince.Clear(); lootChases.Clear(); return; }
             if (lootHolds.Count == 0) return;
             // Runs on every other frame only.
-            if (Time.frameCount % 2 != 0) return;
+            if (Time.frameCount % LootBugRules.CheckFrames != 0) return;
             try
             {
                 // The held-too-long limit is checked at most once per second.
                 var check = Time.time >= nextLootLimitCheck;
-                if (check) nextLootLimitCheck = Time.time + 1f;
+                if (check) nextLootLimitCheck = Time.time + LootBugRules.LimitCheckSeconds;
                 foreach (var pair in lootHolds.ToList())
                 {
                     var bug = pair.Value;
@@ -262,7 +262,7 @@ namespace UtilityDrone
             // moved as infinite.
             lootFreed[drone.Id] = new LootFreed { Time = Time.time, Nest = nest ?? new Vector3(float.NaN, float.NaN, float.NaN) };
             // A drone dropped at the nest is put 0.4 m above it.
-            if (nest.HasValue) drone.Position = nest.Value + Vector3.up * 0.4f;
+            if (nest.HasValue) drone.Position = nest.Value + Vector3.up * LootBugRules.DropHeight;
             Emit(new GameEvent { Kind = (int)GameEventKind.LootBugRelease, Item = drone.Id, Position = drone.Position });
             if (message != null && drone.Pilot != ulong.MaxValue) Tell(drone.Pilot, message);
             Info("Drone " + drone.Id + " let go by a loot bug" + (nest.HasValue ? " at its nest" : ""));
@@ -313,15 +313,15 @@ namespace UtilityDrone
             // reach.
             if (player)
             {
-                state.Carrying = PlayerIds.IdOf(player); state.CarryKind = 1;
+                state.Carrying = PlayerIds.IdOf(player); state.CarryKind = CarryKind.Player;
             }
             else if (body)
             {
-                state.Carrying = body.NetworkObjectId; state.CarryKind = 3;
+                state.Carrying = body.NetworkObjectId; state.CarryKind = CarryKind.Body;
             }
             else if (cruiser)
             {
-                state.Carrying = cruiser.NetworkObjectId; state.CarryKind = 2;
+                state.Carrying = cruiser.NetworkObjectId; state.CarryKind = CarryKind.Vehicle;
             }
             else return;
             // Disarmed so that Space, still down from the pickup, cannot count toward a drop.
@@ -402,7 +402,7 @@ namespace UtilityDrone
             var round = StartOfRound.Instance;
             if (!marker || !round || !marker.Warning) return;
             var clip = e.Inside ? round.magnetOnAudio : round.magnetOffAudio;
-            if (clip) marker.Warning.PlayOneShot(clip, 0.7058824f);
+            if (clip) marker.Warning.PlayOneShot(clip, FlightRules.OneShotVolume);
         }
 
         // Under the magnet module, following the module's pose rather than the drone body.
@@ -457,7 +457,7 @@ namespace UtilityDrone
                     if (!player || player.isPlayerDead) { lastMagnet.Remove(state.Id); continue; }
                     magnetPlayers.Add(player);
                     var magnet = MagnetPoint(state);
-                    HoldPlayer(player, magnet, MagnetRules.FollowStep(10f * Time.deltaTime, MagnetMoved(lastMagnet, state.Id, magnet)));
+                    HoldPlayer(player, magnet, MagnetRules.FollowStep(MagnetRules.PullSpeed * Time.deltaTime, MagnetMoved(lastMagnet, state.Id, magnet)));
                 }
                 if (state.CarryKind == (byte)CarryKind.Body)
                 {
@@ -471,9 +471,9 @@ namespace UtilityDrone
                         var magnet = MagnetPoint(state);
                         // The ragdoll hangs below its pelvis: a corpse held at the magnet
                         // point puts its own torso inside the drone's collider.
-                        var hang = magnet + Vector3.down * 0.45f;
+                        var hang = magnet + Vector3.down * MagnetRules.BodyHang;
                         carriedBodies.Pin(state.Id, body, _ => hang,
-                            MagnetRules.FollowStep(10f * Time.deltaTime, MagnetMoved(lastMagnet, state.Id, magnet)));
+                            MagnetRules.FollowStep(MagnetRules.PullSpeed * Time.deltaTime, MagnetMoved(lastMagnet, state.Id, magnet)));
                     }
                 }
                 else if (state.CarryKind == (byte)CarryKind.Vehicle)
@@ -506,7 +506,7 @@ namespace UtilityDrone
             player.freeRotationInInteractAnimation = true;
             player.disableSyncInAnimation = true;
             // The player hangs 2.3 m below the magnet and moves at most one step per frame.
-            player.transform.position = Vector3.MoveTowards(player.transform.position, magnet + Vector3.down * 2.3f, step);
+            player.transform.position = Vector3.MoveTowards(player.transform.position, magnet + Vector3.down * MagnetRules.PlayerHeight, step);
         }
 
         void LetGoOfPlayer(PlayerControllerB player)
@@ -592,7 +592,7 @@ namespace UtilityDrone
             // Scaled by lossyScale because InverseTransformPoint removed the scale. Rotated by yaw
             // only, so the cruiser hangs level.
             var target = magnet - heading * Vector3.Scale(modelCenter, cruiser.transform.lossyScale);
-            var carriedStep = MagnetRules.FollowStep(10f * Time.fixedDeltaTime, MagnetMoved(lastCruiserMagnet, state.Id, magnet));
+            var carriedStep = MagnetRules.FollowStep(MagnetRules.PullSpeed * Time.fixedDeltaTime, MagnetMoved(lastCruiserMagnet, state.Id, magnet));
             var next = Vector3.MoveTowards(rigidbody.position, target, carriedStep);
             // Turns toward level at no more than 90 degrees per second.
             var nextRotation = Quaternion.RotateTowards(rigidbody.rotation, heading, 90f * Time.fixedDeltaTime);
@@ -608,11 +608,11 @@ namespace UtilityDrone
 
         void BindMaintenance()
         {
-            kitPriceConfig = Config.Bind("Drone", "MaintenanceKitPrice", 150,
+            kitPriceConfig = Config.Bind("Drone", "MaintenanceKitPrice", MaintenanceRules.DefaultPrice,
                 new ConfigDescription(
                     "Host: the Maintenance Kit's store price in credits. A crewmate holds E on the drone with it for "
                     + "5 seconds to fill its battery and health; the kit is used up.",
-                    new AcceptableValueRange<int>(10, 1000)));
+                    new AcceptableValueRange<int>(MaintenanceRules.MinPrice, MaintenanceRules.MaxPrice)));
             // Default 150 credits, limited to 10–1000.
             MaintenanceRules.Price = kitPriceConfig.Value;
         }

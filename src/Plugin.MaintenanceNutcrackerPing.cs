@@ -151,7 +151,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             return;
         }
         state.Charge = 1f;
-        state.Health = 100f;
+        state.Health = HealthRules.Max;
         // The kit id travels in Text as a decimal string; ApplyMaintenance parses it back to find
         // the kit to consume.
         Emit(new GameEvent { Kind = MineDamage, Item = state.Id, Client = sender, Text = itemId.ToString() });
@@ -162,7 +162,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         var marker = Marker(e.Item);
         if (marker && marker.Warning)
-            marker.Warning.PlayOneShot(DroneAudio.FinishedChime(), 0.7058824f);
+            marker.Warning.PlayOneShot(DroneAudio.FinishedChime(), FlightRules.OneShotVolume);
         // Every client plays the chime, but only the client that did the maintenance consumes its
         // kit.
         if (e.Client != LocalId || !ulong.TryParse(e.Text, out var itemId))
@@ -184,17 +184,17 @@ public sealed partial class Plugin : BaseUnityPlugin
         // at most once a second and reports nothing.
         if (state.Needles <= 0 && ModuleRules.Has(Appearance.Modules, NeedleRules.Mode) && state.Mode == NeedleRules.Mode)
         {
-            runtime.NextNeedle = Time.unscaledTime + 1f;
+            runtime.NextNeedle = Time.unscaledTime + NeedleRules.Cooldown;
             return;
         }
         if (!NeedleRules.CanFire(Appearance.Modules, state.Mode, state.Deployed, state.Returning, state.Busy, state.Needles))
             return;
-        runtime.NextNeedle = Time.unscaledTime + 1f;
+        runtime.NextNeedle = Time.unscaledTime + NeedleRules.Cooldown;
         // Decremented before the event and messages so they show the count left after this shot.
         --state.Needles;
         var target = World.NeedleTarget(state, drone);
         // On a miss the shot is drawn toward a point 20 units ahead along the drone's aim.
-        var aim = (bool)target ? World.HealPoint(target) : World.Eye(state) + World.Aim(state) * Vector3.forward * 20f;
+        var aim = (bool)target ? World.HealPoint(target) : World.Eye(state) + World.Aim(state) * Vector3.forward * NeedleRules.Range;
         Emit(new GameEvent
         {
             Kind = 24,
@@ -327,7 +327,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             // A new hunt starts only from an inspecting nutcracker in state 1 or one in state 2
             // that has not seen its target for over 3 seconds.
-            var idle = nut.currentBehaviourStateIndex == 1 && Inspecting(nut) || nut.currentBehaviourStateIndex == 2 && SinceSeeing(nut) > 3f;
+            var idle = nut.currentBehaviourStateIndex == 1 && Inspecting(nut) || nut.currentBehaviourStateIndex == 2 && SinceSeeing(nut) > NutcrackerRules.LostPlayer;
             if (!idle)
                 return;
             // The fleet is copied first because StartHunt emits an event; the first moving,
@@ -405,19 +405,19 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (nut.currentBehaviourStateIndex != 2)
             nut.SwitchToBehaviourState(2);
         Track(nut, hunt, drone);
-        Emit(new GameEvent { Kind = 35, Client = id, Item = drone.Id, Position = nut.transform.position });
+        Emit(new GameEvent { Kind = NutcrackerRules.HuntEvent, Client = id, Item = drone.Id, Position = nut.transform.position });
         Info($"Nutcracker {id} spotted drone {drone.Id} moving and is hunting it");
     }
 
     private void EndHunt(ulong id)
     {
         hunts.Remove(id);
-        Emit(new GameEvent { Kind = 36, Client = id });
+        Emit(new GameEvent { Kind = NutcrackerRules.HuntEndEvent, Client = id });
     }
 
     private void ApplyNutcrackerHunt(GameEvent e)
     {
-        if (e.Kind == 35)
+        if (e.Kind == NutcrackerRules.HuntEvent)
             NutcrackerHunts[e.Client] = e.Item;
         else
             NutcrackerHunts.Remove(e.Client);
@@ -451,7 +451,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             var elapsed = now - sample.Time;
             // Samples are taken at least 0.2 seconds apart; in between, Moving keeps the last
             // verdict.
-            if (elapsed < 0.2f)
+            if (elapsed < NutcrackerRules.SampleSeconds)
                 continue;
             // DeltaAngle handles wraparound, so a yaw change from 350 to 10 counts as 20 degrees,
             // not 340.
@@ -532,7 +532,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             Token = token,
             Yaw = Mathf.Repeat(yaw, 360f),
             Pitch = pitch,
-            Mode = 16,
+            Mode = ModuleRules.PingMode,
             Text = PingRules.Clean(text),
             Item = (ulong)color
         });
@@ -554,13 +554,13 @@ public sealed partial class Plugin : BaseUnityPlugin
         // A copy of the drone with the command's aim, so the ray starts at the drone but points
         // where the pilot looked.
         var aimed = new DroneState { Position = s.Position, Yaw = c.Yaw, Pitch = c.Pitch, Inside = s.Inside };
-        if (!World.PingPoint(aimed, drone, 60f, out var point))
+        if (!World.PingPoint(aimed, drone, PingRules.Range, out var point))
         {
             Tell(sender, PingRules.Miss);
             return;
         }
         // The cooldown starts only after a point is found, so misses don't use it up.
-        runtime.NextPing = Time.unscaledTime + 1f;
+        runtime.NextPing = Time.unscaledTime + PingRules.Cooldown;
         Emit(new GameEvent
         {
             Kind = 27,
@@ -693,7 +693,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             }
             foreach (var drone in Fleet.Values)
             {
-                if (drone.GrappleKind == 1 && drone.Grappling == id)
+                if (drone.GrappleKind == GrappleRules.Item && drone.Grappling == id)
                 {
                     taken = id;
                     return drone;
@@ -711,7 +711,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             return;
         if (drone.Cargo.Contains(eggId))
             Drop(drone, eggId, null);
-        else if (drone.GrappleKind == 1 && drone.Grappling == eggId)
+        else if (drone.GrappleKind == GrappleRules.Item && drone.Grappling == eggId)
             ReleaseGrapple(drone);
         Info($"Sapsucker {bird.NetworkObjectId} knocked its egg loose from drone {drone.Id}");
     }

@@ -42,7 +42,7 @@ namespace UtilityDrone
                     {
                         // Picks up mines within 0.3 m, triggers included. Hits beyond mineHits'
                         // length are dropped.
-                        int n = Physics.OverlapSphereNonAlloc(drone.Position, 0.3f, mineHits, MineLayers,
+                        int n = Physics.OverlapSphereNonAlloc(drone.Position, TrapRules.DroneRadius, mineHits, MineLayers,
                             QueryTriggerInteraction.Collide);
                         for (int i = 0; i < n; i++)
                         {
@@ -75,12 +75,12 @@ namespace UtilityDrone
                 }
                 // Fuses at least 2 s old go off. The list copy allows removing from fuses while
                 // iterating.
-                foreach (KeyValuePair<Landmine, float> f in fuses.Where(f => Time.time - f.Value >= 2f).ToList())
+                foreach (KeyValuePair<Landmine, float> f in fuses.Where(f => Time.time - f.Value >= MineFuse).ToList())
                 {
                     fuses.Remove(f.Key);
                     // Marking the mine blown stops MineSetOff from starting a second fuse for it.
                     if (f.Key) blown.Add(f.Key);
-                    if (f.Key) ExplosionWentOff(f.Key.transform.position + Vector3.up, MineKill, 6, MineDamage, false);
+                    if (f.Key) ExplosionWentOff(f.Key.transform.position + Vector3.up, MineKill, MineReach, MineDamage, false);
                 }
             }
             catch (Exception error)
@@ -186,7 +186,7 @@ namespace UtilityDrone
                 if (TulipSnakeRules.Lost(distance, Time.time - chase.Seen)) { snakeChases.Remove(snake); return true; }
                 if (snake.currentSearch != null && snake.currentSearch.inProgress)
                     snake.StopSearch(snake.currentSearch);
-                if (snake.agent) snake.agent.speed = 6f;
+                if (snake.agent) snake.agent.speed = TulipSnakeRules.ChaseSpeed;
                 SteerTo(snake, drone);
                 if (sees && TulipSnakeRules.CanLeap(distance, Time.realtimeSinceStartup - snake.timeOfLastLeap))
                 {
@@ -259,7 +259,7 @@ namespace UtilityDrone
             ClearHack(drone);
             // The seat slot travels in Direction.x; ApplySnake rounds and clamps it back into the
             // seat range.
-            Emit(new GameEvent { Kind = 46, Client = snake.NetworkObjectId, Item = drone.Id,
+            Emit(new GameEvent { Kind = TulipSnakeRules.LatchEvent, Client = snake.NetworkObjectId, Item = drone.Id,
                 Position = drone.Position, Direction = new Vector3(slot, 0f, 0f) });
             if (drone.Pilot != ulong.MaxValue && count < 2)
                 Tell(drone.Pilot, count == 0 ? "A tulip snake latched onto the drone!" : "Tulip snakes are carrying the drone off!");
@@ -286,7 +286,7 @@ namespace UtilityDrone
                         && snake.stunNormalizedTimer <= 0f && !snake.daytimeEnemyLeaving && Time.time < grip.Value.Until)
                         continue;
                     snakeGrips.Remove(snake);
-                    Emit(new GameEvent { Kind = 47, Client = grip.Value.Snake, Item = grip.Value.Drone });
+                    Emit(new GameEvent { Kind = TulipSnakeRules.ReleaseEvent, Client = grip.Value.Snake, Item = grip.Value.Drone });
                     Info($"Tulip snake {grip.Value.Snake} let go of drone {grip.Value.Drone}");
                     // The pilot is told only when the last snake has let go.
                     if (flying && drone.Pilot != ulong.MaxValue && SnakesOnDrone(drone.Id) == 0)
@@ -303,7 +303,7 @@ namespace UtilityDrone
 
         private void ApplySnake(GameEvent e)
         {
-            if (e.Kind == 46)
+            if (e.Kind == TulipSnakeRules.LatchEvent)
                 SnakesOnDrones[e.Client] = new SnakeOn { Drone = e.Item,
                     Slot = Mathf.Clamp(Mathf.RoundToInt(e.Direction.x), 0, SnakeSeats.Length - 1) };
             else SnakesOnDrones.Remove(e.Client);
@@ -360,7 +360,7 @@ namespace UtilityDrone
         {
             int snakes = SnakesOnDrone(s.Id);
             if (snakes <= 0) return target;
-            float swing = Mathf.PerlinNoise(Time.time * 0.12f, (s.Id % 997) * 0.37f) * 720f;
+            float swing = Mathf.PerlinNoise(Time.time * TulipSnakeRules.Wander, (s.Id % 997) * 0.37f) * 720f;
             Vector3 drag = Quaternion.Euler(0f, swing, 0f) * Vector3.forward * TulipSnakeRules.Tug(snakes);
             // Floor distance only matters once the snakes carry the drone; otherwise Lift gets
             // infinity.
@@ -401,8 +401,8 @@ namespace UtilityDrone
             Transform from = marker ? marker.transform : item.transform;
             // A failed search retries after 2 s; a successful move waits 10 s.
             if (!World.UnstuckPoint(s, from, out Vector3 spot))
-            { runtime.NextUnstuck = now + 2f; Tell(sender, "No open space found nearby."); return; }
-            runtime.NextUnstuck = now + 10f;
+            { runtime.NextUnstuck = now + UnstuckRules.RetryAfterFailure; Tell(sender, "No open space found nearby."); return; }
+            runtime.NextUnstuck = now + UnstuckRules.Cooldown;
             runtime.Velocity = Vector3.zero;
             runtime.Revive.Reset();
             Info($"Drone {s.Id} unstuck: moved {Vector3.Distance(s.Position, spot):0.0} m to open space");
@@ -416,12 +416,12 @@ namespace UtilityDrone
         private bool UseEmergencyReserve(DroneState s)
         {
             // The reserve works once per drone until RefillReserves clears it in ship phase.
-            if (!UpgradeRules.ReserveReady(UpgradeRules.Level(10), reserveUsed.Contains(s.Id))) return false;
+            if (!UpgradeRules.ReserveReady(UpgradeRules.Level(UpgradeRules.EmergencyReserve), reserveUsed.Contains(s.Id))) return false;
             reserveUsed.Add(s.Id);
             s.ReserveUsed = true;
-            s.Charge = 0.5f;
+            s.Charge = UpgradeRules.ReserveCharge;
             if (s.Pilot != ulong.MaxValue)
-                Tell(s.Pilot, "EMERGENCY RESERVE: battery refilled to 50%. It's ready again tomorrow.");
+                Tell(s.Pilot, UpgradeRules.ReserveMessage);
             BroadcastFleet();
             return true;
         }
@@ -437,13 +437,13 @@ namespace UtilityDrone
         private void Kamikaze(DroneState s, Runtime runtime, ulong sender)
         {
             // Both the lease owner and the pilot must be the sender.
-            if (UpgradeRules.Level(13) <= 0 || runtime.Lease.Owner != sender || s.Pilot != sender)
+            if (UpgradeRules.Level(UpgradeRules.Kamikaze) <= 0 || runtime.Lease.Owner != sender || s.Pilot != sender)
                 return;
             if (!s.Deployed || s.Docked || s.Returning || s.Rebuild > 0f || HealthRules.Wrecked(s.Health)) return;
             Emit(new GameEvent { Kind = HealthRules.KamikazeBlastEvent, Item = s.Id, Position = s.Position, Inside = s.Inside });
             // With health rules off there is no wreck, so the drone returns instead.
             if (HealthRules.Enabled) s.Health = 0f;
-            else BeginReturn(s, runtime, "Drone self-destructed. Returning to its charging station.");
+            else BeginReturn(s, runtime, UpgradeRules.KamikazeHome);
             BroadcastFleet();
         }
 
@@ -572,7 +572,7 @@ namespace UtilityDrone
                 Vector3 body = enemy.transform.position + Vector3.up * 0.5f;
                 float distance = Vector3.Distance(enemy.transform.position, at) / scale;
                 if (!HealthRules.InWreckStun(distance) || !Clear(body)) continue;
-                if (enemy.enemyType.canBeStunned) enemy.SetEnemyStunned(true, 3f);
+                if (enemy.enemyType.canBeStunned) enemy.SetEnemyStunned(true, HealthRules.WreckStunSeconds);
                 // Stun runs on every client, but only the enemy's owner applies the hit, so it
                 // lands once.
                 if (HealthRules.InWreckBlast(distance) && enemy.enemyType.canDie && enemy.IsOwner)

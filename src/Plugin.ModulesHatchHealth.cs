@@ -28,11 +28,11 @@ public sealed partial class Plugin : BaseUnityPlugin
         state.Charge = Spend(state.Charge, GrenadeRules.AfterShot(state.Charge));
         // The 10 s reload runs only while grenades remain; with none left there is nothing to wait
         // for.
-        state.GrenadeReload = state.Grenades > 0 ? 10f : 0f;
+        state.GrenadeReload = state.Grenades > 0 ? GrenadeRules.ReloadSeconds : 0f;
         Vector3 muzzle = DroneGrenadeLauncher.Muzzle(state.Position, state.Yaw);
         // Muzzle speed is 14 m/s; ApplyGrenade allows 14.139999, about 1% above it, for rounding
         // in the rotated vector.
-        Emit(new GameEvent { Kind = PacketKind.GrenadeFired, Item = state.Id, Position = muzzle, Direction = World.Aim(state) * Vector3.forward * 14f, Inside = state.Inside });
+        Emit(new GameEvent { Kind = PacketKind.GrenadeFired, Item = state.Id, Position = muzzle, Direction = World.Aim(state) * Vector3.forward * GrenadeRules.LaunchSpeed, Inside = state.Inside });
         BroadcastFleet();
     }
 
@@ -188,7 +188,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             if (!mine.hasExploded) { mine.SetOffMineAnimation(); }
             return;
         }
-        Landmine.SpawnExplosion(e.Position, true, MineKill, 6f, MineDamage);
+        Landmine.SpawnExplosion(e.Position, true, MineKill, MineReach, MineDamage);
     }
 
     /*
@@ -369,7 +369,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             return;
         }
-        Vector3 hatch = Docking.StationPoint(new Vector3(0f, 0.4f, 0.494f));
+        Vector3 hatch = Docking.StationPoint(new Vector3(0f, HatchRules.CentreY, HatchRules.FaceZ));
         // A call with no player skips both the cooldown and the distance check.
         if (player)
         {
@@ -379,10 +379,10 @@ public sealed partial class Plugin : BaseUnityPlugin
             }
             // The one-second cooldown is set before the distance check, so a refused attempt also
             // waits. Unscaled time keeps it independent of time scale.
-            nextHatch[sender] = Time.unscaledTime + 1f;
+            nextHatch[sender] = Time.unscaledTime + HatchRules.Cooldown;
             // The player must be within 3 m of the hatch point, which sits 0.494 forward of the
             // drop centre.
-            if (!Docking.Available || Vector3.Distance(player.transform.position, hatch) > 3f)
+            if (!Docking.Available || Vector3.Distance(player.transform.position, hatch) > HatchRules.Reach)
             {
                 Tell(sender, "Stand at the station's storage hatch to empty it.");
                 return;
@@ -396,7 +396,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         for (int i = 0; i < items.Length; i++)
         {
             HatchRules.DropPoint(i, out float sx, out float sz);
-            Vector3 point = Docking.StationPoint(new Vector3(sx, 0.35f, sz));
+            Vector3 point = Docking.StationPoint(new Vector3(sx, HatchRules.DropHeight, sz));
             if (StartOfRound.Instance && StartOfRound.Instance.shipInnerRoomBounds)
             {
                 Bounds box = StartOfRound.Instance.shipInnerRoomBounds.bounds;
@@ -579,8 +579,8 @@ public sealed partial class Plugin : BaseUnityPlugin
     private void BindHealth()
     {
         healthConfig = Moved(Config, HealthSection, "HealthEnabled", true, new ConfigDescription("Host: gives the drone health, on by default. At 0 it is wrecked and limps home at half speed. Off, the drone takes no damage and no health is shown.", null), "Health", "Enabled");
-        damageScaleConfig = Moved(Config, HealthSection, "DamageMultiplier", 1f, new ConfigDescription("Host: multiplies all damage the drone takes. 1 is normal, 2 is double, 0.5 is half.", new AcceptableValueRange<float>(0.1f, 5f)), "Health", "DamageMultiplier");
-        repairRateConfig = Moved(Config, HealthSection, "RepairRate", 2f, new ConfigDescription("Host: health the charging station's welding arms restore to a docked drone each second. 2 is normal.", new AcceptableValueRange<float>(1f, 25f)), "Health", "RepairRate");
+        damageScaleConfig = Moved(Config, HealthSection, "DamageMultiplier", HealthRules.DefaultDamageScale, new ConfigDescription("Host: multiplies all damage the drone takes. 1 is normal, 2 is double, 0.5 is half.", new AcceptableValueRange<float>(HealthRules.MinDamageScale, HealthRules.MaxDamageScale)), "Health", "DamageMultiplier");
+        repairRateConfig = Moved(Config, HealthSection, "RepairRate", HealthRules.DefaultRepairRate, new ConfigDescription("Host: health the charging station's welding arms restore to a docked drone each second. 2 is normal.", new AcceptableValueRange<float>(HealthRules.MinRepairRate, HealthRules.MaxRepairRate)), "Health", "RepairRate");
         ApplyHealthConfig();
     }
 
@@ -605,7 +605,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (!HealthRules.Enabled)
         {
             // With health off, every drone is held at 100.
-            state.Health = 100f;
+            state.Health = HealthRules.Max;
         }
     }
 
@@ -738,7 +738,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     // The time is stamped before damage is applied, so a hit that changes nothing
                     // still starts the period.
                     slimeHit[state.Id] = Time.time;
-                    if (DamageDrone(state.Id, 35f))
+                    if (DamageDrone(state.Id, HygrodereRules.Damage))
                     {
                         Info($"Drone {state.Id} flew into a hygrodere");
                     }
@@ -810,9 +810,9 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (!marker)
         {
             // Without a marker the tip is taken straight above the drone at the rod's height.
-            return state.Position + Vector3.up * 0.779f;
+            return state.Position + Vector3.up * RodRules.TipY;
         }
-        return marker.transform.TransformPoint(new Vector3(0.013f, 0.779f, 0.017f));
+        return marker.transform.TransformPoint(new Vector3(RodRules.X, RodRules.TipY, RodRules.Z));
     }
 
     private DroneState NearestRod(Vector3 point, out Vector3 tip, out float distance)

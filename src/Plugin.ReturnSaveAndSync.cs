@@ -395,13 +395,13 @@ public sealed partial class Plugin : BaseUnityPlugin
         costConfigs = new ConfigEntry<float>[CostRules.Count];
         for (int i = 0; i < CostRules.Count; i++)
             costConfigs[i] = Moved(Config, "Battery", CostRules.Keys[i], CostRules.Defaults[i],
-                new ConfigDescription(CostRules.Descriptions[i], new AcceptableValueRange<float>(0f, 100f)), "Battery Costs", CostRules.Keys[i]);
+                new ConfigDescription(CostRules.Descriptions[i], new AcceptableValueRange<float>(0f, CostRules.MaxPoints)), "Battery Costs", CostRules.Keys[i]);
         defibCostConfig = Moved(Config, "Battery", "DefibrillatorPerRevive", DefibRules.DefaultCostPoints,
             new ConfigDescription("Host: battery points one revive costs, from 25 to 100.", new AcceptableValueRange<int>(DefibRules.MinCostPoints, DefibRules.MaxCostPoints)), "Defibrillator", "BatteryCost");
-        flightCostConfig = Moved(Config, "Battery", "FlightCost", 1f,
-            new ConfigDescription("Host: how fast flying drains the battery. 1 is normal, 0 makes flight free and 5 drains five times as fast. Zapping and module costs are separate.", new AcceptableValueRange<float>(0f, 5f)), "Battery Costs", "FlightCost");
-        rechargeSpeedConfig = Moved(Config, "Battery", "ChargingSpeed", 1f,
-            new ConfigDescription($"Host: how fast the drone recharges on its station. 1 is normal, 2 charges twice as fast and 0.5 half as fast ({0.1f} to {5f}).", new AcceptableValueRange<float>(0.1f, 5f)), "Battery", "RechargeSpeed");
+        flightCostConfig = Moved(Config, "Battery", "FlightCost", CostRules.DefaultFlight,
+            new ConfigDescription("Host: how fast flying drains the battery. 1 is normal, 0 makes flight free and 5 drains five times as fast. Zapping and module costs are separate.", new AcceptableValueRange<float>(CostRules.MinFlight, CostRules.MaxFlight)), "Battery Costs", "FlightCost");
+        rechargeSpeedConfig = Moved(Config, "Battery", "ChargingSpeed", DockingRules.DefaultRechargeSpeed,
+            new ConfigDescription($"Host: how fast the drone recharges on its station. 1 is normal, 2 charges twice as fast and 0.5 half as fast ({0.1f} to {5f}).", new AcceptableValueRange<float>(DockingRules.MinRechargeSpeed, DockingRules.MaxRechargeSpeed)), "Battery", "RechargeSpeed");
         // Only the host applies the change live; clients take the speed from the next broadcast.
         rechargeSpeedConfig.SettingChanged += (_, _) => { if (Server) DockingRules.RechargeSpeed = rechargeSpeedConfig.Value; };
         ApplyCostConfig();
@@ -494,12 +494,12 @@ public sealed partial class Plugin : BaseUnityPlugin
         // Snapshots are accepted only on clients, and only when they come from the server.
         if (!network || Server || sender != NetworkManager.ServerClientId) return;
         // The read is capped at 65536 bytes.
-        Fleet state = Read<Fleet>(reader, 65536);
+        Fleet state = Read<Fleet>(reader, PacketCodec.Maximum);
         // The whole snapshot is rejected if any drone fails a check. The checks are: protocol 56,
         // a newer frame, at most 128 drones, finite charge, at most 6 cargo, a mode from -1 to 19,
         // and valid shells.
-        if (state is { Protocol: 56 } && state.Frame > lastFrame && state.Drones is not null && state.Drones.Length <= 128
-            && !state.Drones.Any(s => s is null || !Rules.Finite(s.Charge) || s.Cargo is null || s.Cargo.Length > 6 || s.Mode < -1 || s.Mode >= 20 || !ShotgunRules.ValidAmmo(s.Shells)))
+        if (state is { Protocol: PacketCodec.Protocol } && state.Frame > lastFrame && state.Drones is not null && state.Drones.Length <= 128
+            && !state.Drones.Any(s => s is null || !Rules.Finite(s.Charge) || s.Cargo is null || s.Cargo.Length > Rules.MaxCargoSlots || s.Mode < -1 || s.Mode >= ModuleRules.CatalogSize || !ShotgunRules.ValidAmmo(s.Shells)))
         {
             if (!receivedFleet) Logger.LogInfo($"Drone state synchronization established with host: {state.Drones.Length} drones.");
             receivedFleet = true;

@@ -26,7 +26,7 @@ public sealed partial class Plugin : BaseUnityPlugin
       birdChases[bird] = new BirdChase { Drone = drone.Id, Seen = Time.time };
       bird.Screech(true, true);
       bird.SwitchToBehaviourState(2);
-      Emit(new GameEvent { Kind = 44, Client = bird.NetworkObjectId, Item = drone.Id, Position = bird.transform.position });
+      Emit(new GameEvent { Kind = SapsuckerRules.HuntEvent, Client = bird.NetworkObjectId, Item = drone.Id, Position = bird.transform.position });
       if (drone.Pilot != ulong.MaxValue) Tell(drone.Pilot, "A giant sapsucker wants its egg back!");
       Info($"Sapsucker {bird.NetworkObjectId} saw drone {drone.Id} carrying its egg and is attacking it");
     }
@@ -42,7 +42,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     if (!birdChases.Remove(bird)) return;
     if (calm && bird && !bird.isEnemyDead && bird.currentBehaviourStateIndex == 2) bird.SwitchToBehaviourState(0);
     // A destroyed bird still emits the end event, with id 0.
-    Emit(new GameEvent { Kind = 45, Client = bird ? bird.NetworkObjectId : 0 });
+    Emit(new GameEvent { Kind = SapsuckerRules.HuntEndEvent, Client = bird ? bird.NetworkObjectId : 0 });
   }
 
   /// <summary>
@@ -50,7 +50,7 @@ public sealed partial class Plugin : BaseUnityPlugin
   /// </summary>
   void ApplySapsucker(GameEvent e)
   {
-    if (e.Kind == 44) SapsuckerHunts[e.Client] = e.Item;
+    if (e.Kind == SapsuckerRules.HuntEvent) SapsuckerHunts[e.Client] = e.Item;
     else SapsuckerHunts.Remove(e.Client);
   }
 
@@ -73,7 +73,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     Vector3 gap = s.Position - (bird.transform.position + bird.transform.forward);
     float height = s.Position.y - bird.transform.position.y;
     gap.y = 0;
-    if (!SapsuckerRules.InReach(gap.magnitude, height) || !DamageDrone(s.Id, 10f)) return;
+    if (!SapsuckerRules.InReach(gap.magnitude, height) || !DamageDrone(s.Id, SapsuckerRules.PeckDamage)) return;
     Info($"Sapsucker {bird.NetworkObjectId} pecked drone {s.Id}");
     // When the peck wrecks the drone, the egg is knocked loose.
     if (HealthRules.Wrecked(s.Health)) KnockEggLoose(bird, s);
@@ -167,7 +167,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     cargoVisuals.Refresh(CargoIds(), Item);
     // Gives a 2 second reload on PoseClock, which ShotgunReloadRemaining checks before the next
     // shot.
-    state.ShotgunReadyAt = PoseClock + 2d;
+    state.ShotgunReadyAt = PoseClock + ShotgunRules.FireInterval;
     state.Charge = Spend(state.Charge, ShotgunRules.AfterShot(state.Charge));
     Emit(new GameEvent { Kind = 15, Item = state.Id, Client = sender, Epoch = state.Epoch,
       Position = muzzle, Direction = forward, Inside = state.Inside, InShip = InShip(state.Position) });
@@ -184,7 +184,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
     // The sphere takes all layers, triggers included. The sets make sure an enemy or player with
     // several colliders is hit only once.
-    foreach (var collider in Physics.OverlapSphere(origin, 15f, ~0, QueryTriggerInteraction.Collide))
+    foreach (var collider in Physics.OverlapSphere(origin, ShotgunRules.Range, ~0, QueryTriggerInteraction.Collide))
     {
       var enemy = collider.GetComponentInParent<EnemyAI>();
       var player = collider.GetComponentInParent<PlayerControllerB>();
@@ -194,7 +194,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // The collider's closest point is measured to the spot on the shot axis level with its
         // centre, clamped to 0–15 m. Non-convex mesh colliders fall back to their bounds because
         // Collider.ClosestPoint does not support them.
-        float along = Mathf.Clamp(Vector3.Dot(collider.bounds.center - origin, direction), 0, 15f);
+        float along = Mathf.Clamp(Vector3.Dot(collider.bounds.center - origin, direction), 0, ShotgunRules.Range);
         var center = origin + direction * along;
         var point = collider is MeshCollider { convex: false } ? collider.bounds.ClosestPoint(center) : collider.ClosestPoint(center);
         var offset = point - origin;
@@ -235,7 +235,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
       if (!HealthRules.CanTakeDamage(s.Deployed, s.Docked, s.Returning, s.Rebuild)) continue;
       var position = new Vector3(s.Position.x, s.Position.y, s.Position.z);
-      float along = Mathf.Clamp(Vector3.Dot(position - origin, forward), 0, 1.5f);
+      float along = Mathf.Clamp(Vector3.Dot(position - origin, forward), 0, HealthRules.ShovelSweep);
       if (!HealthRules.ShovelCatches(Vector3.Distance(origin + forward * along, position)) ||
         !ClearShot(camera.position, position, Item(s.Id), mask)) continue;
       float distance = Vector3.Distance(camera.position, position);
@@ -252,16 +252,16 @@ public sealed partial class Plugin : BaseUnityPlugin
     if (player.currentlyHeldObjectServer is not Shovel || !player.gameplayCamera) return;
     if (!HealthRules.CanTakeDamage(s.Deployed, s.Docked, s.Returning, s.Rebuild)) return;
     // The server repeats the 3.5 m reach check rather than relying on the client's choice.
-    if (Vector3.Distance(player.gameplayCamera.transform.position, s.Position) > 3.5f) return;
+    if (Vector3.Distance(player.gameplayCamera.transform.position, s.Position) > HealthRules.ShovelReach) return;
     float now = Time.unscaledTime;
     // Each sender is held to one hit per 0.5 s of unscaled time.
     if (nextShovel.TryGetValue(sender, out var before) && now < before) return;
-    nextShovel[sender] = now + 0.5f;
+    nextShovel[sender] = now + HealthRules.ShovelCooldown;
     // If the client sent no usable direction, the push goes from the camera towards the drone.
     if (direction.sqrMagnitude < 0.0001f) direction = s.Position - player.gameplayCamera.transform.position;
     direction = direction.normalized;
-    runtime.Velocity += direction * 1.5f;
-    if (DamageDrone(s.Id, 20))
+    runtime.Velocity += direction * HealthRules.ShovelKnock;
+    if (DamageDrone(s.Id, HealthRules.ShovelDamage))
       Info($"Drone {s.Id} hit with a shovel by {player.playerUsername}: {HealthRules.Scaled(20):0} damage, {s.Health:0} health left");
     // The knock event goes out even when DamageDrone refuses the damage.
     Emit(new GameEvent { Kind = HealthRules.ShovelHitEvent, Item = s.Id, Client = sender,
@@ -303,7 +303,7 @@ public sealed partial class Plugin : BaseUnityPlugin
   {
     // The check runs at most every 0.25 s.
     if (Time.unscaledTime < nextTabletCheck) return;
-    nextTabletCheck = Time.unscaledTime + 0.25f;
+    nextTabletCheck = Time.unscaledTime + TabletRules.CheckSeconds;
     var carried = PilotTabletItem.Carried;
     foreach (var tablet in PilotTabletItem.All.ToList())
       if (tablet != carried && (carried != null || TabletRules.TakeBack(tablet.CarriedNow, tablet.EverHeld, Time.unscaledTime - tablet.MadeAt)))
@@ -385,14 +385,14 @@ public sealed partial class Plugin : BaseUnityPlugin
     // Each drone in the cone with a clear line then takes 50 damage per reset.
     if ((before.Mode == (int)TurretMode.Firing ||
       before.Mode == (int)TurretMode.Berserk && !before.Entering) &&
-      before.Beat >= 0.21f && TurretBeat.Invoke(turret) == 0 && turret.aimPoint)
+      before.Beat >= TrapRules.FireGap && TurretBeat.Invoke(turret) == 0 && turret.aimPoint)
       foreach (var s in Fleet.Values.ToList())
       {
         if (!HealthRules.CanTakeDamage(s.Deployed, s.Docked, s.Returning, s.Rebuild)) continue;
         var gap = s.Position - turret.aimPoint.position;
         if (!TrapRules.InFire(gap.magnitude, Vector3.Angle(turret.aimPoint.forward, gap), turret.rotationRange) ||
           !ClearShot(turret.aimPoint.position, s.Position, Item(s.Id), TurretWalls)) continue;
-        if (!DamageDrone(s.Id, 50f)) continue;
+        if (!DamageDrone(s.Id, TrapRules.TurretDamage)) continue;
         Info($"Drone {s.Id} shot by a turret from {gap.magnitude:0.0} m: {s.Health:0} health left");
       }
     int mode = (int)turret.turretMode;
@@ -408,7 +408,7 @@ public sealed partial class Plugin : BaseUnityPlugin
       // is seen. After 2 seconds unseen the turret goes back to Detection.
       float lost = see ? 0 : (turretLost.TryGetValue(id, out var was) ? was : 0) + Time.deltaTime;
       turretLost[id] = lost;
-      if (lost >= 2) EndTurretAim(turret, id, true);
+      if (lost >= TrapRules.LoseSight) EndTurretAim(turret, id, true);
       return;
     }
     // Drones are scanned only when the turret stayed in Detection through the update and its beat

@@ -27,7 +27,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             "Host: the most the drone can carry in pounds (between 5 and 200). Each pound up to 50 slows the drone down by 1%, maxing at 50%. You can increase this beyond 50 but I wouldn't recommend it if you care about balance. You cannot change it to anything above 200 without it reverting, not that you would realistically get much out of it. Otherwise, have at it. I'm not your mom.",
             new AcceptableValueRange<int>(5, 200)), "Cargo", "MaxCargoWeight");
         Rules.CargoLimit = cargoConfig.Value;
-        flightSpeedConfig = Config.Bind("Drone", "FlightSpeed", 1f, new ConfigDescription(
+        flightSpeedConfig = Config.Bind("Drone", "FlightSpeed", Rules.DefaultFlightSpeed, new ConfigDescription(
             $"Host: the drone's base flight speed. 1 is normal, 2 flies twice as fast and 0.5 half as fast ({Rules.MinFlightSpeed} to {Rules.MaxFlightSpeed}). Cargo, boost, the battery and damage still change it on top of this.",
             new AcceptableValueRange<float>(Rules.MinFlightSpeed, Rules.MaxFlightSpeed)));
         Rules.FlightSpeed = flightSpeedConfig.Value;
@@ -49,15 +49,15 @@ public sealed partial class Plugin : BaseUnityPlugin
         UpgradeRules.BothSides = bothSidesConfig.Value;
         // Only the host applies a change live and broadcasts the fleet afterwards.
         bothSidesConfig.SettingChanged += (_, _) => { if (Server) { UpgradeRules.BothSides = bothSidesConfig.Value; BroadcastFleet(); } };
-        carrySpeedConfig = Moved(Config, "Modules", "MagnetCarrySpeedPercent", 50, new ConfigDescription("Host: how fast the drone flies while the magnet is holding a player or cruiser (a dead body slows it by 25% at most). The higher it is, the slower the drone moves. If you want to zoom around full speed while carrying a massive truck set it to 0. Don't set it to 100 unless you want to not move...", new AcceptableValueRange<int>(0, 100)), "Magnet", "CarrySpeedPercent");
+        carrySpeedConfig = Moved(Config, "Modules", "MagnetCarrySpeedPercent", MagnetRules.DefaultCarrySlowdown, new ConfigDescription("Host: how fast the drone flies while the magnet is holding a player or cruiser (a dead body slows it by 25% at most). The higher it is, the slower the drone moves. If you want to zoom around full speed while carrying a massive truck set it to 0. Don't set it to 100 unless you want to not move...", new AcceptableValueRange<int>(MagnetRules.MinCarrySlowdown, MagnetRules.MaxCarrySlowdown)), "Magnet", "CarrySpeedPercent");
         MagnetRules.CarrySpeed = MagnetRules.SpeedAfterSlowdown(carrySpeedConfig.Value);
         grappleRangeConfig = Config.Bind("Modules", "GrappleWinchRange", 20, new ConfigDescription($"Host: how far away the grapple winch can hook things, in meters ({GrappleRules.MinRange:0} to {GrappleRules.MaxRange:0}).", new AcceptableValueRange<int>(5, 50)));
         grapplePoundsConfig = Config.Bind("Modules", "GrappleWinchMaxWeight", 30, new ConfigDescription($"Host: the heaviest scrap the grapple winch can reel in, in pounds ({GrappleRules.MinMaxItemPounds:0} to {GrappleRules.MaxMaxItemPounds:0}). Anything heavier stays hooked where it is. Employees and dead bodies can always be pulled.", new AcceptableValueRange<int>(0, 200)));
         ApplyGrappleConfig();
         defibUsesConfig = Moved(Config, "Modules", "DefibrillatorRevivesPerMoon", 0, new ConfigDescription("Host: how many revives the defibrillator allows on each moon, shared by every drone. 0 means no limit.", new AcceptableValueRange<int>(0, DefibRules.MaxUsesPerMoon)), "Defibrillator", "RevivesPerMoon");
-        windowSizeConfig = Moved(Config, "Display", "ManagementWindowSize", 75, new ConfigDescription(
+        windowSizeConfig = Moved(Config, "Display", "ManagementWindowSize", DockUIRules.DefaultSize, new ConfigDescription(
             "Client: how much of your screen the drone management window fills, in percent (40 to 100). 75 is the default. Changes show the next time the window draws.",
-            new AcceptableValueRange<int>(40, 100)), "Interface", "ManagementWindowSize");
+            new AcceptableValueRange<int>(DockUIRules.MinSize, DockUIRules.MaxSize)), "Interface", "ManagementWindowSize");
         BindCostConfig();
         ApplyDefibConfig();
         BindBeacon();

@@ -108,7 +108,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 if (blockRevive) input = Vector3.zero;
                 var boost = steering && command.Boost && !reviving && !blockRevive;
                 var using_ = use || reviving || state.Zapping || state.Spraying || state.Healing != ulong.MaxValue || state.Boombox
-                    || state.CarryKind != 0 || state.GrappleKind != 0;
+                    || state.CarryKind != CarryKind.None || state.GrappleKind != GrappleRules.None;
                 var idle = Rules.Idle(input.magnitude, runtime.Velocity.magnitude, using_);
                 state.Charge = Spend(state.Charge, Rules.Drain(
                     state.Charge, dt,
@@ -197,12 +197,12 @@ public sealed partial class Plugin : BaseUnityPlugin
                     // most every 0.4 seconds.
                     if (HealthRules.BumpHurts(bump, Time.unscaledTime, runtime.NextBumpDamage))
                     {
-                        runtime.NextBumpDamage = Time.unscaledTime + 1f;
-                        DamageDrone(state.Id, 1f);
+                        runtime.NextBumpDamage = Time.unscaledTime + HealthRules.BumpDamageCooldown;
+                        DamageDrone(state.Id, HealthRules.BumpDamage);
                     }
                     if (bump > 0 && Time.unscaledTime >= runtime.NextBump)
                     {
-                        runtime.NextBump = Time.unscaledTime + 0.4f;
+                        runtime.NextBump = Time.unscaledTime + FlightRules.BumpCooldown;
                         Emit(new GameEvent { Kind = FlightRules.BumpEvent, Item = state.Id, Client = state.Pilot,
                             Position = state.Position, Direction = deflection.normalized * bump, Inside = state.Inside });
                     }
@@ -237,7 +237,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     // Advance reports completion. The body is checked again before it is read.
                     if (runtime.Revive.Advance(targetId, dead, dt) && dead)
                     {
-                        var success = dead.deadBody.bodyParts[0].position + Vector3.up * .25f;
+                        var success = dead.deadBody.bodyParts[0].position + Vector3.up * DefibRules.BodyLift;
                         Emit(new GameEvent { Kind = 2, Client = targetId, Item = state.Id,
                             Position = success, Inside = state.Inside });
                         // The defib cost is taken from the charge, floored at zero. For example, a
@@ -407,7 +407,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     state.Docked = false; state.Returning = false; state.Deployed = true;
                     state.Position = Docking.DockPosition; state.Yaw = Docking.DockYaw; state.Pitch = 0;
                     state.Inside = false; state.Epoch++; runtime.LaunchElapsed = -1; runtime.Velocity = Vector3.zero;
-                    runtime.LinkLeft = 2f; runtime.LinkSpawn = deployPos; runtime.LinkYaw = deployYaw;
+                    runtime.LinkLeft = UpgradeRules.LinkSeconds; runtime.LinkSpawn = deployPos; runtime.LinkYaw = deployYaw;
                     Emit(new GameEvent { Kind = UpgradeRules.LinkEvent, Item = state.Id, Client = sender });
                 }
                 else if (state.Docked)
@@ -475,10 +475,10 @@ public sealed partial class Plugin : BaseUnityPlugin
             return;
         }
         var marker = Marker(state.Id); if (!marker) return;
-        var door = World.DoorTarget(state, marker.transform, 3.5f);
+        var door = World.DoorTarget(state, marker.transform, Rules.DoorRange);
         // A door in reach takes priority, so an entrance behind it is not used.
         if (door) { if (door.isLocked) Tell(sender, "Door is locked."); else Emit(new GameEvent { Kind = 5, Client = sender, Item = door.NetworkObjectId }); return; }
-        if (state.CarryKind != 0 && World.EntranceTarget(state, marker.transform))
+        if (state.CarryKind != CarryKind.None && World.EntranceTarget(state, marker.transform))
         { Tell(sender, "Drop what the magnet is holding first."); return; }
         if (World.Entrance(state, marker.transform, out var pos, out var yaw, out var inside))
         {

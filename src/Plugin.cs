@@ -99,7 +99,7 @@ namespace UtilityDrone {
             butler.SwitchToBehaviourState(2);
             // Event kinds 41, 42 and 43 are chase start, chase end and stab. Client carries the
             // butler's network object id and Item carries the drone id.
-            Emit(new GameEvent { Kind = 41, Client = butler.NetworkObjectId, Item = drone.Id, Position = butler.transform.position });
+            Emit(new GameEvent { Kind = ButlerRules.HuntEvent, Client = butler.NetworkObjectId, Item = drone.Id, Position = butler.transform.position });
             if (drone.Pilot != ulong.MaxValue) Tell(drone.Pilot, "A butler is coming for the drone!");
             Info($"Butler {butler.NetworkObjectId} found drone {drone.Id} alone and is attacking it");
         }
@@ -112,7 +112,7 @@ namespace UtilityDrone {
             // state.
             if (calm && butler && !butler.isEnemyDead && butler.currentBehaviourStateIndex == 2) butler.SwitchToBehaviourState(0);
             // A destroyed butler is sent as id 0.
-            Emit(new GameEvent { Kind = 42, Client = butler ? butler.NetworkObjectId : 0 });
+            Emit(new GameEvent { Kind = ButlerRules.HuntEndEvent, Client = butler ? butler.NetworkObjectId : 0 });
         }
         internal void ButlerStabbing(ButlerEnemyAI butler) {
             if (!Server || !butler || !butlerChases.TryGetValue(butler, out ButlerChase chase)) return;
@@ -125,17 +125,17 @@ namespace UtilityDrone {
                 if (!ButlerRules.InReach(offset.magnitude, high)) return;
                 // With this 0.25 s cooldown the butler stabs at most four times a second at 10
                 // damage each, so up to 40 damage a second while in reach.
-                chase.NextStab = Time.time + 0.25f;
-                Emit(new GameEvent { Kind = 43, Client = butler.NetworkObjectId, Item = drone.Id, Position = drone.Position });
-                DamageDrone(drone.Id, 10f);
+                chase.NextStab = Time.time + ButlerRules.StabGap;
+                Emit(new GameEvent { Kind = ButlerRules.StabEvent, Client = butler.NetworkObjectId, Item = drone.Id, Position = drone.Position });
+                DamageDrone(drone.Id, ButlerRules.StabDamage);
             } catch (Exception e) { if (!butlerReported) Report("Butler drone stab failed", e); butlerReported = true; }
         }
         void ApplyButler(GameEvent e) {
             // Runs on every receiver. ButlerHunts maps butler id to drone id, and ButlerRunning
             // reads it to drive the running animation.
-            if (e.Kind == 41) { ButlerHunts[e.Client] = e.Item; return; }
-            if (e.Kind == 42) { ButlerHunts.Remove(e.Client); return; }
-            if (e.Kind != 43) return;
+            if (e.Kind == ButlerRules.HuntEvent) { ButlerHunts[e.Client] = e.Item; return; }
+            if (e.Kind == ButlerRules.HuntEndEvent) { ButlerHunts.Remove(e.Client); return; }
+            if (e.Kind != ButlerRules.StabEvent) return;
             // The butler may have despawned, so the id may resolve to nothing.
             ButlerEnemyAI butler = Spawns != null && Spawns.SpawnedObjects.TryGetValue(e.Client, out NetworkObject data) && data ? data.GetComponent<ButlerEnemyAI>() : null;
             if (!butler || butler.isEnemyDead) return;
@@ -146,7 +146,7 @@ namespace UtilityDrone {
         internal void ButlerRunning(ButlerEnemyAI butler) {
             if (!butler || !butler.IsSpawned || butler.isEnemyDead || !butler.creatureAnimator ||
                 !ButlerHunts.ContainsKey(butler.NetworkObjectId)) return;
-            butler.creatureAnimator.SetBool("Running", butler.stunNormalizedTimer <= 0f && butler.timeSinceChangingItem >= 1.7f);
+            butler.creatureAnimator.SetBool("Running", butler.stunNormalizedTimer <= 0f && butler.timeSinceChangingItem >= ButlerRules.KnifeDraw);
         }
         /// <summary>
         /// Returns false only while a valid chase is running and this call has steered the butler;
@@ -170,7 +170,7 @@ namespace UtilityDrone {
                 bool running = butler.stunNormalizedTimer <= 0f && ButlerRules.Drawn(Time.time - chase.Started);
                 // Before Drawn is satisfied, or while stunned, speed 0 holds the butler in place,
                 // and the animator is kept in step.
-                if (butler.agent) butler.agent.speed = running ? 8f : 0f;
+                if (butler.agent) butler.agent.speed = running ? ButlerRules.ChaseSpeed : 0f;
                 if (butler.creatureAnimator) butler.creatureAnimator.SetBool("Running", running);
                 SteerTo(butler, drone);
                 butler.PingAttention(5, 1.1f, drone.Position, true);
@@ -256,14 +256,14 @@ namespace UtilityDrone {
         }
         internal float Spend(float before, float after) { return BatteryRules.Spend(before, after, Appearance.Battery); }
         void BindBeacon() {
-            beaconBrightness = Moved(Config, "Modules", "BeaconBrightnessMultiplier", 1f,
+            beaconBrightness = Moved(Config, "Modules", "BeaconBrightnessMultiplier", BeaconRules.DefaultScale,
                 new ConfigDescription("Multiplies the beacon module's light: 1 is normal, 2 is twice as bright. It always reaches 35 meters.",
-                                      new AcceptableValueRange<float>(0.25f, 4f)), "Beacon", "BrightnessMultiplier");
+                                      new AcceptableValueRange<float>(BeaconRules.MinScale, BeaconRules.MaxScale)), "Beacon", "BrightnessMultiplier");
         }
         void TickBeacons() {
             bool equipped = ModuleRules.Has(Appearance.Modules, ModuleRules.BeaconMode);
             // Uses a brightness of 1 when the entry is not bound.
-            float brightness = BeaconRules.Brightness(beaconBrightness?.Value ?? 1f);
+            float brightness = BeaconRules.Brightness(beaconBrightness?.Value ?? BeaconRules.DefaultScale);
             foreach (DroneState state in Fleet.Values) {
                 bool on = equipped && !ModulesOff(state);
                 DroneMarker drone = Marker(state.Id);
@@ -283,7 +283,7 @@ namespace UtilityDrone {
             Camera camera = round.activeCamera;
             if (!camera || !camera.isActiveAndEnabled) return;
             foreach (DroneState state in Fleet.Values) {
-                VisualPose pose = RenderPose(state); Vector3 target = new Vector3(pose.X, pose.Y + 0.45f, pose.Z);
+                VisualPose pose = RenderPose(state); Vector3 target = new Vector3(pose.X, pose.Y + BeaconRules.IconLift, pose.Z);
                 float distance = Vector3.Distance(camera.transform.position, target);
                 if (HealthRules.Wrecked(state.Health)) continue;
                 if (BeaconRules.ShowIcon(true, state.Deployed, state.Docked, state.Rebuild, View.Active && View.Drone == state.Id, distance))
@@ -301,7 +301,7 @@ namespace UtilityDrone {
             if (held && BombRules.CanArm(Appearance.Modules, state.Mode, state.Deployed, state.Returning, state.Busy, state.Charge)) {
                 state.BombArm = BombRules.Arm(state.BombArm, dt);
                 if (state.BombArm < 1f) return false;
-                state.BombArm = 0f; state.BombTimer = 8.5f; Tell(state.Pilot, "SELF DESTRUCT ARMED."); BroadcastFleet();
+                state.BombArm = 0f; state.BombTimer = BombRules.Countdown; Tell(state.Pilot, "SELF DESTRUCT ARMED."); BroadcastFleet();
             } else state.BombArm = 0f;
             return false;
         }
@@ -311,10 +311,10 @@ namespace UtilityDrone {
             // Hold and lockpick are released before the bomb module (10) is unequipped. The mode
             // is then reselected, because the current mode may depend on that module.
             CancelLockpick(state); Release(state, runtime); DisarmBomb(state); BombSpent = true;
-            Appearance.Unequip(this, 10);
+            Appearance.Unequip(this, BombRules.Mode);
             state.Mode = ModuleRules.Select(Appearance.Modules, state.Mode); state.Boombox = false; state.Song = -1;
             // A 180 s rebuild matches the three-minute arrival promised in the blast notice.
-            state.Deployed = state.Docked = state.Returning = false; state.Charge = 0f; state.Rebuild = 180f;
+            state.Deployed = state.Docked = state.Returning = false; state.Charge = 0f; state.Rebuild = BombRules.RebuildSeconds;
             state.Position = HiddenPosition(); state.Inside = false; state.Epoch++; BroadcastFleet();
         }
         Vector3 HiddenPosition() {
@@ -322,7 +322,7 @@ namespace UtilityDrone {
             // The hiding spot is 25 m below the dock, or below the ship room centre, or below the
             // world origin.
             return (Docking.Available ? Docking.DockPosition : round && round.shipInnerRoomBounds
-                ? round.shipInnerRoomBounds.bounds.center : Vector3.zero) + Vector3.down * 25f;
+                ? round.shipInnerRoomBounds.bounds.center : Vector3.zero) + Vector3.down * BombRules.HiddenDepth;
         }
         void RestockBomb() {
             StartOfRound round = StartOfRound.Instance;
@@ -337,7 +337,7 @@ namespace UtilityDrone {
             // Returns true on every rebuild step, including the one that finishes it. The drone
             // stays pinned at the hiding spot until then.
             if (state.Rebuild > 0f) return true;
-            state.Health = 100f;
+            state.Health = HealthRules.Max;
             StartOfRound round = StartOfRound.Instance;
             // Without a landed round that is staying, the drone docks directly instead of flying
             // back.
@@ -374,7 +374,7 @@ namespace UtilityDrone {
             if (local && !local.isPlayerDead && local.isPlayerControlled) {
                 Vector3 away = local.transform.position - e.Position; float measured = away.magnitude;
                 if (BombRules.InBlast(measured))
-                    local.DamagePlayer(1000, true, true, CauseOfDeath.Blast,
+                    local.DamagePlayer(BombRules.Damage, true, true, CauseOfDeath.Blast,
                         0, false, (measured > 0.01f ? away / measured : Vector3.up) * 35f + Vector3.up * 15f);
             }
             if (!RoundManager.Instance) return;
@@ -385,8 +385,8 @@ namespace UtilityDrone {
                     && BombRules.InBlast(Vector3.Distance(enemy.transform.position, e.Position))) {
                     if (enemy.enemyType.canDie) {
                         Vector3 away = enemy.transform.position - e.Position;
-                        if (enemy.IsOwner) enemy.HitEnemyOnLocalClient(1000, away.sqrMagnitude > 0.0001f ? away.normalized : Vector3.up, null, true);
-                    } else if (enemy.enemyType.canBeStunned) enemy.SetEnemyStunned(true, 10f);
+                        if (enemy.IsOwner) enemy.HitEnemyOnLocalClient(BombRules.Damage, away.sqrMagnitude > 0.0001f ? away.normalized : Vector3.up, null, true);
+                    } else if (enemy.enemyType.canBeStunned) enemy.SetEnemyStunned(true, BombRules.StunSeconds);
                 }
             }
         }
@@ -411,7 +411,7 @@ namespace UtilityDrone {
             // Switching off is always allowed. Only switching on checks CanToggle.
             if (!state.Boombox && !BoomboxRules.CanToggle(Appearance.Modules, state.Mode, state.Deployed, state.Returning, state.Charge)) return;
             // Random.Range with ints excludes the maximum, so Song is 0 to 999. -1 means no song.
-            state.Boombox = !state.Boombox; state.Song = state.Boombox ? Random.Range(0, 1000) : -1;
+            state.Boombox = !state.Boombox; state.Song = state.Boombox ? Random.Range(0, BoomboxRules.Songs) : -1;
             Tell(sender, state.Boombox ? "Boombox on." : "Boombox off.");
         }
         void StepBoombox(DroneState state, float dt) {
