@@ -31,6 +31,6 @@ namespace UtilityDrone
         /// Scale is clamped to 0.25..4, matching MinScale and MaxScale, and a non-finite scale
         /// counts as 1. Example: scale 2 gives 4000.
         /// </summary>
-        internal static float Brightness(float scale) => Lumens * (Rules.Finite(scale) ? Math.Max(MinScale, Math.Min(4, scale)) : 1);
+        internal static float Brightness(float scale) => Lumens * (Rules.Finite(scale) ? Math.Max(MinScale, Math.Min(MaxScale, scale)) : DefaultScale);
     }
 }

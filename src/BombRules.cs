@@ -39,7 +39,7 @@ namespace UtilityDrone
         /// No delay inside the blast radius. Beyond it the delay is distance / 343, capped at 2 s;
         /// for example, 343 gives 1 s.
         /// </summary>
-        internal static float SoundDelay(float distance) => !Rules.Finite(distance) || distance <= Radius ? 0 : Math.Min(2f, distance / SpeedOfSound);
+        internal static float SoundDelay(float distance) => !Rules.Finite(distance) || distance <= Radius ? 0 : Math.Min(MaxSoundDelay, distance / SpeedOfSound);
         /// <summary>
         /// Volume falls from 1 at the blast radius to a floor of 0.35 at 500. Example: 275 gives 1
         /// - 0.5 * 0.65 = 0.675.

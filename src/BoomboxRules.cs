@@ -10,7 +10,7 @@ namespace UtilityDrone
         /// <summary>
         /// Eight standard shares of battery per second of play.
         /// </summary>
-        internal static float BatteryPerSecond => CostRules.Share(8);
+        internal static float BatteryPerSecond => CostRules.Share(CostRules.Boombox);
         internal static bool CanToggle(uint modules, int mode, bool deployed, bool returning, float charge)
             => (ModuleRules.Has(modules, ModuleRules.BoomboxMode) && mode == ModuleRules.BoomboxMode) && deployed && !returning && Rules.Finite(charge) && charge > 0;
         internal static bool KeepsPlaying(uint modules, bool deployed, bool docked, float charge)

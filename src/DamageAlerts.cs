@@ -74,8 +74,8 @@ internal static class DamageAlerts {
     /// first use and is then cached.
     /// </summary>
     static AudioClip ClipFor(int alert) => alert switch {
-        1 => heavy ??= DroneAudio.Clip("UtilityDrone.heavy-damage-warning.pcm", "Drone heavy damage warning"),
-        2 => recalling ??= DroneAudio.Clip("UtilityDrone.critical-damage-recalling.pcm", "Drone critical damage recalling"),
+        HealthRules.HeavyAlert => heavy ??= DroneAudio.Clip("UtilityDrone.heavy-damage-warning.pcm", "Drone heavy damage warning"),
+        HealthRules.WreckedAlert => recalling ??= DroneAudio.Clip("UtilityDrone.critical-damage-recalling.pcm", "Drone critical damage recalling"),
         _ => null
     };
 

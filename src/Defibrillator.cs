@@ -65,7 +65,7 @@ internal static class DefibRules { // durations in seconds
     /// <summary>
     /// These check the same ranges without clamping.
     /// </summary>
-    internal static bool ValidUses(int uses) => uses is >= 0 and <= 10;
+    internal static bool ValidUses(int uses) => uses is >= 0 and <= MaxUsesPerMoon;
     internal static bool ValidCost(int points) => points is >= MinCostPoints and <= MaxCostPoints;
     internal const int MaxUsesPerMoon = 10;
     internal const int MinCostPoints = 25;
@@ -90,7 +90,7 @@ internal static class DefibRules { // durations in seconds
     internal static float PadX(int side) => side < 0 ? LeftX : RightX;
     // How many of the five bars glow for a hold's progress, rounded up with a small tolerance
     internal static int Lit(float progress) =>
-        !Rules.Finite(progress) || progress <= 0f ? 0 : Math.Min(Segments, (int)Math.Ceiling(progress / 5f * Segments - 0.0001));
+        !Rules.Finite(progress) || progress <= 0f ? 0 : Math.Min(Segments, (int)Math.Ceiling(progress / Rules.ReviveSeconds * Segments - 0.0001));
     internal static readonly float[] RecheckSeconds = { 0.5f, 2f, 5f };
 
     // The coiled cord from a paddle's grip to the push unit, as x, y, z triples.

@@ -194,8 +194,8 @@ namespace UtilityDrone
             // A kind that MagnetRules.Employee accepts is checked first; kind 2 is the cruiser;
             // any other kind adds nothing.
             float carry = MagnetRules.Employee(carryKind) ? PlayerWeight
-                : carryKind == 2 ? CruiserWeight : 0f;
-            return 1f + load * 0.6f + carry;
+                : carryKind == MagnetRules.Cruiser ? CruiserWeight : 0f;
+            return 1f + load * CargoWeight + carry;
         }
 
         // Speed gained this physics step. Braking works against the larger of

@@ -127,8 +127,8 @@ namespace UtilityDrone
         internal static float ItemSearchRadius { get { return Range + 3f; } }
 
         // What one latch costs, and what the reel draws a second.
-        internal static float FireCost { get { return CostRules.Share(11); } }
-        internal static float ReelPerSecond { get { return CostRules.Share(12); } }
+        internal static float FireCost { get { return CostRules.Share(CostRules.GrapplePull); } }
+        internal static float ReelPerSecond { get { return CostRules.Share(CostRules.GrappleReel); } }
 
         internal static bool CanUse(uint modules, int mode, bool deployed, bool returning, bool locked, float charge)
         {
@@ -184,7 +184,7 @@ namespace UtilityDrone
         {
             // The literal 3 matches SnapSlack and the margin in ItemSearchRadius, so change them
             // together.
-            return !Rules.Finite(distance) || distance > Range + 3f;
+            return !Rules.Finite(distance) || distance > Range + SnapSlack;
         }
 
         // A flea on the ceiling always yanks; one on a player's head only

@@ -19,7 +19,7 @@ namespace UtilityDrone
         // Seconds to tick one more round into the magazine.
         internal const float RefillSeconds = 15f;
 
-        internal static float ShotCost { get { return CostRules.Share(10); } }
+        internal static float ShotCost { get { return CostRules.Share(CostRules.Grenade); } }
 
         // Seconds from launch to detonation.
         internal const float Fuse = 2.25f;

@@ -31,7 +31,7 @@ namespace UtilityDrone
         internal const float BigScan = 15f;
 
         // One charge, taken when the hack completes.
-        internal static float Cost { get { return CostRules.Share(7); } }
+        internal static float Cost { get { return CostRules.Share(CostRules.Hack); } }
 
         // Whether a scan result is close enough to have been scanned at all.
         // NaN and a negative distance are refused.

@@ -18,7 +18,7 @@ namespace UtilityDrone
         internal const float AimRadius = 0.9f;
 
         // Charge the heal draws a second.
-        internal static float BatteryPerSecond { get { return CostRules.Share(4); } }
+        internal static float BatteryPerSecond { get { return CostRules.Share(CostRules.Heal); } }
 
         // Only when charged.
         internal static bool CanUse(uint modules, int mode, bool deployed, bool returning,

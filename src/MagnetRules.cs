@@ -62,7 +62,7 @@ internal static class MagnetRules
     {
         // Below must be strictly positive and at most 4; sideways is limited by Reach.
         return Rules.Finite(sideways) && Rules.Finite(below)
-            && sideways >= 0f && sideways <= Reach && below > 0f && below <= 4f;
+            && sideways >= 0f && sideways <= Reach && below > 0f && below <= Range;
     }
 
     internal static float SpeedAfterSlowdown(int percent)
@@ -101,8 +101,8 @@ internal static class MagnetRules
 
     internal static float BatteryPerSecond(int kind)
     {
-        if (Employee(kind)) return CostRules.Share(5);
-        if (kind == Cruiser) return CostRules.Share(6);
+        if (Employee(kind)) return CostRules.Share(CostRules.MagnetEmployee);
+        if (kind == Cruiser) return CostRules.Share(CostRules.MagnetCruiser);
         return 0f;
     }
 

@@ -184,8 +184,8 @@ namespace UtilityDrone
         /// right).
         /// </summary>
         internal static bool TopMountUsed(uint mask)
-            => Has(mask, 4) || Has(mask, 6) || Has(mask, 10) || Has(mask, BeaconMode) || Has(mask, RodMode);
-        internal static bool RightMountUsed(uint mask) => Has(mask, 2) || Has(mask, 9) || Has(mask, 11);
+            => Has(mask, ShotgunRules.Mode) || Has(mask, HealMode) || Has(mask, BombRules.Mode) || Has(mask, BeaconMode) || Has(mask, RodMode);
+        internal static bool RightMountUsed(uint mask) => Has(mask, 2) || Has(mask, BoomboxMode) || Has(mask, NeedleRules.Mode);
         internal static bool Valid(uint mask) => Valid(mask, Capacity);
         internal static bool Valid(uint mask, int capacity)
         {

@@ -29,13 +29,13 @@ namespace UtilityDrone
         /// <summary>
         /// Only 0, 1 and 2 are valid, one for each entry in ColorNames and ColorValues.
         /// </summary>
-        internal static bool ValidColor(ulong color) { return color < 3UL; }
-        internal static int Next(int color) { return (color + 1) % 3; }
+        internal static bool ValidColor(ulong color) { return color < Colors; }
+        internal static int Next(int color) { return (color + 1) % Colors; }
         /// <summary>
         /// Adding 3 before subtracting keeps the result non-negative, because C# % keeps the sign:
         /// 0 gives (0 + 2) % 3 = 2, not -1.
         /// </summary>
-        internal static int Previous(int color) { return (color + 3 - 1) % 3; }
+        internal static int Previous(int color) { return (color + Colors - 1) % Colors; }
         internal static int Scroll(int color, float wheel)
         {
             // A NaN, infinite or zero wheel value leaves the colour unchanged, and only the sign
@@ -44,10 +44,10 @@ namespace UtilityDrone
         }
         internal static int FirstFree(Func<int, bool> active, int fallback)
         {
-            for (int i = 0; i < 3; i++) if (!active(i)) return i;
+            for (int i = 0; i < Colors; i++) if (!active(i)) return i;
             // When all three colours are active, an in-range fallback is kept and anything else
             // becomes 0.
-            return fallback >= 0 && fallback < 3 ? fallback : 0;
+            return fallback >= 0 && fallback < Colors ? fallback : 0;
         }
         internal static bool ShowMiss(float sinceMiss)
         {

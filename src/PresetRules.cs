@@ -46,27 +46,27 @@ namespace UtilityDrone
             // Standard is what a run starts with: a factory drone with the
             // built-in battery and nothing fitted.
             new Preset(PresetRules.StandardName, "The drone as it ships from the Company: factory paint, no modules, the standard battery.",
-                0x1000000u,
-                0x1000000u,
-                0u, 0),
+                PaintRules.Factory,
+                PaintRules.Factory,
+                0u, BatteryRules.Standard),
             new Preset("EMS", "An emergency services drone used to revive and heal teammates in a pinch.",
                 0xFF0000u, 0xFFFFFFu,
-                Of(6, 1, 11, 17), 1),
+                Of(ModuleRules.HealMode, DefibRules.Mode, NeedleRules.Mode, ModuleRules.GrappleMode), BatteryRules.Small),
             new Preset("ATTACK DRONE", "Deal with threats in and out of the facility",
                 0x23395Bu, 0x1B1D1Fu,
-                Of(0, 4, 13, 14), 2),
+                Of(0, ShotgunRules.Mode, ModuleRules.ThermalMode, ModuleRules.GrenadeMode), BatteryRules.Heavy),
             new Preset("SCOUT DRONE", "Navigates the facility by unlocking doors, marking paths, and disarming traps.",
                 0xE8701Au, 0x6E7275u,
-                Of(2, 8, 3, 7),
-                4),
+                Of(2, ModuleRules.HackMode, ModuleRules.PaintMode, ModuleRules.MagnetMode),
+                BatteryRules.PowerPack),
             new Preset("NUCLEAR DRONE", "When you have to clean up the facility",
                 0xFFD500u, 0x101010u,
-                Of(10),
-                5),
+                Of(BombRules.Mode),
+                BatteryRules.Baby),
             new Preset("GUIDE DRONE", "Lights the way, marks where to go and keeps the crew's equipment charged.",
                 0x8A8F93u, 0x8CCBF0u,
-                Of(9, 12, 16, 15),
-                3)
+                Of(ModuleRules.BoomboxMode, ModuleRules.ChargerMode, ModuleRules.PingMode, ModuleRules.BeaconMode),
+                BatteryRules.Lightning)
         };
 
         /// <summary>

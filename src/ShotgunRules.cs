@@ -15,7 +15,7 @@ internal static class ShotgunRules
     internal const float NoAmmoSeconds = 1f;
 
     // The charge one shell takes.
-    internal static float ShotCost => CostRules.Share(3);
+    internal static float ShotCost => CostRules.Share(CostRules.Shotgun);
 
     /// <summary>
     /// NaN or a negative time since the click hides the message, so a clock running behind never
@@ -52,7 +52,7 @@ internal static class ShotgunRules
     internal static float ReloadRemaining(double readyAt, double serverTime) =>
         !double.IsNaN(readyAt) && !double.IsInfinity(readyAt)
         && !double.IsNaN(serverTime) && !double.IsInfinity(serverTime)
-        ? (float)Math.Min(2.0, Math.Max(0, readyAt - serverTime)) : 0f;
+        ? (float)Math.Min(FireInterval, Math.Max(0, readyAt - serverTime)) : 0f;
 
     internal static bool ValidAmmo(int count) => count >= 0 && count <= Capacity;
 

@@ -413,18 +413,18 @@ namespace UtilityDrone
         /// <summary>
         /// 3 is the EfficientFlight id.
         /// </summary>
-        internal static float FlightFactor => FlightDrainAt(Level(3));
+        internal static float FlightFactor => FlightDrainAt(Level(EfficientFlight));
 
         // 1.75x the cruise speed at level 5.
         internal static float BoostAt(int level) => 1.5f + BoostStep * Math.Max(0, Math.Min(BoostLevels, level));
         /// <summary>
         /// 4 is the BoostThrusters id.
         /// </summary>
-        internal static float BoostSpeed => BoostAt(Level(4));
+        internal static float BoostSpeed => BoostAt(Level(BoostThrusters));
         /// <summary>
         /// 6 is the ReinforcedHull id. Level 2 gives 1 - 50 / 100 = 0.5.
         /// </summary>
-        internal static float HullFactor => 1f - Level(6) * HullPercentPerLevel / 100f;
+        internal static float HullFactor => 1f - Level(ReinforcedHull) * HullPercentPerLevel / 100f;
         internal static float ModuleCostFactor => 1f - Level(ModuleEfficiency) * EfficiencyPercentPerLevel / 100f;
         /// <summary>
         /// Level 5 doubles the weight limit: 1 + 5 * 20 / 100 = 2.
@@ -434,12 +434,12 @@ namespace UtilityDrone
         // Hidden rather than greyed: once the configured capacity already reaches five module slots, the
         // extra bay is not a purchase at all.
         internal static bool Hidden(int id) => id == ExtraBay && Level(ExtraBay) == 0 &&
-            ModuleRules.ConfiguredCapacity >= 5;
+            ModuleRules.ConfiguredCapacity >= ModuleRules.MaxCapacity;
 
         /// <summary>
         /// 5 is the HeavyLifting id, and 10 matches CargoPercentPerLevel. Level 5 gives 0.5.
         /// </summary>
-        internal static float CargoSlowdown => 1f - Level(5) * 10 / 100f;
+        internal static float CargoSlowdown => 1f - Level(HeavyLifting) * CargoPercentPerLevel / 100f;
 
         /// <summary>
         /// The order of checks matters: MAXED is tested before Locked, and Locked wins over
