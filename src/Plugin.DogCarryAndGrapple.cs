@@ -364,7 +364,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         KnockFleaLoose(flea, "Grapple");
         // Epoch 3 with Client at ulong.MaxValue makes clients play the yank rather than latch the
         // line.
-        Emit(new GameEvent { Kind = CarLayer, Item = state.Id, Client = ulong.MaxValue, Epoch = 3u, Position = point });
+        Emit(new GameEvent { Kind = GrappleRules.LatchEvent, Item = state.Id, Client = ulong.MaxValue, Epoch = 3u, Position = point });
     }
 
     internal static bool Armed(NutcrackerEnemyAI nut)
@@ -468,7 +468,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             }
         }
         else Press(cabinet);
-        Emit(new GameEvent { Kind = CarLayer, Item = state.Id, Client = ulong.MaxValue, Epoch = 3u, Position = point });
+        Emit(new GameEvent { Kind = GrappleRules.LatchEvent, Item = state.Id, Client = ulong.MaxValue, Epoch = 3u, Position = point });
     }
 
     /// <summary>
@@ -521,7 +521,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         grappleTime[state.Id] = 0f;
         grappleBlocked[state.Id] = 0f;
         // The event falls back to the eye when the target point is already gone.
-        Emit(new GameEvent { Kind = CarLayer, Item = state.Id, Client = state.Grappling, Epoch = (uint)state.GrappleKind, Position = GrapplePoint(state) ?? World.Eye(state) });
+        Emit(new GameEvent { Kind = GrappleRules.LatchEvent, Item = state.Id, Client = state.Grappling, Epoch = (uint)state.GrappleKind, Position = GrapplePoint(state) ?? World.Eye(state) });
     }
 
     // Drains the charge while the line holds something and lets go once it has arrived, snapped,

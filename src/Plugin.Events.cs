@@ -79,7 +79,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
    try { ApplyRodStrike(e); } catch (Exception ex) { Report("Drone lightning rod failed", ex); }
    return;
   }
-  if (e.Kind == MineDamage) {
+  if (e.Kind == MaintenanceRules.Event) {
    try { ApplyMaintenance(e); } catch (Exception ex) { Report("Maintenance Kit failed", ex); }
    return;
   }
@@ -212,9 +212,9 @@ public sealed partial class Plugin : BaseUnityPlugin {
   }
   if (e.Kind == PacketKind.HatchEmptied) { OpenHatch(e); return; }
   if (e.Kind == PacketKind.HatchItemDropped) { DropFromHatch(e); return; }
-  if (e.Kind == CarLayer || e.Kind == GrappleRules.ReleaseEvent) {
+  if (e.Kind == GrappleRules.LatchEvent || e.Kind == GrappleRules.ReleaseEvent) {
    try {
-    if (e.Kind == CarLayer) ApplyGrappleLatch(e);
+    if (e.Kind == GrappleRules.LatchEvent) ApplyGrappleLatch(e);
     else ApplyGrappleRelease(e);
    } catch (Exception ex) { Report("Drone grapple event failed", ex); }
    return;

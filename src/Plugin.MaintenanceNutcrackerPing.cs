@@ -154,7 +154,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         state.Health = HealthRules.Max;
         // The kit id travels in Text as a decimal string; ApplyMaintenance parses it back to find
         // the kit to consume.
-        Emit(new GameEvent { Kind = MineDamage, Item = state.Id, Client = sender, Text = itemId.ToString() });
+        Emit(new GameEvent { Kind = MaintenanceRules.Event, Item = state.Id, Client = sender, Text = itemId.ToString() });
         BroadcastFleet();
     }
 

@@ -141,7 +141,7 @@ internal sealed class StationWelders {
             Material caution = Make(new Color(1f, 0.62f, 0.05f), 0.35f, 0f);
             Material tipMetal = Make(new Color(0.72f, 0.42f, 0.22f), 0.6f, 1f);
             Material glow = new Material(unlitShader) { name = "Welder spark" };
-            if (glow.HasProperty("_UnlitColor")) glow.SetColor("_UnlitColor", new Color(1f, 0.82f, 0.25f) * ForearmDrop);
+            if (glow.HasProperty("_UnlitColor")) glow.SetColor("_UnlitColor", new Color(1f, 0.82f, 0.25f) * 10f);
             Material arcGlow = new Material(unlitShader);
             if (arcGlow.HasProperty("_UnlitColor")) arcGlow.SetColor("_UnlitColor", new Color(0.75f, 0.88f, 1f) * 8f);
 
