@@ -85,10 +85,10 @@ namespace UtilityDrone
 				{
 					total=UnityEngine.Object.Instantiate(hud.totalValueText,root.transform,false);
 					total.raycastTarget=false;total.enabled=true;
-					RectTransform rect=((TMP_Text)total).rectTransform;
+					RectTransform rect=total.rectTransform;
 					rect.pivot=rect.anchorMax=rect.anchorMin=new Vector2(1f,0f);
 					rect.localScale=Vector3.one;rect.anchoredPosition=new Vector2(-30f,100f);
-					rect.sizeDelta=new Vector2(450f,80f);((TMP_Text)total).alignment=TextAlignmentOptions.BottomRight;
+					rect.sizeDelta=new Vector2(450f,80f);total.alignment=TextAlignmentOptions.BottomRight;
 					total.gameObject.SetActive(false);
 				}
 				// The pulse is only cloned when its subtree holds no HUDManager or network

@@ -590,12 +590,12 @@ internal sealed class DroneWear
             {
                 // Uses the leg's rest position when one is recorded, so an animated leg still
                 // places the stub at its resting joint.
-                var rest = index < marker.LegRest.Length ? marker.LegRest[index] : (Vector3)leg.localPosition;
+                var rest = index < marker.LegRest.Length ? marker.LegRest[index] : leg.localPosition;
                 var b = mesh.bounds;
                 // The joint is the top centre of the leg mesh's bounds, carried into the parent's
                 // space by the leg's scale and rotation.
-                var joint = (Vector3)(rest + leg.localRotation * Vector3.Scale(leg.localScale,
-                        new Vector3(b.center.x, b.max.y, b.center.z)));
+                var joint = rest + leg.localRotation * Vector3.Scale(leg.localScale,
+                        new Vector3(b.center.x, b.max.y, b.center.z));
                 legStub = new GameObject("Drone wear snapped leg") { layer = marker.gameObject.layer };
                 legStub.transform.SetParent(leg.parent, false);
                 legStub.transform.localPosition = joint;
@@ -623,7 +623,7 @@ internal sealed class DroneWear
         {
             var later = parts[0];
             antenna = parts.ToArray();
-            antennaRest = Array.ConvertAll(antenna, t => (Vector3)t.localPosition);
+            antennaRest = Array.ConvertAll(antenna, t => t.localPosition);
             antennaTurn = Array.ConvertAll(antenna, t => t.localRotation);
             var bounds = whole.bounds;
             // The base is the bottom centre of the first part found, which serves as the mast, in
@@ -824,7 +824,7 @@ internal sealed class DroneWear
             if (!antenna[b]) continue;
             // Each part is turned about the mast base rather than its own pivot. The Euler angles
             // come to (-26.1, -25, -58).
-            antenna[b].localPosition = on ? (Vector3)(antennaBase + bend * (antennaRest[b] - antennaBase)) : antennaRest[b];
+            antenna[b].localPosition = on ? antennaBase + bend * (antennaRest[b] - antennaBase) : antennaRest[b];
             antenna[b].localRotation = on ? bend * antennaTurn[b] : antennaTurn[b];
         }
     }

@@ -307,7 +307,7 @@ namespace UtilityDrone
         void PickUpWithMagnet(DroneState state, Runtime runtime, Transform drone, ulong sender)
         {
             // Nothing is picked up while something is already carried.
-            if (state.CarryKind != (byte)CarryKind.None || !MagnetRules.CanUse(Appearance.Modules, state.Mode, state.Deployed, state.Returning, state.Busy, state.Charge)) return;
+            if (state.CarryKind != CarryKind.None || !MagnetRules.CanUse(Appearance.Modules, state.Mode, state.Deployed, state.Returning, state.Busy, state.Charge)) return;
             World.MagnetTarget(state, drone, out var player, out var cruiser, out var body);
             // Crewmates come before bodies and bodies before cruisers when more than one is in
             // reach.
@@ -335,9 +335,9 @@ namespace UtilityDrone
         /// <summary>
         /// Any kind other than Player or Body is checked as a vehicle.
         /// </summary>
-        bool CarryValid(DroneState state) => state.CarryKind == (byte)CarryKind.Player
+        bool CarryValid(DroneState state) => state.CarryKind == CarryKind.Player
             ? World.CanStayHeld(Player(state.Carrying))
-            : state.CarryKind == (byte)CarryKind.Body
+            : state.CarryKind == CarryKind.Body
             ? BodyStaysHeld(Item(state.Carrying))
             : World.CanStayHeld(Vehicle(state.Carrying));
 
@@ -363,11 +363,11 @@ namespace UtilityDrone
 
         void StepMagnet(DroneState state, Runtime runtime, float dt, bool held)
         {
-            if (state.CarryKind == (byte)CarryKind.None) return;
+            if (state.CarryKind == CarryKind.None) return;
             if (!CarryValid(state)) { DropCarried(state); return; }
             // Charge drain depends on what is carried.
             state.Charge = Spend(state.Charge, MagnetRules.Drain(state.Charge, state.CarryKind, dt));
-            var spaceHeld = held && state.Mode == (byte)ModuleRules.MagnetMode;
+            var spaceHeld = held && state.Mode == ModuleRules.MagnetMode;
             runtime.MagnetHold = MagnetRules.DropHold(runtime.MagnetHold, spaceHeld, runtime.MagnetArmed, dt);
             // Releasing Space is what re-arms: still holding it after a grab must
             // not drop the thing again.
@@ -386,14 +386,14 @@ namespace UtilityDrone
         static void ClearCarry(DroneState state)
         {
             state.Carrying = ulong.MaxValue;
-            state.CarryKind = (byte)CarryKind.None;
+            state.CarryKind = CarryKind.None;
             state.DropProgress = 0f;
         }
 
         // The carried player asks to be let go.
         void PlayerLetGo(DroneState state, ulong sender)
         {
-            if (state.CarryKind == (byte)CarryKind.Player && state.Carrying == sender) DropCarried(state);
+            if (state.CarryKind == CarryKind.Player && state.Carrying == sender) DropCarried(state);
         }
 
         void PlayMagnetSound(GameEvent e)
@@ -415,7 +415,7 @@ namespace UtilityDrone
         // With a cruiser on the magnet, the move needs a floor and is limited by the cruiser.
         Vector3 MoveDrone(DroneState state, Vector3 delta, Transform drone)
         {
-            var cruiser = state.CarryKind == (byte)CarryKind.Vehicle ? Vehicle(state.Carrying) : null;
+            var cruiser = state.CarryKind == CarryKind.Vehicle ? Vehicle(state.Carrying) : null;
             if (!cruiser) return World.Move(state.Position, delta, drone, false);
             World.CarriedCruiser = cruiser;
             // finally clears CarriedCruiser even if the move throws.
@@ -445,11 +445,11 @@ namespace UtilityDrone
             {
                 var visuallyActive = magnetFitted && !ModulesOff(state);
                 var marker = Marker(state.Id);
-                if (marker) DroneMagnet.For(marker).Tick(visuallyActive, state.CarryKind != (byte)CarryKind.None);
+                if (marker) DroneMagnet.For(marker).Tick(visuallyActive, state.CarryKind != CarryKind.None);
                 // Dropping the stored magnet point makes the next carry start from zero movement.
                 if (!MagnetRules.Employee(state.CarryKind)) lastMagnet.Remove(state.Id);
-                if (state.CarryKind != (byte)CarryKind.Vehicle) lastCruiserMagnet.Remove(state.Id);
-                if (state.CarryKind == (byte)CarryKind.Player)
+                if (state.CarryKind != CarryKind.Vehicle) lastCruiserMagnet.Remove(state.Id);
+                if (state.CarryKind == CarryKind.Player)
                 {
                     var player = Player(state.Carrying);
                     // A dead or missing player is left out of magnetPlayers and so is let go
@@ -459,7 +459,7 @@ namespace UtilityDrone
                     var magnet = MagnetPoint(state);
                     HoldPlayer(player, magnet, MagnetRules.FollowStep(MagnetRules.PullSpeed * Time.deltaTime, MagnetMoved(lastMagnet, state.Id, magnet)));
                 }
-                if (state.CarryKind == (byte)CarryKind.Body)
+                if (state.CarryKind == CarryKind.Body)
                 {
                     var bodyItem = Item(state.Carrying);
                     var body = BodyPins.BodyOf(bodyItem);
@@ -476,7 +476,7 @@ namespace UtilityDrone
                             MagnetRules.FollowStep(MagnetRules.PullSpeed * Time.deltaTime, MagnetMoved(lastMagnet, state.Id, magnet)));
                     }
                 }
-                else if (state.CarryKind == (byte)CarryKind.Vehicle)
+                else if (state.CarryKind == CarryKind.Vehicle)
                 {
                     var cruiser = Vehicle(state.Carrying);
                     if (!cruiser) continue;
@@ -536,7 +536,7 @@ namespace UtilityDrone
         {
             var player = Local;
             var carried = player
-                ? Fleet.Values.FirstOrDefault(s => s.CarryKind == (byte)CarryKind.Player && s.Carrying == LocalId)
+                ? Fleet.Values.FirstOrDefault(s => s.CarryKind == CarryKind.Player && s.Carrying == LocalId)
                 : null;
             if (carried == null) { magnetEscape = 0f; return; }
             var typing = player.quickMenuManager.isMenuOpen || player.isTypingChat;
@@ -569,7 +569,7 @@ namespace UtilityDrone
         DroneState CruiserCarrier(VehicleController cruiser)
         {
             foreach (var state in Fleet.Values)
-                if (state.CarryKind == (byte)CarryKind.Vehicle && cruiser.NetworkObject
+                if (state.CarryKind == CarryKind.Vehicle && cruiser.NetworkObject
                     && state.Carrying == cruiser.NetworkObjectId) return state;
             return null;
         }

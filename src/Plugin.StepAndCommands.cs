@@ -233,7 +233,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     && DefibRules.Affordable(state.Charge, Appearance.Battery) && DefibRules.HasUses(RevivesUsed))
                 {
                     var dead = World.Body(state, item.transform);
-                    ulong targetId = dead ? (ulong)PlayerIds.IdOf(dead) : ulong.MaxValue;
+                    ulong targetId = dead ? PlayerIds.IdOf(dead) : ulong.MaxValue;
                     // Advance reports completion. The body is checked again before it is read.
                     if (runtime.Revive.Advance(targetId, dead, dt) && dead)
                     {

@@ -63,7 +63,7 @@ internal sealed class StorageView
 		}
 		distance = hitInfo.distance;
 		// Searches upward so a hit on a child collider still finds the item.
-		return ((Component)hitInfo.collider).GetComponentInParent<GrabbableObject>();
+		return hitInfo.collider.GetComponentInParent<GrabbableObject>();
 	}
 
 	private DroneState LookingDrone(PlayerControllerB local)
@@ -86,8 +86,8 @@ internal sealed class StorageView
 	{
 		// For players other than the local one, the eye is taken as 1.5 m above their position.
 		Vector3 vector = ((local == plugin.Local) ? local.gameplayCamera.transform.position : (local.transform.position + Vector3.up * 1.5f));
-		Collider component = ((Component)item).GetComponent<Collider>();
-		Vector3 vector2 = (component ? component.ClosestPoint(vector) : ((Component)item).transform.position);
+		Collider component = item.GetComponent<Collider>();
+		Vector3 vector2 = (component ? component.ClosestPoint(vector) : item.transform.position);
 		float value = (float)AccessTools.Field(typeof(PlayerControllerB), "grabDistance").GetValue(local);
 		Vector3 vector3 = vector2 - vector;
 		float magnitude = vector3.magnitude;
@@ -102,7 +102,7 @@ internal sealed class StorageView
 		{
 			return true;
 		}
-		return ((Component)hitInfo.collider).transform.IsChildOf(((Component)item).transform);
+		return hitInfo.collider.transform.IsChildOf(item.transform);
 	}
 
 	internal bool OwnsCargoInput(PlayerControllerB local)
@@ -117,7 +117,7 @@ internal sealed class StorageView
 			return true;
 		}
 		GrabbableObject grabbableObject = NativeTarget(local, out var _);
-		if ((bool)grabbableObject && (bool)((Component)grabbableObject).GetComponent<DroneMarker>())
+		if ((bool)grabbableObject && (bool)grabbableObject.GetComponent<DroneMarker>())
 		{
 			return !grabbableObject.isHeld;
 		}
@@ -143,7 +143,7 @@ internal sealed class StorageView
 		if (local == plugin.Local)
 		{
 			GrabbableObject grabbableObject = NativeTarget(local, out var _);
-			if ((bool)grabbableObject && (bool)((Component)grabbableObject).GetComponent<DroneMarker>())
+			if ((bool)grabbableObject && (bool)grabbableObject.GetComponent<DroneMarker>())
 			{
 				return true;
 			}
@@ -154,7 +154,7 @@ internal sealed class StorageView
 			return false;
 		}
 		GrabbableObject value = NativeTarget(local, out var _);
-		bool flag = (bool)value && (bool)((Component)value).GetComponent<DroneMarker>() && !value.isHeld;
+		bool flag = (bool)value && (bool)value.GetComponent<DroneMarker>() && !value.isHeld;
 		if ((bool)value && !flag && !Active)
 		{
 			return false;
@@ -281,7 +281,7 @@ internal sealed class StorageView
 	private void NativePickup(GrabbableObject item, PlayerControllerB local, bool focusCargoItem = false)
 	{
 		// Drones are never picked up through this path.
-		if ((bool)((Component)item).GetComponent<DroneMarker>())
+		if ((bool)item.GetComponent<DroneMarker>())
 		{
 			return;
 		}
@@ -298,8 +298,8 @@ internal sealed class StorageView
 			// Brings physics up to date with moved transforms so the grab's raycast finds the item
 			// where it is now.
 			Physics.SyncTransforms();
-			BoxCollider component = ((Component)item).GetComponent<BoxCollider>();
-			Vector3 vector = (component ? ((Component)item).transform.TransformPoint(component.center) : ((Component)item).transform.position);
+			BoxCollider component = item.GetComponent<BoxCollider>();
+			Vector3 vector = (component ? item.transform.TransformPoint(component.center) : item.transform.position);
 			if (focusCargoItem)
 			{
 				// Points the camera at the collider centre so the ray built next hits this item,
@@ -370,11 +370,11 @@ internal sealed class StorageView
 		DroneState droneState = (Active ? null : LookingDrone(local));
 		if (droneState != null && plugin.CanAccessStorage(droneState, local))
 		{
-			((TMP_Text)local.cursorTip).text = "Open cargo : [E]";
+			local.cursorTip.text = "Open cargo : [E]";
 			if ((bool)local.cursorIcon)
 			{
 				local.cursorIcon.sprite = local.grabItemIcon;
-				((Behaviour)local.cursorIcon).enabled = true;
+				local.cursorIcon.enabled = true;
 			}
 			ownsHint = true;
 			return;
@@ -382,12 +382,12 @@ internal sealed class StorageView
 		GrabbableObject grabbableObject = NativeTarget(local, out var _);
 		// Clears the hint while aiming at a drone that cannot be opened, or when the text is still
 		// the one written here. A tip set by something else in the meantime is left alone.
-		if (((bool)grabbableObject && (bool)((Component)grabbableObject).GetComponent<DroneMarker>()) || (ownsHint && ((TMP_Text)local.cursorTip).text == "Open cargo : [E]"))
+		if (((bool)grabbableObject && (bool)grabbableObject.GetComponent<DroneMarker>()) || (ownsHint && local.cursorTip.text == "Open cargo : [E]"))
 		{
-			((TMP_Text)local.cursorTip).text = "";
+			local.cursorTip.text = "";
 			if ((bool)local.cursorIcon)
 			{
-				((Behaviour)local.cursorIcon).enabled = false;
+				local.cursorIcon.enabled = false;
 			}
 		}
 		ownsHint = false;
@@ -588,12 +588,12 @@ internal static class SurfaceRules
 	private static float Noise(float[] grid, int cells, int px, int py)
 	{
 		// Samples at pixel centres. With 8 cells, pixel 0 maps to 0.5 × 8 / 256 = 0.015625.
-		float num = ((float)px + 0.5f) * (float)cells / Size;
-		float num2 = ((float)py + 0.5f) * (float)cells / Size;
+		float num = (px + 0.5f) * cells / Size;
+		float num2 = (py + 0.5f) * cells / Size;
 		int num3 = (int)Math.Floor(num);
 		int num4 = (int)Math.Floor(num2);
-		float num5 = num - (float)num3;
-		float num6 = num2 - (float)num4;
+		float num5 = num - num3;
+		float num6 = num2 - num4;
 		num5 = num5 * num5 * (3f - 2f * num5);
 		num6 = num6 * num6 * (3f - 2f * num6);
 		// The next cell wraps to 0, so the last cell blends into the first and the noise tiles.
@@ -852,16 +852,16 @@ internal static class TabletTipPatch
 				bool flag = wrapping.GetValueOrDefault();
 				if (!wrapping.HasValue)
 				{
-					flag = ((TMP_Text)obj).enableWordWrapping;
+					flag = obj.enableWordWrapping;
 					wrapping = flag;
 				}
-				((TMP_Text)obj).enableWordWrapping = false;
-				((TMP_Text)obj).text = "Return pilot tablet to dock : [G]";
+				obj.enableWordWrapping = false;
+				obj.text = "Return pilot tablet to dock : [G]";
 			}
 			else if (wrapping.HasValue)
 			{
 				bool enableWordWrapping = wrapping.GetValueOrDefault();
-				((TMP_Text)obj).enableWordWrapping = enableWordWrapping;
+				obj.enableWordWrapping = enableWordWrapping;
 			}
 		}
 		catch (Exception ex)
