@@ -82,8 +82,7 @@ internal static class ShotgunRules
     internal static int Save(float charge, int unused)
     {
         // A meter fraction of 0.5 is stored as 5000.
-        int second = (int)Math.Round(Rules.MeterFraction(charge) * 10000f);
-        return second;
+        return (int)Math.Round(Rules.MeterFraction(charge) * 10000f);
     }
 
     /// <summary>
