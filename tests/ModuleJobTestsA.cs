@@ -79,7 +79,7 @@ public class ModuleJobTestsA : IDisposable
         Engine.Frames(330);
         Assert.Equal((false, ulong.MaxValue), (door.isLocked, drone.LockDoor));
         Assert.InRange(before - drone.Charge, 0.2f, 0.21f);
-        cost.Value = 5f;
+        cost.Value = CostRules.Defaults[CostRules.Lockpick];
         Gone(door);
     }
 
